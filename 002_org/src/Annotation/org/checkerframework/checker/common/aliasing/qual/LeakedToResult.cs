@@ -1,0 +1,20 @@
+using System;
+
+namespace org.checkerframework.common.aliasing.qual
+{
+	[global::System.AttributeUsage(0)]
+	[global::IKVM.Attributes.Implements(new string[] { "org.checkerframework.common.aliasing.qual.LeakedToResult" })]
+	[global::IKVM.Attributes.Modifiers(global::IKVM.Attributes.Modifiers.Final)]
+	public sealed class LeakedToResultAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.common.aliasing.qual.LeakedToResult
+	{
+		[global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
+		public LeakedToResultAttribute(object[] a) : this()
+		{
+			this.setDefinition(a);
+		}
+		
+		public LeakedToResultAttribute() : base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.common.aliasing.qual.LeakedToResult>.Value)
+		{
+		}
+	}
+}

@@ -1,0 +1,20 @@
+using System;
+
+namespace org.checkerframework.checker.units.qual
+{
+	[global::System.AttributeUsage(0)]
+	[global::IKVM.Attributes.Implements(new string[] { "org.checkerframework.checker.units.qual.Luminance" })]
+	[global::IKVM.Attributes.Modifiers(global::IKVM.Attributes.Modifiers.Final)]
+	public sealed class LuminanceAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.units.qual.Luminance
+	{
+		[global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
+		public LuminanceAttribute(object[] a) : this()
+		{
+			this.setDefinition(a);
+		}
+		
+		public LuminanceAttribute() : base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.units.qual.Luminance>.Value)
+		{
+		}
+	}
+}

@@ -1,0 +1,20 @@
+using System;
+
+namespace org.checkerframework.checker.index.qual
+{
+	[global::System.AttributeUsage(0)]
+	[global::IKVM.Attributes.Implements(new string[] { "org.checkerframework.checker.index.qual.UpperBoundUnknown" })]
+	[global::IKVM.Attributes.Modifiers(global::IKVM.Attributes.Modifiers.Final)]
+	public sealed class UpperBoundUnknownAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.index.qual.UpperBoundUnknown
+	{
+		[global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
+		public UpperBoundUnknownAttribute(object[] a) : this()
+		{
+			this.setDefinition(a);
+		}
+		
+		public UpperBoundUnknownAttribute() : base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.index.qual.UpperBoundUnknown>.Value)
+		{
+		}
+	}
+}

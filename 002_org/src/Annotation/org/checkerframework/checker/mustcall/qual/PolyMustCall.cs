@@ -1,0 +1,20 @@
+using System;
+
+namespace org.checkerframework.checker.mustcall.qual
+{
+	[global::System.AttributeUsage(0)]
+	[global::IKVM.Attributes.Implements(new string[] { "org.checkerframework.checker.mustcall.qual.PolyMustCall" })]
+	[global::IKVM.Attributes.Modifiers(global::IKVM.Attributes.Modifiers.Final)]
+	public sealed class PolyMustCallAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.mustcall.qual.PolyMustCall
+	{
+		[global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
+		public PolyMustCallAttribute(object[] a) : this()
+		{
+			this.setDefinition(a);
+		}
+		
+		public PolyMustCallAttribute() : base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.mustcall.qual.PolyMustCall>.Value)
+		{
+		}
+	}
+}

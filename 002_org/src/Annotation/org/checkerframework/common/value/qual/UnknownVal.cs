@@ -1,0 +1,20 @@
+using System;
+
+namespace org.checkerframework.common.value.qual
+{
+	[global::System.AttributeUsage(0)]
+	[global::IKVM.Attributes.Implements(new string[] { "org.checkerframework.common.value.qual.UnknownVal" })]
+	[global::IKVM.Attributes.Modifiers(global::IKVM.Attributes.Modifiers.Final)]
+	public sealed class UnknownValAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.common.value.qual.UnknownVal
+	{
+		[global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
+		public UnknownValAttribute(object[] a) : this()
+		{
+			this.setDefinition(a);
+		}
+		
+		public UnknownValAttribute() : base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.common.value.qual.UnknownVal>.Value)
+		{
+		}
+	}
+}

@@ -1,0 +1,19 @@
+using System;
+
+namespace com.google.common.eventbus
+{
+	[global::System.AttributeUsage(global::System.AttributeTargets.Method | global::System.AttributeTargets.Field | global::System.AttributeTargets.Parameter)]
+	[global::IKVM.Attributes.Implements(new string[] { "com.google.common.eventbus.ParametricNullness" })]
+	internal sealed class ParametricNullnessAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::com.google.common.eventbus.ParametricNullness
+	{
+		[global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
+		public ParametricNullnessAttribute(object[] a) : this()
+		{
+			this.setDefinition(a);
+		}
+		
+		public ParametricNullnessAttribute() : base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::com.google.common.eventbus.ParametricNullness>.Value)
+		{
+		}
+	}
+}

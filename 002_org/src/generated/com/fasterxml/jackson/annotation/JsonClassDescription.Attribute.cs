@@ -1,0 +1,34 @@
+#pragma warning disable 1591
+
+namespace com.fasterxml.jackson.annotation
+{
+	using System;
+	using System.ComponentModel;
+	using System.Runtime.ExceptionServices;
+	using IKVM.Runtime;
+	using IKVM.Attributes;
+
+	[AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Enum | AttributeTargets.Interface | AttributeTargets.Delegate)]
+	[global::IKVM.Attributes.Modifiers(global::IKVM.Attributes.Modifiers.Final)]
+	[global::IKVM.Attributes.Implements(new string[] {"com.fasterxml.jackson.annotation.JsonClassDescription"})]
+	public sealed partial class JsonClassDescriptionAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::com.fasterxml.jackson.annotation.JsonClassDescription
+	{
+		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
+		public JsonClassDescriptionAttribute(object[] a) : this()
+		{
+			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
+		}
+		public JsonClassDescriptionAttribute() : base((java.lang.Class)(object)IKVM.Runtime.ClassLiteral<global::com.fasterxml.jackson.annotation.JsonClassDescription>.Value)
+		{
+		}
+		[global::IKVM.Attributes.HideFromJava]
+		public JsonClassDescriptionAttribute(String value) : this()
+		{
+			((global::ikvm.@internal.AnnotationAttributeBase)this).setValue("value", (object?)value);
+		}
+		String global::com.fasterxml.jackson.annotation.JsonClassDescription.value()
+		{
+			return (String)((global::ikvm.@internal.AnnotationAttributeBase)this).getValue("value");
+		}
+	}
+}

@@ -1,0 +1,34 @@
+#pragma warning disable 1591
+
+namespace org.checkerframework.checker.builder.qual
+{
+	using System;
+	using System.ComponentModel;
+	using System.Runtime.ExceptionServices;
+	using IKVM.Runtime;
+	using IKVM.Attributes;
+
+	[global::IKVM.Attributes.Modifiers(global::IKVM.Attributes.Modifiers.Final)]
+	[AttributeUsage(0)]
+	[global::IKVM.Attributes.Implements(new string[] {"org.checkerframework.checker.builder.qual.CalledMethods"})]
+	public sealed partial class CalledMethodsAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.builder.qual.CalledMethods
+	{
+		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
+		public CalledMethodsAttribute(object[] a) : this()
+		{
+			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
+		}
+		private CalledMethodsAttribute() : base((java.lang.Class)(object)IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.builder.qual.CalledMethods>.Value)
+		{
+		}
+		[global::IKVM.Attributes.HideFromJava]
+		public CalledMethodsAttribute(String[] value) : this()
+		{
+			((global::ikvm.@internal.AnnotationAttributeBase)this).setValue("value", (object?)value);
+		}
+		String[] global::org.checkerframework.checker.builder.qual.CalledMethods.value()
+		{
+			return (String[])((global::ikvm.@internal.AnnotationAttributeBase)this).getValue("value");
+		}
+	}
+}

@@ -1,0 +1,25 @@
+#pragma warning disable 1591
+
+namespace org.checkerframework.checker.i18nformatter.qual
+{
+	using System;
+	using System.ComponentModel;
+	using System.Runtime.ExceptionServices;
+	using IKVM.Runtime;
+	using IKVM.Attributes;
+
+	[AttributeUsage(AttributeTargets.Method)]
+	[global::IKVM.Attributes.Implements(new string[] {"org.checkerframework.checker.i18nformatter.qual.I18nChecksFormat"})]
+	[global::IKVM.Attributes.Modifiers(global::IKVM.Attributes.Modifiers.Final)]
+	public sealed partial class I18nChecksFormatAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.i18nformatter.qual.I18nChecksFormat
+	{
+		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
+		public I18nChecksFormatAttribute(object[] a) : this()
+		{
+			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
+		}
+		public I18nChecksFormatAttribute() : base((java.lang.Class)(object)IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.i18nformatter.qual.I18nChecksFormat>.Value)
+		{
+		}
+	}
+}

@@ -1,0 +1,34 @@
+#pragma warning disable 1591
+
+namespace org.checkerframework.checker.index.qual
+{
+	using System;
+	using System.ComponentModel;
+	using System.Runtime.ExceptionServices;
+	using IKVM.Runtime;
+	using IKVM.Attributes;
+
+	[AttributeUsage(0)]
+	[global::IKVM.Attributes.Implements(new string[] {"org.checkerframework.checker.index.qual.LTOMLengthOf"})]
+	[global::IKVM.Attributes.Modifiers(global::IKVM.Attributes.Modifiers.Final)]
+	public sealed partial class LTOMLengthOfAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.index.qual.LTOMLengthOf
+	{
+		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
+		public LTOMLengthOfAttribute(object[] a) : this()
+		{
+			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
+		}
+		private LTOMLengthOfAttribute() : base((java.lang.Class)(object)IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.index.qual.LTOMLengthOf>.Value)
+		{
+		}
+		[global::IKVM.Attributes.HideFromJava]
+		public LTOMLengthOfAttribute(String[] value) : this()
+		{
+			((global::ikvm.@internal.AnnotationAttributeBase)this).setValue("value", (object?)value);
+		}
+		String[] global::org.checkerframework.checker.index.qual.LTOMLengthOf.value()
+		{
+			return (String[])((global::ikvm.@internal.AnnotationAttributeBase)this).getValue("value");
+		}
+	}
+}

@@ -1,0 +1,25 @@
+#pragma warning disable 1591
+
+namespace org.checkerframework.checker.@lock.qual
+{
+	using System;
+	using System.ComponentModel;
+	using System.Runtime.ExceptionServices;
+	using IKVM.Runtime;
+	using IKVM.Attributes;
+
+	[global::IKVM.Attributes.Implements(new string[] {"org.checkerframework.checker.lock.qual.GuardedByBottom"})]
+	[AttributeUsage(0)]
+	[global::IKVM.Attributes.Modifiers(global::IKVM.Attributes.Modifiers.Final)]
+	public sealed partial class GuardedByBottomAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.@lock.qual.GuardedByBottom
+	{
+		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
+		public GuardedByBottomAttribute(object[] a) : this()
+		{
+			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
+		}
+		public GuardedByBottomAttribute() : base((java.lang.Class)(object)IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.@lock.qual.GuardedByBottom>.Value)
+		{
+		}
+	}
+}

@@ -1,0 +1,34 @@
+#pragma warning disable 1591
+
+namespace org.checkerframework.checker.@lock.qual
+{
+	using System;
+	using System.ComponentModel;
+	using System.Runtime.ExceptionServices;
+	using IKVM.Runtime;
+	using IKVM.Attributes;
+
+	[global::IKVM.Attributes.Implements(new string[] {"org.checkerframework.checker.lock.qual.Holding"})]
+	[AttributeUsage(AttributeTargets.Constructor | AttributeTargets.Method)]
+	[global::IKVM.Attributes.Modifiers(global::IKVM.Attributes.Modifiers.Final)]
+	public sealed partial class HoldingAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.@lock.qual.Holding
+	{
+		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
+		public HoldingAttribute(object[] a) : this()
+		{
+			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
+		}
+		private HoldingAttribute() : base((java.lang.Class)(object)IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.@lock.qual.Holding>.Value)
+		{
+		}
+		[global::IKVM.Attributes.HideFromJava]
+		public HoldingAttribute(String[] value) : this()
+		{
+			((global::ikvm.@internal.AnnotationAttributeBase)this).setValue("value", (object?)value);
+		}
+		String[] global::org.checkerframework.checker.@lock.qual.Holding.value()
+		{
+			return (String[])((global::ikvm.@internal.AnnotationAttributeBase)this).getValue("value");
+		}
+	}
+}

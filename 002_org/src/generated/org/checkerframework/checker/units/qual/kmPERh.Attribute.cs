@@ -1,0 +1,25 @@
+#pragma warning disable 1591
+
+namespace org.checkerframework.checker.units.qual
+{
+	using System;
+	using System.ComponentModel;
+	using System.Runtime.ExceptionServices;
+	using IKVM.Runtime;
+	using IKVM.Attributes;
+
+	[global::IKVM.Attributes.Modifiers(global::IKVM.Attributes.Modifiers.Final)]
+	[global::IKVM.Attributes.Implements(new string[] {"org.checkerframework.checker.units.qual.kmPERh"})]
+	[AttributeUsage(0)]
+	public sealed partial class kmPERhAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.units.qual.kmPERh
+	{
+		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
+		public kmPERhAttribute(object[] a) : this()
+		{
+			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
+		}
+		public kmPERhAttribute() : base((java.lang.Class)(object)IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.units.qual.kmPERh>.Value)
+		{
+		}
+	}
+}

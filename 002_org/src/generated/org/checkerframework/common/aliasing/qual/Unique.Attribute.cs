@@ -1,0 +1,25 @@
+#pragma warning disable 1591
+
+namespace org.checkerframework.common.aliasing.qual
+{
+	using System;
+	using System.ComponentModel;
+	using System.Runtime.ExceptionServices;
+	using IKVM.Runtime;
+	using IKVM.Attributes;
+
+	[global::IKVM.Attributes.Implements(new string[] {"org.checkerframework.common.aliasing.qual.Unique"})]
+	[AttributeUsage(0)]
+	[global::IKVM.Attributes.Modifiers(global::IKVM.Attributes.Modifiers.Final)]
+	public sealed partial class UniqueAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.common.aliasing.qual.Unique
+	{
+		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
+		public UniqueAttribute(object[] a) : this()
+		{
+			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
+		}
+		public UniqueAttribute() : base((java.lang.Class)(object)IKVM.Runtime.ClassLiteral<global::org.checkerframework.common.aliasing.qual.Unique>.Value)
+		{
+		}
+	}
+}

@@ -1,0 +1,52 @@
+#pragma warning disable 1591
+
+namespace org.checkerframework.common.initializedfields.qual
+{
+	using System;
+	using System.ComponentModel;
+	using System.Runtime.ExceptionServices;
+	using IKVM.Runtime;
+	using IKVM.Attributes;
+
+	[global::IKVM.Attributes.Modifiers(global::IKVM.Attributes.Modifiers.Final)]
+	[AttributeUsage(AttributeTargets.Constructor | AttributeTargets.Method)]
+	[global::IKVM.Attributes.Implements(new string[] {"org.checkerframework.common.initializedfields.qual.EnsuresInitializedFields"})]
+	public sealed partial class EnsuresInitializedFieldsAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.common.initializedfields.qual.EnsuresInitializedFields
+	{
+		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
+		public EnsuresInitializedFieldsAttribute(object[] a) : this()
+		{
+			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
+		}
+		private EnsuresInitializedFieldsAttribute() : base((java.lang.Class)(object)IKVM.Runtime.ClassLiteral<global::org.checkerframework.common.initializedfields.qual.EnsuresInitializedFields>.Value)
+		{
+		}
+		[global::IKVM.Attributes.HideFromJava]
+		public EnsuresInitializedFieldsAttribute(String[] fields) : this()
+		{
+			((global::ikvm.@internal.AnnotationAttributeBase)this).setValue("fields", (object?)fields);
+		}
+		String[] global::org.checkerframework.common.initializedfields.qual.EnsuresInitializedFields.value()
+		{
+			return (String[])((global::ikvm.@internal.AnnotationAttributeBase)this).getValue("value");
+		}
+		[global::IKVM.Attributes.HideFromJava]
+		public String[] value
+		{
+			[global::IKVM.Attributes.HideFromJava]
+			get
+			{
+				return (String[])((global::ikvm.@internal.AnnotationAttributeBase)this).getValue("value");
+			}
+			[global::IKVM.Attributes.HideFromJava]
+			set
+			{
+				((global::ikvm.@internal.AnnotationAttributeBase)this).setValue("value", (object)value);
+			}
+		}
+		String[] global::org.checkerframework.common.initializedfields.qual.EnsuresInitializedFields.fields()
+		{
+			return (String[])((global::ikvm.@internal.AnnotationAttributeBase)this).getValue("fields");
+		}
+	}
+}

@@ -1,0 +1,34 @@
+#pragma warning disable 1591
+
+namespace org.checkerframework.common.value.qual
+{
+	using System;
+	using System.ComponentModel;
+	using System.Runtime.ExceptionServices;
+	using IKVM.Runtime;
+	using IKVM.Attributes;
+
+	[global::IKVM.Attributes.Implements(new string[] {"org.checkerframework.common.value.qual.StringVal"})]
+	[AttributeUsage(0)]
+	[global::IKVM.Attributes.Modifiers(global::IKVM.Attributes.Modifiers.Final)]
+	public sealed partial class StringValAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.common.value.qual.StringVal
+	{
+		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
+		public StringValAttribute(object[] a) : this()
+		{
+			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
+		}
+		private StringValAttribute() : base((java.lang.Class)(object)IKVM.Runtime.ClassLiteral<global::org.checkerframework.common.value.qual.StringVal>.Value)
+		{
+		}
+		[global::IKVM.Attributes.HideFromJava]
+		public StringValAttribute(String[] value) : this()
+		{
+			((global::ikvm.@internal.AnnotationAttributeBase)this).setValue("value", (object?)value);
+		}
+		String[] global::org.checkerframework.common.value.qual.StringVal.value()
+		{
+			return (String[])((global::ikvm.@internal.AnnotationAttributeBase)this).getValue("value");
+		}
+	}
+}

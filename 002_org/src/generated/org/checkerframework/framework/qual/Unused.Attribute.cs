@@ -1,0 +1,34 @@
+#pragma warning disable 1591
+
+namespace org.checkerframework.framework.qual
+{
+	using System;
+	using System.ComponentModel;
+	using System.Runtime.ExceptionServices;
+	using IKVM.Runtime;
+	using IKVM.Attributes;
+
+	[global::IKVM.Attributes.Implements(new string[] {"org.checkerframework.framework.qual.Unused"})]
+	[AttributeUsage(AttributeTargets.Field)]
+	[global::IKVM.Attributes.Modifiers(global::IKVM.Attributes.Modifiers.Final)]
+	public sealed partial class UnusedAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.framework.qual.Unused
+	{
+		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
+		public UnusedAttribute(object[] a) : this()
+		{
+			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
+		}
+		private UnusedAttribute() : base((java.lang.Class)(object)IKVM.Runtime.ClassLiteral<global::org.checkerframework.framework.qual.Unused>.Value)
+		{
+		}
+		[global::IKVM.Attributes.HideFromJava]
+		public UnusedAttribute(Type @when) : this()
+		{
+			((global::ikvm.@internal.AnnotationAttributeBase)this).setValue("when", (object?)@when);
+		}
+		java.lang.Class global::org.checkerframework.framework.qual.Unused.@when()
+		{
+			return (java.lang.Class)((global::ikvm.@internal.AnnotationAttributeBase)this).getValue("when");
+		}
+	}
+}

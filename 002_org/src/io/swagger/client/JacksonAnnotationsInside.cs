@@ -1,0 +1,18 @@
+namespace com.fasterxml.jackson.annotation
+{
+    [global::IKVM.Attributes.ModifiersAttribute(global::IKVM.Attributes.Modifiers.Annotation|global::IKVM.Attributes.Modifiers.Public|global::IKVM.Attributes.Modifiers.Interface)]
+    [global::System.AttributeUsage((System.AttributeTargets)global::System.AttributeTargets.Interface)]
+    [global::IKVM.Attributes.ImplementsAttribute("com.fasterxml.jackson.annotation.JacksonAnnotationsInside")]
+    public sealed class JacksonAnnotationsInsideAttribute : global::ikvm.@internal.AnnotationAttributeBase, JacksonAnnotationsInside
+    {
+        [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
+        public JacksonAnnotationsInsideAttribute(object[] a) : this()
+        {
+            this.setDefinition(a);
+        }
+
+        public JacksonAnnotationsInsideAttribute() : base(global::IKVM.Runtime.ClassLiteral<JacksonAnnotationsInside>.Value)
+        {
+        }
+    }
+}

@@ -1,0 +1,18 @@
+namespace org.checkerframework.checker.signature.qual
+{
+    [global::System.AttributeUsage((System.AttributeTargets)(uint)0)]
+    [global::IKVM.Attributes.ModifiersAttribute(global::IKVM.Attributes.Modifiers.Annotation|global::IKVM.Attributes.Modifiers.Public|global::IKVM.Attributes.Modifiers.Interface)]
+    [global::IKVM.Attributes.ImplementsAttribute("org.checkerframework.checker.signature.qual.PolySignature")]
+    public sealed class PolySignatureAttribute : global::ikvm.@internal.AnnotationAttributeBase, PolySignature
+    {
+        [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
+        public PolySignatureAttribute(object[] a) : this()
+        {
+            this.setDefinition(a);
+        }
+
+        public PolySignatureAttribute() : base(global::IKVM.Runtime.ClassLiteral<PolySignature>.Value)
+        {
+        }
+    }
+}

@@ -1,0 +1,34 @@
+namespace org.checkerframework.checker.signedness.qual
+{
+    [global::IKVM.Attributes.ImplementsAttribute("org.checkerframework.checker.signedness.qual.SignedPositive")]
+    [global::System.AttributeUsage((System.AttributeTargets)(uint)0)]
+    [global::IKVM.Attributes.ModifiersAttribute(global::IKVM.Attributes.Modifiers.Annotation|global::IKVM.Attributes.Modifiers.Public|global::IKVM.Attributes.Modifiers.Interface)]
+    public sealed class SignedPositiveAttribute : global::ikvm.@internal.AnnotationAttributeBase, SignedPositive
+    {
+        [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
+        public SignedPositiveAttribute(object[] a) : this()
+        {
+            this.setDefinition(a);
+        }
+
+        public SignedPositiveAttribute() : base(global::IKVM.Runtime.ClassLiteral<SignedPositive>.Value)
+        {
+        }
+    }
+
+    [global::IKVM.Attributes.ModifiersAttribute(global::IKVM.Attributes.Modifiers.Annotation|global::IKVM.Attributes.Modifiers.Public|global::IKVM.Attributes.Modifiers.Interface)]
+    [global::IKVM.Attributes.ImplementsAttribute("org.checkerframework.checker.signedness.qual.PolySigned")]
+    [global::System.AttributeUsage((System.AttributeTargets)(uint)0)]
+    public sealed class PolySignedAttribute : global::ikvm.@internal.AnnotationAttributeBase, PolySigned
+    {
+        [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
+        public PolySignedAttribute(object[] a) : this()
+        {
+            this.setDefinition(a);
+        }
+
+        public PolySignedAttribute() : base(global::IKVM.Runtime.ClassLiteral<PolySigned>.Value)
+        {
+        }
+    }
+}

@@ -1,0 +1,18 @@
+namespace org.checkerframework.checker.units.qual
+{
+    [global::System.AttributeUsage((System.AttributeTargets)(uint)0)]
+    [global::IKVM.Attributes.ModifiersAttribute(global::IKVM.Attributes.Modifiers.Annotation|global::IKVM.Attributes.Modifiers.Public|global::IKVM.Attributes.Modifiers.Interface)]
+    [global::IKVM.Attributes.ImplementsAttribute("org.checkerframework.checker.units.qual.Length")]
+    public sealed class LengthAttribute : global::ikvm.@internal.AnnotationAttributeBase, Length
+    {
+        [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
+        public LengthAttribute(object[] a) : this()
+        {
+            this.setDefinition(a);
+        }
+
+        public LengthAttribute() : base(global::IKVM.Runtime.ClassLiteral<Length>.Value)
+        {
+        }
+    }
+}

@@ -1,0 +1,29 @@
+namespace org.checkerframework.common.value.qual
+{
+    [global::IKVM.Attributes.ModifiersAttribute(global::IKVM.Attributes.Modifiers.Annotation|global::IKVM.Attributes.Modifiers.Public|global::IKVM.Attributes.Modifiers.Interface)]
+    [global::IKVM.Attributes.ImplementsAttribute("org.checkerframework.common.value.qual.EnumVal")]
+    [global::System.AttributeUsage((System.AttributeTargets)(uint)0)]
+    public sealed class EnumValAttribute : global::ikvm.@internal.AnnotationAttributeBase, EnumVal
+    {
+        [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
+        public EnumValAttribute(object[] a) : this()
+        {
+            this.setDefinition(a);
+        }
+
+        private EnumValAttribute() : base(global::IKVM.Runtime.ClassLiteral<EnumVal>.Value)
+        {
+        }
+
+        [global::IKVM.Attributes.HideFromJava]
+        public EnumValAttribute(string[] value) : this()
+        {
+            this.setValue("value", value);
+        }
+
+        string[] EnumVal.value()
+        {
+            return (string[])this.getValue("value");
+        }
+    }
+}

@@ -1,0 +1,22 @@
+namespace org.checkerframework.checker.signature.qual
+{
+    [global::IKVM.Attributes.Implements(new string[] { "org.checkerframework.checker.signature.qual.MethodDescriptor" })]
+    [global::IKVM.Attributes.Modifiers(global::IKVM.Attributes.Modifiers.Final)]
+    [global::System.AttributeUsage(default(global::System.AttributeTargets), Inherited = true, AllowMultiple = false)]
+    public sealed class MethodDescriptorAttribute : global::ikvm.@internal.AnnotationAttributeBase
+    , global::org.checkerframework.checker.signature.qual.MethodDescriptor
+    {
+        
+        [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
+        public MethodDescriptorAttribute(object[] a) : 
+                this()
+        {
+            this.setDefinition(a);
+        }
+        
+        public MethodDescriptorAttribute() : 
+                base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.signature.qual.MethodDescriptor>.Value)
+        {
+        }
+    }
+}

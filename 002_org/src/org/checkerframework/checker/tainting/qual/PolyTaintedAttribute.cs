@@ -1,0 +1,21 @@
+namespace org.checkerframework.checker.tainting.qual
+{
+    [global::IKVM.Attributes.Implements(new string[] { "org.checkerframework.checker.tainting.qual.PolyTainted" })]
+    [global::IKVM.Attributes.Modifiers(global::IKVM.Attributes.Modifiers.Final)]
+    [global::System.AttributeUsage(default(global::System.AttributeTargets), Inherited = true, AllowMultiple = false)]
+    public sealed class PolyTaintedAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.tainting.qual.PolyTainted
+    {
+        
+        [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
+        public PolyTaintedAttribute(object[] a) : 
+                this()
+        {
+            this.setDefinition(a);
+        }
+        
+        public PolyTaintedAttribute() : 
+                base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.tainting.qual.PolyTainted>.Value)
+        {
+        }
+    }
+}

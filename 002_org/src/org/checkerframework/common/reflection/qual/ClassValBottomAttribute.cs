@@ -1,0 +1,21 @@
+namespace org.checkerframework.common.reflection.qual
+{
+    [global::IKVM.Attributes.Implements(new string[] { "org.checkerframework.common.reflection.qual.ClassValBottom" })]
+    [global::IKVM.Attributes.Modifiers(global::IKVM.Attributes.Modifiers.Final)]
+    [global::System.AttributeUsage(default(global::System.AttributeTargets), Inherited = true, AllowMultiple = false)]
+    public sealed class ClassValBottomAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.common.reflection.qual.ClassValBottom
+    {
+        
+        [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
+        public ClassValBottomAttribute(object[] a) : 
+                this()
+        {
+            this.setDefinition(a);
+        }
+        
+        public ClassValBottomAttribute() : 
+                base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.common.reflection.qual.ClassValBottom>.Value)
+        {
+        }
+    }
+}

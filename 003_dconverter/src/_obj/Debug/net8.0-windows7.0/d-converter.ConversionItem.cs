@@ -1,0 +1,35 @@
+namespace d_converter;
+using CommunityToolkit.Mvvm.ComponentModel;
+
+public class ConversionItem : ObservableObject
+{
+    public string SourceFile { get; set; }
+    public string TargetFile { get; set; }
+    private bool _converFailed;
+    public bool ConvertFailed
+    {
+        get => _converFailed; set
+        {
+            _converFailed = value;
+            OnPropertyChanged(nameof(ConvertFailed));
+        }
+    }
+    private string _errorMessage;
+    public string ErrorMessage
+    {
+        get => _errorMessage; set
+        {
+            _errorMessage = value;
+            OnPropertyChanged(nameof(ErrorMessage));
+        }
+    }
+    private int? _progress;
+    public int? Progress
+    {
+        get => _progress; set
+        {
+            _progress = value;
+            OnPropertyChanged(nameof(Progress));
+        }
+    }
+}

@@ -1,0 +1,13 @@
+using BruTile;
+
+using OpenCvSharp;
+
+namespace OpenSlideSharp.BruTile
+{
+    public interface ITileProvider
+    {
+        byte[] GetTile(TileInfo tileInfo);
+        Mat GetTileMat(TileInfo tileInfo, bool byLayer = false);
+
+    }
+}
