@@ -244,5 +244,20 @@ namespace ColorCorrectionCsharp
 
             return ct;
         }
+
+        /// <summary>
+        /// 按颜色表校正 BGR 图像（表索引为 [R, G, B]），原地写回并返回
+        /// </summary>
+        public static unsafe Mat RgbColorCorrect(Mat srcRgb, ColorTable ct, ColorStyle style)
+        {
+            srcRgb.ForEachAsVec3b((pixel, position) =>
+            {
+                byte b = pixel[0].Item0, g = pixel[0].Item1, r = pixel[0].Item2;
+                pixel[0].Item0 = ct.BlueTable[r, g, b];
+                pixel[0].Item1 = ct.GreenTable[r, g, b];
+                pixel[0].Item2 = ct.RedTable[r, g, b];
+            });
+            return srcRgb;
+        }
     }
 }

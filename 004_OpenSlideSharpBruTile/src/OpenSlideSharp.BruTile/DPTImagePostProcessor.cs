@@ -116,7 +116,7 @@ namespace OpenSlideSharp.BruTile.DPTSlide
             float edgeValue = (float)(-strength);
 
             // 使用OpenCvSharp的Mat构造函数
-            using var kernel = new Mat(3, 3, MatType.CV_32F, new float[]
+            using var kernel = Mat.FromPixelData(3, 3, MatType.CV_32F, new float[]
             {
                 0, edgeValue, 0,
                 edgeValue, centerValue, edgeValue,

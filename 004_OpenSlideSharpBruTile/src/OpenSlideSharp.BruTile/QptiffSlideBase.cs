@@ -99,6 +99,8 @@ namespace OpenSlideSharp.BruTile.QptiffSlide
             {
                 //获取label
                 var ret2 = _reader.Label();
+                if (ret2.Item1 == 0)
+                {
                 var data1 = ret2.Item2;
                 var w = ret2.Item3;
                 var h = ret2.Item4;
@@ -106,11 +108,14 @@ namespace OpenSlideSharp.BruTile.QptiffSlide
                 Marshal.Copy(data1, 0, mat.Data, data1.Length);
                 Cv2.CvtColor(mat, mat, ColorConversionCodes.BGR2RGB);
                 extraImages.Add("label", mat);
+                }
 
 
                 //获取预览
                 //macro
                 var ret3 = _reader.Preview();
+                if (ret3.Item1 == 0)
+                {
                 var data3 = ret3.Item2;
                 var w3 = ret3.Item3;
                 var h3 = ret3.Item4;
@@ -118,10 +123,13 @@ namespace OpenSlideSharp.BruTile.QptiffSlide
                 Marshal.Copy(data3, 0, mat3.Data, data3.Length);
                 Cv2.CvtColor(mat3, mat3, ColorConversionCodes.BGR2RGB);
                 extraImages.Add("macro", mat3);
+                }
 
 
                 //获取缩略图
                 var ret4 = _reader.Thumbnail();
+                if (ret4.Item1 == 0)
+                {
                 var data4 = ret4.Item2;
                 var w4 = ret4.Item3;
                 var h4 = ret4.Item4;
@@ -129,6 +137,7 @@ namespace OpenSlideSharp.BruTile.QptiffSlide
                 Marshal.Copy(data4, 0, mat4.Data, data4.Length);
                 Cv2.CvtColor(mat4, mat4, ColorConversionCodes.BGR2RGB);
                 extraImages.Add("preview", mat4);
+                }
                 _reader.Close();
             }
 
@@ -178,8 +187,6 @@ namespace OpenSlideSharp.BruTile.QptiffSlide
         {
             if (tileInfo == null)
                 return null;
-            if (tileInfo.Index.Level == 0)
-                return null;
             var unitsPerPixel = Schema.Resolutions[tileInfo.Index.Level].UnitsPerPixel;
             int levelTileWidth = Schema.Resolutions[tileInfo.Index.Level].TileWidth;
             int levelTileHeight = Schema.Resolutions[tileInfo.Index.Level].TileHeight;
@@ -208,7 +215,7 @@ namespace OpenSlideSharp.BruTile.QptiffSlide
                         levelSizeY);
                     if (levelSizeX == levelTileWidth && levelSizeY == levelTileHeight)
                     {
-                        using (Mat rgbaImage = new Mat(levelTileHeight, levelTileWidth, MatType.CV_8UC4, bytes))
+                        using (Mat rgbaImage = Mat.FromPixelData(levelTileHeight, levelTileWidth, MatType.CV_8UC4, bytes))
                         {
                             result = new Mat();
                             Cv2.CvtColor(rgbaImage, result, ColorConversionCodes.BGRA2BGR);
@@ -216,7 +223,7 @@ namespace OpenSlideSharp.BruTile.QptiffSlide
                     }
                     else
                     {
-                        using (Mat rgbaImage = new Mat(levelSizeY, levelSizeX, MatType.CV_8UC4, bytes))
+                        using (Mat rgbaImage = Mat.FromPixelData(levelSizeY, levelSizeX, MatType.CV_8UC4, bytes))
                         {
                             using (Mat rgbImageTemp = new Mat())
                             {
@@ -248,7 +255,7 @@ namespace OpenSlideSharp.BruTile.QptiffSlide
                         Mat image;
                         if (levelSizeX == levelTileWidth && levelSizeY == levelTileHeight)
                         {
-                            using (Mat rgbaImage = new Mat(levelTileHeight, levelTileWidth, MatType.CV_8UC4, bytes))
+                            using (Mat rgbaImage = Mat.FromPixelData(levelTileHeight, levelTileWidth, MatType.CV_8UC4, bytes))
                             {
                                 image = new Mat();
                                 Cv2.CvtColor(rgbaImage, image, ColorConversionCodes.BGRA2GRAY);
@@ -256,7 +263,7 @@ namespace OpenSlideSharp.BruTile.QptiffSlide
                         }
                         else
                         {
-                            using (Mat rgbaImage = new Mat(levelSizeY, levelSizeX, MatType.CV_8UC4, bytes))
+                            using (Mat rgbaImage = Mat.FromPixelData(levelSizeY, levelSizeX, MatType.CV_8UC4, bytes))
                             {
                                 using (Mat rgbImageTemp = new Mat())
                                 {
@@ -388,7 +395,7 @@ namespace OpenSlideSharp.BruTile.QptiffSlide
                     int groupNum = GetGroupNumber(level, colorIndex);
                     var bytes = SlideImage.ReadRegion(groupNum, x, y, w, h);
                     Mat result;
-                    using (Mat rgbaImage = new Mat((int)h, (int)w, MatType.CV_8UC4, bytes))
+                    using (Mat rgbaImage = Mat.FromPixelData((int)h, (int)w, MatType.CV_8UC4, bytes))
                     {
                         result = new Mat();
                         Cv2.CvtColor(rgbaImage, result, ColorConversionCodes.BGRA2BGR);
@@ -409,7 +416,7 @@ namespace OpenSlideSharp.BruTile.QptiffSlide
                         int groupNum = GetGroupNumber(level, colorEnum);
                         var bytes = SlideImage.ReadRegion(groupNum, x, y, w, h);
 
-                        using (Mat rgbaImage = new Mat((int)h, (int)w, MatType.CV_8UC4, bytes))
+                        using (Mat rgbaImage = Mat.FromPixelData((int)h, (int)w, MatType.CV_8UC4, bytes))
                         {
                             Mat rgbImage = new Mat();
                             Cv2.CvtColor(rgbaImage, rgbImage, ColorConversionCodes.BGRA2GRAY);

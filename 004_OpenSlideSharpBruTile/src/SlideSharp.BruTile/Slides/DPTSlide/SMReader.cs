@@ -14,4 +14,15 @@ namespace SMReader
     {
         public IntPtr Handle;
     }
+
+    /// <summary>
+    /// 无损单块图像数据
+    /// </summary>
+    public class TileData
+    {
+        public int Width { get; set; }
+        public int Height { get; set; }
+        public long Length { get; set; }
+        public byte[] Data { get; set; }
+    }
 }

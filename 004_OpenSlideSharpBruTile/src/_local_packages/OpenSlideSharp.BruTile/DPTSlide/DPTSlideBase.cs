@@ -1,7 +1,6 @@
 using BitMiracle.LibTiff.Classic;
 using BruTile;
 using BruTile.Cache;
-using BruTile.Predefined;
 using ColorCorrectionCsharp;
 using OpenCvSharp;
 using OpenSlideSharp.BruTile.ColorCorrection;
@@ -633,14 +632,14 @@ namespace OpenSlideSharp.BruTile.DPTSlide
             return new InvalidOperationException($"{operation} failed: {reason}.");
         }
 
-        private Mat ReadRegionFromNative(int x, int y, int width, int height, int layer, out int realWidth, out int realHeight, int z = 0)
+        private Mat ReadRegionFromNative(int x, int y, int width, int height, int layer, out int realWidth, out int realHeight, int z = 0, bool nativeProcessing = true)
         {
             if (layer < 0 || layer > 2)
                 throw new ArgumentException("Layer 只能为0,1,2层");
 
             lock (NativeSdkLock)
             {
-                PrilavelSdkSafeHandle nativeSlide = PrepareNativeRead();
+                PrilavelSdkSafeHandle nativeSlide = nativeProcessing ? PrepareNativeRead() : PrepareNativeRead(false, false, GammaValue);
                 int queryResult = PrilavelSdkNative.ReadRegion(
                     nativeSlide,
                     buffer: IntPtr.Zero,
@@ -840,6 +839,34 @@ namespace OpenSlideSharp.BruTile.DPTSlide
         public Mat ReadRegion(int x, int y, int width, int height, int layer, out int realWidth, out int realHeight, int z = 0)
         {
             return ReadRegionFromNative(x, y, width, height, layer, out realWidth, out realHeight, z);
+        }
+
+        // d-converter 调用：读取未经原生校正的区域，校正由调用方通过 ApplyPrilavelColorCorrection 执行一次
+        public Mat ReadRegion(int x, int y, int width, int height, int layer, out int realWidth, out int realHeight, int z, IReadRegionTimingResult? timing)
+        {
+            var sw = Stopwatch.StartNew();
+            lock (NativeSdkLock)
+            {
+                PrepareNativeRead(false, false, GammaValue);
+                if (timing != null) timing.PrepMs = sw.Elapsed.TotalMilliseconds;
+                sw.Restart();
+                Mat mat = ReadRegionFromNative(x, y, width, height, layer, out realWidth, out realHeight, z, false);
+                if (timing != null) timing.RawLoadMs = sw.Elapsed.TotalMilliseconds;
+                return mat;
+            }
+        }
+
+        public bool ShouldUseLegacyColorCorrection => UseLegacyManagedColorCorrectionFallback;
+
+        public bool HasPrilavelGammaCorrection => HasNativeGammaCorrection;
+
+        // 转换时按文件的 Prilavel 校正（颜色 + Gamma）处理，与显示色彩模式无关
+        public void ApplyPrilavelColorCorrection(Mat mat)
+        {
+            ColorMode mode = Color_Mode;
+            Color_Mode = ColorMode.Real;
+            try { ApplyNativeDecodedPreviewCorrections(ref mat); }
+            finally { Color_Mode = mode; }
         }
 
         private Mat ReadRotatedRegion(int x, int y, int width, int height, int layer, out int realWidth, out int realHeight, int z = 0)

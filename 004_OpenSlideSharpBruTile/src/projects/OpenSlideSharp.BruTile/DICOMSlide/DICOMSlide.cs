@@ -23,7 +23,8 @@ namespace OpenSlideSharp.BruTile.DICOMSlide
             string? l0FilePath = null, 
             string? l1FilePath = null, 
             string? l2FilePath = null,
-            bool enableCache = true)
+            bool enableCache = true,
+            bool useDICOMProperties = false) // 调用方均传 false；当前不改变读取行为
         {
             // 至少需要提供一个文件路径作为初始化名称
             var initFilePath = l0FilePath ?? l1FilePath ?? l2FilePath;
@@ -109,7 +110,7 @@ namespace OpenSlideSharp.BruTile.DICOMSlide
         /// <summary>
         /// 兼容旧构造函数
         /// </summary>
-        public DICOMSlideBase(string filePath, bool enableCache = true)
+        public DICOMSlideBase(string filePath, bool enableCache)
             : this(filePath, null, null, enableCache)
         {
         }
@@ -216,7 +217,7 @@ namespace OpenSlideSharp.BruTile.DICOMSlide
             Mat processed = new Mat();
             Cv2.VConcat(new[] { combinedTop, combinedBottom }, processed);
             // 启用超分辨率且为 level 0 时，对拼接缝附近 32 像素宽的区域做双边滤波
-            if (SuperResolutionType_ != SuperResolutionEnum.Disabled && level == 0)
+            if (SuperResolutionType_ != SuperResolutionType.None && level == 0)
             {
                 var tf1 = Task.Run(() => BilateralFilter(processed, processed.Rows / 2 - 16, processed.Rows / 2 + 16, processed.Cols / 2 - 16, processed.Cols / 2 + 16));
                 var tf2 = Task.Run(() => BilateralFilter(processed, 0, processed.Rows / 2 - 16, processed.Cols / 2 - 16, processed.Cols / 2 + 16));
