@@ -40,7 +40,7 @@ using org.checkerframework.common.value.qual;
 
 namespace org.checkerframework.checker.units.qual
 {
-	[AttributeUsage(default(AttributeTargets))]
+	[AttributeUsage(AttributeTargets.GenericParameter)]
 	[Implements(new string[] { "org.checkerframework.checker.units.qual.Angle" })]
 	[Modifiers(Modifiers.Final)]
 	public sealed class AngleAttribute : ikvm.@internal.AnnotationAttributeBase, Angle
@@ -59,7 +59,7 @@ namespace org.checkerframework.checker.units.qual
 namespace org.checkerframework.checker.index.qual
 {
 	[Implements(new string[] { "org.checkerframework.checker.index.qual.NonNegative" })]
-	[AttributeUsage(default(AttributeTargets))]
+	[AttributeUsage(AttributeTargets.GenericParameter)]
 	[Modifiers(Modifiers.Final)]
 	public sealed class NonNegativeAttribute : ikvm.@internal.AnnotationAttributeBase, NonNegative
 	{
@@ -94,7 +94,7 @@ namespace org.apache.commons.lang3.builder
 }
 namespace org.checkerframework.checker.signedness.qual
 {
-	[AttributeUsage(default(AttributeTargets))]
+	[AttributeUsage(AttributeTargets.GenericParameter)]
 	[Implements(new string[] { "org.checkerframework.checker.signedness.qual.SignednessBottom" })]
 	[Modifiers(Modifiers.Final)]
 	public sealed class SignednessBottomAttribute : ikvm.@internal.AnnotationAttributeBase, SignednessBottom
@@ -114,7 +114,7 @@ namespace org.checkerframework.checker.fenum.qual
 {
 	[Modifiers(Modifiers.Final)]
 	[Implements(new string[] { "org.checkerframework.checker.fenum.qual.AwtCursorType" })]
-	[AttributeUsage(default(AttributeTargets))]
+	[AttributeUsage(AttributeTargets.GenericParameter)]
 	public sealed class AwtCursorTypeAttribute : ikvm.@internal.AnnotationAttributeBase, AwtCursorType
 	{
 		[EditorBrowsable(EditorBrowsableState.Never)]
@@ -132,7 +132,7 @@ namespace org.checkerframework.checker.interning.qual
 {
 	[Implements(new string[] { "org.checkerframework.checker.interning.qual.Interned" })]
 	[Modifiers(Modifiers.Final)]
-	[AttributeUsage(default(AttributeTargets))]
+	[AttributeUsage(AttributeTargets.GenericParameter)]
 	public sealed class InternedAttribute : ikvm.@internal.AnnotationAttributeBase, Interned
 	{
 		[EditorBrowsable(EditorBrowsableState.Never)]
@@ -191,7 +191,7 @@ namespace org.checkerframework.checker.units.qual
 {
 	[Modifiers(Modifiers.Final)]
 	[Implements(new string[] { "org.checkerframework.checker.units.qual.Area" })]
-	[AttributeUsage(default(AttributeTargets))]
+	[AttributeUsage(AttributeTargets.GenericParameter)]
 	public sealed class AreaAttribute : ikvm.@internal.AnnotationAttributeBase, Area
 	{
 		[EditorBrowsable(EditorBrowsableState.Never)]
@@ -207,7 +207,7 @@ namespace org.checkerframework.checker.units.qual
 }
 namespace org.checkerframework.checker.index.qual
 {
-	[AttributeUsage(default(AttributeTargets))]
+	[AttributeUsage(AttributeTargets.GenericParameter)]
 	[Implements(new string[] { "org.checkerframework.checker.index.qual.SearchIndexUnknown" })]
 	[Modifiers(Modifiers.Final)]
 	public sealed class SearchIndexUnknownAttribute : ikvm.@internal.AnnotationAttributeBase, SearchIndexUnknown
@@ -243,7 +243,7 @@ namespace org.checkerframework.common.util.report.qual
 }
 namespace org.checkerframework.checker.signedness.qual
 {
-	[AttributeUsage(default(AttributeTargets))]
+	[AttributeUsage(AttributeTargets.GenericParameter)]
 	[Implements(new string[] { "org.checkerframework.checker.signedness.qual.SignedPositiveFromUnsigned" })]
 	[Modifiers(Modifiers.Final)]
 	public sealed class SignedPositiveFromUnsignedAttribute : ikvm.@internal.AnnotationAttributeBase, SignedPositiveFromUnsigned
@@ -261,7 +261,7 @@ namespace org.checkerframework.checker.signedness.qual
 }
 namespace org.checkerframework.checker.compilermsgs.qual
 {
-	[AttributeUsage(default(AttributeTargets))]
+	[AttributeUsage(AttributeTargets.GenericParameter)]
 	[Modifiers(Modifiers.Final)]
 	[Implements(new string[] { "org.checkerframework.checker.compilermsgs.qual.CompilerMessageKey" })]
 	public sealed class CompilerMessageKeyAttribute : ikvm.@internal.AnnotationAttributeBase, CompilerMessageKey
@@ -279,7 +279,7 @@ namespace org.checkerframework.checker.compilermsgs.qual
 }
 namespace org.checkerframework.common.value.qual
 {
-	[AttributeUsage(default(AttributeTargets))]
+	[AttributeUsage(AttributeTargets.GenericParameter)]
 	[Implements(new string[] { "org.checkerframework.common.value.qual.DoubleVal" })]
 	[Modifiers(Modifiers.Final)]
 	public sealed class DoubleValAttribute : ikvm.@internal.AnnotationAttributeBase, DoubleVal
@@ -403,7 +403,7 @@ namespace org.checkerframework.checker.mustcall.qual
 }
 namespace org.checkerframework.checker.propkey.qual
 {
-	[AttributeUsage(default(AttributeTargets))]
+	[AttributeUsage(AttributeTargets.GenericParameter)]
 	[Modifiers(Modifiers.Final)]
 	[Implements(new string[] { "org.checkerframework.checker.propkey.qual.UnknownPropertyKey" })]
 	public sealed class UnknownPropertyKeyAttribute : ikvm.@internal.AnnotationAttributeBase, UnknownPropertyKey
@@ -423,7 +423,7 @@ namespace org.checkerframework.checker.units.qual
 {
 	[Implements(new string[] { "org.checkerframework.checker.units.qual.m3" })]
 	[Modifiers(Modifiers.Final)]
-	[AttributeUsage(default(AttributeTargets))]
+	[AttributeUsage(AttributeTargets.GenericParameter)]
 	public sealed class m3Attribute : ikvm.@internal.AnnotationAttributeBase, m3
 	{
 		[EditorBrowsable(EditorBrowsableState.Never)]
@@ -470,7 +470,7 @@ namespace org.checkerframework.checker.mustcall.qual
 {
 	[Modifiers(Modifiers.Final)]
 	[Implements(new string[] { "org.checkerframework.checker.mustcall.qual.MustCallUnknown" })]
-	[AttributeUsage(default(AttributeTargets))]
+	[AttributeUsage(AttributeTargets.GenericParameter)]
 	public sealed class MustCallUnknownAttribute : ikvm.@internal.AnnotationAttributeBase, MustCallUnknown
 	{
 		[EditorBrowsable(EditorBrowsableState.Never)]
@@ -486,7 +486,7 @@ namespace org.checkerframework.checker.mustcall.qual
 }
 namespace org.checkerframework.checker.@lock.qual
 {
-	[AttributeUsage(default(AttributeTargets))]
+	[AttributeUsage(AttributeTargets.GenericParameter)]
 	[Modifiers(Modifiers.Final)]
 	[Implements(new string[] { "org.checkerframework.checker.lock.qual.NewObject" })]
 	public sealed class NewObjectAttribute : ikvm.@internal.AnnotationAttributeBase, NewObject
@@ -505,7 +505,7 @@ namespace org.checkerframework.checker.@lock.qual
 namespace org.checkerframework.checker.fenum.qual
 {
 	[Modifiers(Modifiers.Final)]
-	[AttributeUsage(default(AttributeTargets))]
+	[AttributeUsage(AttributeTargets.GenericParameter)]
 	[Implements(new string[] { "org.checkerframework.checker.fenum.qual.AwtFlowLayout" })]
 	public sealed class AwtFlowLayoutAttribute : ikvm.@internal.AnnotationAttributeBase, AwtFlowLayout
 	{

@@ -8,7 +8,7 @@ namespace org.checkerframework.checker.signature.qual
 {
 	[Implements(new string[] { "org.checkerframework.checker.signature.qual.BinaryNameOrPrimitiveType" })]
 	[Modifiers(Modifiers.Final)]
-	[AttributeUsage(default(AttributeTargets))]
+	[AttributeUsage(AttributeTargets.GenericParameter)]
 	public sealed class BinaryNameOrPrimitiveTypeAttribute : AnnotationAttributeBase, BinaryNameOrPrimitiveType
 	{
 		[EditorBrowsable(EditorBrowsableState.Never)]

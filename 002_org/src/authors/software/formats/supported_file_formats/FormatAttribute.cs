@@ -8,7 +8,7 @@ namespace org.checkerframework.checker.formatter.qual
 {
 	[Implements(new string[] { "org.checkerframework.checker.formatter.qual.Format" })]
 	[Modifiers(Modifiers.Final)]
-	[AttributeUsage(default(AttributeTargets))]
+	[AttributeUsage(AttributeTargets.GenericParameter)]
 	public sealed class FormatAttribute : AnnotationAttributeBase, Format
 	{
 		[EditorBrowsable(EditorBrowsableState.Never)]

@@ -8,7 +8,7 @@ namespace org.checkerframework.checker.i18nformatter.qual
 {
 	[Implements(new string[] { "org.checkerframework.checker.i18nformatter.qual.I18nInvalidFormat" })]
 	[Modifiers(Modifiers.Final)]
-	[AttributeUsage(default(AttributeTargets))]
+	[AttributeUsage(AttributeTargets.GenericParameter)]
 	public sealed class I18nInvalidFormatAttribute : AnnotationAttributeBase, I18nInvalidFormat
 	{
 		[EditorBrowsable(EditorBrowsableState.Never)]

@@ -8,7 +8,7 @@ namespace org.checkerframework.checker.index.qual
 {
 	[Implements(new string[] { "org.checkerframework.checker.index.qual.IndexFor" })]
 	[Modifiers(Modifiers.Final)]
-	[AttributeUsage(default(AttributeTargets))]
+	[AttributeUsage(AttributeTargets.GenericParameter)]
 	public sealed class IndexForAttribute : AnnotationAttributeBase, IndexFor
 	{
 		[EditorBrowsable(EditorBrowsableState.Never)]

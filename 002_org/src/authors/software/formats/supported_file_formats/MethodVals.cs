@@ -8,7 +8,7 @@ namespace org.checkerframework.common.reflection.qual
 {
 	[Implements(new string[] { "org.checkerframework.common.reflection.qual.MethodVal" })]
 	[Modifiers(Modifiers.Final)]
-	[AttributeUsage(default(AttributeTargets))]
+	[AttributeUsage(AttributeTargets.GenericParameter)]
 	public sealed class MethodValAttribute : AnnotationAttributeBase, MethodVal
 	{
 		[EditorBrowsable(EditorBrowsableState.Never)]
@@ -49,7 +49,7 @@ namespace org.checkerframework.common.reflection.qual
 	}
 	[Implements(new string[] { "org.checkerframework.common.reflection.qual.ClassVal" })]
 	[Modifiers(Modifiers.Final)]
-	[AttributeUsage(default(AttributeTargets))]
+	[AttributeUsage(AttributeTargets.GenericParameter)]
 	public sealed class ClassValAttribute : AnnotationAttributeBase, ClassVal
 	{
 		[EditorBrowsable(EditorBrowsableState.Never)]

@@ -8,7 +8,7 @@ namespace org.checkerframework.checker.mustcall.qual
 {
 	[Implements(new string[] { "org.checkerframework.checker.mustcall.qual.MustCall" })]
 	[Modifiers(Modifiers.Final)]
-	[AttributeUsage(default(AttributeTargets))]
+	[AttributeUsage(AttributeTargets.GenericParameter)]
 	public sealed class MustCallAttribute : AnnotationAttributeBase, MustCall
 	{
 		[EditorBrowsable(EditorBrowsableState.Never)]

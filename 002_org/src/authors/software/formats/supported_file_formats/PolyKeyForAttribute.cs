@@ -8,7 +8,7 @@ namespace org.checkerframework.checker.nullness.qual
 {
 	[Implements(new string[] { "org.checkerframework.checker.nullness.qual.PolyKeyFor" })]
 	[Modifiers(Modifiers.Final)]
-	[AttributeUsage(default(AttributeTargets))]
+	[AttributeUsage(AttributeTargets.GenericParameter)]
 	public sealed class PolyKeyForAttribute : AnnotationAttributeBase, PolyKeyFor
 	{
 		[EditorBrowsable(EditorBrowsableState.Never)]

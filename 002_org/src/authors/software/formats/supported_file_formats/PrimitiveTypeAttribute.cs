@@ -8,7 +8,7 @@ namespace org.checkerframework.checker.signature.qual
 {
 	[Implements(new string[] { "org.checkerframework.checker.signature.qual.PrimitiveType" })]
 	[Modifiers(Modifiers.Final)]
-	[AttributeUsage(default(AttributeTargets))]
+	[AttributeUsage(AttributeTargets.GenericParameter)]
 	public sealed class PrimitiveTypeAttribute : AnnotationAttributeBase, PrimitiveType
 	{
 		[EditorBrowsable(EditorBrowsableState.Never)]

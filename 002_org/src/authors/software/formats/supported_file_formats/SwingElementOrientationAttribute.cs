@@ -8,7 +8,7 @@ namespace org.checkerframework.checker.fenum.qual
 {
 	[Implements(new string[] { "org.checkerframework.checker.fenum.qual.SwingElementOrientation" })]
 	[Modifiers(Modifiers.Final)]
-	[AttributeUsage(default(AttributeTargets))]
+	[AttributeUsage(AttributeTargets.GenericParameter)]
 	public sealed class SwingElementOrientationAttribute : AnnotationAttributeBase, SwingElementOrientation
 	{
 		[EditorBrowsable(EditorBrowsableState.Never)]

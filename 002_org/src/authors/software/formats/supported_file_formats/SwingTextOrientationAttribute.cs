@@ -8,7 +8,7 @@ namespace org.checkerframework.checker.fenum.qual
 {
 	[Implements(new string[] { "org.checkerframework.checker.fenum.qual.SwingTextOrientation" })]
 	[Modifiers(Modifiers.Final)]
-	[AttributeUsage(default(AttributeTargets))]
+	[AttributeUsage(AttributeTargets.GenericParameter)]
 	public sealed class SwingTextOrientationAttribute : AnnotationAttributeBase, SwingTextOrientation
 	{
 		[EditorBrowsable(EditorBrowsableState.Never)]

@@ -2,7 +2,7 @@ namespace org.checkerframework.checker.guieffect.qual
 {
     [global::IKVM.Attributes.Implements(new string[] { "org.checkerframework.checker.guieffect.qual.UI" })]
     [global::IKVM.Attributes.Modifiers(global::IKVM.Attributes.Modifiers.Final)]
-    [global::System.AttributeUsage(default(global::System.AttributeTargets), Inherited = true, AllowMultiple = false)]
+    [global::System.AttributeUsage(global::System.AttributeTargets.GenericParameter, Inherited = true, AllowMultiple = false)]
     public sealed class UIAttribute : global::ikvm.@internal.AnnotationAttributeBase
     , global::org.checkerframework.checker.guieffect.qual.UI
     {

@@ -2,7 +2,7 @@ namespace org.checkerframework.checker.index.qual
 {
     [global::IKVM.Attributes.Implements(new string[] { "org.checkerframework.checker.index.qual.GTENegativeOne" })]
     [global::IKVM.Attributes.Modifiers(global::IKVM.Attributes.Modifiers.Final)]
-    [global::System.AttributeUsage(default(global::System.AttributeTargets), Inherited = true, AllowMultiple = false)]
+    [global::System.AttributeUsage(global::System.AttributeTargets.GenericParameter, Inherited = true, AllowMultiple = false)]
     public sealed class GTENegativeOneAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.index.qual.GTENegativeOne
     {
         

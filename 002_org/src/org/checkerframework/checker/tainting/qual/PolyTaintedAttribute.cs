@@ -2,7 +2,7 @@ namespace org.checkerframework.checker.tainting.qual
 {
     [global::IKVM.Attributes.Implements(new string[] { "org.checkerframework.checker.tainting.qual.PolyTainted" })]
     [global::IKVM.Attributes.Modifiers(global::IKVM.Attributes.Modifiers.Final)]
-    [global::System.AttributeUsage(default(global::System.AttributeTargets), Inherited = true, AllowMultiple = false)]
+    [global::System.AttributeUsage(global::System.AttributeTargets.GenericParameter, Inherited = true, AllowMultiple = false)]
     public sealed class PolyTaintedAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.tainting.qual.PolyTainted
     {
         

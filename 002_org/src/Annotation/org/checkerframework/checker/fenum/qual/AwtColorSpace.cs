@@ -2,7 +2,7 @@ using System;
 
 namespace org.checkerframework.checker.fenum.qual
 {
-	[global::System.AttributeUsage(0)]
+	[global::System.AttributeUsage(global::System.AttributeTargets.GenericParameter)]
 	[global::IKVM.Attributes.Implements(new string[] { "org.checkerframework.checker.fenum.qual.AwtColorSpace" })]
 	[global::IKVM.Attributes.Modifiers(global::IKVM.Attributes.Modifiers.Final)]
 	public sealed class AwtColorSpaceAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.fenum.qual.AwtColorSpace

@@ -2,7 +2,7 @@ using System;
 
 namespace org.checkerframework.checker.units.qual
 {
-	[global::System.AttributeUsage(0)]
+	[global::System.AttributeUsage(global::System.AttributeTargets.GenericParameter)]
 	[global::IKVM.Attributes.Implements(new string[] { "org.checkerframework.checker.units.qual.Luminance" })]
 	[global::IKVM.Attributes.Modifiers(global::IKVM.Attributes.Modifiers.Final)]
 	public sealed class LuminanceAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.units.qual.Luminance

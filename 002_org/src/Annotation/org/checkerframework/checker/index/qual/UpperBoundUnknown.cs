@@ -2,7 +2,7 @@ using System;
 
 namespace org.checkerframework.checker.index.qual
 {
-	[global::System.AttributeUsage(0)]
+	[global::System.AttributeUsage(global::System.AttributeTargets.GenericParameter)]
 	[global::IKVM.Attributes.Implements(new string[] { "org.checkerframework.checker.index.qual.UpperBoundUnknown" })]
 	[global::IKVM.Attributes.Modifiers(global::IKVM.Attributes.Modifiers.Final)]
 	public sealed class UpperBoundUnknownAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.index.qual.UpperBoundUnknown

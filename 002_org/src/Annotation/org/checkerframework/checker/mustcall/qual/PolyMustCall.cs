@@ -2,7 +2,7 @@ using System;
 
 namespace org.checkerframework.checker.mustcall.qual
 {
-	[global::System.AttributeUsage(0)]
+	[global::System.AttributeUsage(global::System.AttributeTargets.GenericParameter)]
 	[global::IKVM.Attributes.Implements(new string[] { "org.checkerframework.checker.mustcall.qual.PolyMustCall" })]
 	[global::IKVM.Attributes.Modifiers(global::IKVM.Attributes.Modifiers.Final)]
 	public sealed class PolyMustCallAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.mustcall.qual.PolyMustCall

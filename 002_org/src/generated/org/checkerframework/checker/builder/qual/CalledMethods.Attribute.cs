@@ -9,7 +9,7 @@ namespace org.checkerframework.checker.builder.qual
 	using IKVM.Attributes;
 
 	[global::IKVM.Attributes.Modifiers(global::IKVM.Attributes.Modifiers.Final)]
-	[AttributeUsage(0)]
+	[AttributeUsage(AttributeTargets.GenericParameter)]
 	[global::IKVM.Attributes.Implements(new string[] {"org.checkerframework.checker.builder.qual.CalledMethods"})]
 	public sealed partial class CalledMethodsAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.builder.qual.CalledMethods
 	{

@@ -8,7 +8,7 @@ namespace org.checkerframework.checker.index.qual
 	using IKVM.Runtime;
 	using IKVM.Attributes;
 
-	[AttributeUsage(0)]
+	[AttributeUsage(AttributeTargets.GenericParameter)]
 	[global::IKVM.Attributes.Implements(new string[] {"org.checkerframework.checker.index.qual.LTOMLengthOf"})]
 	[global::IKVM.Attributes.Modifiers(global::IKVM.Attributes.Modifiers.Final)]
 	public sealed partial class LTOMLengthOfAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.index.qual.LTOMLengthOf

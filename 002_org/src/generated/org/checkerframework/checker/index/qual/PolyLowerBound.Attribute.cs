@@ -8,7 +8,7 @@ namespace org.checkerframework.checker.index.qual
 	using IKVM.Runtime;
 	using IKVM.Attributes;
 
-	[AttributeUsage(0)]
+	[AttributeUsage(AttributeTargets.GenericParameter)]
 	[global::IKVM.Attributes.Modifiers(global::IKVM.Attributes.Modifiers.Final)]
 	[global::IKVM.Attributes.Implements(new string[] {"org.checkerframework.checker.index.qual.PolyLowerBound"})]
 	public sealed partial class PolyLowerBoundAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.index.qual.PolyLowerBound

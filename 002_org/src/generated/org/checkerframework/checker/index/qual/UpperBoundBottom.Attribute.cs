@@ -10,7 +10,7 @@ namespace org.checkerframework.checker.index.qual
 
 	[global::IKVM.Attributes.Modifiers(global::IKVM.Attributes.Modifiers.Final)]
 	[global::IKVM.Attributes.Implements(new string[] {"org.checkerframework.checker.index.qual.UpperBoundBottom"})]
-	[AttributeUsage(0)]
+	[AttributeUsage(AttributeTargets.GenericParameter)]
 	public sealed partial class UpperBoundBottomAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.index.qual.UpperBoundBottom
 	{
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]

@@ -9,7 +9,7 @@ namespace org.checkerframework.checker.optional.qual
 	using IKVM.Attributes;
 
 	[global::IKVM.Attributes.Modifiers(global::IKVM.Attributes.Modifiers.Final)]
-	[AttributeUsage(0)]
+	[AttributeUsage(AttributeTargets.GenericParameter)]
 	[global::IKVM.Attributes.Implements(new string[] {"org.checkerframework.checker.optional.qual.OptionalBottom"})]
 	public sealed partial class OptionalBottomAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.optional.qual.OptionalBottom
 	{

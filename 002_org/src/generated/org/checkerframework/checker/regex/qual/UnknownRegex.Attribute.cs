@@ -9,7 +9,7 @@ namespace org.checkerframework.checker.regex.qual
 	using IKVM.Attributes;
 
 	[global::IKVM.Attributes.Implements(new string[] {"org.checkerframework.checker.regex.qual.UnknownRegex"})]
-	[AttributeUsage(0)]
+	[AttributeUsage(AttributeTargets.GenericParameter)]
 	[global::IKVM.Attributes.Modifiers(global::IKVM.Attributes.Modifiers.Final)]
 	public sealed partial class UnknownRegexAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.regex.qual.UnknownRegex
 	{

@@ -10,7 +10,7 @@ namespace org.checkerframework.checker.units.qual
 
 	[global::IKVM.Attributes.Modifiers(global::IKVM.Attributes.Modifiers.Final)]
 	[global::IKVM.Attributes.Implements(new string[] {"org.checkerframework.checker.units.qual.kmPERh"})]
-	[AttributeUsage(0)]
+	[AttributeUsage(AttributeTargets.GenericParameter)]
 	public sealed partial class kmPERhAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.units.qual.kmPERh
 	{
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]

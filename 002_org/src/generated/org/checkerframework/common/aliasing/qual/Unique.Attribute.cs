@@ -9,7 +9,7 @@ namespace org.checkerframework.common.aliasing.qual
 	using IKVM.Attributes;
 
 	[global::IKVM.Attributes.Implements(new string[] {"org.checkerframework.common.aliasing.qual.Unique"})]
-	[AttributeUsage(0)]
+	[AttributeUsage(AttributeTargets.GenericParameter)]
 	[global::IKVM.Attributes.Modifiers(global::IKVM.Attributes.Modifiers.Final)]
 	public sealed partial class UniqueAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.common.aliasing.qual.Unique
 	{

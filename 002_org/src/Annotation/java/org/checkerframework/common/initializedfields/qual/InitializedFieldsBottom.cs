@@ -2,7 +2,7 @@ using System;
 
 namespace org.checkerframework.common.initializedfields.qual
 {
-	[global::System.AttributeUsage(0)]
+	[global::System.AttributeUsage(global::System.AttributeTargets.GenericParameter)]
 	[global::IKVM.Attributes.Implements(new string[] { "org.checkerframework.common.initializedfields.qual.InitializedFieldsBottom" })]
 	[global::IKVM.Attributes.Modifiers(global::IKVM.Attributes.Modifiers.Final)]
 	public sealed class InitializedFieldsBottomAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.common.initializedfields.qual.InitializedFieldsBottom

@@ -2,7 +2,7 @@ using System;
 
 namespace org.checkerframework.common.aliasing.qual
 {
-	[global::System.AttributeUsage(0)]
+	[global::System.AttributeUsage(global::System.AttributeTargets.GenericParameter)]
 	[global::IKVM.Attributes.Implements(new string[] { "org.checkerframework.common.aliasing.qual.LeakedToResult" })]
 	[global::IKVM.Attributes.Modifiers(global::IKVM.Attributes.Modifiers.Final)]
 	public sealed class LeakedToResultAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.common.aliasing.qual.LeakedToResult
