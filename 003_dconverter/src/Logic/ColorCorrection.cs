@@ -25,7 +25,13 @@ public class ColorCorrection
             return;
         }
 
-        var lut = LutFile.LoadLut(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? string.Empty, "real.lut"));
+        string lutPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? string.Empty, "real.lut");
+        if (!File.Exists(lutPath))
+        {
+            LutFile.SaveLut(lutPath);
+        }
+
+        var lut = LutFile.LoadLut(lutPath);
         colorTable = ColorCorrUtils.InitColorCorrectTable(lut.rgbRate, lut.hsvRate, lut.ccm, lut.gamma);
         if (colorTable == null)
         {

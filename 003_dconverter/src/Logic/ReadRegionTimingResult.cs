@@ -4,13 +4,13 @@ namespace d_converter;
 /// <see cref="SlideReaderBase.ReadRegion(int, int, int, RectangleF, SizeF)"/> 内部各段耗时（毫秒）。
 /// 通过 <see cref="SlideReaderBase.SetReadRegionTimingCapture"/> 在一次调用前后填充一次性的结果含义。
 /// </summary>
-public sealed class ReadRegionTimingResult
+public sealed class ReadRegionTimingResult : OpenSlideSharp.BruTile.DPTSlide.IReadRegionTimingResult
 {
     /// <summary>缩放参数、多级级数查找、获取 CSPImage 等准备工作。</summary>
-    public double PrepMs { get; internal set; }
+    public double PrepMs { get; set; }
 
     /// <summary><see cref="SlideReaderBase.ReadRegionRawAtLevel"/> 前后的 Stopwatch 总和；其中 IO 与 Jpeg/Hevc 的界线见各字段。</summary>
-    public double RawLoadMs { get; internal set; }
+    public double RawLoadMs { get; set; }
 
     public double DecodeJpegMs { get; internal set; }
 

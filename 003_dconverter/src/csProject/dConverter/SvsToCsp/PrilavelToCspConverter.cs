@@ -1,5 +1,6 @@
 using d_converter.Logging;
 using OpenCvSharp;
+using OpenSlideSharp.BruTile.DPTSlide;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
