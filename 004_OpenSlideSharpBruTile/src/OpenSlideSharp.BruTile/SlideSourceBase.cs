@@ -88,7 +88,23 @@ namespace OpenSlideSharp.BruTile
         public Mat RLookUpTable { get; protected set; }
         public Mat GLookUpTable { get; protected set; }
         public Mat BLookUpTable { get; protected set; }
-        public Mat GammaLookUpTable { get; protected set; }
+        /// <summary>
+        /// Gamma 查找表：未建或 GammaValue 已变时按 GammaValue 重建
+        /// </summary>
+        public Mat GammaLookUpTable
+        {
+            get
+            {
+                lock (_lutLock)
+                {
+                    if (_gammaLookUpTable == null || _gammaTableValue != GammaValue)
+                        UpdateGammaLookUpTable();
+                    return _gammaLookUpTable;
+                }
+            }
+            protected set => _gammaLookUpTable = value;
+        }
+        private Mat _gammaLookUpTable;
         public ColorCorrectionCsharp.ColorCorrection.ColorTable ColorTable { get; protected set; }
         public bool SuperResolutioEnabled { get; set; }
 
@@ -207,14 +223,7 @@ namespace OpenSlideSharp.BruTile
 
             if (UseManagedGammaCorrection)
             {
-                Mat gammaTable;
-                lock (_lutLock)
-                {
-                    if (GammaLookUpTable == null || _gammaTableValue != GammaValue)
-                        UpdateGammaLookUpTable();
-                    gammaTable = GammaLookUpTable;
-                }
-                Cv2.LUT(mat, gammaTable, mat);
+                Cv2.LUT(mat, GammaLookUpTable, mat);
             }
 
             var ct = GetColorTableToApply();
@@ -324,7 +333,7 @@ namespace OpenSlideSharp.BruTile
                     RLookUpTable?.Dispose();
                     GLookUpTable?.Dispose();
                     BLookUpTable?.Dispose();
-                    GammaLookUpTable?.Dispose();
+                    _gammaLookUpTable?.Dispose();
                 }
                 disposedValue = true;
             }

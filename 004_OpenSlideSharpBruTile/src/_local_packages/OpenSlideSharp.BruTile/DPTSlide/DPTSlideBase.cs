@@ -571,6 +571,7 @@ namespace OpenSlideSharp.BruTile.DPTSlide
 
         private PrilavelSdkSafeHandle PrepareNativeRead()
         {
+            RefreshProcessState();
             return PrepareNativeRead(ShouldUseNativeColorCorrection(), ShouldUseNativeGammaCorrection(), GammaValue);
         }
 

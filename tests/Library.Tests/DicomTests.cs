@@ -1,0 +1,80 @@
+using BruTile;
+using OpenCvSharp;
+using OpenSlideSharp.BruTile;
+using OpenSlideSharp.BruTile.DICOMSlide;
+
+namespace Library.Tests
+{
+    public class DicomTests : IDisposable
+    {
+        private readonly string _dir = Directory.CreateTempSubdirectory("dicom").FullName;
+
+        public void Dispose() => Directory.Delete(_dir, true);
+
+        private static void AssertNear(Vec3b expected, Vec3b actual)
+        {
+            for (int i = 0; i < 3; i++)
+                Assert.InRange(actual[i], expected[i] - 3, expected[i] + 3);
+        }
+
+        private static Mat Flat(int w, int h, Vec3b c) => new(h, w, MatType.CV_8UC3, new Scalar(c.Item0, c.Item1, c.Item2));
+
+        // L7-L9: a level file opened through Create, then the L0/L1 files as the viewer opens a DICOM folder:
+        // schema and metadata, a tile, regions of layers 0 and 1, thumbnail/label/macro from sibling files
+        [Fact]
+        public void DicomSlide_OpensLevelsWithSchemaTilesRegionsAndAssociatedImages()
+        {
+            var l0 = TestDicom.MakeLevel(Path.Combine(_dir, "slide_L0.dcm"), 200, 150, 64, 0);
+            var l1 = TestDicom.MakeLevel(Path.Combine(_dir, "slide_L1.dcm"), 50, 38, 64, 1);
+            TestDicom.MakeImage(Path.Combine(_dir, "thumbnail.dcm"), Flat(300, 200, new Vec3b(200, 150, 100)));
+            TestDicom.MakeImage(Path.Combine(_dir, "label.dcm"), Flat(200, 200, new Vec3b(0, 0, 255)));
+            TestDicom.MakeImage(Path.Combine(_dir, "macro.dcm"), Flat(300, 100, new Vec3b(255, 0, 0)));
+
+            using (var created = (SlideSourceBase)SlideSourceBase.Create(l0))
+                Assert.IsType<DICOMSlideBase>(created);
+
+            using var slide = new DICOMSlideBase(l0, l1, null, useDICOMProperties: false);
+            double mpp = TestDicom.PixelSpacingMm * 1000;
+            Assert.Equal(mpp, slide.MinUnitsPerPixel, 6);
+            Assert.Equal(200 * mpp, slide.Schema.Extent.MaxX, 6);
+            Assert.Equal(-150 * mpp, slide.Schema.Extent.MinY, 6);
+            Assert.Equal("DICOM WSI", slide.ExternInfo["DICOM.WSIType"]);
+            Assert.Equal("2026-01-02", slide.ExternInfo["DICOM.Date"]);
+            Assert.Equal("Test^Patient", slide.ExternInfo["PatientName"]);
+
+            var res = slide.Schema.Resolutions[0];
+            double tw = res.TileWidth * res.UnitsPerPixel;
+            using var tile = slide.GetTileMat(new TileInfo { Index = new TileIndex(1, 0, 0), Extent = new Extent(tw, -tw, 2 * tw, 0) });
+            Assert.Equal(new Size(64, 64), tile.Size());
+            AssertNear(TestDicom.TileColor(0, 1, 0), tile.At<Vec3b>(10, 10));
+
+            using var region = slide.ReadRegion(60, 60, 10, 10, 0, out int w, out int h);
+            Assert.Equal((10, 10), (w, h));
+            AssertNear(TestDicom.TileColor(0, 0, 0), region.At<Vec3b>(0, 3));
+            AssertNear(TestDicom.TileColor(1, 1, 0), region.At<Vec3b>(9, 4));
+            using var layer1 = slide.ReadRegion(0, 0, 200, 150, 1, out w, out h);
+            Assert.Equal((50, 38), (w, h));
+            AssertNear(TestDicom.TileColor(0, 0, 1), layer1.At<Vec3b>(30, 40));
+
+            var images = slide.GetExternImages();
+            Assert.Equal(new Size(300, 200), images["preview"].Size());
+            AssertNear(new Vec3b(200, 150, 100), images["preview"].At<Vec3b>(50, 50));
+            AssertNear(new Vec3b(0, 0, 255), images["label"].At<Vec3b>(50, 50));
+            AssertNear(new Vec3b(255, 0, 0), images["macro"].At<Vec3b>(50, 50));
+        }
+
+        // a file that is not DICOM Part-10, and a single-frame image opened as a slide, are refused
+        [Fact]
+        public void Open_RefusesForeignAndSingleFrameFiles()
+        {
+            var foreign = Path.Combine(_dir, "foreign.dcm");
+            File.WriteAllText(foreign, new string('x', 400));
+            var ex = Assert.Throws<InvalidDataException>(() => SlideSourceBase.Create(foreign));
+            Assert.Contains("not a DICOM Part-10 file", ex.Message);
+
+            var single = TestDicom.MakeImage(Path.Combine(_dir, "label.dcm"), Flat(200, 200, new Vec3b(0, 0, 255)));
+            ex = Assert.Throws<InvalidDataException>(() => new DICOMSlideBase(single));
+            Assert.Contains("single frame", ex.Message);
+        }
+    }
+}
