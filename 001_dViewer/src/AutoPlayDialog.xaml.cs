@@ -15,7 +15,7 @@ namespace d_Viewer
     {
         private bool _stoped = true;
         private readonly DispatcherTimer _timer = new DispatcherTimer();
-        private List<Point> _navigatePoints = [];
+        private List<Mapsui.Geometries.Point> _navigatePoints = [];
         private int _curStep;
         private MapPageViewModel _mapPageViewModel;
 

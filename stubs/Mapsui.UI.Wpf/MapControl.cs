@@ -138,6 +138,44 @@ namespace Mapsui.UI.Wpf
             UpdateLayout();
         }
 
+        private System.Windows.Point? _previousMousePosition;
+
+        /// <summary>Left-button drag pans the view (unless the map's PanLock is set); the wheel zooms at the mouse.</summary>
+        protected override void OnMouseLeftButtonDown(System.Windows.Input.MouseButtonEventArgs e)
+        {
+            base.OnMouseLeftButtonDown(e);
+            _previousMousePosition = e.GetPosition(this);
+            CaptureMouse();
+        }
+
+        protected override void OnMouseMove(System.Windows.Input.MouseEventArgs e)
+        {
+            base.OnMouseMove(e);
+            if (_previousMousePosition == null || e.LeftButton != System.Windows.Input.MouseButtonState.Pressed) return;
+            var current = e.GetPosition(this);
+            if (!_map.PanLock)
+            {
+                _viewport.Transform(current.ToMapsui(), _previousMousePosition.Value.ToMapsui());
+                RefreshGraphics();
+            }
+            _previousMousePosition = current;
+        }
+
+        protected override void OnMouseLeftButtonUp(System.Windows.Input.MouseButtonEventArgs e)
+        {
+            base.OnMouseLeftButtonUp(e);
+            _previousMousePosition = null;
+            ReleaseMouseCapture();
+        }
+
+        protected override void OnMouseWheel(System.Windows.Input.MouseWheelEventArgs e)
+        {
+            base.OnMouseWheel(e);
+            var resolution = MouseWheelAnimation.GetResolution(e.Delta, _viewport, _map);
+            Navigator.ZoomTo(resolution, e.GetPosition(this).ToMapsui(), MouseWheelAnimation.Duration, MouseWheelAnimation.Easing);
+            RefreshGraphics();
+        }
+
         private void Layers_CollectionChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
         {
             InitializeViewportIfNeeded();

@@ -201,6 +201,7 @@ namespace d_Viewer
                 rootElement.AppendChild(subElement);
             }
 
+            Directory.CreateDirectory(Path.GetDirectoryName(_slideFile) + "\\marks");
             doc.Save(Path.GetDirectoryName(_slideFile) + "\\marks" + "\\" + Path.GetFileName(_slideFile) + ".cells.xml");
         }
 

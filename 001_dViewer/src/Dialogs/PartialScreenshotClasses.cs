@@ -406,7 +406,7 @@ public class ScreenshotRect
 		{
 			num4 = 1.0;
 		}
-		ScreenshotRectAnchorType resizeAnchorForLine = PartialScreenshotDialog.GetResizeAnchorForLine(lineType);
+		ScreenshotResizeAnchorCorner resizeAnchorForLine = PartialScreenshotDialog.GetResizeAnchorForLine(lineType);
 		Dialog.FitRectPreservingAnchor(ref num5, ref num6, ref num3, ref num4, resizeAnchorForLine, lineType);
 		UpdateRect(num5, num6, num3, num4);
 	}

@@ -67,7 +67,7 @@ internal class ArrowLineFeature : TwoVerticesFeature
 
     public static ArrowLineFeature CreateFromText(string wkt, MapPageViewModel model)
     {
-        var multiLineString = (MultiLineString)Geometry.GeomFromText(wkt);
+        var multiLineString = (MultiLineString)Mapsui.Geometries.Geometry.GeomFromText(wkt);
 
         ArrowLineFeature ezoomfilesctrl = new ArrowLineFeature(multiLineString[0].Vertices[0]);
         ezoomfilesctrl.multiLineString = multiLineString;

@@ -118,7 +118,7 @@ internal class CircleFeature : FourVerticesFeature
     #endregion
     public static CircleFeature CreateFromText(string wkt, MapPageViewModel model)
     {
-        var polygon = (Polygon)Geometry.GeomFromText(wkt);
+        var polygon = (Polygon)Mapsui.Geometries.Geometry.GeomFromText(wkt);
 
         CircleFeature circlefeature = new CircleFeature(polygon.BoundingBox.TopLeft);
         circlefeature.Geometry = polygon;

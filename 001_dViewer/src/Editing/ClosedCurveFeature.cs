@@ -32,7 +32,7 @@ internal class ClosedCurveFeature : CurveFeature
 
     public static new ClosedCurveFeature CreateFromText(string wkt, MapPageViewModel model)
     {
-        var linestring = (LineString)Geometry.GeomFromText(wkt);
+        var linestring = (LineString)Mapsui.Geometries.Geometry.GeomFromText(wkt);
 
         ClosedCurveFeature closedCurveFeature = new ClosedCurveFeature(linestring.Vertices[0]);
         closedCurveFeature.Geometry = linestring;

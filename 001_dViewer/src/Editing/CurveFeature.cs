@@ -59,7 +59,7 @@ internal class CurveFeature : FourVerticesFeature
     #endregion
     public static CurveFeature CreateFromText(string wkt, MapPageViewModel model)
     {
-        var linestring = (LineString)Geometry.GeomFromText(wkt);
+        var linestring = (LineString)Mapsui.Geometries.Geometry.GeomFromText(wkt);
 
         CurveFeature freecurvefeature = new CurveFeature(linestring.Vertices[0]);
         freecurvefeature.Geometry = linestring;

@@ -19,6 +19,8 @@ using WpfBitmapSource = System.Windows.Media.Imaging.BitmapSource;
 
 namespace d_Viewer
 {
+    public delegate void FeatureAdded(d_Viewer.Editing.MarkFeature feature);
+
     public partial class MapPageViewModel : ColorParamsModel
     {   
         [ObservableProperty]

@@ -272,6 +272,14 @@ namespace d_Viewer
 
         private NamedPipeServerStream PipServer;
 
+        [ObservableProperty] private SuperResolutionType _superResolutionType = SuperResolutionType.TCT;
+
+        public void SetSuperResolutionType(SuperResolutionType superResolutionType)
+        {
+            this.SuperResolutionType = superResolutionType;
+            SlideSourceBase.SuperResolutionType_ = superResolutionType;
+        }
+
         public readonly string Trajectorydir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "trajectorys");
 
         public bool CanBrowseBack => this._browseBackHistory.Count > 0;
@@ -898,7 +906,7 @@ namespace d_Viewer
                 PipServer?.Dispose();
                 PipeSecurity ps = new PipeSecurity();
                 ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
-                PipServer = NamedPipeServerStreamConstructors.New("djyview", PipeDirection.In, 2, PipeTransmissionMode.Message, PipeOptions.Asynchronous, 0, 0, ps, HandleInheritability.None);
+                PipServer = NamedPipeServerStreamAcl.Create("djyview", PipeDirection.In, 2, PipeTransmissionMode.Message, PipeOptions.Asynchronous, 0, 0, ps, HandleInheritability.None);
                 PipServer.BeginWaitForConnection(new AsyncCallback(this.WaitForConnectionCallBack), this.PipServer);
             }
             catch (Exception e)
@@ -1614,7 +1622,7 @@ namespace d_Viewer
                     using var ss = new OpenSlideBase(item.FullPath, false);
                     needNoConvert = ss.ExternInfo.TryGetValue("aperio.SVS.ColorCorrected", out var val_ColorCorrected) && ((string)val_ColorCorrected) == "ColorCorrected";
                     //判断Level数量
-                    if (ss.ExternInfo.TryGetValue("LevelCount", out var val_ColorCorrected2) & (int)val_ColorCorrected2 < 3)
+                    if (ss.ExternInfo.TryGetValue("LevelCount", out var val_ColorCorrected2) && (int)val_ColorCorrected2 < 3)
                     {
                         QueueDefaultListPreviewImages(item);
                         return;

@@ -1,4 +1,3 @@
-using d_Viewer.Utils;
 using NLog;
 using OfficeOpenXml;
 using OpenSlideSharp.BruTile.CSPSlide;
@@ -16,8 +15,6 @@ namespace d_Viewer
 
         public App()
         {
-            ExcelPackage.License.SetNonCommercialPersonal("Alex.Sample");
-
             Current.DispatcherUnhandledException += Current_DispatcherUnhandledException;
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
             TaskScheduler.UnobservedTaskException += TaskScheduler_UnobservedTaskException;
@@ -25,6 +22,16 @@ namespace d_Viewer
 
         protected override void OnStartup(StartupEventArgs e)
         {
+            if (e.Args.Length > 0)
+            {
+                // 已有实例运行时，通过管道把切片路径交给它，本实例退出
+                if (Global.SendPathToRunningInstance(e.Args[0]))
+                {
+                    Environment.Exit(0);
+                }
+                Global.NewFilePath = e.Args[0];
+            }
+
             CspBorrowedHardLinkCleanup.CleanupAllViewerTempBorrowedLinks();
             base.OnStartup(e);
         }

@@ -105,7 +105,7 @@ namespace d_Viewer
                                 continue;
                             }
 
-                            Mat sub_image = new Mat(imageWidth, imageHeight, MatType.CV_8UC4, imageBinary);
+                            Mat sub_image = Mat.FromPixelData(imageWidth, imageHeight, MatType.CV_8UC4, imageBinary);
                             Cv2.CvtColor(sub_image, sub_image, ColorConversionCodes.BGRA2BGR);
 
                             if (slide.NeedProcessImage())

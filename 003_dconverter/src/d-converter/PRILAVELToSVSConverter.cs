@@ -202,8 +202,9 @@ public class PRILAVELToSVSConverter
             }
 
             writer.TiffDocument.Close();
-            File.Move(writer.FileName, outputPath);
+            string tempPath = writer.FileName;
             writer = null;
+            File.Move(tempPath, outputPath);
         }
         finally
         {

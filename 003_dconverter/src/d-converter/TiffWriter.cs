@@ -118,7 +118,7 @@ namespace d_converter
             DateTime now = DateTime.Now;
             if (date == "")
             {
-                date = now.ToString("yy/dd/MM", System.Globalization.CultureInfo.InvariantCulture);
+                date = now.ToString("MM/dd/yy", System.Globalization.CultureInfo.InvariantCulture);
             }
             if (time == "")
             {
@@ -185,7 +185,7 @@ namespace d_converter
             DateTime now = DateTime.Now;
             if (date == "")
             {
-                date = now.ToString("yy/dd/MM", System.Globalization.CultureInfo.InvariantCulture);
+                date = now.ToString("MM/dd/yy", System.Globalization.CultureInfo.InvariantCulture);
             }
             if (time == "")
             {

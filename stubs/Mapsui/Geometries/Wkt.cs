@@ -105,9 +105,9 @@ namespace Mapsui.Geometries
         {
             if (text == null) throw new ArgumentNullException(nameof(text));
             var reader = new WktReader(text);
-            var geometry = reader.ReadGeometry();
-            if (reader.PeekToken() != null) throw reader.Error("unexpected text after the geometry");
-            return geometry;
+            // Text after the geometry is left unread: CountingAreaManager passes an area node's InnerText,
+            // which holds the area's WKT followed by its marks' WKT.
+            return reader.ReadGeometry();
         }
 
         private Geometry ReadGeometry()

@@ -47,7 +47,7 @@ namespace d_Viewer
                 ZMaximum = dptSlide.DptFile.EndZ;
                 DPTSlide = dptSlide;
                 ZLevelPanelVisible = dptSlide.DptFile.ZStacks > 1;
-                LoadExternImagesAsync(source, selectedItem, openSliceVersion, deferPreviewUntilIdle: false, loadPreview: false);
+                LoadExternImagesAsync(source, selectedItem, openSliceVersion, createMissingImages: false, convertAperioPreview: false);
 
                 if (TryGetDouble(dptSlide.ExternInfo, "PRILAVEL.AppMag", out double appMag))
                 {
@@ -65,7 +65,7 @@ namespace d_Viewer
                 var deferPreview = source.ExternInfo.TryGetValue("aperio.SVS.Version", out var svsVersion)
                     && double.TryParse(Convert.ToString(svsVersion, CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out var version)
                     && version >= 1.1;
-                LoadExternImagesAsync(source, selectedItem, openSliceVersion, deferPreviewUntilIdle: true, loadPreview: deferPreview);
+                LoadExternImagesAsync(source, selectedItem, openSliceVersion, createMissingImages: true, convertAperioPreview: deferPreview);
 
                 if (TryGetDouble(source.ExternInfo, "aperio.AppMag", out var appMag))
                 {
@@ -84,7 +84,7 @@ namespace d_Viewer
                 ColorModeVisible = false;
                 IsQptiff = true;
                 IsFusionMode = true;
-                LoadExternImagesAsync(source, selectedItem, openSliceVersion, deferPreviewUntilIdle: true, loadPreview: false);
+                LoadExternImagesAsync(source, selectedItem, openSliceVersion, createMissingImages: true, convertAperioPreview: false);
                 mag = qptiffSlide.Mag;
 
                 ImagePixels = FormatImagePixels(qptiffSlide.QptiffSlide.Width, qptiffSlide.QptiffSlide.Height, qptiffSlide.MinUnitsPerPixel);
@@ -111,7 +111,7 @@ namespace d_Viewer
             }
             else
             {
-                LoadExternImagesAsync(source, selectedItem, openSliceVersion, deferPreviewUntilIdle: true, loadPreview: false);
+                LoadExternImagesAsync(source, selectedItem, openSliceVersion, createMissingImages: true, convertAperioPreview: false);
 
                 source.ColorCorrected = source.ExternInfo.TryGetValue("DICOM.ColorCorrected", out var colorCorrected) && (string)colorCorrected == "ColorCorrected";
                 ColorModeVisible = !source.ColorCorrected;
@@ -498,6 +498,41 @@ namespace d_Viewer
                 CloseOpeningSlice(openSliceVersion);
                 throw;
             }
+        }
+
+        /// <summary>
+        /// 请求打开切片后的首次适应窗口（地图尺寸有效后执行）
+        /// </summary>
+        public void RequestInitialFit(long openSliceVersion)
+        {
+            _pendingInitialFitOpenSliceVersion = openSliceVersion;
+            ApplyPendingInitialFitIfReady();
+        }
+
+        /// <summary>
+        /// 地图已有有效尺寸时执行待处理的首次适应窗口
+        /// </summary>
+        public void ApplyPendingInitialFitIfReady()
+        {
+            if (_pendingInitialFitOpenSliceVersion == null || MapControl == null)
+            {
+                return;
+            }
+
+            if (_pendingInitialFitOpenSliceVersion != _openSliceVersion || SlideSource == null)
+            {
+                _pendingInitialFitOpenSliceVersion = null;
+                return;
+            }
+
+            if (MapControl.ActualWidth < MinMapSizeForInitialFit || MapControl.ActualHeight < MinMapSizeForInitialFit)
+            {
+                return;
+            }
+
+            _pendingInitialFitOpenSliceVersion = null;
+            Fit();
+            InitialResolution = MapControl.Viewport.Resolution;
         }
 
         private void CloseOpeningSlice(long openSliceVersion)

@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.Messaging;
-using d_Viewer.UI.Message;
 using Mapsui.Geometries;
 using Mapsui.Styles;
 using System.Windows;

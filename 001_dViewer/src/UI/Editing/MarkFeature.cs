@@ -1,5 +1,5 @@
 using CommunityToolkit.Mvvm.Messaging;
-using d_Viewer.UI.Message;
+using d_Viewer.ExtensionMethods;
 using Mapsui.Geometries;
 using Mapsui.Layers;
 using Mapsui.Providers;

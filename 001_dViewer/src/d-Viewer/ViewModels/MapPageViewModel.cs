@@ -2,8 +2,7 @@ using BruTile;
 using BruTile.Cache;
 using CommunityToolkit.Mvvm.ComponentModel;
 using d_Viewer.Editing;
-using d_Viewer.Helpers;
-using d_Viewer.Log;
+using Mapsui;
 using Mapsui.Geometries;
 using Mapsui.Layers;
 using Mapsui.Styles;
@@ -12,6 +11,7 @@ using NLog;
 using OpenCvSharp;
 using OpenCvSharp.WpfExtensions;
 using OpenSlideSharp;
+using OpenSlideSharp.BruTile;
 using OpenSlideSharp.BruTile.DICOMSlide;
 using OpenSlideSharp.BruTile.DPTSlide;
 using OpenSlideSharp.Interop;
@@ -26,7 +26,6 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using WpfApp;
 
 namespace d_Viewer
 {
@@ -121,6 +120,41 @@ namespace d_Viewer
                 return;
 
             SavePersonalizedColorParams();
+        }
+
+        /// <summary>
+        /// 将色彩参数（全局或本页面）设置到切片源
+        /// </summary>
+        public void UpdateSlideSourceColorParams()
+        {
+            if (SlideSource == null)
+                return;
+
+            ColorParamsModel colorParams = IsColorModeGlobalModel && MainModel != null ? MainModel : this;
+            SlideSource.Color_Mode = colorParams.ColorMode switch
+            {
+                ColorMode.Original => SlideSourceBase.ColorMode.Original,
+                ColorMode.Brilliant => SlideSourceBase.ColorMode.Brilliant,
+                _ => SlideSourceBase.ColorMode.Real,
+            };
+            SlideSource.GammaValue = colorParams.GammaValue;
+            SlideSource.ExecGamma = colorParams.GammaEnabled;
+            SlideSource.UpdateGammaLookUpTable();
+        }
+
+        /// <summary>
+        /// 色彩参数变化后重新渲染切片与导航图
+        /// </summary>
+        public void UpdateColorRenders(MapPageViewModel model)
+        {
+            if (model?.SlideSource == null)
+                return;
+
+            model.SlideTileLayer?.AbortFetch();
+            model.UpdateSlideSourceColorParams();
+            model.SlideTileLayer?.ClearCache();
+            model.MapControl?.RefreshData(ChangeType.Continuous);
+            model.ChangePreviewImageColor();
         }
 
         private void SavePersonalizedColorParams()

@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using d_Viewer.Editing;
-using d_Viewer.MapLayers;
 using Mapsui.UI.Wpf;
 using System;
 using System.ComponentModel;
@@ -15,7 +14,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using MenuItem = System.Windows.Controls.MenuItem;
-using MessageBox = Xceed.Wpf.Toolkit.MessageBox;
 using MapsuiPoint = Mapsui.Geometries.Point;
 using ShortcutKey = System.Windows.Input.Key;
 using WPFPoint = System.Windows.Point;

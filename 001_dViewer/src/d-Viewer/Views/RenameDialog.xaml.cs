@@ -1,4 +1,3 @@
-using d_Viewer.Internal;
 using System;
 using System.IO;
 using System.Windows;

@@ -593,7 +593,7 @@ public partial class ScreenshotDialog
             {
                 showProgress = true;
                 SetExportProcessing(true, 0, progressMessages.Preparing);
-                await Dispatcher.Yield(global::System.Windows.Threading.DispatcherPriority.Render);
+                await global::System.Windows.Threading.Dispatcher.Yield(global::System.Windows.Threading.DispatcherPriority.Render);
 
                 var request = CreateHighResolutionScreenshotRequest(mainMap, progressMessages, exportDpi);
                 if (request == null) return;
@@ -1583,8 +1583,8 @@ public partial class ScreenshotDialog
     {
         using var rowContentCounts = new Mat();
         using var columnContentCounts = new Mat();
-        Cv2.Reduce(contentMask, rowContentCounts, ReduceDimension.Column, ReduceTypes.Sum, MatType.CV_32SC1);
-        Cv2.Reduce(contentMask, columnContentCounts, ReduceDimension.Row, ReduceTypes.Sum, MatType.CV_32SC1);
+        Cv2.Reduce(contentMask, rowContentCounts, ReduceDimension.Column, ReduceTypes.Sum, MatType.CV_32SC1.Value);
+        Cv2.Reduce(contentMask, columnContentCounts, ReduceDimension.Row, ReduceTypes.Sum, MatType.CV_32SC1.Value);
 
         var minimumRowContentPixels = Math.Max(BaseModeMinimumLineContentPixels,
             (int)Math.Ceiling(contentMask.Width * BaseModeMinimumLineContentRatio));

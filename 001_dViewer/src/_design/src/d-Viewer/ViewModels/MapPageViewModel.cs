@@ -1,24 +1,15 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using d_Viewer.CellCounting;
-using d_Viewer.CellCounting.Models;
 using d_Viewer.Editing;
-using d_Viewer.Services.Inference;
-using d_Viewer.Views.Inference;
-using d_Viewer.Utils;
 using BruTile;
 using Mapsui;
 using Mapsui.Geometries;
 using Mapsui.Layers;
-using Mapsui.Projections;
 using Mapsui.Providers;
 using Mapsui.Utilities;
 using Mapsui.UI;
 using Mapsui.UI.Wpf;
-using Mapsui.UI.Objects;
-using Mapsui.Extensions;
 using Mapsui.Styles;
-using Mapsui.Styles.Thematics;
 using NLog;
 using OpenCvSharp;
 using System;
@@ -30,71 +21,14 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Xml;
-using d_Viewer.Notifications;
 using OpenSlideSharp;
 using OpenSlideSharp.BruTile;
 using OpenSlideSharp.BruTile.DPTSlide;
-using OpenSlideSharp.Images;
-using Tracker.Plugins.CSP;
-using d_Viewer.DataProcess;
-using Mapsui.UI.Wpf.Extensions;
 
 namespace d_Viewer
 {
     public partial class MapPageViewModel : ColorParamsModel
     {
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(ShowNoSlidePlaceholder))]
-        private bool _sliceNotOpened;
-
-        [ObservableProperty]
-        private MainWindowViewModel _mainModel;
-
-        [ObservableProperty]
-        private FileSystemItem _sliceItem;
-
-        [ObservableProperty]
-        private string _fileSize;
-
-        [ObservableProperty]
-        private string _imagePixels;
-
-        [ObservableProperty]
-        private string _scanningTime;
-
-        [ObservableProperty]
-        private int? _row;
-
-        [ObservableProperty]
-        private int? _column;
-
-        [ObservableProperty]
-        private double? _zMinimum;
-
-        [ObservableProperty]
-        private double? _zMaximum;
-
-        [ObservableProperty]
-        private DPTSlideBase _dPTSlide;
-
-        [ObservableProperty]
-        private bool? _zLevelPanelVisible;
-
-        [ObservableProperty]
-        private BitmapSource _labelImage;
-
-        [ObservableProperty]
-        private BitmapSource _macroImage;
-
-        [ObservableProperty]
-        private BitmapSource _rmacroImage;
-
-        [ObservableProperty]
-        private double? _navigationMapWidth;
-
-        [ObservableProperty]
-        private double? _navigationMapHeight;
-
         public void LoadMarks(string fileName)
         {
             var markFilePath = Path.GetDirectoryName(fileName) + "\\" + @"marks\" + Path.GetFileName(fileName) + ".xml";
@@ -191,6 +125,70 @@ namespace d_Viewer
             catch (Exception)
             {
 
+            }
+        }
+
+        /// <summary>
+        /// 保存切片的标记到 marks\<文件名>.xml（LoadMarks 读取的格式）
+        /// </summary>
+        public void SaveMarks()
+        {
+            if (SliceItem == null || string.IsNullOrEmpty(SliceItem.FullPath))
+            {
+                return;
+            }
+            var fileName = SliceItem.FullPath;
+            var markFilePath = Path.GetDirectoryName(fileName) + "\\" + @"marks\" + Path.GetFileName(fileName) + ".xml";
+            try
+            {
+                var xmlDocument = new XmlDocument();
+                var root = xmlDocument.CreateElement("Marks");
+                xmlDocument.AppendChild(root);
+                root.SetAttribute("CurMaxIndex", CurMaxIndex.ToString());
+                root.SetAttribute("CurMaxLineIndex", CurMaxLineIndex.ToString());
+                root.SetAttribute("CurMaxArrowLineIndex", CurMaxArrowLineIndex.ToString());
+                root.SetAttribute("CurMaxRectIndex", CurMaxRectIndex.ToString());
+                root.SetAttribute("CurCircleIndex", CurCircleIndex.ToString());
+                root.SetAttribute("CurMaxEllipseIndex", CurMaxEllipseIndex.ToString());
+                root.SetAttribute("CurMaxCurveIndex", CurMaxCurveIndex.ToString());
+
+                foreach (var markFeature in MarkFeatures)
+                {
+                    string nodeName = markFeature switch
+                    {
+                        OneVerticeFeature => "Point",
+                        LineFeature => "Line",
+                        ArrowLineFeature => "ArrowLine",
+                        RectangleFeature => "Rectangle",
+                        CircleFeature => "Circle",
+                        EllipseFeature => "Ellipse",
+                        ClosedCurveFeature => "ClosedCurveFeature",
+                        CurveFeature => "Curve",
+                        _ => null
+                    };
+                    if (nodeName == null)
+                    {
+                        continue;
+                    }
+
+                    var node = xmlDocument.CreateElement(nodeName);
+                    node.InnerText = markFeature.Geometry.AsText();
+                    node.SetAttribute("Name", markFeature.Name);
+                    node.SetAttribute("Index", markFeature.Index.ToString());
+                    node.SetAttribute("TypeSubIndex", markFeature.TypeSubIndex.ToString());
+                    node.SetAttribute("LineWidth", markFeature.LineWidth.ToString());
+                    node.SetAttribute("Description", markFeature.Description);
+                    var color = ((VectorStyle)markFeature.Styles.First()).Line.Color;
+                    node.SetAttribute("Color", $"{color.A} {color.R} {color.G} {color.B}");
+                    root.AppendChild(node);
+                }
+
+                Directory.CreateDirectory(Path.GetDirectoryName(markFilePath));
+                xmlDocument.Save(markFilePath);
+            }
+            catch (Exception ex)
+            {
+                LogManager.GetCurrentClassLogger().Error(ex, "Failed to save marks to {Path}", markFilePath);
             }
         }
 
@@ -633,5 +631,390 @@ namespace d_Viewer
                 MoveMapDown();
             }
         }
+
+        #region 标注的绘制、移动与变形
+
+        /// <summary>
+        /// 鼠标左键按下：结束正在绘制的标注，或选中标注的控制点开始移动/变形
+        /// </summary>
+        public void LeftButtonDown(MapControl mainMap, MouseButtonEventArgs e)
+        {
+            if (CountingAreaManager != null && CountingAreaManager.MarkCell)
+            {
+                CountingAreaManager.LeftButtonDown(mainMap, e);
+                return;
+            }
+            if (EditLayer == null)
+            {
+                return;
+            }
+
+            _mouseDownScreenPosition = e.GetPosition(mainMap).ToMapsui();
+            if (_drawingFeature != null)
+            {
+                //再次单击结束绘制
+                FinishDrawing();
+                e.Handled = true;
+                return;
+            }
+
+            if (EditMode == EditMode.None && MarksVisible)
+            {
+                var mapInfo = mainMap.GetMapInfo(_mouseDownScreenPosition);
+                if (mapInfo?.Feature is ControlledPointFeature controlledPoint && controlledPoint.MarkFeature != null)
+                {
+                    if (controlledPoint.PointType == ControlledPointType.MovePoint)
+                    {
+                        _movingFeature = controlledPoint.MarkFeature;
+                        _lastTimeWorldPositionForMove = mapInfo.WorldPosition;
+                    }
+                    else
+                    {
+                        _changingFeature = controlledPoint.MarkFeature;
+                        _changingFeature.ControlledPoints.ChangingBoundaryFeature = controlledPoint;
+                        _lastTimeWorldPositionForChange = mapInfo.WorldPosition;
+                    }
+                    mainMap.Map.PanLock = true;
+                    e.Handled = true;
+                }
+            }
+        }
+
+        /// <summary>
+        /// 鼠标移动：绘制中的标注跟随鼠标，或移动/变形选中的标注
+        /// </summary>
+        public void MouseMove(MapControl mainMap, MouseEventArgs e)
+        {
+            if (CountingAreaManager != null && CountingAreaManager.MarkCell)
+            {
+                CountingAreaManager.MouseMove(mainMap, e);
+                return;
+            }
+            if (EditLayer == null)
+            {
+                return;
+            }
+
+            var worldPosition = mainMap.Viewport.ScreenToWorld(e.GetPosition(mainMap).ToMapsui());
+            if (_drawingFeature != null)
+            {
+                _drawingFeature.Drawing(worldPosition);
+                _drawingFeature.RenderedGeometry?.Clear();
+                EditLayer.DataHasChanged();
+            }
+            else if (e.LeftButton == MouseButtonState.Pressed && _movingFeature != null)
+            {
+                _movingFeature.Moving(worldPosition - _lastTimeWorldPositionForMove);
+                _lastTimeWorldPositionForMove = worldPosition;
+                RefreshMarkFeature(_movingFeature);
+            }
+            else if (e.LeftButton == MouseButtonState.Pressed && _changingFeature != null)
+            {
+                _changingFeature.Changing(worldPosition - _lastTimeWorldPositionForChange);
+                _lastTimeWorldPositionForChange = worldPosition;
+                RefreshMarkFeature(_changingFeature);
+            }
+        }
+
+        /// <summary>
+        /// 鼠标左键释放：单击开始绘制新标注，或结束移动/变形并保存
+        /// </summary>
+        public void MouseLeftButtonUp(MapControl mainMap, MouseButtonEventArgs e)
+        {
+            if (CountingAreaManager != null && CountingAreaManager.MarkCell)
+            {
+                CountingAreaManager.MouseLeftButtonUp(mainMap, e);
+                return;
+            }
+            if (EditLayer == null)
+            {
+                return;
+            }
+
+            if (_movingFeature != null || _changingFeature != null)
+            {
+                if (_changingFeature != null)
+                {
+                    _changingFeature.ControlledPoints.ChangingBoundaryFeature = null;
+                }
+                _movingFeature = null;
+                _changingFeature = null;
+                mainMap.Map.PanLock = false;
+                SaveMarks();
+                return;
+            }
+
+            var screenPosition = e.GetPosition(mainMap).ToMapsui();
+            if (EditMode != EditMode.None && _drawingFeature == null && IsClick(screenPosition, _mouseDownScreenPosition))
+            {
+                _drawingFeature = MarkFeature.NewFeature(EditMode, mainMap.Viewport.ScreenToWorld(screenPosition), this);
+                if (_drawingFeature != null)
+                {
+                    LastStepEditMode = EditMode;
+                    EditLayer.Add(_drawingFeature);
+                    EditLayer.DataHasChanged();
+                    mainMap.Map.PanLock = true;
+                    if (_drawingFeature is OneVerticeFeature)
+                    {
+                        //点标注单击即完成
+                        FinishDrawing();
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// 完成绘制：添加标签与控制点，加入标注列表
+        /// </summary>
+        private void FinishDrawing()
+        {
+            var feature = _drawingFeature;
+            _drawingFeature = null;
+            _mouseDownScreenPosition = null;
+            feature.CreateAuxiliaryDisplay(this);
+            MarkFeatures.Add(feature);
+            if (!ContinuouslyAnnotation)
+            {
+                EditMode = EditMode.None;
+            }
+            if (MapControl != null)
+            {
+                MapControl.Map.PanLock = false;
+            }
+            OnFeatureAdded?.Invoke(feature);
+        }
+
+        private void RefreshMarkFeature(MarkFeature markFeature)
+        {
+            markFeature.RenderedGeometry?.Clear();
+            markFeature.LabelFeature?.RenderedGeometry?.Clear();
+            markFeature.ControlledPoints?.MovePointFeature?.RenderedGeometry?.Clear();
+            markFeature.ControlledPoints?.BoundaryPointFeatures.ForEach(i => i.RenderedGeometry?.Clear());
+            EditLayer?.DataHasChanged();
+            ControlledPointLayer?.DataHasChanged();
+        }
+
+        private static bool IsClick(Mapsui.Geometries.Point screenPosition, Mapsui.Geometries.Point mouseDownScreenPosition)
+        {
+            if (mouseDownScreenPosition == null || screenPosition == null)
+            {
+                return false;
+            }
+            return mouseDownScreenPosition.Distance(screenPosition) < 4;
+        }
+
+        #endregion
+
+        #region 视野变化、导航图与浏览轨迹
+
+        /// <summary>
+        /// 视野变化：更新倍率、导航图的视野框与浏览轨迹
+        /// </summary>
+        public void ViewportChanged(MapControl mainMap, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            if (SlideSource == null || BoundingBox == null || mainMap?.Viewport == null)
+            {
+                return;
+            }
+
+            var viewport = mainMap.Viewport;
+            if (viewport.Resolution != _lastResolution || viewport.Width != _lastWidth || viewport.Height != _lastHeight)
+            {
+                _lastResolution = viewport.Resolution;
+                _lastWidth = viewport.Width;
+                _lastHeight = viewport.Height;
+                RefreshScaleBarValue();
+            }
+
+            UpdateNavigationRect(viewport.Extent);
+            UpdateNavigationTrack(viewport.Center.X, viewport.Center.Y);
+        }
+
+        /// <summary>
+        /// 由当前视野范围计算导航图上的视野框及其到导航图四边的引导线
+        /// </summary>
+        internal void UpdateNavigationRect(BoundingBox extent)
+        {
+            if (extent == null || !NavigationMapWidth.HasValue || !NavigationMapHeight.HasValue || BoundingBox.Width <= 0 || BoundingBox.Height <= 0)
+            {
+                return;
+            }
+
+            double mapWidth = NavigationMapWidth.Value;
+            double mapHeight = NavigationMapHeight.Value;
+            double left = (extent.TopLeft.X - BoundingBox.TopLeft.X) / BoundingBox.Width * mapWidth;
+            double top = (BoundingBox.TopLeft.Y - extent.TopLeft.Y) / BoundingBox.Height * mapHeight;
+            double right = Math.Min(left + extent.Width / BoundingBox.Width * mapWidth, mapWidth);
+            double bottom = Math.Min(top + extent.Height / BoundingBox.Height * mapHeight, mapHeight);
+            left = Math.Max(left, 0);
+            top = Math.Max(top, 0);
+
+            NaviRectLeft = left;
+            NaviRectTop = top;
+            NaviRectWidth = Math.Max(right - left, 0);
+            NaviRectHeight = Math.Max(bottom - top, 0);
+
+            double centerX = left + NaviRectWidth.Value / 2;
+            double centerY = top + NaviRectHeight.Value / 2;
+            NaviLeftLineX2 = left;
+            NaviLeftLineY = centerY;
+            NaviTopLineX = centerX;
+            NaviTopLineY2 = top;
+            NaviRightLineX1 = left + NaviRectWidth.Value;
+            NaviRightLineY = centerY;
+            NaviBottomLineX = centerX;
+            NaviBottomLineY1 = top + NaviRectHeight.Value;
+        }
+
+        /// <summary>
+        /// 在导航图上记录浏览轨迹（按间隔节流），并写入轨迹日志
+        /// </summary>
+        private void UpdateNavigationTrack(double centerX, double centerY)
+        {
+            if (!TrackRecord || PreviewImageMat == null || PreviewImageMat.Empty() || NaviRectWidth == null || NaviRectHeight == null)
+            {
+                return;
+            }
+
+            var now = DateTime.UtcNow;
+            if (now - _lastNavigationTrackUpdateUtc < NavigationTrackUpdateInterval || (_lastCenter.X == centerX && _lastCenter.Y == centerY))
+            {
+                return;
+            }
+            _lastNavigationTrackUpdateUtc = now;
+            _lastCenter = new Mapsui.Geometries.Point(centerX, centerY);
+
+            var rect = new OpenCvSharp.Rect((int)NaviRectLeft.Value, (int)NaviRectTop.Value, Math.Max(1, (int)NaviRectWidth.Value), Math.Max(1, (int)NaviRectHeight.Value));
+            Cv2.Rectangle(PreviewImageMat, rect, new Scalar(0, 200, 0), 1);
+            PreviewImage = OpenCvSharp.WpfExtensions.BitmapSourceConverter.ToBitmapSource(PreviewImageMat);
+
+            if (MainModel != null && MainModel.RecordTrajectory && !string.IsNullOrEmpty(TrajectoryLogFile))
+            {
+                var line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {centerX:F0},{centerY:F0} {ScaleBarValue:F1}\n";
+                var logFile = TrajectoryLogFile;
+                System.Threading.Tasks.Task.Run(() =>
+                {
+                    lock (TrajectoryLogLock)
+                    {
+                        File.AppendAllText(logFile, line);
+                    }
+                });
+            }
+        }
+
+        private static readonly object TrajectoryLogLock = new object();
+
+        /// <summary>
+        /// 清除导航图上的浏览轨迹
+        /// </summary>
+        public void ClearTrace()
+        {
+            ChangePreviewImageColor();
+            _lastCenter = new Mapsui.Geometries.Point();
+        }
+
+        /// <summary>
+        /// 导航图上点击位置（导航图像素坐标）对应的切片位置
+        /// </summary>
+        public void NavigateTo(System.Windows.Point point)
+        {
+            if (BoundingBox == null || !NavigationMapWidth.HasValue || !NavigationMapHeight.HasValue || NavigationMapWidth <= 0 || NavigationMapHeight <= 0)
+            {
+                return;
+            }
+
+            double x = BoundingBox.TopLeft.X + point.X / NavigationMapWidth.Value * BoundingBox.Width;
+            double y = BoundingBox.TopLeft.Y - point.Y / NavigationMapHeight.Value * BoundingBox.Height;
+            NavigateTo(new Mapsui.Geometries.Point(x, y));
+        }
+
+        /// <summary>
+        /// 以当前分辨率将视野中心移到世界坐标 point
+        /// </summary>
+        public void NavigateTo(Mapsui.Geometries.Point point)
+        {
+            if (MapControl == null)
+            {
+                return;
+            }
+
+            var resolution = MapControl.Viewport.Resolution;
+            MapControl.Navigator.NavigateTo(point, resolution, 0);
+            if (MainModel != null && MainModel.SyncMap)
+            {
+                MainModel.NavigateTo(MapControl, point, resolution);
+            }
+        }
+
+        #endregion
+
+        #region 缩放：适应窗口、指定倍数、1:1
+
+        /// <summary>
+        /// 整张切片适应窗口
+        /// </summary>
+        public void Fit()
+        {
+            if (MapControl == null || BoundingBox == null)
+            {
+                return;
+            }
+
+            MapControl.Navigator.NavigateTo(BoundingBox);
+            if (MainModel != null && MainModel.SyncMap)
+            {
+                MainModel.NavigateTo(MapControl, BoundingBox.Centroid, MapControl.Viewport.Resolution);
+            }
+            RefreshScaleBarValue();
+        }
+
+        /// <summary>
+        /// 缩放到指定倍数（1、2、4、10、20、40…）
+        /// </summary>
+        public void ZoomTo(int level)
+        {
+            if (MapControl == null || _x1Resolution <= 0 || level <= 0)
+            {
+                return;
+            }
+
+            double resolution = level switch
+            {
+                1 => _x1Resolution,
+                2 => _x2Resolution,
+                4 => _x4Resolution,
+                10 => _x10Resolution,
+                20 => _x20Resolution,
+                40 => _x40Resolution,
+                _ => _x1Resolution / level
+            };
+            ZoomToResolution(GetLimitedResolutionForScale(_x1Resolution / resolution));
+        }
+
+        /// <summary>
+        /// 1:1 显示：一个屏幕像素对应切片第 0 层的一个像素
+        /// </summary>
+        public void ZoomTo1V1()
+        {
+            if (MapControl == null || SlideSource == null)
+            {
+                return;
+            }
+
+            ZoomToResolution(SlideSource.Schema.Resolutions[0].UnitsPerPixel);
+        }
+
+        private void ZoomToResolution(double resolution)
+        {
+            double scale = resolution / MapControl.Viewport.Resolution;
+            MapControl.Navigator.ZoomTo(resolution, 0);
+            if (MainModel != null && MainModel.SyncMap)
+            {
+                MainModel.Zoom(MapControl, scale);
+            }
+            RefreshScaleBarValue();
+        }
+
+        #endregion
     }
 }
