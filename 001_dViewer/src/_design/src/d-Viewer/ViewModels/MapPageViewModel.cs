@@ -639,7 +639,7 @@ namespace d_Viewer
         /// </summary>
         public void LeftButtonDown(MapControl mainMap, MouseButtonEventArgs e)
         {
-            if (CountingAreaManager != null && CountingAreaManager.MarkCell)
+            if (CountingAreaManager != null && _cellCountDialog != null)
             {
                 CountingAreaManager.LeftButtonDown(mainMap, e);
                 return;
@@ -685,7 +685,7 @@ namespace d_Viewer
         /// </summary>
         public void MouseMove(MapControl mainMap, MouseEventArgs e)
         {
-            if (CountingAreaManager != null && CountingAreaManager.MarkCell)
+            if (CountingAreaManager != null && _cellCountDialog != null)
             {
                 CountingAreaManager.MouseMove(mainMap, e);
                 return;
@@ -721,7 +721,7 @@ namespace d_Viewer
         /// </summary>
         public void MouseLeftButtonUp(MapControl mainMap, MouseButtonEventArgs e)
         {
-            if (CountingAreaManager != null && CountingAreaManager.MarkCell)
+            if (CountingAreaManager != null && _cellCountDialog != null)
             {
                 CountingAreaManager.MouseLeftButtonUp(mainMap, e);
                 return;
