@@ -218,6 +218,7 @@ namespace d_Viewer
 
                         if (tmpimage != null)
                         {
+                            tmpimage.Freeze(); // 工作线程生成的图像须冻结后才能交给界面线程
                             Application.Current.Dispatcher.Invoke(() => { model.MagnifierImage = (BitmapSource)tmpimage; });
                         }
                     }

@@ -71,10 +71,16 @@ namespace OpenSlideSharp.BruTile
         public override Mat GetTileMat(TileInfo tileInfo, bool byLayer = false)
         {
             if (tileInfo == null) return null;
-            if (_enableCache && _tileCache.Find(tileInfo.Index) is Mat cached)
-                return cached.Clone();
-
             int level = tileInfo.Index.Level;
+            // 缓存原始瓦片，显示处理（色彩、Gamma、超分）在取出后进行，参数变化后立即生效
+            if (_enableCache && _tileCache.Find(tileInfo.Index) is Mat cached)
+            {
+                var cachedTile = cached.Clone();
+                if (NeedProcessImage())
+                    ProcessImage(ref cachedTile, level);
+                return cachedTile;
+            }
+
             var resolution = Schema.Resolutions[level];
             var levelSize = SlideImage.GetLevelDimension(level);
             long xInLevel = (long)tileInfo.Index.Col * resolution.TileWidth;
@@ -92,10 +98,10 @@ namespace OpenSlideSharp.BruTile
                 Cv2.CvtColor(region, dst, ColorConversionCodes.BGRA2BGR);
             }
 
+            if (_enableCache) _tileCache.Add(tileInfo.Index, tile.Clone());
+
             if (NeedProcessImage())
                 ProcessImage(ref tile, level);
-
-            if (_enableCache) _tileCache.Add(tileInfo.Index, tile.Clone());
             return tile;
         }
 

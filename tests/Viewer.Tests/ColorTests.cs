@@ -1,0 +1,33 @@
+using BruTile;
+using Library.Tests;
+using OpenSlideSharp.BruTile;
+using Xunit;
+
+namespace Viewer.Tests;
+
+// V17: image adjustment. MapPageViewModel, which passes a page's colour parameters to its slide source
+// (UpdateSlideSourceColorParams) and refreshes the tiles (UpdateColorRenders), cannot load here (its MarkFeature
+// list needs WPF); the slide is opened as the viewer opens it (SlideSourceBase.Create, tile cache on) and its
+// gamma set the way UpdateSlideSourceColorParams sets it.
+public class ColorTests
+{
+    [Fact]
+    public void GammaChangeReachesTheSlideSource_AndChangesTilesAlreadyRead()
+    {
+        var dir = Directory.CreateTempSubdirectory("color").FullName;
+        using var source = (SlideSourceBase)SlideSourceBase.Create(TestSlides.MakeSvs(Path.Combine(dir, "s.svs")), useDICOMProperties: false);
+        var tile = new TileInfo { Index = new TileIndex(0, 0, 0) };
+        var before = source.GetTile(tile);
+
+        source.GammaValue = 2.0;
+        source.ExecGamma = true;
+        source.UpdateGammaLookUpTable();
+        var after = source.GetTile(tile);
+        Assert.NotEqual(before, after);
+        Assert.True(after[0] > before[0]);
+
+        source.ExecGamma = false;
+        Assert.Equal(before, source.GetTile(tile));
+        Directory.Delete(dir, true);
+    }
+}
