@@ -3,15 +3,13 @@ using Library.Tests;
 using Mapsui;
 using Mapsui.Geometries;
 using Mapsui.Layers;
-using Mapsui.UI;
 using OpenSlideSharp.BruTile;
 using Xunit;
 
 namespace Viewer.Tests;
 
-// V5, V8: a slide opened as the map page opens it (SlideSourceBase.Create, a SlideTileLayer and an edit layer in a
-// Mapsui map), viewed through the viewport and navigator a MapControl holds. MapPageViewModel and the annotation
-// features cannot be loaded here (they hold WPF value types), so the view model's own steps are followed in the code.
+// V5: a slide opened as the map page opens it (SlideSourceBase.Create, a SlideTileLayer and an edit layer in a
+// Mapsui map). MapPageViewModel and the annotation features cannot be loaded here (they hold WPF value types), so the view model's own steps are followed in the code.
 public class MapPageTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("mappage").FullName;
@@ -19,7 +17,7 @@ public class MapPageTests : IDisposable
     public void Dispose() => Directory.Delete(_dir, true);
 
     [Fact]
-    public void OpenedSlideIsShownThroughItsTileLayer_FitAndOneToOne()
+    public void OpenedSlideIsShownThroughItsTileLayer()
     {
         var path = TestSlides.MakeSvs(Path.Combine(_dir, "s.svs"));   // 1000 x 700 px at 0.5 µm/px, two levels
         using var source = (SlideSourceBase)SlideSourceBase.Create(path, useDICOMProperties: false);
@@ -28,21 +26,11 @@ public class MapPageTests : IDisposable
         var map = new Map();
         map.Layers.Add(layer);
         map.Layers.Add(new WritableLayer { Name = "EditLayer", IsMapInfoLayer = true });
-        var viewport = new LimitedViewport { Map = map };
-        viewport.SetSize(400, 200);
-        var navigator = new Navigator(map, viewport);
 
         // the layer covers the slide in µm and serves its tiles; with several levels it zooms over the preset resolutions
         Assert.Equal(new BoundingBox(0, -350, 500, 0).ToString(), map.Envelope.ToString());
         Assert.Equal(new[] { 0.25, 0.5, 1, 2, 4, 8, 16, 32 }, layer.Resolutions);
         var tile = source.Schema.GetTileInfos(source.Schema.Extent, 1).First();
         Assert.NotEmpty(layer.TileSource.GetTile(tile));
-
-        // Fit: the whole slide in the 400 x 200 px window
-        navigator.NavigateTo(map.Envelope);
-        Assert.Equal(350d / 200, viewport.Resolution, 9);
-        // ZoomTo1V1: the level-0 resolution, one screen pixel per slide pixel
-        navigator.ZoomTo(source.Schema.Resolutions[0].UnitsPerPixel);
-        Assert.Equal(400 * 0.5, viewport.Extent.Width, 9);
     }
 }

@@ -813,6 +813,121 @@ namespace OpenSlideSharp.BruTile.DICOMSlide
             return extern_images;
         }
         
+        private Mat? ReadExternalImageFromDicom(string dicomFilePath)
+        {
+            try
+            {
+                if (!File.Exists(dicomFilePath))
+                {
+                    return null;
+                }
+
+                var fileInfo = new FileInfo(dicomFilePath);
+                if (fileInfo.Length < 1024)
+                {
+                    return null;
+                }
+
+                // 使用 DICOM 解码器打开文件
+                var errorMessage = new StringBuilder(1024);
+                long fileId = DicomDecoderInterop.OpenDicomFile(dicomFilePath, errorMessage, 1024);
+                if (fileId < 0)
+                {
+                    return null;
+                }
+
+                try
+                {
+                    int frameCount = DicomDecoderInterop.GetDicomNumberOfFrames(fileId);
+                    if (frameCount <= 0)
+                    {
+                        return null;
+                    }
+
+                    int dataSize = 0;
+                    int originalWidth = 0, originalHeight = 0, originalChannels = 0;
+                    
+                    // 第一次调用获取数据大小
+                    DicomDecoderInterop.ReadDicomFrame(fileId, 0, IntPtr.Zero, ref dataSize, 
+                        out originalWidth, out originalHeight, out originalChannels, 
+                        errorMessage, 1024);
+                    
+                    if (dataSize <= 0)
+                    {
+                        return null;
+                    }
+
+                    // 允许较小的图像（如thumbnail.dcm可能是64x64），只要有效数据存在即可
+                    // 只要数据大小 >= 100字节，就认为是有效的
+                    if (dataSize < 100)
+                    {
+                        return null;
+                    }
+
+                    IntPtr dataPtr = Marshal.AllocHGlobal(dataSize);
+                    try
+                    {
+                        int bufferSize = dataSize;  // 保存原始值，因为会被修改
+                        int result = DicomDecoderInterop.ReadDicomFrame(fileId, 0, dataPtr, 
+                            ref bufferSize, out originalWidth, out originalHeight, 
+                            out originalChannels, errorMessage, 1024);
+                        
+                        if (result != 0)
+                        {
+                            return null;
+                        }
+
+                        byte[] imageData = new byte[bufferSize];
+                        Marshal.Copy(dataPtr, imageData, 0, bufferSize);
+
+                        // 检查是否有有效的图像数据
+                        if (imageData == null || imageData.Length == 0)
+                        {
+                            return null;
+                        }
+
+                        // 检查是否是JPEG格式（以FF D8开头）
+                        if (imageData.Length >= 2 && imageData[0] == 0xFF && imageData[1] == 0xD8)
+                        {
+                            // JPEG格式，使用OpenCvSharp解码
+                            Mat jpegMat = Cv2.ImDecode(imageData, ImreadModes.Color);
+                            if (jpegMat != null && !jpegMat.Empty())
+                            {
+                                return jpegMat;
+                            }
+                            else
+                            {
+                                return null;
+                            }
+                        }
+                        else if (originalChannels == 3 && bufferSize == originalWidth * originalHeight * 3)
+                        {
+                            // RGB格式（3通道，无压缩）
+                            Mat rgbMat = new Mat(originalHeight, originalWidth, MatType.CV_8UC3);
+                            Marshal.Copy(imageData, 0, rgbMat.Data, bufferSize);
+                            return rgbMat;
+                        }
+                        else
+                        {
+                            return null;
+                        }
+                    }
+                    finally
+                    {
+                        Marshal.FreeHGlobal(dataPtr);
+                    }
+                }
+                finally
+                {
+                    DicomDecoderInterop.CloseDicomFile(fileId);
+                }
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+        
         /// <summary>
         /// 读取单帧DICOM图像（用于缩略图、宏观图等）
         /// </summary>
