@@ -290,8 +290,11 @@ namespace d_Viewer
 
 		private void _cellCountDialog_Closed(object sender, EventArgs e)
 		{
-			CountingAreaManager.EditMode = EditMode.None;
-			CountingAreaManager.MarkCell = false;
+			if (CountingAreaManager != null)//关闭切片时计数管理器已先置空
+			{
+				CountingAreaManager.EditMode = EditMode.None;
+				CountingAreaManager.MarkCell = false;
+			}
 			_cellCountDialogHiddenByPageSwitch = false;
 			_cellCountDialog = null;
 
@@ -507,10 +510,12 @@ namespace d_Viewer
             slideTileLayer?.AbortFetch();
             slideTileLayer?.ClearCache();
 
+            _drawingFeature = null;
             if (MapControl != null)
             {
                 MapControl.Map.Layers.Clear();
                 MapControl.Map.Limiter.ZoomLimits = null;
+                MapControl.Map.PanLock = false;
             }
 
             DisposePreviewMats();
@@ -635,6 +640,11 @@ namespace d_Viewer
         #region 标注的绘制、移动与变形
 
         /// <summary>
+        /// 控制点的命中半径（像素）
+        /// </summary>
+        private const double ControlledPointHitRadius = 8;
+
+        /// <summary>
         /// 鼠标左键按下：结束正在绘制的标注，或选中标注的控制点开始移动/变形
         /// </summary>
         public void LeftButtonDown(MapControl mainMap, MouseButtonEventArgs e)
@@ -652,7 +662,8 @@ namespace d_Viewer
             _mouseDownScreenPosition = e.GetPosition(mainMap).ToMapsui();
             if (_drawingFeature != null)
             {
-                //再次单击结束绘制
+                //再次单击结束绘制（单击处为终点；未移动鼠标时圆、椭圆也有外环）
+                _drawingFeature.Drawing(mainMap.Viewport.ScreenToWorld(_mouseDownScreenPosition));
                 FinishDrawing();
                 e.Handled = true;
                 return;
@@ -660,19 +671,22 @@ namespace d_Viewer
 
             if (EditMode == EditMode.None && MarksVisible)
             {
-                var mapInfo = mainMap.GetMapInfo(_mouseDownScreenPosition);
-                if (mapInfo?.Feature is ControlledPointFeature controlledPoint && controlledPoint.MarkFeature != null)
+                var worldPosition = mainMap.Viewport.ScreenToWorld(_mouseDownScreenPosition);
+                //控制点层在标注层之下，标注本身会先被命中：按控制点的屏幕距离查找
+                var controlledPoint = ControlledPointLayer?.GetFeatures().OfType<ControlledPointFeature>().LastOrDefault(
+                    f => mainMap.Viewport.WorldToScreen((Mapsui.Geometries.Point)f.Geometry).Distance(_mouseDownScreenPosition) <= ControlledPointHitRadius);
+                if (controlledPoint != null && controlledPoint.MarkFeature != null)
                 {
                     if (controlledPoint.PointType == ControlledPointType.MovePoint)
                     {
                         _movingFeature = controlledPoint.MarkFeature;
-                        _lastTimeWorldPositionForMove = mapInfo.WorldPosition;
+                        _lastTimeWorldPositionForMove = worldPosition;
                     }
                     else
                     {
                         _changingFeature = controlledPoint.MarkFeature;
                         _changingFeature.ControlledPoints.ChangingBoundaryFeature = controlledPoint;
-                        _lastTimeWorldPositionForChange = mapInfo.WorldPosition;
+                        _lastTimeWorldPositionForChange = worldPosition;
                     }
                     mainMap.Map.PanLock = true;
                     e.Handled = true;
