@@ -3,10 +3,6 @@ namespace BruTile
 {
     public interface ITileSchema
     {
-        string Name { get; }
-        string Srs { get; }
-        string Format { get; }
-        YAxis YAxis { get; }
         Extent Extent { get; }
         IDictionary<int, Resolution> Resolutions { get; }
         IEnumerable<TileInfo> GetTileInfos(Extent extent, int level);
@@ -14,8 +10,6 @@ namespace BruTile
 
     public class TileSchema : ITileSchema
     {
-        public string Name { get; set; }
-        public string Srs { get; set; }
         public string Format { get; set; }
         public YAxis YAxis { get; set; } = YAxis.TMS;
         public Extent Extent { get; set; }

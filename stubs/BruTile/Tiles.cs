@@ -1,7 +1,7 @@
 // Stand-in for BruTile's TileIndex, TileInfo, YAxis, Attribution and ITileSource (BruTile 4.x, synchronous GetTile).
 namespace BruTile
 {
-    public readonly struct TileIndex : IComparable<TileIndex>, IEquatable<TileIndex>
+    public readonly struct TileIndex : IEquatable<TileIndex>
     {
         public TileIndex(int col, int row, int level)
         {
@@ -12,18 +12,9 @@ namespace BruTile
         public int Row { get; }
         public int Level { get; }
 
-        public int CompareTo(TileIndex other)
-        {
-            if (Level != other.Level) return Level.CompareTo(other.Level);
-            if (Row != other.Row) return Row.CompareTo(other.Row);
-            return Col.CompareTo(other.Col);
-        }
-
         public bool Equals(TileIndex other) => Col == other.Col && Row == other.Row && Level == other.Level;
         public override bool Equals(object obj) => obj is TileIndex i && Equals(i);
         public override int GetHashCode() => HashCode.Combine(Col, Row, Level);
-        public static bool operator ==(TileIndex a, TileIndex b) => a.Equals(b);
-        public static bool operator !=(TileIndex a, TileIndex b) => !a.Equals(b);
         public override string ToString() => $"{Level}/{Col}/{Row}";
     }
 
@@ -42,14 +33,6 @@ namespace BruTile
 
     public class Attribution
     {
-        public Attribution(string text = null, string url = null)
-        {
-            Text = text ?? string.Empty;
-            Url = url ?? string.Empty;
-        }
-
-        public string Text { get; }
-        public string Url { get; }
     }
 
     public interface ITileProvider
@@ -60,7 +43,5 @@ namespace BruTile
     public interface ITileSource : ITileProvider
     {
         ITileSchema Schema { get; }
-        string Name { get; }
-        Attribution Attribution { get; }
     }
 }

@@ -146,7 +146,6 @@ long long OpenDicomFile(const char *filePath, char *errorMsg, int errorMsgSize)
 
 int CloseDicomFile(long long h) { if (h <= 0) return -1; release((Dcm *)(intptr_t)h); return 0; }
 int GetDicomNumberOfFrames(long long h) { return h > 0 ? ((Dcm *)(intptr_t)h)->frames : -1; }
-int GetDicomFragmentCount(long long h) { return h > 0 ? ((Dcm *)(intptr_t)h)->nFrag : -1; }
 
 int ReadDicomFrame(long long h, int frameIndex, uint8_t *imageData, int *imageDataSize, int *width, int *height,
                    int *channels, char *errorMsg, int errorMsgSize)
@@ -220,13 +219,3 @@ int ReadDicomMetadata(long long h, char *metadataJson, int *metadataJsonSize, ch
     return ok ? 0 : -1;
 }
 
-int HasDicomBasicOffsetTable(long long h) { (void)h; return 0; }
-int ValidateDicomFragments(long long h, int *missing, int *missingCount, char *errorMsg, int errorMsgSize)
-{
-    if (h <= 0) { seterr(errorMsg, errorMsgSize, "invalid handle"); return -1; }
-    Dcm *d = (Dcm *)(intptr_t)h; int m = 0;
-    for (int i = d->encapsulated ? d->nFrag : d->frames; i < d->frames; i++) { if (missing && m < *missingCount) missing[m] = i; m++; }
-    *missingCount = m;
-    return 0;
-}
-int GetDecoderVersion(char *version, int versionSize) { seterr(version, versionSize, "stand-in 1.0"); return 0; }

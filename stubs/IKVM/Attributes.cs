@@ -20,70 +20,58 @@ namespace IKVM.Attributes
         Reflection = 1,
         StackWalk = 2,
         StackTrace = 4,
-        All = Reflection | StackWalk | StackTrace,
     }
 
     [AttributeUsage(AttributeTargets.All)]
     public sealed class ModifiersAttribute : Attribute
     {
-        public ModifiersAttribute(Modifiers modifiers) { Modifiers = modifiers; }
-        public Modifiers Modifiers { get; }
+        public ModifiersAttribute(Modifiers modifiers) { }
     }
 
     [AttributeUsage(AttributeTargets.All)]
     public sealed class ImplementsAttribute : Attribute
     {
-        public ImplementsAttribute(string[] interfaces) { Interfaces = interfaces; }
-        public ImplementsAttribute(string @interface) : this(new[] { @interface }) { }
-        public string[] Interfaces { get; }
+        public ImplementsAttribute(string[] interfaces) { }
+        public ImplementsAttribute(string @interface) { }
     }
 
     [AttributeUsage(AttributeTargets.All)]
     public sealed class HideFromJavaAttribute : Attribute
     {
-        public HideFromJavaAttribute() : this(HideFromJavaFlags.All) { }
-        public HideFromJavaAttribute(HideFromJavaFlags flags) { Flags = flags; }
-        public HideFromJavaFlags Flags { get; }
+        public HideFromJavaAttribute() { }
+        public HideFromJavaAttribute(HideFromJavaFlags flags) { }
     }
 
     [AttributeUsage(AttributeTargets.All)]
     public sealed class NameSigAttribute : Attribute
     {
-        public NameSigAttribute(string name, string sig) { Name = name; Sig = sig; }
-        public string Name { get; }
-        public string Sig { get; }
+        public NameSigAttribute(string name, string sig) { }
     }
 
     [AttributeUsage(AttributeTargets.All)]
     public sealed class LineNumberTableAttribute : Attribute
     {
-        public LineNumberTableAttribute(ushort lineNumber) { LineNumber = lineNumber; }
-        public LineNumberTableAttribute(byte[] table) { Table = table; }
-        public ushort LineNumber { get; }
-        public byte[] Table { get; }
+        public LineNumberTableAttribute(ushort lineNumber) { }
+        public LineNumberTableAttribute(byte[] table) { }
     }
 
     [AttributeUsage(AttributeTargets.All)]
     public sealed class SignatureAttribute : Attribute
     {
-        public SignatureAttribute(string signature) { Signature = signature; }
-        public string Signature { get; }
+        public SignatureAttribute(string signature) { }
     }
 
     [AttributeUsage(AttributeTargets.All)]
     public sealed class InnerClassAttribute : Attribute
     {
-        public InnerClassAttribute(string innerClassName, Modifiers modifiers) { InnerClassName = innerClassName; Modifiers = modifiers; }
-        public string InnerClassName { get; }
-        public Modifiers Modifiers { get; }
+        public InnerClassAttribute(string innerClassName, Modifiers modifiers) { }
     }
 
     /// <summary>Names the .NET attribute class that stands for a Java annotation interface.</summary>
     [AttributeUsage(AttributeTargets.Interface)]
     public sealed class AnnotationAttributeAttribute : Attribute
     {
-        public AnnotationAttributeAttribute(string attributeType) { AttributeType = attributeType; }
-        public string AttributeType { get; }
+        public AnnotationAttributeAttribute(string attributeType) { }
     }
 
     /// <summary>Default value of an annotation element, in IKVM's definition encoding (read by AnnotationAttributeBase.getValue).</summary>

@@ -9,7 +9,7 @@ namespace java.lang
 
         internal Type Type { get; }
 
-        public string getName() => Type.FullName;
+        internal string getName() => Type.FullName;
 
         public override string ToString() => (Type.IsInterface ? "interface " : "class ") + getName();
     }
@@ -38,14 +38,12 @@ namespace java.lang.annotation
 {
     public interface Annotation
     {
-        global::java.lang.Class annotationType();
     }
 
-    // Java's meta-annotations as IKVM writes them on annotation interfaces: they keep their definition array.
+    // Java's meta-annotations as IKVM writes them on annotation interfaces.
     public abstract class MetaAnnotationAttribute : Attribute
     {
-        protected MetaAnnotationAttribute(object[] definition) { Definition = definition; }
-        public object[] Definition { get; }
+        protected MetaAnnotationAttribute(object[] definition) { }
     }
 
     [AttributeUsage(AttributeTargets.Interface)]

@@ -15,11 +15,11 @@ namespace IKVM.Runtime
 
 namespace ikvm.runtime
 {
-    public static class Util
+    internal static class Util
     {
         private static readonly ConcurrentDictionary<Type, global::java.lang.Class> Classes = new();
 
-        public static global::java.lang.Class getClassFromType(Type type) =>
+        internal static global::java.lang.Class getClassFromType(Type type) =>
             type == null ? null : Classes.GetOrAdd(type, t => new global::java.lang.Class(t));
     }
 }
@@ -37,8 +37,6 @@ namespace ikvm.@internal
         {
             _annotationType = annotationType;
         }
-
-        public global::java.lang.Class annotationType() => _annotationType;
 
         /// <summary>Takes the values of an annotation definition: { (byte)'@', "Lpkg/Name;", name1, value1, name2, value2, ... }.</summary>
         public void setDefinition(object[] definition)

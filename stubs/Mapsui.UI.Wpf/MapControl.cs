@@ -13,7 +13,6 @@ namespace Mapsui.UI.Wpf
 {
     public enum RenderMode
     {
-        Skia,
         Wpf,
     }
 
@@ -46,7 +45,7 @@ namespace Mapsui.UI.Wpf
         public Map Map
         {
             get => _map;
-            set
+            private set
             {
                 if (_map != null) _map.Layers.CollectionChanged -= Layers_CollectionChanged;
                 _map = value ?? new Map();
@@ -64,7 +63,7 @@ namespace Mapsui.UI.Wpf
 
         public MouseWheelAnimation MouseWheelAnimation { get; } = new MouseWheelAnimation();
 
-        public RenderMode RenderMode { get; set; } = RenderMode.Skia;
+        public RenderMode RenderMode { get; set; }
 
         /// <summary>Raised for a swipe gesture (this stand-in detects none).</summary>
 #pragma warning disable CS0067
@@ -114,7 +113,7 @@ namespace Mapsui.UI.Wpf
             return geometry.Distance(world) <= tolerancePixels * resolution;
         }
 
-        public void RefreshData(ChangeType changeType = ChangeType.Discrete)
+        public void RefreshData(ChangeType changeType = ChangeType.Continuous)
         {
             InvalidateVisual();
         }

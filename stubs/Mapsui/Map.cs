@@ -12,14 +12,13 @@ namespace Mapsui
     public enum ChangeType
     {
         Continuous,
-        Discrete,
     }
 
     public class Map
     {
         public LayerCollection Layers { get; } = new LayerCollection();
 
-        public ViewportLimiter Limiter { get; set; } = new ViewportLimiter();
+        public ViewportLimiter Limiter { get; } = new ViewportLimiter();
 
         public Color BackColor { get; set; } = Color.White;
 

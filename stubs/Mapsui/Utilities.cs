@@ -5,13 +5,6 @@ namespace Mapsui.Utilities
 {
     public class Easing
     {
-        public Easing(Func<double, double> ease)
-        {
-            Ease = ease;
-        }
-
-        /// <summary>Maps animation progress 0..1 to eased progress.</summary>
-        public Func<double, double> Ease { get; }
     }
 
     public static class BruTileExtentExtensions

@@ -10,7 +10,6 @@ namespace Mapsui
     {
         Point Center { get; }
         double Resolution { get; }
-        double Rotation { get; }
         double Width { get; }
         double Height { get; }
         /// <summary>World envelope of the window (of its rotated corners when rotated).</summary>
@@ -47,7 +46,6 @@ namespace Mapsui
 
         public Point Center => new Point(_centerX, _centerY);
         public double Resolution => _resolution;
-        public double Rotation => _rotation;
         public double Width => _width;
         public double Height => _height;
 
@@ -102,7 +100,7 @@ namespace Mapsui
         {
             if (rotation == _rotation) return;
             _rotation = rotation;
-            OnViewportChanged(nameof(Rotation));
+            OnViewportChanged("Rotation");
         }
 
         public void SetSize(double width, double height)
@@ -130,7 +128,7 @@ namespace Mapsui
             SetCenter(_centerX + anchor.X - moved.X, _centerY + anchor.Y - moved.Y);
         }
 
-        protected void OnViewportChanged(string propertyName) =>
+        private void OnViewportChanged(string propertyName) =>
             ViewportChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 
         private (double sin, double cos) SinCos()

@@ -7,7 +7,7 @@ namespace OpenSlideSharp
 {
     public class OpenSlideException : Exception
     {
-        public OpenSlideException(string message) : base(message) { }
+        internal OpenSlideException(string message) : base(message) { }
     }
 
     public readonly struct ImageDimension
@@ -27,7 +27,7 @@ namespace OpenSlideSharp
     /// <summary>An associated image (label, macro, thumbnail...): BGRA pixels, 4 bytes per pixel.</summary>
     public class AssociatedImage
     {
-        public AssociatedImage(ImageDimension dimensions, byte[] data)
+        internal AssociatedImage(ImageDimension dimensions, byte[] data)
         {
             Dimensions = dimensions;
             Data = data;
@@ -52,9 +52,6 @@ namespace OpenSlideSharp
             NativeMethods.SearchDirectory = path;
         }
 
-        /// <summary>The vendor OpenSlide sees in the file, or null when it knows none.</summary>
-        public static string DetectVendor(string filename) => Marshal.PtrToStringUTF8(NativeMethods.openslide_detect_vendor(filename));
-
         public static OpenSlideImage Open(string filename)
         {
             var handle = NativeMethods.Open(filename);
@@ -64,8 +61,6 @@ namespace OpenSlideSharp
             image.CheckError();
             return image;
         }
-
-        public IntPtr Handle => _handle;
 
         public int LevelCount
         {

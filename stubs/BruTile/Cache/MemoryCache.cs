@@ -11,8 +11,8 @@ namespace BruTile.Cache
         private long _clock;
         private bool _disposed;
 
-        public int MinTiles { get; }
-        public int MaxTiles { get; }
+        private int MinTiles { get; }
+        private int MaxTiles { get; }
 
         public MemoryCache(int minTiles = 50, int maxTiles = 100, Func<TileIndex, bool> keepTileInMemory = null)
         {
@@ -21,11 +21,6 @@ namespace BruTile.Cache
             MinTiles = minTiles;
             MaxTiles = maxTiles;
             _keepTileInMemory = keepTileInMemory;
-        }
-
-        public int TileCount
-        {
-            get { lock (_syncRoot) return _bitmaps.Count; }
         }
 
         public void Add(TileIndex index, T item)
@@ -39,17 +34,6 @@ namespace BruTile.Cache
                 _bitmaps[index] = item;
                 _touched[index] = ++_clock;
                 CleanUp();
-            }
-        }
-
-        public void Remove(TileIndex index)
-        {
-            lock (_syncRoot)
-            {
-                if (!_bitmaps.TryGetValue(index, out var item)) return;
-                DisposeItem(item);
-                _bitmaps.Remove(index);
-                _touched.Remove(index);
             }
         }
 

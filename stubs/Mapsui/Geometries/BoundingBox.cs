@@ -11,19 +11,10 @@ namespace Mapsui.Geometries
             MaxY = Math.Max(minY, maxY);
         }
 
-        public BoundingBox(Point min, Point max) : this(min.X, min.Y, max.X, max.Y)
-        {
-        }
-
-        public double MinX { get; }
-        public double MinY { get; }
-        public double MaxX { get; }
-        public double MaxY { get; }
-
-        public double Left => MinX;
-        public double Right => MaxX;
-        public double Top => MaxY;
-        public double Bottom => MinY;
+        internal double MinX { get; }
+        internal double MinY { get; }
+        internal double MaxX { get; }
+        internal double MaxY { get; }
 
         public double Width => MaxX - MinX;
         public double Height => MaxY - MinY;
@@ -36,16 +27,14 @@ namespace Mapsui.Geometries
         public Point Centroid => new Point((MinX + MaxX) / 2, (MinY + MaxY) / 2);
 
         /// <summary>Smallest box holding this box and another.</summary>
-        public BoundingBox Join(BoundingBox other)
+        internal BoundingBox Join(BoundingBox other)
         {
             if (other == null) return this;
             return new BoundingBox(Math.Min(MinX, other.MinX), Math.Min(MinY, other.MinY),
                 Math.Max(MaxX, other.MaxX), Math.Max(MaxY, other.MaxY));
         }
 
-        public bool Contains(Point p) => p.X >= MinX && p.X <= MaxX && p.Y >= MinY && p.Y <= MaxY;
-
-        public bool Intersects(BoundingBox box) =>
+        internal bool Intersects(BoundingBox box) =>
             box != null && box.MinX <= MaxX && box.MaxX >= MinX && box.MinY <= MaxY && box.MaxY >= MinY;
 
         public override string ToString() => $"{MinX},{MinY},{MaxX},{MaxY}";

@@ -12,7 +12,7 @@ namespace Mapsui.Geometries
         }
 
         /// <summary>Enclosed area (shoelace formula; the ring is taken as closed whether or not the last vertex repeats the first).</summary>
-        public double Area => Math.Abs(SignedArea());
+        internal double Area => Math.Abs(SignedArea());
 
         internal double SignedArea()
         {

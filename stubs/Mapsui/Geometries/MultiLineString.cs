@@ -3,11 +3,9 @@ namespace Mapsui.Geometries
 {
     public class MultiLineString : Geometry
     {
-        public IList<LineString> LineStrings { get; set; } = new List<LineString>();
+        public IList<LineString> LineStrings { get; } = new List<LineString>();
 
         public LineString this[int index] => LineStrings[index];
-
-        public double Length => LineStrings.Sum(l => l.Length);
 
         public override BoundingBox BoundingBox => BoxOf(LineStrings.SelectMany(l => l.Vertices));
 

@@ -32,8 +32,6 @@ namespace Mapsui.Geometries
 
         public static Point operator -(Point a, Point b) => new Point(a.X - b.X, a.Y - b.Y);
 
-        public static Point operator *(Point a, double factor) => new Point(a.X * factor, a.Y * factor);
-
         public bool Equals(Point other) => other is not null && X == other.X && Y == other.Y;
 
         public override bool Equals(object obj) => obj is Point p && Equals(p);

@@ -7,15 +7,14 @@ namespace Mapsui.Geometries
         {
         }
 
-        public Polygon(LinearRing exteriorRing, IEnumerable<LinearRing> interiorRings = null)
+        public Polygon(LinearRing exteriorRing)
         {
             ExteriorRing = exteriorRing;
-            if (interiorRings != null) InteriorRings = new List<LinearRing>(interiorRings);
         }
 
         public LinearRing ExteriorRing { get; set; } = new LinearRing();
 
-        public IList<LinearRing> InteriorRings { get; set; } = new List<LinearRing>();
+        public IList<LinearRing> InteriorRings { get; } = new List<LinearRing>();
 
         /// <summary>Area of the exterior ring less the holes.</summary>
         public double Area => ExteriorRing.Area - InteriorRings.Sum(r => r.Area);
@@ -23,7 +22,7 @@ namespace Mapsui.Geometries
         public override BoundingBox BoundingBox => ExteriorRing?.BoundingBox;
 
         /// <summary>True when the point is inside the exterior ring and outside every hole.</summary>
-        public bool Contains(Point point) =>
+        private bool Contains(Point point) =>
             ExteriorRing != null && ExteriorRing.IsPointWithin(point) && !InteriorRings.Any(r => r.IsPointWithin(point));
 
         public override double Distance(Point point)

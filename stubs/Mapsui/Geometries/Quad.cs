@@ -3,7 +3,7 @@ namespace Mapsui.Geometries
 {
     public class Quad
     {
-        public Quad(Point topLeft, Point topRight, Point bottomRight, Point bottomLeft)
+        internal Quad(Point topLeft, Point topRight, Point bottomRight, Point bottomLeft)
         {
             TopLeft = topLeft;
             TopRight = topRight;
@@ -11,12 +11,12 @@ namespace Mapsui.Geometries
             BottomLeft = bottomLeft;
         }
 
-        public Point TopLeft { get; set; }
-        public Point TopRight { get; set; }
-        public Point BottomRight { get; set; }
-        public Point BottomLeft { get; set; }
+        public Point TopLeft { get; }
+        public Point TopRight { get; }
+        public Point BottomRight { get; }
+        public Point BottomLeft { get; }
 
-        public BoundingBox ToBoundingBox() => BoxOf(TopLeft, TopRight, BottomRight, BottomLeft);
+        internal BoundingBox ToBoundingBox() => BoxOf(TopLeft, TopRight, BottomRight, BottomLeft);
 
         private static BoundingBox BoxOf(params Point[] points) =>
             new BoundingBox(points.Min(p => p.X), points.Min(p => p.Y), points.Max(p => p.X), points.Max(p => p.Y));

@@ -7,16 +7,13 @@ namespace Mapsui.Layers
 {
     public interface ILayer
     {
-        string Name { get; set; }
-        double Opacity { get; set; }
-        bool Enabled { get; set; }
-        bool Busy { get; }
-        IStyle Style { get; set; }
-        bool IsMapInfoLayer { get; set; }
+        double Opacity { get; }
+        bool Enabled { get; }
+        IStyle Style { get; }
+        bool IsMapInfoLayer { get; }
         BoundingBox Envelope { get; }
         IReadOnlyList<double> Resolutions { get; }
         IEnumerable<IFeature> GetFeaturesInView(BoundingBox box, double resolution);
-        event EventHandler DataChanged;
     }
 
     public abstract class BaseLayer : ILayer

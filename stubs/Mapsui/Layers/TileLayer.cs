@@ -22,7 +22,7 @@ namespace Mapsui.Layers
 
         public ITileSource TileSource { get; }
 
-        public MemoryCache<Feature> MemoryCache { get; }
+        private MemoryCache<Feature> MemoryCache { get; }
 
         public override BoundingBox Envelope => TileSource?.Schema?.Extent.ToBoundingBox();
 

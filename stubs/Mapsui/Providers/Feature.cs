@@ -6,12 +6,12 @@ namespace Mapsui.Providers
 {
     public interface IFeature
     {
-        IGeometry Geometry { get; set; }
+        IGeometry Geometry { get; }
         ICollection<IStyle> Styles { get; }
         /// <summary>Per-style cache of what the renderer made of the geometry; cleared when the geometry changes.</summary>
         IDictionary<IStyle, object> RenderedGeometry { get; }
         IEnumerable<string> Fields { get; }
-        object this[string key] { get; set; }
+        object this[string key] { get; }
     }
 
     public class Feature : IFeature
@@ -20,11 +20,7 @@ namespace Mapsui.Providers
 
         public Geometry Geometry { get; set; }
 
-        IGeometry IFeature.Geometry
-        {
-            get => Geometry;
-            set => Geometry = (Geometry)value;
-        }
+        IGeometry IFeature.Geometry => Geometry;
 
         public ICollection<IStyle> Styles { get; } = new List<IStyle>();
 

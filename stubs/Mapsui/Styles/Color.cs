@@ -1,14 +1,9 @@
 // Stand-in for Mapsui 2.x Mapsui.Styles.Color: an ARGB colour (0-255 channels); the named colours return fresh instances.
 namespace Mapsui.Styles
 {
-    public class Color : IEquatable<Color>
+    public class Color
     {
-        public Color()
-        {
-            A = 255;
-        }
-
-        public Color(int red, int green, int blue, int alpha = 255)
+        internal Color(int red, int green, int blue, int alpha = 255)
         {
             R = red;
             G = green;
@@ -16,10 +11,10 @@ namespace Mapsui.Styles
             A = alpha;
         }
 
-        public int A { get; set; }
-        public int R { get; set; }
-        public int G { get; set; }
-        public int B { get; set; }
+        public int A { get; }
+        public int R { get; }
+        public int G { get; }
+        public int B { get; }
 
         public static Color FromArgb(int a, int r, int g, int b) => new Color(r, g, b, a);
 
@@ -29,9 +24,5 @@ namespace Mapsui.Styles
         public static Color Green => new Color(0, 128, 0);
         public static Color Blue => new Color(0, 0, 255);
         public static Color Transparent => new Color(255, 255, 255, 0);
-
-        public bool Equals(Color other) => other is not null && A == other.A && R == other.R && G == other.G && B == other.B;
-        public override bool Equals(object obj) => obj is Color c && Equals(c);
-        public override int GetHashCode() => HashCode.Combine(A, R, G, B);
     }
 }

@@ -5,8 +5,8 @@ namespace Mapsui.Styles
 {
     public interface IStyle
     {
-        double Opacity { get; set; }
-        bool Enabled { get; set; }
+        double Opacity { get; }
+        bool Enabled { get; }
     }
 
     public class Style : IStyle
@@ -41,12 +41,10 @@ namespace Mapsui.Styles
         {
             Left,
             Center,
-            Right,
         }
 
         public enum VerticalAlignmentEnum
         {
-            Top,
             Center,
             Bottom,
         }

@@ -122,7 +122,7 @@ namespace Mapsui.UI
         /// <summary>Duration of the zoom step in milliseconds.</summary>
         public int Duration { get; set; }
 
-        public Easing Easing { get; set; }
+        public Easing Easing { get; }
 
         /// <summary>The resolution one wheel step leads to: the next of the map's resolutions in the wheel's
         /// direction, or half/double the current one beyond them.</summary>
@@ -153,12 +153,6 @@ namespace Mapsui.UI
 
     public class SwipedEventArgs : EventArgs
     {
-        public SwipedEventArgs(double velocityX, double velocityY)
-        {
-            VelocityX = velocityX;
-            VelocityY = velocityY;
-        }
-
         public double VelocityX { get; }
         public double VelocityY { get; }
     }

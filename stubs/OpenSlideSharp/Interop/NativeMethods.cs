@@ -36,7 +36,6 @@ namespace OpenSlideSharp.Interop
 
         [DllImport(LibraryName)] private static extern IntPtr openslide_open([MarshalAs(UnmanagedType.LPUTF8Str)] string filename);
         [DllImport(LibraryName)] private static extern void openslide_close(IntPtr osr);
-        [DllImport(LibraryName)] internal static extern IntPtr openslide_detect_vendor([MarshalAs(UnmanagedType.LPUTF8Str)] string filename);
         [DllImport(LibraryName)] internal static extern int openslide_get_level_count(IntPtr osr);
         [DllImport(LibraryName)] internal static extern void openslide_get_level_dimensions(IntPtr osr, int level, out long w, out long h);
         [DllImport(LibraryName)] internal static extern double openslide_get_level_downsample(IntPtr osr, int level);
