@@ -91,12 +91,11 @@ namespace Converter.Tests
             Assert.False(images.ContainsKey("thumbnail"));
         }
 
-        [Fact]
-        public void PauseHoldsTheConversionUntilStartResumesIt()
+        // starts the conversion and pauses it at its first progress after 0
+        private static Run StartAndPauseAtFirstProgress(string svs, string csp)
         {
-            var (svs, csp) = MakeSource(false);
             var run = new Run(svs, csp);
-            using var paused = new ManualResetEventSlim();
+            var paused = new ManualResetEventSlim();   // read by the handler for the rest of the run
             run.Converter.Progress += (_, value) =>
             {
                 if (value > 0 && !paused.IsSet)
@@ -108,6 +107,14 @@ namespace Converter.Tests
 
             run.Converter.Start();
             Assert.True(paused.Wait(Wait));
+            return run;
+        }
+
+        [Fact]
+        public void PauseHoldsTheConversionUntilStartResumesIt()
+        {
+            var (svs, csp) = MakeSource(false);
+            var run = StartAndPauseAtFirstProgress(svs, csp);
             int seen = run.Progress.Count;
             Thread.Sleep(500);
             Assert.Equal(seen, run.Progress.Count);
@@ -124,19 +131,7 @@ namespace Converter.Tests
         public void StopWhilePausedCancelsTheItemAndStartConvertsAgain()
         {
             var (svs, csp) = MakeSource(false);
-            var run = new Run(svs, csp);
-            using var paused = new ManualResetEventSlim();
-            run.Converter.Progress += (_, value) =>
-            {
-                if (value > 0 && !paused.IsSet)
-                {
-                    run.Converter.Pause();
-                    paused.Set();
-                }
-            };
-
-            run.Converter.Start();
-            Assert.True(paused.Wait(Wait));
+            var run = StartAndPauseAtFirstProgress(svs, csp);
             run.Converter.Stop();
             Assert.True(run.Ended.Wait(Wait));
             Assert.Equal((svs, "已停止"), Assert.Single(run.Errors));
