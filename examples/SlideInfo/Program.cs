@@ -10,6 +10,9 @@ if (args.Length < 1)
 }
 
 using var source = (SlideSourceBase)SlideSourceBase.Create(args[0]);
+// qptiff: every channel on, in fusion mode, as d-Viewer shows it when it opens one
+if (source is OpenSlideSharp.BruTile.QptiffSlide.QptiffSlideBase qptiff)
+    qptiff.SetChannelState(true, qptiff.QptiffSlide.ChannelColorByName.Keys);
 var schema = source.Schema;
 var level0 = schema.Resolutions[0];
 Console.WriteLine($"Slide:      {source.Name} ({source.GetType().Name})");

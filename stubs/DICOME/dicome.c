@@ -1,6 +1,6 @@
 /* Stand-in for DICOME.dll, the native DICOM WSI decoder DicomDecoderInterop binds; written from its callers.
  * Reads DICOM Part-10 files (explicit VR little endian, native or encapsulated pixel data): frame count,
- * frame bytes (an encapsulated JPEG fragment as is, or raw pixels), tile positions (per-frame Plane Position
+ * frame bytes (an encapsulated JPEG fragment as is, or raw pixels in BGR order), tile positions (per-frame Plane Position
  * or TILED_FULL order) and the metadata the callers read, as JSON. Handles are pointers; -1 = failure. */
 #include <stdio.h>
 #include <stdlib.h>
@@ -166,6 +166,8 @@ int ReadDicomFrame(long long h, int frameIndex, uint8_t *imageData, int *imageDa
     if (!imageData) { *imageDataSize = (int)len; return 0; }
     if (*imageDataSize < (int)len) { seterr(errorMsg, errorMsgSize, "buffer too small"); return -1; }
     memcpy(imageData, d->b + off, len); *imageDataSize = (int)len;
+    if (!d->encapsulated && d->spp == 3) /* native frames are stored RGB; the callers copy them into BGR Mats */
+        for (size_t i = 0; i + 2 < len; i += 3) { uint8_t t = imageData[i]; imageData[i] = imageData[i + 2]; imageData[i + 2] = t; }
     return 0;
 }
 

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using d_converter.SvsToCsp;
 using Library.Tests;
 using OpenCvSharp;
+using OpenSlideSharp.BruTile;
 using OpenSlideSharp.BruTile.CSPSlide;
 using Xunit;
 
@@ -58,18 +59,19 @@ namespace Converter.Tests
             Assert.True(progress.Zip(progress.Skip(1)).All(p => p.First <= p.Second));
             Assert.True(progress.Length > 3);
 
-            using var slide = new CSPSlideBase(csp);
+            using var slide = (CSPSlideBase)SlideSourceBase.Create(csp);
             Assert.Equal(1000, slide.ExternInfo["CSP.ImageWidth"]);
             Assert.Equal(700, slide.ExternInfo["CSP.ImageHeight"]);
             Assert.Equal((float)TestSlides.Mpp, (float)slide.ExternInfo["CSP.Mpp"], 4);
 
             var resolution = slide.Schema.Resolutions[0];
             double size = resolution.TileWidth * resolution.UnitsPerPixel;
-            using var tile = slide.GetTileMat(new BruTile.TileInfo
+            var tileInfo = new BruTile.TileInfo
             {
                 Index = new BruTile.TileIndex(0, 0, 0),
                 Extent = new BruTile.Extent(0, -size, size, 0)
-            });
+            };
+            using var tile = slide.GetTileMat(tileInfo);
             long diff = 0;
             var indexer = tile.GetGenericIndexer<Vec3b>();
             for (int y = 0; y < 700; y++)
@@ -82,6 +84,13 @@ namespace Converter.Tests
                 }
             }
             Assert.True(diff / (1000.0 * 700 * 3) < 3, $"mean error {diff / (1000.0 * 700 * 3)}");
+
+            // a gamma change reaches the tile already read (and cached): its pixels gamma-mapped
+            slide.ExecGamma = true;
+            slide.GammaValue = 2.0;
+            using var gammaTile = slide.GetTileMat(tileInfo);
+            var gamma = ColorCorrectionCsharp.ColorCorrection.GammaTableInit(2.0f);
+            Assert.Equal(gamma[tile.At<Vec3b>(300, 400)[1]], gammaTile.At<Vec3b>(300, 400)[1]);
 
             var images = slide.GetExternImages();
             Assert.Equal(new Size(200, 100), images["label"].Size());

@@ -27,20 +27,20 @@ namespace Library.Tests
 
             var slide = Assert.IsType<QptiffSlideBase>(source);
             Assert.Equal(20, slide.Mag);
-            Assert.Equal(0.5, source.MinUnitsPerPixel);
-            Assert.Equal(new Extent(0, -TestQptiff.Height * 0.5, TestQptiff.Width * 0.5, 0), source.Schema.Extent);
+            Assert.Equal(TestQptiff.Mpp, source.MinUnitsPerPixel);
+            Assert.Equal(new Extent(0, -TestQptiff.Height * TestQptiff.Mpp, TestQptiff.Width * TestQptiff.Mpp, 0), source.Schema.Extent);
             var channels = slide.QptiffSlide.GetChannelInfo();
             Assert.Equal(TestQptiff.Channels, channels.ChannelNames);
             Assert.Equal(new[] { "#0000FF", "#00FF00", "#FF0000" }, channels.ChannelColors);
             Assert.Equal(3, slide.QptiffSlide.GetFluorescenceInfo().C.Count);
 
-            // one channel at full resolution (level 0): its grey values, white beyond the slide
+            // one channel at full resolution (level 0): its grey values up to the last column and row, white beyond the slide
             slide.SetChannelState(false, new[] { "FITC" });
             using var tile = source.GetTileMat(Tile(source, 0, 0, 0));
             Assert.Equal(new Size(2048, 2048), tile.Size());
             byte v = TestQptiff.ChannelValue(1);
-            Assert.Equal(new Vec3b(v, v, v), tile.At<Vec3b>(199, 299));
-            Assert.Equal(new Vec3b(255, 255, 255), tile.At<Vec3b>(200, 300));
+            Assert.Equal(new Vec3b(v, v, v), tile.At<Vec3b>(TestQptiff.Height - 1, TestQptiff.Width - 1));
+            Assert.Equal(new Vec3b(255, 255, 255), tile.At<Vec3b>(TestQptiff.Height, TestQptiff.Width));
 
             // fusion: each channel's grey goes into the plane of its index, in the order the code merges them
             slide.SetChannelState(true, new[] { "DAPI", "CY5" });

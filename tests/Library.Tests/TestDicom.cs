@@ -4,7 +4,7 @@ using OpenCvSharp;
 namespace Library.Tests
 {
     /// <summary>
-    /// Writes small DICOM Part-10 files (explicit VR little endian, baseline JPEG frames, encapsulated):
+    /// Writes small DICOM Part-10 files (explicit VR little endian, baseline JPEG frames encapsulated, or native RGB frames):
     /// a VL whole-slide level in TILED_FULL order (frame i = tile i, row-major) whose tiles are flat colours
     /// TileColor(row, col), or a single-frame image (thumbnail, label, macro).
     /// </summary>
@@ -14,7 +14,7 @@ namespace Library.Tests
 
         public static Vec3b TileColor(int row, int col, int level) => new((byte)(30 + 60 * col), (byte)(30 + 60 * row), (byte)(80 * level));
 
-        public static string MakeLevel(string path, int width, int height, int tile, int level)
+        public static string MakeLevel(string path, int width, int height, int tile, int level, bool native = false)
         {
             int across = (width + tile - 1) / tile, down = (height + tile - 1) / tile;
             var frames = new List<Mat>();
@@ -24,24 +24,24 @@ namespace Library.Tests
                     var color = TileColor(r, c, level);
                     frames.Add(new Mat(tile, tile, MatType.CV_8UC3, new Scalar(color.Item0, color.Item1, color.Item2)));
                 }
-            Write(path, frames, (width, height));
+            Write(path, frames, (width, height), native);
             return path;
         }
 
-        public static string MakeImage(string path, Mat image)
+        public static string MakeImage(string path, Mat image, bool native = false)
         {
-            Write(path, new List<Mat> { image.Clone() }, null);
+            Write(path, new List<Mat> { image.Clone() }, null, native);
             return path;
         }
 
-        private static void Write(string path, List<Mat> frames, (int W, int H)? total)
+        private static void Write(string path, List<Mat> frames, (int W, int H)? total, bool native)
         {
             var meta = new MemoryStream();
             var mw = new BinaryWriter(meta);
             El(mw, 0x0002, 0x0001, "OB", new byte[] { 0, 1 });
             El(mw, 0x0002, 0x0002, "UI", "1.2.840.10008.5.1.4.1.1.77.1.6");
             El(mw, 0x0002, 0x0003, "UI", "1.2.3.4.5");
-            El(mw, 0x0002, 0x0010, "UI", "1.2.840.10008.1.2.4.50");
+            El(mw, 0x0002, 0x0010, "UI", native ? "1.2.840.10008.1.2.1" : "1.2.840.10008.1.2.4.50");
 
             using var fs = File.Create(path);
             using var w = new BinaryWriter(fs);
@@ -56,7 +56,7 @@ namespace Library.Tests
             El(w, 0x0010, 0x0010, "PN", "Test^Patient");
             El(w, 0x0020, 0x9311, "CS", "TILED_FULL");
             El(w, 0x0028, 0x0002, "US", BitConverter.GetBytes((ushort)3));
-            El(w, 0x0028, 0x0004, "CS", "YBR_FULL_422");
+            El(w, 0x0028, 0x0004, "CS", native ? "RGB" : "YBR_FULL_422");
             El(w, 0x0028, 0x0008, "IS", frames.Count.ToString());
             El(w, 0x0028, 0x0010, "US", BitConverter.GetBytes((ushort)frames[0].Rows));
             El(w, 0x0028, 0x0011, "US", BitConverter.GetBytes((ushort)frames[0].Cols));
@@ -70,6 +70,19 @@ namespace Library.Tests
                 var ps = PixelSpacingMm.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 El(w, 0x0028, 0x0030, "DS", ps + "\\" + ps);
                 Item(w, 0xE00D, 0); Item(w, 0xE0DD, 0); Item(w, 0xE00D, 0); Item(w, 0xE0DD, 0);
+            }
+            if (native) // the frames' pixels one after another, in RGB order
+            {
+                var pixels = new MemoryStream();
+                foreach (var f in frames)
+                {
+                    using var rgb = f.CvtColor(ColorConversionCodes.BGR2RGB);
+                    var bytes = new byte[rgb.Total() * 3];
+                    System.Runtime.InteropServices.Marshal.Copy(rgb.Data, bytes, 0, bytes.Length);
+                    pixels.Write(bytes);
+                }
+                El(w, 0x7FE0, 0x0010, "OB", pixels.ToArray());
+                return;
             }
             Tag(w, 0x7FE0, 0x0010, "OB", 0xFFFFFFFF);
             Item(w, 0xE000, 0);

@@ -11,7 +11,8 @@ namespace Library.Tests
     /// </summary>
     public static class TestQptiff
     {
-        public const int Width = 300, Height = 200;
+        public const int Width = 302, Height = 200; // 302 px at 0.4 µm/px: the edge tile's width computes as 301.999...
+        public const double Mpp = 0.4;
         public static readonly string[] Channels = { "DAPI", "FITC", "CY5" };
 
         public static byte ChannelValue(int i) => (byte)(50 * (i + 1));
@@ -29,7 +30,7 @@ namespace Library.Tests
                 int i = c;
                 var color = i == 0 ? "0,0,255" : i == 1 ? "0,255,0" : "255,0,0";
                 Write(tif, Width, Height, 3, true, (x, y, s) => ChannelValue(i),
-                    Desc("FullResolution", $"<Name>{Channels[i]}</Name><Color>{color}</Color><Responsivity><Band/></Responsivity><MPP>0.5</MPP>"));
+                    Desc("FullResolution", $"<Name>{Channels[i]}</Name><Color>{color}</Color><Responsivity><Band/></Responsivity><MPP>{Mpp}</MPP>"));
             }
             Write(tif, 60, 40, 3, false, (x, y, s) => (byte)(s == 1 ? 255 : 0), Desc("Thumbnail"));
             Write(tif, 80, 30, 3, false, (x, y, s) => (byte)(s == 2 ? 255 : 0), Desc("Overview"));

@@ -770,7 +770,7 @@ public class CSPSlideBase : SlideSourceBase
         if (_enableCache)
         {
             var cachedMat = _tileCache.Find(tileInfo.Index);
-            if (cachedMat != null) return cachedMat.Clone();
+            if (cachedMat != null) return ProcessTile(cachedMat.Clone(), tileInfo);
         }
 
         int level = tileInfo.Index.Level;
@@ -868,6 +868,15 @@ public class CSPSlideBase : SlideSourceBase
             Trace.WriteLine($"[CSPSlide] {Name}: RawDisplayedTileStats Level={level}, Col={col}, Row={row}, X={xInLevel}, Y={yInLevel}, Req={reqW}x{reqH}, {DescribeMatStats(imTmp)}");
         }
 
+        if (_enableCache) _tileCache.Add(tileInfo.Index, imTmp.Clone());
+        return ProcessTile(imTmp, tileInfo);
+    }
+
+    /// <summary>
+    /// 显示处理（缓存中为处理前的瓦片，命中缓存时同样处理）
+    /// </summary>
+    private Mat ProcessTile(Mat imTmp, global::BruTile.TileInfo tileInfo)
+    {
         if (NeedProcessImage())
         {
             int w = imTmp.Width, h = imTmp.Height;
@@ -903,7 +912,6 @@ public class CSPSlideBase : SlideSourceBase
             }
         }
 
-        if (_enableCache) _tileCache.Add(tileInfo.Index, imTmp.Clone());
         return imTmp;
     }
 

@@ -346,15 +346,15 @@ namespace OpenSlideSharp.BruTile.DICOMSlide
         private int GetLevelFromFileName()
         {
             string fileName = Path.GetFileName(FileName).ToUpperInvariant();
-            if (fileName.Contains("_L0.") || fileName.Contains("\\L0."))
+            if (fileName.Contains("_L0.") || fileName.StartsWith("L0."))
             {
                 return 0;
             }
-            if (fileName.Contains("_L1.") || fileName.Contains("\\L1."))
+            if (fileName.Contains("_L1.") || fileName.StartsWith("L1."))
             {
                 return 1;
             }
-            if (fileName.Contains("_L2.") || fileName.Contains("\\L2."))
+            if (fileName.Contains("_L2.") || fileName.StartsWith("L2."))
             {
                 return 2;
             }

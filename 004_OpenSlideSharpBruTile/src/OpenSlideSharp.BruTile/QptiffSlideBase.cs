@@ -193,10 +193,10 @@ namespace OpenSlideSharp.BruTile.QptiffSlide
             // 坐标从微米转换到像素
             double convertedMinX = tileInfo.Extent.MinX / MinUnitsPerPixel;
             double convertedMinY = -tileInfo.Extent.MaxY / MinUnitsPerPixel;
-            int levelSizeX = (int)(tileInfo.Extent.MaxX > Schema.Extent.Width
+            int levelSizeX = (int)Math.Round(tileInfo.Extent.MaxX > Schema.Extent.Width
                 ? levelTileWidth - (tileInfo.Extent.MaxX - Schema.Extent.Width) / unitsPerPixel
                 : levelTileWidth);
-            int levelSizeY = (int)(-tileInfo.Extent.MinY > Schema.Extent.Height
+            int levelSizeY = (int)Math.Round(-tileInfo.Extent.MinY > Schema.Extent.Height
                 ? levelTileHeight - (-tileInfo.Extent.MinY - Schema.Extent.Height) / unitsPerPixel
                 : levelTileHeight);
             Mat result;

@@ -48,7 +48,9 @@ namespace OpenSlideSharp.BruTile
                 case ".csp":
                     return new CSPSlideBase(source, enableCache);
                 case ".dcm":
-                    return new DICOMSlideBase(source, null, null, enableCache, useDICOMProperties: useDICOMProperties);
+                    // L0 文件旁的 L1/L2 层级文件（与 DcmSliceItem 的命名相同）
+                    string Level(int l) => source.EndsWith("L0.dcm", StringComparison.OrdinalIgnoreCase) && File.Exists(source[..^6] + $"L{l}.dcm") ? source[..^6] + $"L{l}.dcm" : null;
+                    return new DICOMSlideBase(source, Level(1), Level(2), enableCache, useDICOMProperties: useDICOMProperties);
                 default:
                     return new OpenSlideBase(source, enableCache);
             }
