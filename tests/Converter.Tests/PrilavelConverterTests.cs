@@ -129,8 +129,16 @@ namespace Converter.Tests
                 Assert.True(Math.Abs(thumb[0] - 200) <= 6 && Math.Abs(thumb[2] - 50) <= 6, $"thumbnail {thumb}");
             }
 
-            AssertPixels(Bgra(ReadSvsLevel(svs, 0, Width, Height), Width), 1, c => c, 4);
+            var level0 = Bgra(ReadSvsLevel(svs, 0, Width, Height), Width);
+            AssertPixels(level0, 1, c => c, 4);
             AssertPixels(Bgra(ReadSvsLevel(svs, 1, Width / 4, Height / 4), Width / 4), 4, c => c, 12);
+            // Width is not a whole number of tiles: the last column, beside the edge tile's padding, keeps its image's colour
+            for (int row = 0; row * Step + Step / 2 < Height; row++)
+            {
+                Vec3b want = TestPrilavel.TileColor(row, (Width - 1) / Step, 0), got = level0(Width - 1, row * Step + Step / 2);
+                for (int i = 0; i < 3; i++)
+                    Assert.True(Math.Abs(want[i] - got[i]) <= 4, $"last column, row {row}: want {want} got {got}");
+            }
         }
 
         // C8: with colour correction on, a slide without correction metadata gets the real.lut correction (the file is

@@ -228,7 +228,7 @@ public class PRILAVELToSVSConverter
         return Math.Max(1, (layerSize + TileSize - 1) / TileSize);
     }
 
-    /// <summary>读取一层中的一个瓦片（x、y 为第 0 层坐标），边缘补白到整块大小，并做颜色校正。</summary>
+    /// <summary>读取一层中的一个瓦片（x、y 为第 0 层坐标），边缘复制边缘像素补到整块大小，并做颜色校正。</summary>
     private static Mat ReadTile(DPTSlideBase prilavel, bool useLegacyColorCorrection, int x, int y, int layer)
     {
         var tile = new Mat(TileSize, TileSize, MatType.CV_8UC3, Scalar.All(255));
@@ -238,8 +238,7 @@ public class PRILAVELToSVSConverter
         {
             Mat work = region;
             ApplyColorCorrection(prilavel, useLegacyColorCorrection, ref work);
-            using Mat roi = new Mat(tile, new Rect(0, 0, realWidth, realHeight));
-            work.CopyTo(roi);
+            Cv2.CopyMakeBorder(work, tile, 0, TileSize - realHeight, 0, TileSize - realWidth, BorderTypes.Replicate);
         }
 
         return tile;
