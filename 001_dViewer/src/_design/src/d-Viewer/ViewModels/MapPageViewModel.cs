@@ -139,6 +139,10 @@ namespace d_Viewer
             }
             var fileName = SliceItem.FullPath;
             var markFilePath = Path.GetDirectoryName(fileName) + "\\" + @"marks\" + Path.GetFileName(fileName) + ".xml";
+            if (MarkFeatures.Count == 0 && !File.Exists(markFilePath))
+            {
+                return;
+            }
             try
             {
                 var xmlDocument = new XmlDocument();
@@ -172,7 +176,8 @@ namespace d_Viewer
                     }
 
                     var node = xmlDocument.CreateElement(nodeName);
-                    node.InnerText = markFeature.Geometry.AsText();
+                    // 闭合曲线不写闭合点，加载时 CreateAuxiliaryDisplay 会再补上
+                    node.InnerText = markFeature is ClosedCurveFeature cc ? new LineString(cc.LineString.Vertices.SkipLast(1)).AsText() : markFeature.Geometry.AsText();
                     node.SetAttribute("Name", markFeature.Name);
                     node.SetAttribute("Index", markFeature.Index.ToString());
                     node.SetAttribute("TypeSubIndex", markFeature.TypeSubIndex.ToString());
