@@ -147,8 +147,8 @@ internal class CircleFeature : FourVerticesFeature
         _labelPoint.X = ExteriorRing.BoundingBox.BottomRight.X;
         _labelPoint.Y = ExteriorRing.BoundingBox.BottomRight.Y;
 
-        LongHalfAxisLength = ExteriorRing.BoundingBox.Width / 2;
-        ShortHalfAxisLength = ExteriorRing.BoundingBox.Height / 2;
+        LongHalfAxisLength = width / 2;
+        ShortHalfAxisLength = height / 2;
 
         Area = ExteriorRing.BoundingBox.Width / 2 * (ExteriorRing.BoundingBox.Height / 2) * Math.PI;
         // 短轴周长算法：椭圆的circumference = 2 * pi * 0.5b + 4 * (0.5a - 0.5b);

@@ -110,8 +110,8 @@ namespace d_Viewer.Editing
             }
             _labelPoint.X = ExteriorRing.BoundingBox.BottomRight.X;
             _labelPoint.Y = ExteriorRing.BoundingBox.BottomRight.Y;
-            LongHalfAxisLength = ExteriorRing.BoundingBox.Width / 2;
-            ShortHalfAxisLength = ExteriorRing.BoundingBox.Height / 2;
+            LongHalfAxisLength = width / 2;
+            ShortHalfAxisLength = height / 2;
 
             Area = ExteriorRing.BoundingBox.Width / 2 * (ExteriorRing.BoundingBox.Height / 2) * System.Math.PI;
             Perimeter = 2 * System.Math.PI * (height / 2) + 4 * ((width / 2) - (height / 2));
