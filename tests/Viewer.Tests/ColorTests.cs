@@ -1,6 +1,7 @@
 using BruTile;
 using Library.Tests;
 using OpenSlideSharp.BruTile;
+using OpenSlideSharp.BruTile.ColorCorrection;
 using Xunit;
 
 namespace Viewer.Tests;
@@ -28,6 +29,17 @@ public class ColorTests
 
         source.ExecGamma = false;
         Assert.Equal(before, source.GetTile(tile));
+
+        // the real.lut and real2.lut shipped beside the program, loaded as MainWindowViewModel loads them, change the tile in Brilliant and Real modes
+        GlobalColorTable.ColorTable = GlobalColorTable.ColorTable2 = null;
+        GlobalColorTable.Init(Path.Combine(AppContext.BaseDirectory, "real.lut"));
+        GlobalColorTable.Init2(Path.Combine(AppContext.BaseDirectory, "real2.lut"));
+        Assert.True(SpinWait.SpinUntil(() => GlobalColorTable.ColorTable != null && GlobalColorTable.ColorTable2 != null, 60000));
+        foreach (var mode in new[] { SlideSourceBase.ColorMode.Brilliant, SlideSourceBase.ColorMode.Real })
+        {
+            source.Color_Mode = mode;
+            Assert.NotEqual(before, source.GetTile(tile));
+        }
         Directory.Delete(dir, true);
     }
 }
