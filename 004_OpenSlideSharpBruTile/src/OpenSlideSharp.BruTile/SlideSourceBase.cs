@@ -49,7 +49,7 @@ namespace OpenSlideSharp.BruTile
                     return new CSPSlideBase(source, enableCache);
                 case ".dcm":
                     // L0 文件旁的 L1/L2 层级文件（与 DcmSliceItem 的命名相同）
-                    string Level(int l) => source.EndsWith("L0.dcm", StringComparison.OrdinalIgnoreCase) && File.Exists(source[..^6] + $"L{l}.dcm") ? source[..^6] + $"L{l}.dcm" : null;
+                    string Level(int l) => source.EndsWith("L0.dcm", StringComparison.OrdinalIgnoreCase) ? source[..^6] + $"L{l}.dcm" : null; // 不存在的文件由构造函数跳过
                     return new DICOMSlideBase(source, Level(1), Level(2), enableCache, useDICOMProperties: useDICOMProperties);
                 default:
                     return new OpenSlideBase(source, enableCache);
