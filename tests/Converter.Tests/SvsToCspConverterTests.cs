@@ -72,6 +72,7 @@ namespace Converter.Tests
                 Extent = new BruTile.Extent(0, -size, size, 0)
             };
             using var tile = slide.GetTileMat(tileInfo);
+            Assert.Equal(tile.Size(), Cv2.ImDecode(slide.GetTile(tileInfo), ImreadModes.Color).Size());
             long diff = 0;
             var indexer = tile.GetGenericIndexer<Vec3b>();
             for (int y = 0; y < 700; y++)

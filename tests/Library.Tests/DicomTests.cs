@@ -51,6 +51,7 @@ namespace Library.Tests
             using var tile = slide.GetTileMat(Tile(slide, 0, 1));
             Assert.Equal(new Size(64, 64), tile.Size());
             AssertNear(TestDicom.TileColor(0, 1, 0), tile.At<Vec3b>(10, 10));
+            Assert.Equal(tile.Size(), Cv2.ImDecode(slide.GetTile(Tile(slide, 0, 1)), ImreadModes.Color).Size());
             using var tile2 = slide.GetTileMat(Tile(slide, 2, 0));
             AssertNear(TestDicom.TileColor(0, 0, 2), tile2.At<Vec3b>(5, 5));
 

@@ -61,7 +61,7 @@ namespace Library.Tests
             AssertNear(preview.At<Vec3b>(15, 20), c => 255 * Math.Pow(Thumb[c] / 255.0, 1 / 1.5), 4);
         }
 
-        // L6 post-processing of a tile: brightness adds 2.55 per step, contrast scales, white enhancement scales by 1 + s*lum^2,
+        // L6 post-processing of a tile: brightness adds 2.55 per step, contrast scales around mid-grey, white enhancement scales by 1 + s*lum^2,
         // sharpening overshoots an edge (B: 40 | 120 at x = 48) by 80*s on each side
         [Theory]
         [InlineData(nameof(DPTSlideBase.Brightness), 20)]
@@ -78,7 +78,7 @@ namespace Library.Tests
             Func<int, double> expected = rule switch
             {
                 nameof(DPTSlideBase.Brightness) => c => Raw[c] + 51,
-                nameof(DPTSlideBase.Contrast) => c => Raw[c] * 1.5,
+                nameof(DPTSlideBase.Contrast) => c => (Raw[c] - 128) * 1.5 + 128,
                 nameof(DPTSlideBase.WhiteEnhancement) => c => (int)(Raw[c] * (1 + lum * lum)),
                 _ => c => Raw[c],
             };
@@ -99,7 +99,7 @@ namespace Library.Tests
             slide.UseManualPostProcessParameters = true;
             slide.Brightness = 0;
             slide.Contrast = 50;
-            using (var p = Preview()) AssertNear(p.At<Vec3b>(15, 20), c => Thumb[c] * 1.5, 4);
+            using (var p = Preview()) AssertNear(p.At<Vec3b>(15, 20), c => (Thumb[c] - 128) * 1.5 + 128, 4);
 
             slide.UseManualPostProcessParameters = false;
             using (var p = Preview()) AssertNear(p.At<Vec3b>(15, 20), c => Thumb[c] + 51, 4);

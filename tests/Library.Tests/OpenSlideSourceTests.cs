@@ -39,7 +39,8 @@ namespace Library.Tests
             AssertBgr(tile, 0, 0, res0.TileWidth, res0.TileHeight);
             AssertBgr(tile, 1000 - res0.TileWidth - 1, 700 - res0.TileHeight - 1, 999, 699);
             Assert.Equal(new Vec3b(255, 255, 255), tile.At<Vec3b>(res0.TileHeight - 1, res0.TileWidth - 1));
-            Assert.Equal(tile.Total() * 3, source.GetTile(tileInfo).Length);
+            using var jpeg = Cv2.ImDecode(source.GetTile(tileInfo), ImreadModes.Color); // the schema's jpg, as the tile layer decodes it
+            Assert.Equal(tile.Size(), jpeg.Size());
 
             // region of level 1 at level-0 position (300, 200): BGRA of the level-1 pixels
             var bgra = slide.ReadRegion(1, 300, 200, 40, 30);

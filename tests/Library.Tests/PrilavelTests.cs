@@ -37,6 +37,7 @@ namespace Library.Tests
             AssertNear(TestPrilavel.TileColor(0, 0, 0), tile.At<Vec3b>(10, 47));
             AssertNear(TestPrilavel.TileColor(0, 1, 0), tile.At<Vec3b>(10, 48));
             Assert.Equal(new Vec3b(254, 254, 254), tile.At<Vec3b>(10, 112));
+            Assert.Equal(tile.Size(), Cv2.ImDecode(source.GetTile(new TileInfo { Index = new TileIndex(0, 0, 0) }), ImreadModes.Color).Size());
 
             using var region = slide.ReadRegion(40, 0, 40, 100, 0, out int w, out int h);
             Assert.Equal((40, 64), (w, h));
@@ -68,6 +69,16 @@ namespace Library.Tests
             slide.CurZValue = 2;
             var ex = Assert.Throws<InvalidOperationException>(() => slide.GetTileMat(new TileInfo { Index = new TileIndex(0, 0, 0) }));
             Assert.Contains("z value is out of range", ex.Message);
+        }
+
+        // L4 tile ranges: on layer 1 (4x smaller) the last single-image index of a position is that of layer 0 at 4x the
+        // position, inside and near the slide's edge
+        [Theory]
+        [InlineData(1000)]
+        [InlineData(1010)]
+        public void CalculateEndIndex_ScalesTheOverlapWithTheLayer(int position)
+        {
+            Assert.Equal(DPTSlideBase.CalculateEndIndex(1024, 64, 4 * position, 4096, 0), DPTSlideBase.CalculateEndIndex(1024, 64, position, 4096, 1));
         }
 
         // 003's conversion path: the timed read gives uncorrected pixels, ApplyPrilavelColorCorrection applies the file's CCM and gamma once

@@ -41,6 +41,7 @@ namespace Library.Tests
             byte v = TestQptiff.ChannelValue(1);
             Assert.Equal(new Vec3b(v, v, v), tile.At<Vec3b>(TestQptiff.Height - 1, TestQptiff.Width - 1));
             Assert.Equal(new Vec3b(255, 255, 255), tile.At<Vec3b>(TestQptiff.Height, TestQptiff.Width));
+            Assert.Equal(tile.Size(), Cv2.ImDecode(source.GetTile(Tile(source, 0, 0, 0)), ImreadModes.Color).Size());
 
             // fusion: each channel's grey goes into the plane of its index, in the order the code merges them
             slide.SetChannelState(true, new[] { "DAPI", "CY5" });
@@ -55,6 +56,23 @@ namespace Library.Tests
             Assert.Equal(new Vec3b(255, 0, 0), images["macro"].At<Vec3b>(5, 5));
             Assert.Equal(new Size(60, 40), images["preview"].Size());
             Assert.Equal(new Vec3b(0, 255, 0), images["preview"].At<Vec3b>(5, 5));
+        }
+
+        // L11 fluorescence channels in the managed reader: each channel comes from its own page (IFD 0 is brightfield),
+        // at the size of the level asked for (the last level is the half-size page)
+        [Fact]
+        public void FluorescenceChannels_ReadTheirOwnPages_AtTheAskedLevel()
+        {
+            using var slide = new QptiffSlide(TestQptiff.Make(Path.Combine(_dir, "f.qptiff")));
+            byte v = TestQptiff.ChannelValue(1);
+            using (var fitc = slide.Read(size: (10, 10), C: "FITC"))
+                Assert.Equal(new Vec3b(v, v, v), fitc.At<Vec3b>(5, 5));
+            using (var channel = slide.GetFluorescenceChannel(0, 1))
+                Assert.Equal(new Vec3b(v, v, v), channel.At<Vec3b>(5, 5));
+
+            using var blend = slide.GetFluorescenceMultiChannel(slide.LevelCount - 1, new[] { 0, 2 });
+            Assert.Equal(new Size(TestQptiff.Width / 2, TestQptiff.Height / 2), blend.Size());
+            Assert.Equal(new Vec3b(TestQptiff.ChannelValue(0), 0, TestQptiff.ChannelValue(2)), blend.At<Vec3b>(5, 5));
         }
 
         // a qptiff without a label image: the reader's error code is checked, the other images still come

@@ -6,8 +6,9 @@ namespace Library.Tests
     /// Writes a small QPTIFF in the layout QptiffSlideBase reads through OpenSlide (level 0, then channel levels in
     /// groups of three): IFD 0 a tiled RGB full-resolution image, then one tiled IFD per fluorescence channel
     /// (grey ChannelValue(i) in all three samples: OpenSlide 3.4.1 misreads one-sample levels beside RGB ones;
-    /// marked reduced-image so OpenSlide lists it as a level), then stripped Thumbnail,
-    /// Overview and Label images, each IFD with a PerkinElmer-QPI-ImageDescription XML naming its ImageType.
+    /// marked reduced-image so OpenSlide lists it as a level), then a stripped half-size ReducedResolution page
+    /// (no channel: a level of QptiffSlide, not of OpenSlide), then stripped Thumbnail, Overview and Label images,
+    /// each IFD with a PerkinElmer-QPI-ImageDescription XML naming its ImageType.
     /// </summary>
     public static class TestQptiff
     {
@@ -32,6 +33,7 @@ namespace Library.Tests
                 Write(tif, Width, Height, 3, true, (x, y, s) => ChannelValue(i),
                     Desc("FullResolution", $"<Name>{Channels[i]}</Name><Color>{color}</Color><Responsivity><Band/></Responsivity><MPP>{Mpp}</MPP>"));
             }
+            Write(tif, Width / 2, Height / 2, 3, false, (x, y, s) => 30, Desc("ReducedResolution"));
             Write(tif, 60, 40, 3, false, (x, y, s) => (byte)(s == 1 ? 255 : 0), Desc("Thumbnail"));
             Write(tif, 80, 30, 3, false, (x, y, s) => (byte)(s == 2 ? 255 : 0), Desc("Overview"));
             if (withLabel)

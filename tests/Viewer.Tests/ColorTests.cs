@@ -1,5 +1,6 @@
 using BruTile;
 using Library.Tests;
+using OpenCvSharp;
 using OpenSlideSharp.BruTile;
 using OpenSlideSharp.BruTile.ColorCorrection;
 using Xunit;
@@ -25,7 +26,8 @@ public class ColorTests
         source.UpdateGammaLookUpTable();
         var after = source.GetTile(tile);
         Assert.NotEqual(before, after);
-        Assert.True(after[0] > before[0]);
+        static byte FirstBlue(byte[] jpg) { using var m = Cv2.ImDecode(jpg, ImreadModes.Color); return m.At<Vec3b>(0, 0)[0]; }
+        Assert.True(FirstBlue(after) > FirstBlue(before));
 
         source.ExecGamma = false;
         Assert.Equal(before, source.GetTile(tile));

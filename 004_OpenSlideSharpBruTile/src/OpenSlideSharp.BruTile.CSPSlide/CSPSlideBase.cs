@@ -754,10 +754,7 @@ public class CSPSlideBase : SlideSourceBase
         using var mat = GetTileMat(tileInfo, true);
         if (mat is null || mat.Empty()) return null;
 
-        int dataLen = mat.Width * mat.Height * mat.Channels();
-        byte[] data = new byte[dataLen];
-        Marshal.Copy(mat.Data, data, 0, dataLen);
-        return data;
+        return mat.ImEncode(".jpg");
     }
 
     /// <summary>

@@ -70,9 +70,9 @@ namespace OpenSlideSharp.BruTile.DPTSlide
         private static void ApplyContrast(ref Mat image, int contrast)
         {
             // 对比度值范围 -100 到 100，转换为 OpenCvSharp 的 alpha 值
-            // -100 -> 0.0 (最小对比度), 0 -> 1.0 (无变化), 100 -> 2.0 (最大对比度)
+            // -100 -> 0.0 (最小对比度), 0 -> 1.0 (无变化), 100 -> 2.0 (最大对比度)，以中灰 128 为中心缩放
             double alpha = 1.0 + (contrast / 100.0);
-            image.ConvertTo(image, -1, alpha, 0);
+            image.ConvertTo(image, -1, alpha, 128 * (1 - alpha));
         }
 
         /// <summary>

@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Runtime.InteropServices;
 using BruTile;
 using BruTile.Cache;
 using OpenCvSharp;
@@ -63,9 +62,7 @@ namespace OpenSlideSharp.BruTile
             using var mat = GetTileMat(tileInfo, true);
             if (mat is null || mat.Empty()) return null;
 
-            var data = new byte[mat.Width * mat.Height * mat.Channels()];
-            Marshal.Copy(mat.Data, data, 0, data.Length);
-            return data;
+            return mat.ImEncode(".jpg");
         }
 
         public override Mat GetTileMat(TileInfo tileInfo, bool byLayer = false)

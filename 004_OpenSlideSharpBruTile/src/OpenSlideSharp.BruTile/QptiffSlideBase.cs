@@ -165,9 +165,7 @@ namespace OpenSlideSharp.BruTile.QptiffSlide
             using var mat = GetTileMat(tileInfo, true);
             if (mat == null)
                 return null;
-            var tileBytes = new Byte[mat.Width * mat.Height * mat.Channels()];
-            Marshal.Copy(mat.Data, tileBytes, 0, tileBytes.Length);
-            return tileBytes;
+            return mat.ImEncode(".jpg");
         }
 
         public static int GetGroupNumber(int input, int mode)
@@ -366,6 +364,7 @@ namespace OpenSlideSharp.BruTile.QptiffSlide
                 Mat merged = new Mat();
                 Cv2.VConcat([top, bottom], merged);
 
+                result.Dispose();
                 result = merged.Clone();
                 merged.Dispose();
                 top.Dispose();

@@ -426,6 +426,8 @@ namespace OpenSlideSharp.BruTile.QptiffSlide
                 using var tintedBgr = new Mat();
                 var mats = new[] { (Mat)tintedB, (Mat)tintedG, (Mat)tintedR };
                 Cv2.Merge(mats, tintedBgr);
+                foreach (var mat in mats)
+                    mat.Dispose();
 
                 // Add to result
                 Cv2.Add(result, tintedBgr, result);
@@ -465,6 +467,24 @@ namespace OpenSlideSharp.BruTile.QptiffSlide
         #endregion
 
         #region Reading
+
+        /// <summary>
+        /// The page (IFD) holding a channel, or null when no page holds it.
+        /// </summary>
+        private LevelInfo? ChannelPage(int channel) =>
+            _levels.FirstOrDefault(l => _ifdToChannel.TryGetValue(l.IfdIndex, out int c) && c == channel);
+
+        /// <summary>
+        /// Read a channel's page at the size of a level.
+        /// </summary>
+        private Mat ReadChannelAtLevel(int channel, LevelInfo levelInfo)
+        {
+            var page = ChannelPage(channel) ?? levelInfo;
+            var image = ReadRegionFromIFD(page.IfdIndex, 0, 0, page.Width, page.Height);
+            if (page.Width != levelInfo.Width || page.Height != levelInfo.Height)
+                Cv2.Resize(image, image, new Size(levelInfo.Width, levelInfo.Height), 0, 0, InterpolationFlags.Area);
+            return image;
+        }
 
         /// <summary>
         /// Read a region from an IFD page.
@@ -846,7 +866,7 @@ namespace OpenSlideSharp.BruTile.QptiffSlide
                     for (int i = 0; i < channels.Count; i++)
                     {
                         int chIdx = channels[i];
-                        int ifdIdx = chIdx < _levels.Count ? _levels[chIdx].IfdIndex : levelInfo.IfdIndex;
+                        int ifdIdx = (ChannelPage(chIdx) ?? levelInfo).IfdIndex;
                         channelImages[i] = ReadRegionFromIFD(ifdIdx, levelX, levelY, levelW, levelH);
                     }
                     result = BlendChannels(channelImages, channels.ToArray());
@@ -865,8 +885,8 @@ namespace OpenSlideSharp.BruTile.QptiffSlide
             // If single channel or blending failed, read the requested channel
             if (result == null)
             {
-                int ifdIndex = channels.Count == 1 && channels[0] < _levels.Count 
-                                    ? _levels[channels[0]].IfdIndex 
+                int ifdIndex = channels.Count == 1
+                                    ? (ChannelPage(channels[0]) ?? levelInfo).IfdIndex
                                     : levelInfo.IfdIndex;
                 result = ReadRegionFromIFD(ifdIndex, levelX, levelY, levelW, levelH);
             }
@@ -922,7 +942,7 @@ namespace OpenSlideSharp.BruTile.QptiffSlide
                 return new Mat(1, 1, MatType.CV_8UC1, new Scalar(0));
 
             var levelInfo = _levels[Math.Min(level, _levels.Count - 1)];
-            return ReadRegionFromIFD(levelInfo.IfdIndex, 0, 0, levelInfo.Width, levelInfo.Height);
+            return ReadChannelAtLevel(channel, levelInfo);
         }
 
         /// <summary>
@@ -938,8 +958,8 @@ namespace OpenSlideSharp.BruTile.QptiffSlide
                     int chIdx = channels[i];
                     if (chIdx < _levels.Count)
                     {
-                        var levelInfo = _levels[chIdx];
-                        channelImages[i] = ReadRegionFromIFD(levelInfo.IfdIndex, 0, 0, levelInfo.Width, levelInfo.Height);
+                        var levelInfo = _levels[Math.Min(level, _levels.Count - 1)];
+                        channelImages[i] = ReadChannelAtLevel(chIdx, levelInfo);
                     }
                     else
                     {

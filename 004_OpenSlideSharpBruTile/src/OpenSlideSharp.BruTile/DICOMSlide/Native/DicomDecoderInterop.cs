@@ -21,7 +21,7 @@ namespace OpenSlideSharp.BruTile.DICOMSlide.Native
         /// <returns>文件句柄，0表示失败</returns>
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
         public static extern long OpenDicomFile(
-            [MarshalAs(UnmanagedType.LPStr)] string filePath,
+            [MarshalAs(UnmanagedType.LPUTF8Str)] string filePath,
             StringBuilder errorMsg,
             int errorMsgSize);
 

@@ -885,10 +885,8 @@ namespace OpenSlideSharp.BruTile.DPTSlide
             using Mat mat = GetTileMat(tileInfo, true);
             if (mat is null) return default;
 
-            // 将Mat数据复制到新数组确保数据独立
-            var data = new byte[mat.Width * mat.Height * mat.Channels()];
-            Marshal.Copy(mat.Data, data, 0, data.Length);
-            return data;
+            // 按 Schema 的 jpg 格式编码
+            return mat.ImEncode(".jpg");
         }
 
         public override Mat GetTileMat(TileInfo info, bool byLayer = false)
@@ -940,6 +938,7 @@ namespace OpenSlideSharp.BruTile.DPTSlide
                         Task.WaitAll(task1, task2, task3, task4, task5);
                     }
 
+                    rgbMat.Dispose();
                     rgbMat = fullImage.Clone();
                     fullImage.Dispose();
                     rowTop.Dispose();
@@ -1303,7 +1302,7 @@ namespace OpenSlideSharp.BruTile.DPTSlide
             int scaledWsiSize = wsiSize / (int)Math.Pow(4, layer);
 
             int index = position / (scaledSingleImgSize - scaledOverlap);
-            if (position >= scaledWsiSize - overlap && position < scaledWsiSize)
+            if (position >= scaledWsiSize - scaledOverlap && position < scaledWsiSize)
             {
                 index--;
             }

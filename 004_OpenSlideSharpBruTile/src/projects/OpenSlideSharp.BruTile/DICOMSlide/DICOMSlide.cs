@@ -717,9 +717,7 @@ namespace OpenSlideSharp.BruTile.DICOMSlide
                 return null;
             }
             
-            byte[] bytes = new byte[mat.Width * mat.Height * mat.Channels()];
-            Marshal.Copy(mat.Data, bytes, 0, bytes.Length);
-            return bytes;
+            return mat.ImEncode(".jpg");
         }
         
 
