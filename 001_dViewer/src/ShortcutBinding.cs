@@ -87,7 +87,7 @@ public readonly struct ShortcutBinding : IEquatable<ShortcutBinding>
 
     public override int GetHashCode() => HashCode.Combine(Key, Modifiers);
 
-    public static string FormatText(ShortcutBinding binding)
+    public static string FormatText(ShortcutBinding binding, bool storage = false)
     {
         var parts = new List<string>();
         ModifierKeys modifiers = binding.Modifiers;
@@ -96,7 +96,7 @@ public readonly struct ShortcutBinding : IEquatable<ShortcutBinding>
         if (modifiers.HasFlag(ModifierKeys.Alt)) parts.Add("Alt");
         if (modifiers.HasFlag(ModifierKeys.Shift)) parts.Add("Shift");
         if (modifiers.HasFlag(ModifierKeys.Windows)) parts.Add("Win");
-        parts.Add(GetKeyDisplayName(binding.Key, binding.Modifiers));
+        parts.Add(storage ? binding.Key.ToString() : GetKeyDisplayName(binding.Key, binding.Modifiers));
 
         return string.Join("+", parts);
     }
@@ -113,7 +113,7 @@ public readonly struct ShortcutBinding : IEquatable<ShortcutBinding>
             return "-";
         }
 
-        return FormatText(binding);
+        return FormatText(binding, storage: true);
     }
 
     public static ShortcutBinding Parse(string value, ShortcutBinding fallback)

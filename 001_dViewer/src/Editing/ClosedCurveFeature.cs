@@ -36,6 +36,7 @@ internal class ClosedCurveFeature : CurveFeature
 
         ClosedCurveFeature closedCurveFeature = new ClosedCurveFeature(linestring.Vertices[0]);
         closedCurveFeature.Geometry = linestring;
+        closedCurveFeature.Vertice0 = linestring.BoundingBox.TopLeft;
         closedCurveFeature.Vertice1 = linestring.BoundingBox.TopRight;
         closedCurveFeature.Vertice2 = linestring.BoundingBox.BottomRight;
         closedCurveFeature.Vertice3 = linestring.BoundingBox.BottomLeft;

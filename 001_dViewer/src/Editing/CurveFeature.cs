@@ -63,6 +63,7 @@ internal class CurveFeature : FourVerticesFeature
 
         CurveFeature freecurvefeature = new CurveFeature(linestring.Vertices[0]);
         freecurvefeature.Geometry = linestring;
+        freecurvefeature.Vertice0 = linestring.BoundingBox.TopLeft;
         freecurvefeature.Vertice1 = linestring.BoundingBox.TopRight;
         freecurvefeature.Vertice2 = linestring.BoundingBox.BottomRight;
         freecurvefeature.Vertice3 = linestring.BoundingBox.BottomLeft;

@@ -692,7 +692,7 @@ public partial class PartialScreenshotDialog
             var darkMat = new Mat();
             Cv2.AddWeighted(_screenSrc, 0.5, darkMat0, 0, 0, darkMat);
 
-            var region = new Rect((int)left, (int)top, (int)width, (int)height);
+            var region = new Rect((int)left, (int)top, (int)width, (int)height) & new Rect(0, 0, _screenSrc.Width, _screenSrc.Height);
 
             using var darkMatRoi = new Mat(darkMat, region);
             using var screenSrcRoi = new Mat(_screenSrc, region);
@@ -701,6 +701,7 @@ public partial class PartialScreenshotDialog
             Dispatcher?.BeginInvoke(DispatcherPriority.Normal, () =>
             {
                 BackImage.Source = darkMat.ToBitmapSource();
+                darkMat.Dispose();
             });
             MoveScreenshotToolBar(left + 2, top + height + 6);
             ScreenshotToolBar.WTextBlock.Text = ((int)width).ToString();

@@ -74,7 +74,7 @@ namespace d_Viewer
                 Point p;
                 lock (_lock)
                 {
-                    if (_point == null)
+                    while (_point == null)
                     {
                         Monitor.Wait(_lock);
                     }
@@ -115,7 +115,8 @@ namespace d_Viewer
 
                             using (MemoryStream memory = new MemoryStream(sub_image.ImEncode(".jpg")))
                             {
-                                tmpimage = BitmapSourceConverter.ToBitmapSource(new System.Drawing.Bitmap(System.Drawing.Image.FromStream(memory)));
+                                using var bitmap = new System.Drawing.Bitmap(memory);
+                                tmpimage = BitmapSourceConverter.ToBitmapSource(bitmap);
                                 sub_image.Dispose();
                             }
                         }
@@ -131,7 +132,8 @@ namespace d_Viewer
                                 }
                                 using (MemoryStream memory = new MemoryStream(originalImage.ImEncode(".jpg")))
                                 {
-                                    tmpimage = BitmapSourceConverter.ToBitmapSource(new System.Drawing.Bitmap(System.Drawing.Image.FromStream(memory)));
+                                    using var bitmap = new System.Drawing.Bitmap(memory);
+                                    tmpimage = BitmapSourceConverter.ToBitmapSource(bitmap);
                                     originalImage.Dispose();
                                 }
                             }
@@ -155,7 +157,8 @@ namespace d_Viewer
 
                                     using (var memory = new MemoryStream(region.ImEncode(".jpg")))
                                     {
-                                        tmpimage = BitmapSourceConverter.ToBitmapSource(new System.Drawing.Bitmap(System.Drawing.Image.FromStream(memory)));
+                                        using var bitmap = new System.Drawing.Bitmap(memory);
+                                        tmpimage = BitmapSourceConverter.ToBitmapSource(bitmap);
                                     }
                                 }
 
@@ -179,7 +182,8 @@ namespace d_Viewer
                                     }
 
                                     using var memory = new MemoryStream(roi.ImEncode(".jpg"));
-                                    tmpimage = BitmapSourceConverter.ToBitmapSource(new System.Drawing.Bitmap(System.Drawing.Image.FromStream(memory)));
+                                    using var bitmap = new System.Drawing.Bitmap(memory);
+                                    tmpimage = BitmapSourceConverter.ToBitmapSource(bitmap);
                                 }
 
                                 roi?.Dispose();
@@ -204,7 +208,8 @@ namespace d_Viewer
 
                                     using (var memory = new MemoryStream(region.ImEncode(".jpg")))
                                     {
-                                        tmpimage = BitmapSourceConverter.ToBitmapSource(new System.Drawing.Bitmap(System.Drawing.Image.FromStream(memory)));
+                                        using var bitmap = new System.Drawing.Bitmap(memory);
+                                        tmpimage = BitmapSourceConverter.ToBitmapSource(bitmap);
                                     }
                                 }
 

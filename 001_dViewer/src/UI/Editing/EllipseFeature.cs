@@ -144,6 +144,7 @@ namespace d_Viewer.Editing
             SetPointXY(Vertice0, ExteriorRing.BoundingBox.TopLeft);
             SetPointXY(Vertice1, ExteriorRing.BoundingBox.TopRight);
             SetPointXY(Vertice3, ExteriorRing.BoundingBox.BottomLeft);
+            SetPointXY(Vertice2, ExteriorRing.BoundingBox.BottomRight);
         }
 
         public override void CreateNewName()

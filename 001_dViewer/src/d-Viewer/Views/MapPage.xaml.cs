@@ -148,7 +148,7 @@ namespace d_Viewer
                     double maxDistance = MivVtime * 5d;
                     var scaleRuleWidth = MainMap.Viewport.Resolution * 200;
                     Model.ScaleRuleModel.MaxScale = maxDistance;
-                    Model.ScaleRuleModel.ScaleRuleWidth = 200 + maxDistance - scaleRuleWidth;
+                    Model.ScaleRuleModel.ScaleRuleWidth = 200 * maxDistance / scaleRuleWidth;
                 }
 
             }

@@ -1838,8 +1838,8 @@ public partial class ScreenshotDialog
     {
         switch (slideSource)
         {
-            case OpenSlideBase:
-                return Convert.ToDouble(slideSource.ExternInfo["aperio.MPP"]);
+            case OpenSlideBase when slideSource.ExternInfo.TryGetValue("aperio.MPP", out var osMpp) && osMpp != null:
+                return Convert.ToDouble(osMpp);
 
             case DPTSlideBase dptSlide:
                 return dptSlide.DptFile.Mpp;
