@@ -163,6 +163,7 @@ public static class HevcDecoder
                         System.Buffer.MemoryCopy(dataPtr + start, packet->data, nalSize, nalSize);
                         
                         ret = ffmpeg.avcodec_send_packet(codecContext, packet);
+                        ffmpeg.av_packet_unref(packet);
                         if (ret < 0 && ret != ffmpeg.AVERROR(ffmpeg.EAGAIN))
                         {
                             string errorMsg = GetErrorString(ret);
