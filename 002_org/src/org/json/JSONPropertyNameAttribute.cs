@@ -1,7 +1,7 @@
 namespace org.json
 {
     [global::IKVM.Attributes.ImplementsAttribute("org.json.JSONPropertyName")]
-    [global::System.AttributeUsage((System.AttributeTargets)global::System.AttributeTargets.Method)]
+    [global::System.AttributeUsage(global::System.AttributeTargets.Method)]
     [global::IKVM.Attributes.ModifiersAttribute(global::IKVM.Attributes.Modifiers.Annotation|global::IKVM.Attributes.Modifiers.Public|global::IKVM.Attributes.Modifiers.Interface)]
     public sealed class JSONPropertyNameAttribute : global::ikvm.@internal.AnnotationAttributeBase, JSONPropertyName
     {

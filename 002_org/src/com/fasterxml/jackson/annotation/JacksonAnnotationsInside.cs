@@ -1,7 +1,7 @@
 namespace com.fasterxml.jackson.annotation
 {
     [global::IKVM.Attributes.ModifiersAttribute(global::IKVM.Attributes.Modifiers.Annotation|global::IKVM.Attributes.Modifiers.Public|global::IKVM.Attributes.Modifiers.Interface)]
-    [global::System.AttributeUsage((System.AttributeTargets)global::System.AttributeTargets.Interface)]
+    [global::System.AttributeUsage(global::System.AttributeTargets.Interface)]
     [global::IKVM.Attributes.ImplementsAttribute("com.fasterxml.jackson.annotation.JacksonAnnotationsInside")]
     public sealed class JacksonAnnotationsInsideAttribute : global::ikvm.@internal.AnnotationAttributeBase, JacksonAnnotationsInside
     {

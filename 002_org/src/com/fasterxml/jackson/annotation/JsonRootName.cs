@@ -2,7 +2,7 @@ namespace com.fasterxml.jackson.annotation
 {
     [global::IKVM.Attributes.ModifiersAttribute(global::IKVM.Attributes.Modifiers.Annotation|global::IKVM.Attributes.Modifiers.Public|global::IKVM.Attributes.Modifiers.Interface)]
     [global::IKVM.Attributes.ImplementsAttribute("com.fasterxml.jackson.annotation.JsonRootName")]
-    [global::System.AttributeUsage((System.AttributeTargets)(global::System.AttributeTargets.Class | global::System.AttributeTargets.Struct | global::System.AttributeTargets.Enum | global::System.AttributeTargets.Interface | global::System.AttributeTargets.Delegate))]
+    [global::System.AttributeUsage(global::System.AttributeTargets.Class | global::System.AttributeTargets.Struct | global::System.AttributeTargets.Enum | global::System.AttributeTargets.Interface | global::System.AttributeTargets.Delegate)]
     public sealed class JsonRootNameAttribute : global::ikvm.@internal.AnnotationAttributeBase, JsonRootName
     {
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]

@@ -1,6 +1,6 @@
 namespace org.checkerframework.framework.qual
 {
-    [global::System.AttributeUsage((System.AttributeTargets)(global::System.AttributeTargets.Class | global::System.AttributeTargets.Struct | global::System.AttributeTargets.Enum | global::System.AttributeTargets.Interface | global::System.AttributeTargets.Delegate))]
+    [global::System.AttributeUsage(global::System.AttributeTargets.Class | global::System.AttributeTargets.Struct | global::System.AttributeTargets.Enum | global::System.AttributeTargets.Interface | global::System.AttributeTargets.Delegate)]
     [global::IKVM.Attributes.ImplementsAttribute("org.checkerframework.framework.qual.DefaultQualifierForUse")]
     [global::IKVM.Attributes.ModifiersAttribute(global::IKVM.Attributes.Modifiers.Annotation|global::IKVM.Attributes.Modifiers.Public|global::IKVM.Attributes.Modifiers.Interface)]
     public sealed class DefaultQualifierForUseAttribute : global::ikvm.@internal.AnnotationAttributeBase, DefaultQualifierForUse

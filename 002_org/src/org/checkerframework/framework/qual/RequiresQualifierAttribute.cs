@@ -1,6 +1,6 @@
 namespace org.checkerframework.framework.qual
 {
-    [global::System.AttributeUsage((System.AttributeTargets)(global::System.AttributeTargets.Constructor | global::System.AttributeTargets.Method))]
+    [global::System.AttributeUsage(global::System.AttributeTargets.Constructor | global::System.AttributeTargets.Method)]
     [global::IKVM.Attributes.ImplementsAttribute("org.checkerframework.framework.qual.RequiresQualifier")]
     [global::IKVM.Attributes.ModifiersAttribute(global::IKVM.Attributes.Modifiers.Annotation|global::IKVM.Attributes.Modifiers.Public|global::IKVM.Attributes.Modifiers.Interface)]
     public sealed class RequiresQualifierAttribute : global::ikvm.@internal.AnnotationAttributeBase, RequiresQualifier

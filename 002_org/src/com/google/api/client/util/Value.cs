@@ -1,7 +1,7 @@
 namespace com.google.api.client.util
 {
     [global::IKVM.Attributes.ImplementsAttribute("com.google.api.client.util.Value")]
-    [global::System.AttributeUsage((System.AttributeTargets)(global::System.AttributeTargets.Field))]
+    [global::System.AttributeUsage(global::System.AttributeTargets.Field)]
     [global::IKVM.Attributes.ModifiersAttribute(global::IKVM.Attributes.Modifiers.Annotation|global::IKVM.Attributes.Modifiers.Public|global::IKVM.Attributes.Modifiers.Interface)]
     public sealed class ValueAttribute : global::ikvm.@internal.AnnotationAttributeBase, Value
     {

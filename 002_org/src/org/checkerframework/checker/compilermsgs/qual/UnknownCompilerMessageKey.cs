@@ -1,7 +1,7 @@
 namespace org.checkerframework.checker.compilermsgs.qual
 {
     [global::IKVM.Attributes.ModifiersAttribute(global::IKVM.Attributes.Modifiers.Annotation|global::IKVM.Attributes.Modifiers.Public|global::IKVM.Attributes.Modifiers.Interface)]
-    [global::System.AttributeUsage((System.AttributeTargets)(global::System.AttributeTargets.GenericParameter))]
+    [global::System.AttributeUsage(global::System.AttributeTargets.GenericParameter)]
     [global::IKVM.Attributes.ImplementsAttribute("org.checkerframework.checker.compilermsgs.qual.UnknownCompilerMessageKey")]
     public sealed class UnknownCompilerMessageKeyAttribute : global::ikvm.@internal.AnnotationAttributeBase, UnknownCompilerMessageKey
     {

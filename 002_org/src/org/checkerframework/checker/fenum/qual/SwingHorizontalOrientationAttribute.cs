@@ -2,7 +2,7 @@ namespace org.checkerframework.checker.fenum.qual
 {
     [global::IKVM.Attributes.ModifiersAttribute(global::IKVM.Attributes.Modifiers.Annotation|global::IKVM.Attributes.Modifiers.Public|global::IKVM.Attributes.Modifiers.Interface)]
     [global::IKVM.Attributes.ImplementsAttribute("org.checkerframework.checker.fenum.qual.SwingHorizontalOrientation")]
-    [global::System.AttributeUsage((System.AttributeTargets)(global::System.AttributeTargets.GenericParameter))]
+    [global::System.AttributeUsage(global::System.AttributeTargets.GenericParameter)]
     public sealed class SwingHorizontalOrientationAttribute : global::ikvm.@internal.AnnotationAttributeBase, SwingHorizontalOrientation
     {
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]

@@ -1,7 +1,7 @@
 namespace org.checkerframework.checker.index.qual
 {
     [global::IKVM.Attributes.ImplementsAttribute("org.checkerframework.checker.index.qual.LowerBoundUnknown")]
-    [global::System.AttributeUsage((System.AttributeTargets)(global::System.AttributeTargets.GenericParameter))]
+    [global::System.AttributeUsage(global::System.AttributeTargets.GenericParameter)]
     [global::IKVM.Attributes.ModifiersAttribute(global::IKVM.Attributes.Modifiers.Annotation|global::IKVM.Attributes.Modifiers.Public|global::IKVM.Attributes.Modifiers.Interface)]
     public sealed class LowerBoundUnknownAttribute : global::ikvm.@internal.AnnotationAttributeBase, LowerBoundUnknown
     {

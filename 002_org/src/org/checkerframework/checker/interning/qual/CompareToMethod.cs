@@ -1,6 +1,6 @@
 namespace org.checkerframework.checker.interning.qual
 {
-    [global::System.AttributeUsage((System.AttributeTargets)(uint)64)]
+    [global::System.AttributeUsage(global::System.AttributeTargets.Method)]
     [global::IKVM.Attributes.ModifiersAttribute(global::IKVM.Attributes.Modifiers.Annotation|global::IKVM.Attributes.Modifiers.Public|global::IKVM.Attributes.Modifiers.Interface)]
     [global::IKVM.Attributes.ImplementsAttribute("org.checkerframework.checker.interning.qual.CompareToMethod")]
     public sealed class CompareToMethodAttribute : global::ikvm.@internal.AnnotationAttributeBase, CompareToMethod

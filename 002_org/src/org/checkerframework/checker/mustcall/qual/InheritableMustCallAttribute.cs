@@ -2,7 +2,7 @@ namespace org.checkerframework.checker.mustcall.qual
 {
     [global::IKVM.Attributes.ImplementsAttribute("org.checkerframework.checker.mustcall.qual.InheritableMustCall")]
     [global::IKVM.Attributes.ModifiersAttribute(global::IKVM.Attributes.Modifiers.Annotation|global::IKVM.Attributes.Modifiers.Public|global::IKVM.Attributes.Modifiers.Interface)]
-    [global::System.AttributeUsage((System.AttributeTargets)(global::System.AttributeTargets.Class | global::System.AttributeTargets.Struct | global::System.AttributeTargets.Enum | global::System.AttributeTargets.Interface | global::System.AttributeTargets.Delegate))]
+    [global::System.AttributeUsage(global::System.AttributeTargets.Class | global::System.AttributeTargets.Struct | global::System.AttributeTargets.Enum | global::System.AttributeTargets.Interface | global::System.AttributeTargets.Delegate)]
     public sealed class InheritableMustCallAttribute : global::ikvm.@internal.AnnotationAttributeBase, InheritableMustCall
     {
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]

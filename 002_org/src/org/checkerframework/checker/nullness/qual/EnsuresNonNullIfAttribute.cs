@@ -2,7 +2,7 @@ namespace org.checkerframework.checker.nullness.qual
 {
     [global::IKVM.Attributes.ModifiersAttribute(global::IKVM.Attributes.Modifiers.Annotation|global::IKVM.Attributes.Modifiers.Public|global::IKVM.Attributes.Modifiers.Interface)]
     [global::IKVM.Attributes.ImplementsAttribute("org.checkerframework.checker.nullness.qual.EnsuresNonNullIf")]
-    [global::System.AttributeUsage((System.AttributeTargets)(global::System.AttributeTargets.Constructor|global::System.AttributeTargets.Method))]
+    [global::System.AttributeUsage(global::System.AttributeTargets.Constructor|global::System.AttributeTargets.Method)]
     public sealed class EnsuresNonNullIfAttribute : global::ikvm.@internal.AnnotationAttributeBase, EnsuresNonNullIf
     {
         [global::System.ComponentModel.EditorBrowsable(global::System.ComponentModel.EditorBrowsableState.Never)]

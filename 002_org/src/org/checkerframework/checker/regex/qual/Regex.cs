@@ -2,7 +2,7 @@ namespace org.checkerframework.checker.regex.qual
 {
     [global::IKVM.Attributes.ImplementsAttribute("org.checkerframework.checker.regex.qual.Regex")]
     [global::IKVM.Attributes.ModifiersAttribute(global::IKVM.Attributes.Modifiers.Annotation|global::IKVM.Attributes.Modifiers.Public|global::IKVM.Attributes.Modifiers.Interface)]
-    [global::System.AttributeUsage((System.AttributeTargets)(global::System.AttributeTargets.GenericParameter))]
+    [global::System.AttributeUsage(global::System.AttributeTargets.GenericParameter)]
     public sealed class RegexAttribute : global::ikvm.@internal.AnnotationAttributeBase, Regex
     {
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]

@@ -1,6 +1,6 @@
 namespace org.checkerframework.checker.signature.qual
 {
-    [global::System.AttributeUsage((System.AttributeTargets)(global::System.AttributeTargets.GenericParameter))]
+    [global::System.AttributeUsage(global::System.AttributeTargets.GenericParameter)]
     [global::IKVM.Attributes.ModifiersAttribute(global::IKVM.Attributes.Modifiers.Annotation|global::IKVM.Attributes.Modifiers.Public|global::IKVM.Attributes.Modifiers.Interface)]
     [global::IKVM.Attributes.ImplementsAttribute("org.checkerframework.checker.signature.qual.PolySignature")]
     public sealed class PolySignatureAttribute : global::ikvm.@internal.AnnotationAttributeBase, PolySignature

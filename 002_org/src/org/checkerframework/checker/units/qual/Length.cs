@@ -1,6 +1,6 @@
 namespace org.checkerframework.checker.units.qual
 {
-    [global::System.AttributeUsage((System.AttributeTargets)(global::System.AttributeTargets.GenericParameter))]
+    [global::System.AttributeUsage(global::System.AttributeTargets.GenericParameter)]
     [global::IKVM.Attributes.ModifiersAttribute(global::IKVM.Attributes.Modifiers.Annotation|global::IKVM.Attributes.Modifiers.Public|global::IKVM.Attributes.Modifiers.Interface)]
     [global::IKVM.Attributes.ImplementsAttribute("org.checkerframework.checker.units.qual.Length")]
     public sealed class LengthAttribute : global::ikvm.@internal.AnnotationAttributeBase, Length

@@ -1,6 +1,6 @@
 namespace org.checkerframework.common.value.qual
 {
-    [global::System.AttributeUsage((System.AttributeTargets)(global::System.AttributeTargets.GenericParameter))]
+    [global::System.AttributeUsage(global::System.AttributeTargets.GenericParameter)]
     [global::IKVM.Attributes.ImplementsAttribute("org.checkerframework.common.value.qual.MinLen")]
     [global::IKVM.Attributes.ModifiersAttribute(global::IKVM.Attributes.Modifiers.Annotation|global::IKVM.Attributes.Modifiers.Public|global::IKVM.Attributes.Modifiers.Interface)]
     public sealed class MinLenAttribute : global::ikvm.@internal.AnnotationAttributeBase, MinLen
