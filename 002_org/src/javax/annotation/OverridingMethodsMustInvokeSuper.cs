@@ -13,7 +13,7 @@ namespace javax.annotation
 			this.setDefinition(a);
 		}
 		
-		public OverridingMethodsMustInvokeSuperAttribute() : base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::javax.annotation.OverridingMethodsMustInvokeSuper>.Value)
+		public OverridingMethodsMustInvokeSuperAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::javax.annotation.OverridingMethodsMustInvokeSuper>.Value)
 		{
 		}
 	}

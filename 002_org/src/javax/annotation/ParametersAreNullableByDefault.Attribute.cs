@@ -16,7 +16,7 @@ namespace javax.annotation
 		{
 			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
 		}
-		public ParametersAreNullableByDefaultAttribute() : base((java.lang.Class)(object)IKVM.Runtime.ClassLiteral<global::javax.annotation.ParametersAreNullableByDefault>.Value)
+		public ParametersAreNullableByDefaultAttribute() : base(IKVM.Runtime.ClassLiteral<global::javax.annotation.ParametersAreNullableByDefault>.Value)
 		{
 		}
 	}

@@ -14,7 +14,7 @@ namespace javax.annotation
         }
         
         public PropertyKeyAttribute() : 
-                base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::javax.annotation.PropertyKey>.Value)
+                base(global::IKVM.Runtime.ClassLiteral<global::javax.annotation.PropertyKey>.Value)
         {
         }
         

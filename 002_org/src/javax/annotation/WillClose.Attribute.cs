@@ -16,7 +16,7 @@ namespace javax.annotation
 		{
 			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
 		}
-		public WillCloseAttribute() : base((java.lang.Class)(object)IKVM.Runtime.ClassLiteral<global::javax.annotation.WillClose>.Value)
+		public WillCloseAttribute() : base(IKVM.Runtime.ClassLiteral<global::javax.annotation.WillClose>.Value)
 		{
 		}
 	}

@@ -13,7 +13,7 @@ namespace io.minio.http
 			this.setDefinition(a);
 		}
 		
-		private HeaderAttribute() : base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::io.minio.http.Header>.Value)
+		private HeaderAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::io.minio.http.Header>.Value)
 		{
 		}
 		

@@ -18,7 +18,7 @@ namespace com.fasterxml.jackson.annotation
 		{
 			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
 		}
-		public JsonClassDescriptionAttribute() : base((java.lang.Class)(object)IKVM.Runtime.ClassLiteral<global::com.fasterxml.jackson.annotation.JsonClassDescription>.Value)
+		public JsonClassDescriptionAttribute() : base(IKVM.Runtime.ClassLiteral<global::com.fasterxml.jackson.annotation.JsonClassDescription>.Value)
 		{
 		}
 		[global::IKVM.Attributes.HideFromJava]

@@ -13,7 +13,7 @@ namespace com.fasterxml.jackson.annotation
 			this.setDefinition(a);
 		}
 		
-		public JsonGetterAttribute() : base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::com.fasterxml.jackson.annotation.JsonGetter>.Value)
+		public JsonGetterAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::com.fasterxml.jackson.annotation.JsonGetter>.Value)
 		{
 		}
 		

@@ -18,7 +18,7 @@ namespace com.fasterxml.jackson.annotation
 		{
 			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
 		}
-		public JsonIdentityReferenceAttribute() : base((java.lang.Class)(object)IKVM.Runtime.ClassLiteral<global::com.fasterxml.jackson.annotation.JsonIdentityReference>.Value)
+		public JsonIdentityReferenceAttribute() : base(IKVM.Runtime.ClassLiteral<global::com.fasterxml.jackson.annotation.JsonIdentityReference>.Value)
 		{
 		}
 		Boolean global::com.fasterxml.jackson.annotation.JsonIdentityReference.alwaysAsId()

@@ -13,7 +13,7 @@ namespace com.fasterxml.jackson.annotation
 			this.setDefinition(a);
 		}
 		
-		public JsonIgnoreAttribute() : base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::com.fasterxml.jackson.annotation.JsonIgnore>.Value)
+		public JsonIgnoreAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::com.fasterxml.jackson.annotation.JsonIgnore>.Value)
 		{
 		}
 		

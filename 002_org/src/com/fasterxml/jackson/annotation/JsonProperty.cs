@@ -13,7 +13,7 @@ namespace com.fasterxml.jackson.annotation
 			this.setDefinition(a);
 		}
 		
-		public JsonPropertyAttribute() : base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::com.fasterxml.jackson.annotation.JsonProperty>.Value)
+		public JsonPropertyAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::com.fasterxml.jackson.annotation.JsonProperty>.Value)
 		{
 		}
 		

@@ -12,7 +12,7 @@ namespace com.google.common.escape
 			this.setDefinition(a);
 		}
 		
-		public ParametricNullnessAttribute() : base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::com.google.common.escape.ParametricNullness>.Value)
+		public ParametricNullnessAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::com.google.common.escape.ParametricNullness>.Value)
 		{
 		}
 	}

@@ -18,7 +18,7 @@ namespace org.checkerframework.dataflow.qual
 		{
 			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
 		}
-		public SideEffectFreeAttribute() : base((java.lang.Class)(object)IKVM.Runtime.ClassLiteral<global::org.checkerframework.dataflow.qual.SideEffectFree>.Value)
+		public SideEffectFreeAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.dataflow.qual.SideEffectFree>.Value)
 		{
 		}
 	}

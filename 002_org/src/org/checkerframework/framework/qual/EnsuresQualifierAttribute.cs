@@ -20,7 +20,7 @@ namespace org.checkerframework.framework.qual
 			this.setValue("qualifier", qualifier);
 		}
 
-		private EnsuresQualifierAttribute() : base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.framework.qual.EnsuresQualifier>.Value)
+		private EnsuresQualifierAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.framework.qual.EnsuresQualifier>.Value)
 		{
 		}
 		

@@ -13,7 +13,7 @@ namespace org.checkerframework.framework.qual
 			this.setDefinition(a);
 		}
 		
-		private MonotonicQualifierAttribute() : base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.framework.qual.MonotonicQualifier>.Value)
+		private MonotonicQualifierAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.framework.qual.MonotonicQualifier>.Value)
 		{
 		}
 		

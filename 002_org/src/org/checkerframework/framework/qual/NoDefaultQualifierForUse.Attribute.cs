@@ -18,7 +18,7 @@ namespace org.checkerframework.framework.qual
 		{
 			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
 		}
-		public NoDefaultQualifierForUseAttribute() : base((java.lang.Class)(object)IKVM.Runtime.ClassLiteral<global::org.checkerframework.framework.qual.NoDefaultQualifierForUse>.Value)
+		public NoDefaultQualifierForUseAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.framework.qual.NoDefaultQualifierForUse>.Value)
 		{
 		}
 		[global::IKVM.Attributes.HideFromJava]

@@ -13,7 +13,7 @@ namespace org.checkerframework.framework.qual
 			this.setDefinition(a);
 		}
 		
-		private NoQualifierParameterAttribute() : base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.framework.qual.NoQualifierParameter>.Value)
+		private NoQualifierParameterAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.framework.qual.NoQualifierParameter>.Value)
 		{
 		}
 		

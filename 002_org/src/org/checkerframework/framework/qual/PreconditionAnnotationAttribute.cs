@@ -15,7 +15,7 @@ namespace org.checkerframework.framework.qual
         }
         
         private PreconditionAnnotationAttribute() : 
-                base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.framework.qual.PreconditionAnnotation>.Value)
+                base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.framework.qual.PreconditionAnnotation>.Value)
         {
         }
 

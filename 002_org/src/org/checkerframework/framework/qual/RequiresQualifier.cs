@@ -64,7 +64,7 @@ namespace org.checkerframework.framework.qual
 				this.setDefinition(a);
 			}
 			
-			private ListAttribute() : base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.framework.qual.RequiresQualifier.List>.Value)
+			private ListAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.framework.qual.RequiresQualifier.List>.Value)
 			{
 			}
 

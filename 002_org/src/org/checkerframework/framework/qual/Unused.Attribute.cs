@@ -18,7 +18,7 @@ namespace org.checkerframework.framework.qual
 		{
 			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
 		}
-		private UnusedAttribute() : base((java.lang.Class)(object)IKVM.Runtime.ClassLiteral<global::org.checkerframework.framework.qual.Unused>.Value)
+		private UnusedAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.framework.qual.Unused>.Value)
 		{
 		}
 		[global::IKVM.Attributes.HideFromJava]

@@ -18,7 +18,7 @@ namespace org.checkerframework.checker.builder.qual
 		{
 			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
 		}
-		private CalledMethodsAttribute() : base((java.lang.Class)(object)IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.builder.qual.CalledMethods>.Value)
+		private CalledMethodsAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.builder.qual.CalledMethods>.Value)
 		{
 		}
 		[global::IKVM.Attributes.HideFromJava]

@@ -13,7 +13,7 @@ namespace org.checkerframework.checker.fenum.qual
 			this.setDefinition(a);
 		}
 		
-		public AwtColorSpaceAttribute() : base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.fenum.qual.AwtColorSpace>.Value)
+		public AwtColorSpaceAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.fenum.qual.AwtColorSpace>.Value)
 		{
 		}
 	}

@@ -14,7 +14,7 @@ namespace org.checkerframework.checker.formatter.qual
         }
         
         public FormatMethodAttribute() : 
-                base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.formatter.qual.FormatMethod>.Value)
+                base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.formatter.qual.FormatMethod>.Value)
         {
         }
     }

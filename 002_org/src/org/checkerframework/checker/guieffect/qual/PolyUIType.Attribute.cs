@@ -18,7 +18,7 @@ namespace org.checkerframework.checker.guieffect.qual
 		{
 			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
 		}
-		public PolyUITypeAttribute() : base((java.lang.Class)(object)IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.guieffect.qual.PolyUIType>.Value)
+		public PolyUITypeAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.guieffect.qual.PolyUIType>.Value)
 		{
 		}
 	}

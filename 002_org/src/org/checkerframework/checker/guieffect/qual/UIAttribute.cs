@@ -15,7 +15,7 @@ namespace org.checkerframework.checker.guieffect.qual
         }
         
         public UIAttribute() : 
-                base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.guieffect.qual.UI>.Value)
+                base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.guieffect.qual.UI>.Value)
         {
         }
     }

@@ -14,7 +14,7 @@ namespace org.checkerframework.checker.guieffect.qual
         }
         
         public UITypeAttribute() : 
-                base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.guieffect.qual.UIType>.Value)
+                base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.guieffect.qual.UIType>.Value)
         {
         }
     }

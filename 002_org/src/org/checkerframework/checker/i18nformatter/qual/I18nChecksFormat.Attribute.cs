@@ -18,7 +18,7 @@ namespace org.checkerframework.checker.i18nformatter.qual
 		{
 			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
 		}
-		public I18nChecksFormatAttribute() : base((java.lang.Class)(object)IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.i18nformatter.qual.I18nChecksFormat>.Value)
+		public I18nChecksFormatAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.i18nformatter.qual.I18nChecksFormat>.Value)
 		{
 		}
 	}

@@ -13,7 +13,7 @@ namespace org.checkerframework.checker.i18nformatter.qual
 			this.setDefinition(a);
 		}
 		
-		private I18nFormatAttribute() : base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.i18nformatter.qual.I18nFormat>.Value)
+		private I18nFormatAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.i18nformatter.qual.I18nFormat>.Value)
 		{
 		}
 		

@@ -14,7 +14,7 @@ namespace org.checkerframework.checker.index.qual
         }
         
         public GTENegativeOneAttribute() : 
-                base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.index.qual.GTENegativeOne>.Value)
+                base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.index.qual.GTENegativeOne>.Value)
         {
         }
     }

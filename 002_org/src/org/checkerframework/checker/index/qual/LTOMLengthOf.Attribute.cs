@@ -18,7 +18,7 @@ namespace org.checkerframework.checker.index.qual
 		{
 			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
 		}
-		private LTOMLengthOfAttribute() : base((java.lang.Class)(object)IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.index.qual.LTOMLengthOf>.Value)
+		private LTOMLengthOfAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.index.qual.LTOMLengthOf>.Value)
 		{
 		}
 		[global::IKVM.Attributes.HideFromJava]

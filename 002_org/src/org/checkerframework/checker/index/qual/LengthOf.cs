@@ -13,7 +13,7 @@ namespace org.checkerframework.checker.index.qual
 			this.setDefinition(a);
 		}
 		
-		private LengthOfAttribute() : base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.index.qual.LengthOf>.Value)
+		private LengthOfAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.index.qual.LengthOf>.Value)
 		{
 		}
 		

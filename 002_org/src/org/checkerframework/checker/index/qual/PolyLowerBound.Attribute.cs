@@ -18,7 +18,7 @@ namespace org.checkerframework.checker.index.qual
 		{
 			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
 		}
-		public PolyLowerBoundAttribute() : base((java.lang.Class)(object)IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.index.qual.PolyLowerBound>.Value)
+		public PolyLowerBoundAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.index.qual.PolyLowerBound>.Value)
 		{
 		}
 	}

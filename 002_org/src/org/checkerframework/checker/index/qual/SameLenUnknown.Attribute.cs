@@ -18,7 +18,7 @@ namespace org.checkerframework.checker.index.qual
 		{
 			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
 		}
-		public SameLenUnknownAttribute() : base((java.lang.Class)(object)IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.index.qual.SameLenUnknown>.Value)
+		public SameLenUnknownAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.index.qual.SameLenUnknown>.Value)
 		{
 		}
 	}

@@ -18,7 +18,7 @@ namespace org.checkerframework.checker.index.qual
 		{
 			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
 		}
-		public UpperBoundBottomAttribute() : base((java.lang.Class)(object)IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.index.qual.UpperBoundBottom>.Value)
+		public UpperBoundBottomAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.index.qual.UpperBoundBottom>.Value)
 		{
 		}
 	}

@@ -13,7 +13,7 @@ namespace org.checkerframework.checker.index.qual
 			this.setDefinition(a);
 		}
 		
-		public UpperBoundUnknownAttribute() : base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.index.qual.UpperBoundUnknown>.Value)
+		public UpperBoundUnknownAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.index.qual.UpperBoundUnknown>.Value)
 		{
 		}
 	}

@@ -18,7 +18,7 @@ namespace org.checkerframework.checker.interning.qual
 		{
 			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
 		}
-		public InternMethodAttribute() : base((java.lang.Class)(object)IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.interning.qual.InternMethod>.Value)
+		public InternMethodAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.interning.qual.InternMethod>.Value)
 		{
 		}
 	}

@@ -14,7 +14,7 @@ namespace org.checkerframework.checker.@lock.qual
         }
         
         private EnsuresLockHeldIfAttribute() : 
-                base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.@lock.qual.EnsuresLockHeldIf>.Value)
+                base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.@lock.qual.EnsuresLockHeldIf>.Value)
         {
         }
 

@@ -18,7 +18,7 @@ namespace org.checkerframework.checker.@lock.qual
 		{
 			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
 		}
-		public GuardedByBottomAttribute() : base((java.lang.Class)(object)IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.@lock.qual.GuardedByBottom>.Value)
+		public GuardedByBottomAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.@lock.qual.GuardedByBottom>.Value)
 		{
 		}
 	}

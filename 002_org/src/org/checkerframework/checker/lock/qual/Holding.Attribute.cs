@@ -18,7 +18,7 @@ namespace org.checkerframework.checker.@lock.qual
 		{
 			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
 		}
-		private HoldingAttribute() : base((java.lang.Class)(object)IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.@lock.qual.Holding>.Value)
+		private HoldingAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.@lock.qual.Holding>.Value)
 		{
 		}
 		[global::IKVM.Attributes.HideFromJava]

@@ -13,7 +13,7 @@ namespace org.checkerframework.checker.@lock.qual
 			this.setDefinition(a);
 		}
 		
-		public LockingFreeAttribute() : base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.@lock.qual.LockingFree>.Value)
+		public LockingFreeAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.@lock.qual.LockingFree>.Value)
 		{
 		}
 	}

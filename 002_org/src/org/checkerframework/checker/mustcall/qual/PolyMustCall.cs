@@ -13,7 +13,7 @@ namespace org.checkerframework.checker.mustcall.qual
 			this.setDefinition(a);
 		}
 		
-		public PolyMustCallAttribute() : base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.mustcall.qual.PolyMustCall>.Value)
+		public PolyMustCallAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.mustcall.qual.PolyMustCall>.Value)
 		{
 		}
 	}

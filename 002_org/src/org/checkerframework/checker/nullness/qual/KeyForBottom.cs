@@ -13,7 +13,7 @@ namespace org.checkerframework.checker.nullness.qual
 			this.setDefinition(a);
 		}
 		
-		public KeyForBottomAttribute() : base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.nullness.qual.KeyForBottom>.Value)
+		public KeyForBottomAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.nullness.qual.KeyForBottom>.Value)
 		{
 		}
 	}

@@ -18,7 +18,7 @@ namespace org.checkerframework.checker.nullness.qual
 		{
 			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
 		}
-		public PolyNullAttribute() : base((java.lang.Class)(object)IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.nullness.qual.PolyNull>.Value)
+		public PolyNullAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.nullness.qual.PolyNull>.Value)
 		{
 		}
 	}

@@ -14,7 +14,7 @@ namespace org.checkerframework.checker.nullness.qual
         }
         
         private RequiresNonNullAttribute() : 
-                base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.nullness.qual.RequiresNonNull>.Value)
+                base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.nullness.qual.RequiresNonNull>.Value)
         {
         }
 

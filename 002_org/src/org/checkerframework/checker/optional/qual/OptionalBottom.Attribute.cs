@@ -18,7 +18,7 @@ namespace org.checkerframework.checker.optional.qual
 		{
 			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
 		}
-		public OptionalBottomAttribute() : base((java.lang.Class)(object)IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.optional.qual.OptionalBottom>.Value)
+		public OptionalBottomAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.optional.qual.OptionalBottom>.Value)
 		{
 		}
 	}

@@ -18,7 +18,7 @@ namespace org.checkerframework.checker.regex.qual
 		{
 			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
 		}
-		public UnknownRegexAttribute() : base((java.lang.Class)(object)IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.regex.qual.UnknownRegex>.Value)
+		public UnknownRegexAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.regex.qual.UnknownRegex>.Value)
 		{
 		}
 	}

@@ -14,7 +14,7 @@ namespace org.checkerframework.checker.signature.qual
         }
         
         public InternalFormAttribute() : 
-                base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.signature.qual.InternalForm>.Value)
+                base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.signature.qual.InternalForm>.Value)
         {
         }
     }

@@ -15,7 +15,7 @@ namespace org.checkerframework.checker.signature.qual
         }
         
         public MethodDescriptorAttribute() : 
-                base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.signature.qual.MethodDescriptor>.Value)
+                base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.signature.qual.MethodDescriptor>.Value)
         {
         }
     }

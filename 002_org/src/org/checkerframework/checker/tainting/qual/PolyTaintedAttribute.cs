@@ -14,7 +14,7 @@ namespace org.checkerframework.checker.tainting.qual
         }
         
         public PolyTaintedAttribute() : 
-                base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.tainting.qual.PolyTainted>.Value)
+                base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.tainting.qual.PolyTainted>.Value)
         {
         }
     }

@@ -13,7 +13,7 @@ namespace org.checkerframework.checker.units.qual
 			this.setDefinition(a);
 		}
 		
-		public LuminanceAttribute() : base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.units.qual.Luminance>.Value)
+		public LuminanceAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.units.qual.Luminance>.Value)
 		{
 		}
 	}

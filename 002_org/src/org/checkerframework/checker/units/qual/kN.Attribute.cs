@@ -18,7 +18,7 @@ namespace org.checkerframework.checker.units.qual
 		{
 			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
 		}
-		public kNAttribute() : base((global::java.lang.Class)(object)global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.units.qual.kN>.Value)
+		public kNAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.units.qual.kN>.Value)
 		{
 		}
 	}

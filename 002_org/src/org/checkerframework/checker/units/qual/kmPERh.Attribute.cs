@@ -18,7 +18,7 @@ namespace org.checkerframework.checker.units.qual
 		{
 			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
 		}
-		public kmPERhAttribute() : base((java.lang.Class)(object)IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.units.qual.kmPERh>.Value)
+		public kmPERhAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.units.qual.kmPERh>.Value)
 		{
 		}
 	}

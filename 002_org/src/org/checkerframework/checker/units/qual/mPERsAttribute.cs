@@ -14,7 +14,7 @@ namespace org.checkerframework.checker.units.qual
         }
         
         public mPERsAttribute() : 
-                base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.units.qual.mPERs>.Value)
+                base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.units.qual.mPERs>.Value)
         {
         }
         

@@ -14,7 +14,7 @@ namespace org.checkerframework.checker.units.qual
         }
         
         public radiansAttribute() : 
-                base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.units.qual.radians>.Value)
+                base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.units.qual.radians>.Value)
         {
         }
         

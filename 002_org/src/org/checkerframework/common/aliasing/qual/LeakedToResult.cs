@@ -13,7 +13,7 @@ namespace org.checkerframework.common.aliasing.qual
 			this.setDefinition(a);
 		}
 		
-		public LeakedToResultAttribute() : base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.common.aliasing.qual.LeakedToResult>.Value)
+		public LeakedToResultAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.common.aliasing.qual.LeakedToResult>.Value)
 		{
 		}
 	}

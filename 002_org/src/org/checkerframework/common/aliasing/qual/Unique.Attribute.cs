@@ -18,7 +18,7 @@ namespace org.checkerframework.common.aliasing.qual
 		{
 			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
 		}
-		public UniqueAttribute() : base((java.lang.Class)(object)IKVM.Runtime.ClassLiteral<global::org.checkerframework.common.aliasing.qual.Unique>.Value)
+		public UniqueAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.common.aliasing.qual.Unique>.Value)
 		{
 		}
 	}

@@ -18,7 +18,7 @@ namespace org.checkerframework.common.initializedfields.qual
 		{
 			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
 		}
-		private EnsuresInitializedFieldsAttribute() : base((java.lang.Class)(object)IKVM.Runtime.ClassLiteral<global::org.checkerframework.common.initializedfields.qual.EnsuresInitializedFields>.Value)
+		private EnsuresInitializedFieldsAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.common.initializedfields.qual.EnsuresInitializedFields>.Value)
 		{
 		}
 		[global::IKVM.Attributes.HideFromJava]

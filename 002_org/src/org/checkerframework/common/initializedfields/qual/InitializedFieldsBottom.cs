@@ -13,7 +13,7 @@ namespace org.checkerframework.common.initializedfields.qual
 			this.setDefinition(a);
 		}
 		
-		public InitializedFieldsBottomAttribute() : base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.common.initializedfields.qual.InitializedFieldsBottom>.Value)
+		public InitializedFieldsBottomAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.common.initializedfields.qual.InitializedFieldsBottom>.Value)
 		{
 		}
 	}

@@ -14,7 +14,7 @@ namespace org.checkerframework.common.reflection.qual
         }
         
         public ClassValBottomAttribute() : 
-                base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.common.reflection.qual.ClassValBottom>.Value)
+                base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.common.reflection.qual.ClassValBottom>.Value)
         {
         }
     }

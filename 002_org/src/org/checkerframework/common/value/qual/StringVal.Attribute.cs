@@ -18,7 +18,7 @@ namespace org.checkerframework.common.value.qual
 		{
 			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
 		}
-		private StringValAttribute() : base((java.lang.Class)(object)IKVM.Runtime.ClassLiteral<global::org.checkerframework.common.value.qual.StringVal>.Value)
+		private StringValAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.common.value.qual.StringVal>.Value)
 		{
 		}
 		[global::IKVM.Attributes.HideFromJava]

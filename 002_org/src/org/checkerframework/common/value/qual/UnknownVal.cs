@@ -13,7 +13,7 @@ namespace org.checkerframework.common.value.qual
 			this.setDefinition(a);
 		}
 		
-		public UnknownValAttribute() : base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.common.value.qual.UnknownVal>.Value)
+		public UnknownValAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.common.value.qual.UnknownVal>.Value)
 		{
 		}
 	}

@@ -15,7 +15,7 @@ namespace org.checkerframework.common.util.report.qual
         }
         
         public ReportCreationAttribute() : 
-                base((global::java.lang.Class)global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.common.util.report.qual.ReportCreation>.Value)
+                base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.common.util.report.qual.ReportCreation>.Value)
         {
         }
     }

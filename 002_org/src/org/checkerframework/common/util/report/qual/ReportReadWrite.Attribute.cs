@@ -18,7 +18,7 @@ namespace org.checkerframework.common.util.report.qual
 		{
 			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
 		}
-		public ReportReadWriteAttribute() : base((java.lang.Class)(object)IKVM.Runtime.ClassLiteral<global::org.checkerframework.common.util.report.qual.ReportReadWrite>.Value)
+		public ReportReadWriteAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.common.util.report.qual.ReportReadWrite>.Value)
 		{
 		}
 	}
