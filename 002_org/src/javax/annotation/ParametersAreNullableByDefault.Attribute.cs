@@ -14,7 +14,7 @@ namespace javax.annotation
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
 		public ParametersAreNullableByDefaultAttribute(object[] a) : this()
 		{
-			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
+			this.setDefinition(a);
 		}
 		public ParametersAreNullableByDefaultAttribute() : base(IKVM.Runtime.ClassLiteral<global::javax.annotation.ParametersAreNullableByDefault>.Value)
 		{

@@ -14,7 +14,7 @@ namespace javax.annotation
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
 		public WillCloseAttribute(object[] a) : this()
 		{
-			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
+			this.setDefinition(a);
 		}
 		public WillCloseAttribute() : base(IKVM.Runtime.ClassLiteral<global::javax.annotation.WillClose>.Value)
 		{

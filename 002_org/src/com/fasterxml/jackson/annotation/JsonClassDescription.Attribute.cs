@@ -16,7 +16,7 @@ namespace com.fasterxml.jackson.annotation
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
 		public JsonClassDescriptionAttribute(object[] a) : this()
 		{
-			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
+			this.setDefinition(a);
 		}
 		public JsonClassDescriptionAttribute() : base(IKVM.Runtime.ClassLiteral<global::com.fasterxml.jackson.annotation.JsonClassDescription>.Value)
 		{
@@ -24,11 +24,11 @@ namespace com.fasterxml.jackson.annotation
 		[global::IKVM.Attributes.HideFromJava]
 		public JsonClassDescriptionAttribute(String value) : this()
 		{
-			((global::ikvm.@internal.AnnotationAttributeBase)this).setValue("value", (object?)value);
+			this.setValue("value", (object?)value);
 		}
 		String global::com.fasterxml.jackson.annotation.JsonClassDescription.value()
 		{
-			return (String)((global::ikvm.@internal.AnnotationAttributeBase)this).getValue("value");
+			return (String)this.getValue("value");
 		}
 	}
 }

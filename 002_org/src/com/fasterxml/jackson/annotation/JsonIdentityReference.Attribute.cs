@@ -16,14 +16,14 @@ namespace com.fasterxml.jackson.annotation
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
 		public JsonIdentityReferenceAttribute(object[] a) : this()
 		{
-			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
+			this.setDefinition(a);
 		}
 		public JsonIdentityReferenceAttribute() : base(IKVM.Runtime.ClassLiteral<global::com.fasterxml.jackson.annotation.JsonIdentityReference>.Value)
 		{
 		}
 		Boolean global::com.fasterxml.jackson.annotation.JsonIdentityReference.alwaysAsId()
 		{
-			return ((global::ikvm.@internal.AnnotationAttributeBase)this).getBooleanValue("alwaysAsId");
+			return this.getBooleanValue("alwaysAsId");
 		}
 		[global::IKVM.Attributes.HideFromJava]
 		public Boolean alwaysAsId
@@ -31,12 +31,12 @@ namespace com.fasterxml.jackson.annotation
 			[global::IKVM.Attributes.HideFromJava]
 			get
 			{
-				return ((global::ikvm.@internal.AnnotationAttributeBase)this).getBooleanValue("alwaysAsId");
+				return this.getBooleanValue("alwaysAsId");
 			}
 			[global::IKVM.Attributes.HideFromJava]
 			set
 			{
-				((global::ikvm.@internal.AnnotationAttributeBase)this).setValue("alwaysAsId", (object)value);
+				this.setValue("alwaysAsId", (object)value);
 			}
 		}
 	}

@@ -16,7 +16,7 @@ namespace org.checkerframework.dataflow.qual
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
 		public SideEffectFreeAttribute(object[] a) : this()
 		{
-			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
+			this.setDefinition(a);
 		}
 		public SideEffectFreeAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.dataflow.qual.SideEffectFree>.Value)
 		{

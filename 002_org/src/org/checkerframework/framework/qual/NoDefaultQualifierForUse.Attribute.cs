@@ -16,7 +16,7 @@ namespace org.checkerframework.framework.qual
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
 		public NoDefaultQualifierForUseAttribute(object[] a) : this()
 		{
-			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
+			this.setDefinition(a);
 		}
 		public NoDefaultQualifierForUseAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.framework.qual.NoDefaultQualifierForUse>.Value)
 		{
@@ -24,11 +24,11 @@ namespace org.checkerframework.framework.qual
 		[global::IKVM.Attributes.HideFromJava]
 		public NoDefaultQualifierForUseAttribute(Type[] value) : this()
 		{
-			((global::ikvm.@internal.AnnotationAttributeBase)this).setValue("value", (object?)value);
+			this.setValue("value", (object?)value);
 		}
 		java.lang.Class[] global::org.checkerframework.framework.qual.NoDefaultQualifierForUse.value()
 		{
-			return (java.lang.Class[])((global::ikvm.@internal.AnnotationAttributeBase)this).getValue("value");
+			return (java.lang.Class[])this.getValue("value");
 		}
 	}
 }

@@ -16,7 +16,7 @@ namespace org.checkerframework.framework.qual
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
 		public UnusedAttribute(object[] a) : this()
 		{
-			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
+			this.setDefinition(a);
 		}
 		private UnusedAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.framework.qual.Unused>.Value)
 		{
@@ -24,11 +24,11 @@ namespace org.checkerframework.framework.qual
 		[global::IKVM.Attributes.HideFromJava]
 		public UnusedAttribute(Type @when) : this()
 		{
-			((global::ikvm.@internal.AnnotationAttributeBase)this).setValue("when", (object?)@when);
+			this.setValue("when", (object?)@when);
 		}
 		java.lang.Class global::org.checkerframework.framework.qual.Unused.@when()
 		{
-			return (java.lang.Class)((global::ikvm.@internal.AnnotationAttributeBase)this).getValue("when");
+			return (java.lang.Class)this.getValue("when");
 		}
 	}
 }

@@ -16,7 +16,7 @@ namespace org.checkerframework.checker.builder.qual
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
 		public CalledMethodsAttribute(object[] a) : this()
 		{
-			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
+			this.setDefinition(a);
 		}
 		private CalledMethodsAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.builder.qual.CalledMethods>.Value)
 		{
@@ -24,11 +24,11 @@ namespace org.checkerframework.checker.builder.qual
 		[global::IKVM.Attributes.HideFromJava]
 		public CalledMethodsAttribute(String[] value) : this()
 		{
-			((global::ikvm.@internal.AnnotationAttributeBase)this).setValue("value", (object?)value);
+			this.setValue("value", (object?)value);
 		}
 		String[] global::org.checkerframework.checker.builder.qual.CalledMethods.value()
 		{
-			return (String[])((global::ikvm.@internal.AnnotationAttributeBase)this).getValue("value");
+			return (String[])this.getValue("value");
 		}
 	}
 }

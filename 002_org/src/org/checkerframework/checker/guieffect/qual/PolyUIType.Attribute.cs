@@ -16,7 +16,7 @@ namespace org.checkerframework.checker.guieffect.qual
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
 		public PolyUITypeAttribute(object[] a) : this()
 		{
-			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
+			this.setDefinition(a);
 		}
 		public PolyUITypeAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.guieffect.qual.PolyUIType>.Value)
 		{

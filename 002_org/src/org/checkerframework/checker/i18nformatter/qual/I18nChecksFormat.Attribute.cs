@@ -16,7 +16,7 @@ namespace org.checkerframework.checker.i18nformatter.qual
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
 		public I18nChecksFormatAttribute(object[] a) : this()
 		{
-			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
+			this.setDefinition(a);
 		}
 		public I18nChecksFormatAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.i18nformatter.qual.I18nChecksFormat>.Value)
 		{

@@ -16,7 +16,7 @@ namespace org.checkerframework.checker.index.qual
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
 		public LTOMLengthOfAttribute(object[] a) : this()
 		{
-			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
+			this.setDefinition(a);
 		}
 		private LTOMLengthOfAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.index.qual.LTOMLengthOf>.Value)
 		{
@@ -24,11 +24,11 @@ namespace org.checkerframework.checker.index.qual
 		[global::IKVM.Attributes.HideFromJava]
 		public LTOMLengthOfAttribute(String[] value) : this()
 		{
-			((global::ikvm.@internal.AnnotationAttributeBase)this).setValue("value", (object?)value);
+			this.setValue("value", (object?)value);
 		}
 		String[] global::org.checkerframework.checker.index.qual.LTOMLengthOf.value()
 		{
-			return (String[])((global::ikvm.@internal.AnnotationAttributeBase)this).getValue("value");
+			return (String[])this.getValue("value");
 		}
 	}
 }

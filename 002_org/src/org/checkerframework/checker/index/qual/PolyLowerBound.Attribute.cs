@@ -16,7 +16,7 @@ namespace org.checkerframework.checker.index.qual
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
 		public PolyLowerBoundAttribute(object[] a) : this()
 		{
-			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
+			this.setDefinition(a);
 		}
 		public PolyLowerBoundAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.index.qual.PolyLowerBound>.Value)
 		{

@@ -16,7 +16,7 @@ namespace org.checkerframework.checker.index.qual
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
 		public PolySameLenAttribute(object[] a) : this()
 		{
-			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
+			this.setDefinition(a);
 		}
 		public PolySameLenAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.index.qual.PolySameLen>.Value)
 		{

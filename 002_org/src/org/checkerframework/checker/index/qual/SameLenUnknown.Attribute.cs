@@ -16,7 +16,7 @@ namespace org.checkerframework.checker.index.qual
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
 		public SameLenUnknownAttribute(object[] a) : this()
 		{
-			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
+			this.setDefinition(a);
 		}
 		public SameLenUnknownAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.index.qual.SameLenUnknown>.Value)
 		{

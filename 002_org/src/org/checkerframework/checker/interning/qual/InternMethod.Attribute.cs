@@ -16,7 +16,7 @@ namespace org.checkerframework.checker.interning.qual
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
 		public InternMethodAttribute(object[] a) : this()
 		{
-			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
+			this.setDefinition(a);
 		}
 		public InternMethodAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.interning.qual.InternMethod>.Value)
 		{

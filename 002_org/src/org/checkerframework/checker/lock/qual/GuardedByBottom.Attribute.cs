@@ -16,7 +16,7 @@ namespace org.checkerframework.checker.@lock.qual
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
 		public GuardedByBottomAttribute(object[] a) : this()
 		{
-			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
+			this.setDefinition(a);
 		}
 		public GuardedByBottomAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.@lock.qual.GuardedByBottom>.Value)
 		{

@@ -16,7 +16,7 @@ namespace org.checkerframework.checker.@lock.qual
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
 		public HoldingAttribute(object[] a) : this()
 		{
-			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
+			this.setDefinition(a);
 		}
 		private HoldingAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.@lock.qual.Holding>.Value)
 		{
@@ -24,11 +24,11 @@ namespace org.checkerframework.checker.@lock.qual
 		[global::IKVM.Attributes.HideFromJava]
 		public HoldingAttribute(String[] value) : this()
 		{
-			((global::ikvm.@internal.AnnotationAttributeBase)this).setValue("value", (object?)value);
+			this.setValue("value", (object?)value);
 		}
 		String[] global::org.checkerframework.checker.@lock.qual.Holding.value()
 		{
-			return (String[])((global::ikvm.@internal.AnnotationAttributeBase)this).getValue("value");
+			return (String[])this.getValue("value");
 		}
 	}
 }

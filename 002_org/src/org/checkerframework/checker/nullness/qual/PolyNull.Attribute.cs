@@ -16,7 +16,7 @@ namespace org.checkerframework.checker.nullness.qual
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
 		public PolyNullAttribute(object[] a) : this()
 		{
-			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
+			this.setDefinition(a);
 		}
 		public PolyNullAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.nullness.qual.PolyNull>.Value)
 		{

@@ -16,7 +16,7 @@ namespace org.checkerframework.checker.optional.qual
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
 		public OptionalBottomAttribute(object[] a) : this()
 		{
-			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
+			this.setDefinition(a);
 		}
 		public OptionalBottomAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.optional.qual.OptionalBottom>.Value)
 		{

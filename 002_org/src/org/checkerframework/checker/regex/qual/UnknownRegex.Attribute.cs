@@ -16,7 +16,7 @@ namespace org.checkerframework.checker.regex.qual
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
 		public UnknownRegexAttribute(object[] a) : this()
 		{
-			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
+			this.setDefinition(a);
 		}
 		public UnknownRegexAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.regex.qual.UnknownRegex>.Value)
 		{

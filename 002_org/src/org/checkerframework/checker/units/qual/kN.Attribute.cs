@@ -16,7 +16,7 @@ namespace org.checkerframework.checker.units.qual
 		[EditorBrowsable(EditorBrowsableState.Never)]
 		public kNAttribute(object[] a) : this()
 		{
-			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
+			this.setDefinition(a);
 		}
 		public kNAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.units.qual.kN>.Value)
 		{

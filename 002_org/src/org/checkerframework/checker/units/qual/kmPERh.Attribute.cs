@@ -16,7 +16,7 @@ namespace org.checkerframework.checker.units.qual
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
 		public kmPERhAttribute(object[] a) : this()
 		{
-			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
+			this.setDefinition(a);
 		}
 		public kmPERhAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.units.qual.kmPERh>.Value)
 		{

@@ -16,7 +16,7 @@ namespace org.checkerframework.common.aliasing.qual
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
 		public UniqueAttribute(object[] a) : this()
 		{
-			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
+			this.setDefinition(a);
 		}
 		public UniqueAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.common.aliasing.qual.Unique>.Value)
 		{

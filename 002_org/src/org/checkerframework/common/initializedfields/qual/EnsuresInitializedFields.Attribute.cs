@@ -16,7 +16,7 @@ namespace org.checkerframework.common.initializedfields.qual
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
 		public EnsuresInitializedFieldsAttribute(object[] a) : this()
 		{
-			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
+			this.setDefinition(a);
 		}
 		private EnsuresInitializedFieldsAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.common.initializedfields.qual.EnsuresInitializedFields>.Value)
 		{
@@ -24,11 +24,11 @@ namespace org.checkerframework.common.initializedfields.qual
 		[global::IKVM.Attributes.HideFromJava]
 		public EnsuresInitializedFieldsAttribute(String[] fields) : this()
 		{
-			((global::ikvm.@internal.AnnotationAttributeBase)this).setValue("fields", (object?)fields);
+			this.setValue("fields", (object?)fields);
 		}
 		String[] global::org.checkerframework.common.initializedfields.qual.EnsuresInitializedFields.value()
 		{
-			return (String[])((global::ikvm.@internal.AnnotationAttributeBase)this).getValue("value");
+			return (String[])this.getValue("value");
 		}
 		[global::IKVM.Attributes.HideFromJava]
 		public String[] value
@@ -36,17 +36,17 @@ namespace org.checkerframework.common.initializedfields.qual
 			[global::IKVM.Attributes.HideFromJava]
 			get
 			{
-				return (String[])((global::ikvm.@internal.AnnotationAttributeBase)this).getValue("value");
+				return (String[])this.getValue("value");
 			}
 			[global::IKVM.Attributes.HideFromJava]
 			set
 			{
-				((global::ikvm.@internal.AnnotationAttributeBase)this).setValue("value", (object)value);
+				this.setValue("value", (object)value);
 			}
 		}
 		String[] global::org.checkerframework.common.initializedfields.qual.EnsuresInitializedFields.fields()
 		{
-			return (String[])((global::ikvm.@internal.AnnotationAttributeBase)this).getValue("fields");
+			return (String[])this.getValue("fields");
 		}
 	}
 }

@@ -16,7 +16,7 @@ namespace org.checkerframework.common.value.qual
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
 		public StringValAttribute(object[] a) : this()
 		{
-			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
+			this.setDefinition(a);
 		}
 		private StringValAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.common.value.qual.StringVal>.Value)
 		{
@@ -24,11 +24,11 @@ namespace org.checkerframework.common.value.qual
 		[global::IKVM.Attributes.HideFromJava]
 		public StringValAttribute(String[] value) : this()
 		{
-			((global::ikvm.@internal.AnnotationAttributeBase)this).setValue("value", (object?)value);
+			this.setValue("value", (object?)value);
 		}
 		String[] global::org.checkerframework.common.value.qual.StringVal.value()
 		{
-			return (String[])((global::ikvm.@internal.AnnotationAttributeBase)this).getValue("value");
+			return (String[])this.getValue("value");
 		}
 	}
 }

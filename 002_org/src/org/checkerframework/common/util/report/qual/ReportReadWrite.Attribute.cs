@@ -16,7 +16,7 @@ namespace org.checkerframework.common.util.report.qual
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
 		public ReportReadWriteAttribute(object[] a) : this()
 		{
-			((global::ikvm.@internal.AnnotationAttributeBase)this).setDefinition(a);
+			this.setDefinition(a);
 		}
 		public ReportReadWriteAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.common.util.report.qual.ReportReadWrite>.Value)
 		{
