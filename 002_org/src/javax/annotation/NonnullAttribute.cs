@@ -21,7 +21,7 @@ namespace javax.annotation {
 		
 		javax.annotation.meta.When javax.annotation.Nonnull.when()
 		{
-			return (javax.annotation.meta.When)(object)getValue("when");
+			return (javax.annotation.meta.When)getValue("when");
 		}
 		
 		[HideFromJava]
@@ -30,7 +30,7 @@ namespace javax.annotation {
             [HideFromJava]
 			set
 			{
-				setValue("when", (object)value);
+				setValue("when", value);
 			}
 		}
 	}

@@ -23,7 +23,7 @@ namespace javax.annotation.meta {
 		
 		java.lang.Class TypeQualifier.applicableTo()
 		{
-			return (java.lang.Class)(object)getValue("applicableTo");
+			return (java.lang.Class)getValue("applicableTo");
 		}
 		
 		[HideFromJava]
@@ -32,7 +32,7 @@ namespace javax.annotation.meta {
             [HideFromJava]
 			set
 			{
-				setValue("applicableTo", (object)value);
+				setValue("applicableTo", value);
 			}
 		}
 	}

@@ -24,7 +24,7 @@ namespace com.fasterxml.jackson.annotation
 		[global::IKVM.Attributes.HideFromJava]
 		public JsonClassDescriptionAttribute(String value) : this()
 		{
-			this.setValue("value", (object?)value);
+			this.setValue("value", value);
 		}
 		String global::com.fasterxml.jackson.annotation.JsonClassDescription.value()
 		{

@@ -36,7 +36,7 @@ namespace com.fasterxml.jackson.annotation
 			[global::IKVM.Attributes.HideFromJava]
 			set
 			{
-				this.setValue("alwaysAsId", (object)value);
+				this.setValue("alwaysAsId", value);
 			}
 		}
 	}

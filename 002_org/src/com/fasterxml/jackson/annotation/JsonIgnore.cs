@@ -25,7 +25,7 @@ namespace com.fasterxml.jackson.annotation
 		
 		bool global::com.fasterxml.jackson.annotation.JsonIgnore.value()
 		{
-			return (bool)this.getBooleanValue("value");
+			return this.getBooleanValue("value");
 		}
 	}
 }

@@ -45,7 +45,7 @@ namespace com.fasterxml.jackson.annotation
 		
 		bool global::com.fasterxml.jackson.annotation.JsonProperty.@required()
 		{
-			return (bool)this.getBooleanValue("required");
+			return this.getBooleanValue("required");
 		}
 		
 		[global::IKVM.Attributes.HideFromJava]
@@ -60,7 +60,7 @@ namespace com.fasterxml.jackson.annotation
 		
 		int global::com.fasterxml.jackson.annotation.JsonProperty.index()
 		{
-			return (int)this.getIntValue("index");
+			return this.getIntValue("index");
 		}
 		
 		[global::IKVM.Attributes.HideFromJava]

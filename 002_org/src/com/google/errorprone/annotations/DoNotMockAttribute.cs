@@ -24,12 +24,12 @@ namespace com.google.errorprone.annotations {
 		[HideFromJava]
 		public DoNotMockAttribute(string value):this()
 		{
-			setValue("value", (object)value);
+			setValue("value", value);
 		}
 		
 		string com.google.errorprone.annotations.DoNotMock.value()
 		{
-			return (string)(object)getValue("value");
+			return (string)getValue("value");
 		}
 	}
 }

@@ -33,7 +33,7 @@ namespace com.google.errorprone.annotations {
             [HideFromJava]
 			set
 			{
-				setValue("containerOf", (object)value);
+				setValue("containerOf", value);
 			}
 		}
 	}

@@ -24,7 +24,7 @@ namespace org.checkerframework.framework.qual
 		[global::IKVM.Attributes.HideFromJava]
 		public NoDefaultQualifierForUseAttribute(Type[] value) : this()
 		{
-			this.setValue("value", (object?)value);
+			this.setValue("value", value);
 		}
 		java.lang.Class[] global::org.checkerframework.framework.qual.NoDefaultQualifierForUse.value()
 		{

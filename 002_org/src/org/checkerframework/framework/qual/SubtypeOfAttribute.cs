@@ -24,12 +24,12 @@ namespace org.checkerframework.framework.qual {
 		[HideFromJava]
 		public SubtypeOfAttribute(Type[] value):this()
 		{
-			setValue("value", (object)value);
+			setValue("value", value);
 		}
 		
 		java.lang.Class[] org.checkerframework.framework.qual.SubtypeOf.value()
 		{
-			return (java.lang.Class[])(object)getValue("value");
+			return (java.lang.Class[])getValue("value");
 		}
 	}
 }

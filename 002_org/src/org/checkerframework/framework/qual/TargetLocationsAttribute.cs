@@ -23,12 +23,12 @@ namespace org.checkerframework.framework.qual {
 		[HideFromJava]
 		public TargetLocationsAttribute(org.checkerframework.framework.qual.TypeUseLocation.__Enum[] value):this()
 		{
-			setValue("value", (object)value);
+			setValue("value", value);
 		}
 		
 		org.checkerframework.framework.qual.TypeUseLocation[] org.checkerframework.framework.qual.TargetLocations.value()
 		{
-			return (org.checkerframework.framework.qual.TypeUseLocation[])(object)getValue("value");
+			return (org.checkerframework.framework.qual.TypeUseLocation[])getValue("value");
 		}
 	}
 }

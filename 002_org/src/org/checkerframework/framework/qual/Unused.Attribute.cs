@@ -24,7 +24,7 @@ namespace org.checkerframework.framework.qual
 		[global::IKVM.Attributes.HideFromJava]
 		public UnusedAttribute(Type @when) : this()
 		{
-			this.setValue("when", (object?)@when);
+			this.setValue("when", @when);
 		}
 		java.lang.Class global::org.checkerframework.framework.qual.Unused.@when()
 		{

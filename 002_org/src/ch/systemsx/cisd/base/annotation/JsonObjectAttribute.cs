@@ -24,12 +24,12 @@ namespace ch.systemsx.cisd.@base.annotation {
 		[HideFromJava]
 		public JsonObjectAttribute(string value):this()
 		{
-			setValue("value", (object)value);
+			setValue("value", value);
 		}
 		
 		string ch.systemsx.cisd.@base.annotation.JsonObject.value()
 		{
-			return (string)(object)getValue("value");
+			return (string)getValue("value");
 		}
 	}
 }

@@ -24,7 +24,7 @@ namespace org.checkerframework.checker.builder.qual
 		[global::IKVM.Attributes.HideFromJava]
 		public CalledMethodsAttribute(String[] value) : this()
 		{
-			this.setValue("value", (object?)value);
+			this.setValue("value", value);
 		}
 		String[] global::org.checkerframework.checker.builder.qual.CalledMethods.value()
 		{

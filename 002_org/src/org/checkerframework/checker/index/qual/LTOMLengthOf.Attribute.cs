@@ -24,7 +24,7 @@ namespace org.checkerframework.checker.index.qual
 		[global::IKVM.Attributes.HideFromJava]
 		public LTOMLengthOfAttribute(String[] value) : this()
 		{
-			this.setValue("value", (object?)value);
+			this.setValue("value", value);
 		}
 		String[] global::org.checkerframework.checker.index.qual.LTOMLengthOf.value()
 		{

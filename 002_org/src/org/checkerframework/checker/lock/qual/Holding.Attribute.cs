@@ -24,7 +24,7 @@ namespace org.checkerframework.checker.@lock.qual
 		[global::IKVM.Attributes.HideFromJava]
 		public HoldingAttribute(String[] value) : this()
 		{
-			this.setValue("value", (object?)value);
+			this.setValue("value", value);
 		}
 		String[] global::org.checkerframework.checker.@lock.qual.Holding.value()
 		{

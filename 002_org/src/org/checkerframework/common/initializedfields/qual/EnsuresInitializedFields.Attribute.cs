@@ -24,7 +24,7 @@ namespace org.checkerframework.common.initializedfields.qual
 		[global::IKVM.Attributes.HideFromJava]
 		public EnsuresInitializedFieldsAttribute(String[] fields) : this()
 		{
-			this.setValue("fields", (object?)fields);
+			this.setValue("fields", fields);
 		}
 		String[] global::org.checkerframework.common.initializedfields.qual.EnsuresInitializedFields.value()
 		{
@@ -41,7 +41,7 @@ namespace org.checkerframework.common.initializedfields.qual
 			[global::IKVM.Attributes.HideFromJava]
 			set
 			{
-				this.setValue("value", (object)value);
+				this.setValue("value", value);
 			}
 		}
 		String[] global::org.checkerframework.common.initializedfields.qual.EnsuresInitializedFields.fields()

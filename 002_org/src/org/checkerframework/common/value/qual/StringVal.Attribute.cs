@@ -24,7 +24,7 @@ namespace org.checkerframework.common.value.qual
 		[global::IKVM.Attributes.HideFromJava]
 		public StringValAttribute(String[] value) : this()
 		{
-			this.setValue("value", (object?)value);
+			this.setValue("value", value);
 		}
 		String[] global::org.checkerframework.common.value.qual.StringVal.value()
 		{

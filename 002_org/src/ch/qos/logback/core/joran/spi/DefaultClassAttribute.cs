@@ -24,12 +24,12 @@ namespace ch.qos.logback.core.joran.spi {
 		[HideFromJava]
 		public DefaultClassAttribute(Type value):this()
 		{
-			setValue("value", (object)value);
+			setValue("value", value);
 		}
 		
 		java.lang.Class ch.qos.logback.core.joran.spi.DefaultClass.value()
 		{
-			return (java.lang.Class)(object)getValue("value");
+			return (java.lang.Class)getValue("value");
 		}
 	}
 }
