@@ -81,9 +81,4 @@ namespace IKVM.Attributes
         public AnnotationDefaultAttribute(object defaultValue) { Value = defaultValue; }
         public object Value { get; }
     }
-
-    [AttributeUsage(AttributeTargets.All)]
-    public sealed class AttributeUsageShimAttribute : Attribute
-    {
-    }
 }

@@ -123,9 +123,4 @@ namespace org.checkerframework.framework.qual
 			global::org.checkerframework.framework.qual.EnsuresQualifier[] value();
 		}
 	}
-
-	[global::IKVM.Attributes.AttributeUsageShim]
-	internal static class EnsuresQualifierShimPlaceholder
-	{
-	}
 }
