@@ -53,7 +53,7 @@ namespace uk.ac.rdg.resc.edal.time
         public virtual void GetObjectData(SerializationInfo info, StreamingContext context) => info.AddValue("daysInYear", _daysInYear);
 
         /// <summary>IKVM's class-initialisation hook; the fields above are set per instance, so there is nothing to do.</summary>
-        public static void azvn()
+        public static void __clinit()
         {
         }
 

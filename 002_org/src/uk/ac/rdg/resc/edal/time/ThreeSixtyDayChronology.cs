@@ -28,7 +28,7 @@ namespace uk.ac.rdg.resc.edal.time
         private static ThreeSixtyDayChronology INSTANCE_UTC;
 
         [SpecialName]
-        public static void azvu()
+        public static new void __clinit()
         {
         }
 
@@ -73,7 +73,7 @@ namespace uk.ac.rdg.resc.edal.time
         [LineNumberTable(82)]
         static ThreeSixtyDayChronology()
         {
-            FixedYearLengthChronology.azvn();
+            FixedYearLengthChronology.__clinit();
             INSTANCE_UTC = new ThreeSixtyDayChronology();
         }
 
