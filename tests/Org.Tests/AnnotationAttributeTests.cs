@@ -10,7 +10,7 @@ using org.checkerframework.framework.qual;
 
 namespace Org.Tests;
 
-// O1-O5: the converted Java annotations carry their values as .NET attributes and give them back through their Java interfaces.
+// The converted Java annotations carry their values as .NET attributes and give them back through their Java interfaces.
 public class AnnotationAttributeTests
 {
     [JsonAutoDetect, DoNotMock("use a real slide")]

@@ -2,7 +2,7 @@ using uk.ac.rdg.resc.edal.time;
 
 namespace Org.Tests;
 
-// O6: the 360-day calendar, twelve months of 30 days, in UTC.
+// The 360-day calendar, twelve months of 30 days, in UTC.
 public class ThreeSixtyDayChronologyTests
 {
     [Fact]
