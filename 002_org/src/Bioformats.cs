@@ -46,9 +46,9 @@ namespace org.checkerframework.checker.units.qual
 	public sealed class AngleAttribute : ikvm.@internal.AnnotationAttributeBase, Angle
 	{
 		[EditorBrowsable(EditorBrowsableState.Never)]
-		public AngleAttribute(object[] a) : this()
+		public AngleAttribute(object[] definition) : this()
 		{
-			setDefinition(a);
+			setDefinition(definition);
 		}
 
 		public AngleAttribute() : base(ClassLiteral<Angle>.Value)
@@ -64,9 +64,9 @@ namespace org.checkerframework.checker.index.qual
 	public sealed class NonNegativeAttribute : ikvm.@internal.AnnotationAttributeBase, NonNegative
 	{
 		[EditorBrowsable(EditorBrowsableState.Never)]
-		public NonNegativeAttribute(object[] a) : this()
+		public NonNegativeAttribute(object[] definition) : this()
 		{
-			setDefinition(a);
+			setDefinition(definition);
 		}
 
 		public NonNegativeAttribute() : base(ClassLiteral<NonNegative>.Value)
@@ -82,9 +82,9 @@ namespace org.apache.commons.lang3.builder
 	public sealed class HashCodeExcludeAttribute : ikvm.@internal.AnnotationAttributeBase, HashCodeExclude
 	{
 		[EditorBrowsable(EditorBrowsableState.Never)]
-		public HashCodeExcludeAttribute(object[] a) : this()
+		public HashCodeExcludeAttribute(object[] definition) : this()
 		{
-			setDefinition(a);
+			setDefinition(definition);
 		}
 
 		public HashCodeExcludeAttribute() : base(ClassLiteral<HashCodeExclude>.Value)
@@ -100,9 +100,9 @@ namespace org.checkerframework.checker.signedness.qual
 	public sealed class SignednessBottomAttribute : ikvm.@internal.AnnotationAttributeBase, SignednessBottom
 	{
 		[EditorBrowsable(EditorBrowsableState.Never)]
-		public SignednessBottomAttribute(object[] a) : this()
+		public SignednessBottomAttribute(object[] definition) : this()
 		{
-			setDefinition(a);
+			setDefinition(definition);
 		}
 
 		public SignednessBottomAttribute() : base(ClassLiteral<SignednessBottom>.Value)
@@ -118,9 +118,9 @@ namespace org.checkerframework.checker.fenum.qual
 	public sealed class AwtCursorTypeAttribute : ikvm.@internal.AnnotationAttributeBase, AwtCursorType
 	{
 		[EditorBrowsable(EditorBrowsableState.Never)]
-		public AwtCursorTypeAttribute(object[] a) : this()
+		public AwtCursorTypeAttribute(object[] definition) : this()
 		{
-			setDefinition(a);
+			setDefinition(definition);
 		}
 
 		public AwtCursorTypeAttribute() : base(ClassLiteral<AwtCursorType>.Value)
@@ -136,9 +136,9 @@ namespace org.checkerframework.checker.interning.qual
 	public sealed class InternedAttribute : ikvm.@internal.AnnotationAttributeBase, Interned
 	{
 		[EditorBrowsable(EditorBrowsableState.Never)]
-		public InternedAttribute(object[] a) : this()
+		public InternedAttribute(object[] definition) : this()
 		{
-			setDefinition(a);
+			setDefinition(definition);
 		}
 
 		public InternedAttribute() : base(ClassLiteral<Interned>.Value)
@@ -154,9 +154,9 @@ namespace org.checkerframework.checker.nullness.qual
 	public sealed class EnsuresKeyForIfAttribute : ikvm.@internal.AnnotationAttributeBase, EnsuresKeyForIf
 	{
 		[EditorBrowsable(EditorBrowsableState.Never)]
-		public EnsuresKeyForIfAttribute(object[] a) : this()
+		public EnsuresKeyForIfAttribute(object[] definition) : this()
 		{
-			setDefinition(a);
+			setDefinition(definition);
 		}
 
 		private EnsuresKeyForIfAttribute() : base(ClassLiteral<EnsuresKeyForIf>.Value)
@@ -195,9 +195,9 @@ namespace org.checkerframework.checker.units.qual
 	public sealed class AreaAttribute : ikvm.@internal.AnnotationAttributeBase, Area
 	{
 		[EditorBrowsable(EditorBrowsableState.Never)]
-		public AreaAttribute(object[] a) : this()
+		public AreaAttribute(object[] definition) : this()
 		{
-			setDefinition(a);
+			setDefinition(definition);
 		}
 
 		public AreaAttribute() : base(ClassLiteral<Area>.Value)
@@ -213,9 +213,9 @@ namespace org.checkerframework.checker.index.qual
 	public sealed class SearchIndexUnknownAttribute : ikvm.@internal.AnnotationAttributeBase, SearchIndexUnknown
 	{
 		[EditorBrowsable(EditorBrowsableState.Never)]
-		public SearchIndexUnknownAttribute(object[] a) : this()
+		public SearchIndexUnknownAttribute(object[] definition) : this()
 		{
-			setDefinition(a);
+			setDefinition(definition);
 		}
 
 		public SearchIndexUnknownAttribute() : base(ClassLiteral<SearchIndexUnknown>.Value)
@@ -231,9 +231,9 @@ namespace org.checkerframework.common.util.report.qual
 	public sealed class ReportCallAttribute : ikvm.@internal.AnnotationAttributeBase, ReportCall
 	{
 		[EditorBrowsable(EditorBrowsableState.Never)]
-		public ReportCallAttribute(object[] a) : this()
+		public ReportCallAttribute(object[] definition) : this()
 		{
-			setDefinition(a);
+			setDefinition(definition);
 		}
 
 		public ReportCallAttribute() : base(ClassLiteral<ReportCall>.Value)
@@ -249,9 +249,9 @@ namespace org.checkerframework.checker.signedness.qual
 	public sealed class SignedPositiveFromUnsignedAttribute : ikvm.@internal.AnnotationAttributeBase, SignedPositiveFromUnsigned
 	{
 		[EditorBrowsable(EditorBrowsableState.Never)]
-		public SignedPositiveFromUnsignedAttribute(object[] a) : this()
+		public SignedPositiveFromUnsignedAttribute(object[] definition) : this()
 		{
-			setDefinition(a);
+			setDefinition(definition);
 		}
 
 		public SignedPositiveFromUnsignedAttribute() : base(ClassLiteral<SignedPositiveFromUnsigned>.Value)
@@ -267,9 +267,9 @@ namespace org.checkerframework.checker.compilermsgs.qual
 	public sealed class CompilerMessageKeyAttribute : ikvm.@internal.AnnotationAttributeBase, CompilerMessageKey
 	{
 		[EditorBrowsable(EditorBrowsableState.Never)]
-		public CompilerMessageKeyAttribute(object[] a) : this()
+		public CompilerMessageKeyAttribute(object[] definition) : this()
 		{
-			setDefinition(a);
+			setDefinition(definition);
 		}
 
 		public CompilerMessageKeyAttribute() : base(ClassLiteral<CompilerMessageKey>.Value)
@@ -285,9 +285,9 @@ namespace org.checkerframework.common.value.qual
 	public sealed class DoubleValAttribute : ikvm.@internal.AnnotationAttributeBase, DoubleVal
 	{
 		[EditorBrowsable(EditorBrowsableState.Never)]
-		public DoubleValAttribute(object[] a) : this()
+		public DoubleValAttribute(object[] definition) : this()
 		{
-			setDefinition(a);
+			setDefinition(definition);
 		}
 
 		private DoubleValAttribute() : base(ClassLiteral<DoubleVal>.Value)
@@ -314,9 +314,9 @@ namespace org.checkerframework.common.util.report.qual
 	public sealed class ReportOverrideAttribute : ikvm.@internal.AnnotationAttributeBase, ReportOverride
 	{
 		[EditorBrowsable(EditorBrowsableState.Never)]
-		public ReportOverrideAttribute(object[] a) : this()
+		public ReportOverrideAttribute(object[] definition) : this()
 		{
-			setDefinition(a);
+			setDefinition(definition);
 		}
 
 		public ReportOverrideAttribute() : base(ClassLiteral<ReportOverride>.Value)
@@ -345,9 +345,9 @@ namespace org.checkerframework.checker.mustcall.qual
 		public sealed class ListAttribute : ikvm.@internal.AnnotationAttributeBase, CreatesMustCallFor.List
 		{
 			[EditorBrowsable(EditorBrowsableState.Never)]
-			public ListAttribute(object[] a) : this()
+			public ListAttribute(object[] definition) : this()
 			{
-				setDefinition(a);
+				setDefinition(definition);
 			}
 
 			private ListAttribute() : base(ClassLiteral<CreatesMustCallFor.List>.Value)
@@ -380,9 +380,9 @@ namespace org.checkerframework.checker.mustcall.qual
 	public sealed class CreatesMustCallForAttribute : ikvm.@internal.AnnotationAttributeBase, CreatesMustCallFor
 	{
 		[EditorBrowsable(EditorBrowsableState.Never)]
-		public CreatesMustCallForAttribute(object[] a) : this()
+		public CreatesMustCallForAttribute(object[] definition) : this()
 		{
-			setDefinition(a);
+			setDefinition(definition);
 		}
 
 		public CreatesMustCallForAttribute() : base(ClassLiteral<CreatesMustCallFor>.Value)
@@ -409,9 +409,9 @@ namespace org.checkerframework.checker.propkey.qual
 	public sealed class UnknownPropertyKeyAttribute : ikvm.@internal.AnnotationAttributeBase, UnknownPropertyKey
 	{
 		[EditorBrowsable(EditorBrowsableState.Never)]
-		public UnknownPropertyKeyAttribute(object[] a) : this()
+		public UnknownPropertyKeyAttribute(object[] definition) : this()
 		{
-			setDefinition(a);
+			setDefinition(definition);
 		}
 
 		public UnknownPropertyKeyAttribute() : base(ClassLiteral<UnknownPropertyKey>.Value)
@@ -427,9 +427,9 @@ namespace org.checkerframework.checker.units.qual
 	public sealed class m3Attribute : ikvm.@internal.AnnotationAttributeBase, m3
 	{
 		[EditorBrowsable(EditorBrowsableState.Never)]
-		public m3Attribute(object[] a) : this()
+		public m3Attribute(object[] definition) : this()
 		{
-			setDefinition(a);
+			setDefinition(definition);
 		}
 
 		public m3Attribute() : base(ClassLiteral<m3>.Value)
@@ -445,9 +445,9 @@ namespace org.checkerframework.checker.nullness.qual
 	public sealed class AssertNonNullIfNonNullAttribute : ikvm.@internal.AnnotationAttributeBase, AssertNonNullIfNonNull
 	{
 		[EditorBrowsable(EditorBrowsableState.Never)]
-		public AssertNonNullIfNonNullAttribute(object[] a) : this()
+		public AssertNonNullIfNonNullAttribute(object[] definition) : this()
 		{
-			setDefinition(a);
+			setDefinition(definition);
 		}
 
 		private AssertNonNullIfNonNullAttribute() : base(ClassLiteral<AssertNonNullIfNonNull>.Value)
@@ -474,9 +474,9 @@ namespace org.checkerframework.checker.mustcall.qual
 	public sealed class MustCallUnknownAttribute : ikvm.@internal.AnnotationAttributeBase, MustCallUnknown
 	{
 		[EditorBrowsable(EditorBrowsableState.Never)]
-		public MustCallUnknownAttribute(object[] a) : this()
+		public MustCallUnknownAttribute(object[] definition) : this()
 		{
-			setDefinition(a);
+			setDefinition(definition);
 		}
 
 		public MustCallUnknownAttribute() : base(ClassLiteral<MustCallUnknown>.Value)
@@ -492,9 +492,9 @@ namespace org.checkerframework.checker.@lock.qual
 	public sealed class NewObjectAttribute : ikvm.@internal.AnnotationAttributeBase, NewObject
 	{
 		[EditorBrowsable(EditorBrowsableState.Never)]
-		public NewObjectAttribute(object[] a) : this()
+		public NewObjectAttribute(object[] definition) : this()
 		{
-			setDefinition(a);
+			setDefinition(definition);
 		}
 
 		public NewObjectAttribute() : base(ClassLiteral<NewObject>.Value)
@@ -510,9 +510,9 @@ namespace org.checkerframework.checker.fenum.qual
 	public sealed class AwtFlowLayoutAttribute : ikvm.@internal.AnnotationAttributeBase, AwtFlowLayout
 	{
 		[EditorBrowsable(EditorBrowsableState.Never)]
-		public AwtFlowLayoutAttribute(object[] a) : this()
+		public AwtFlowLayoutAttribute(object[] definition) : this()
 		{
-			setDefinition(a);
+			setDefinition(definition);
 		}
 
 		public AwtFlowLayoutAttribute() : base(ClassLiteral<AwtFlowLayout>.Value)
@@ -527,9 +527,9 @@ namespace javax.annotation
 	public sealed class CheckForSignedAttribute : ikvm.@internal.AnnotationAttributeBase, CheckForSigned
 	{
 		[EditorBrowsable(EditorBrowsableState.Never)]
-		public CheckForSignedAttribute(object[] a) : this()
+		public CheckForSignedAttribute(object[] definition) : this()
 		{
-			setDefinition(a);
+			setDefinition(definition);
 		}
 
 		public CheckForSignedAttribute() : base(ClassLiteral<CheckForSigned>.Value)
@@ -544,9 +544,9 @@ namespace com.google.common.math
 	internal sealed class ParametricNullnessAttribute : ikvm.@internal.AnnotationAttributeBase, ParametricNullness
 	{
 		[EditorBrowsable(EditorBrowsableState.Never)]
-		public ParametricNullnessAttribute(object[] a) : this()
+		public ParametricNullnessAttribute(object[] definition) : this()
 		{
-			setDefinition(a);
+			setDefinition(definition);
 		}
 
 		public ParametricNullnessAttribute() : base(ClassLiteral<ParametricNullness>.Value)
@@ -562,9 +562,9 @@ namespace com.google.common.eventbus
 	public sealed class AllowConcurrentEventsAttribute : ikvm.@internal.AnnotationAttributeBase, AllowConcurrentEvents
 	{
 		[EditorBrowsable(EditorBrowsableState.Never)]
-		public AllowConcurrentEventsAttribute(object[] a) : this()
+		public AllowConcurrentEventsAttribute(object[] definition) : this()
 		{
-			setDefinition(a);
+			setDefinition(definition);
 		}
 
 		public AllowConcurrentEventsAttribute() : base(ClassLiteral<AllowConcurrentEvents>.Value)

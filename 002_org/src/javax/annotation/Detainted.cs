@@ -5,9 +5,9 @@ namespace javax.annotation
     public sealed class DetaintedAttribute : global::ikvm.@internal.AnnotationAttributeBase, Detainted
     {
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public DetaintedAttribute(object[] a) : this()
+        public DetaintedAttribute(object[] definition) : this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
 
         public DetaintedAttribute() : base(global::IKVM.Runtime.ClassLiteral<Detainted>.Value)

@@ -8,9 +8,9 @@ namespace javax.annotation
 	public sealed class OverridingMethodsMustInvokeSuperAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::javax.annotation.OverridingMethodsMustInvokeSuper
 	{
 		[global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-		public OverridingMethodsMustInvokeSuperAttribute(object[] a) : this()
+		public OverridingMethodsMustInvokeSuperAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		
 		public OverridingMethodsMustInvokeSuperAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::javax.annotation.OverridingMethodsMustInvokeSuper>.Value)

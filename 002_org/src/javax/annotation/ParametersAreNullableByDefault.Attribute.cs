@@ -12,9 +12,9 @@ namespace javax.annotation
 	public sealed partial class ParametersAreNullableByDefaultAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::javax.annotation.ParametersAreNullableByDefault
 	{
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
-		public ParametersAreNullableByDefaultAttribute(object[] a) : this()
+		public ParametersAreNullableByDefaultAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		public ParametersAreNullableByDefaultAttribute() : base(IKVM.Runtime.ClassLiteral<global::javax.annotation.ParametersAreNullableByDefault>.Value)
 		{

@@ -7,10 +7,10 @@ namespace javax.annotation
     {
         
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public PropertyKeyAttribute(object[] a) : 
+        public PropertyKeyAttribute(object[] definition) : 
                 this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
         
         public PropertyKeyAttribute() : 

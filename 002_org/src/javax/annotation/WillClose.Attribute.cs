@@ -12,9 +12,9 @@ namespace javax.annotation
 	public sealed partial class WillCloseAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::javax.annotation.WillClose
 	{
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
-		public WillCloseAttribute(object[] a) : this()
+		public WillCloseAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		public WillCloseAttribute() : base(IKVM.Runtime.ClassLiteral<global::javax.annotation.WillClose>.Value)
 		{

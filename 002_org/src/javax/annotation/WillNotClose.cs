@@ -5,9 +5,9 @@ namespace javax.annotation
     public sealed class WillNotCloseAttribute : global::ikvm.@internal.AnnotationAttributeBase, WillNotClose
     {
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public WillNotCloseAttribute(object[] a) : this()
+        public WillNotCloseAttribute(object[] definition) : this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
 
         public WillNotCloseAttribute() : base(global::IKVM.Runtime.ClassLiteral<WillNotClose>.Value)

@@ -6,9 +6,9 @@ namespace org.json
     public sealed class JSONPropertyNameAttribute : global::ikvm.@internal.AnnotationAttributeBase, JSONPropertyName
     {
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public JSONPropertyNameAttribute(object[] a) : this()
+        public JSONPropertyNameAttribute(object[] definition) : this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
 
         private JSONPropertyNameAttribute() : base(global::IKVM.Runtime.ClassLiteral<JSONPropertyName>.Value)

@@ -8,9 +8,9 @@ namespace io.minio.http
 	public sealed class HeaderAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::io.minio.http.Header
 	{
 		[global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-		public HeaderAttribute(object[] a) : this()
+		public HeaderAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		
 		private HeaderAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::io.minio.http.Header>.Value)

@@ -6,9 +6,9 @@ namespace com.fasterxml.jackson.annotation
     public sealed class JacksonAnnotationsInsideAttribute : global::ikvm.@internal.AnnotationAttributeBase, JacksonAnnotationsInside
     {
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public JacksonAnnotationsInsideAttribute(object[] a) : this()
+        public JacksonAnnotationsInsideAttribute(object[] definition) : this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
 
         public JacksonAnnotationsInsideAttribute() : base(global::IKVM.Runtime.ClassLiteral<JacksonAnnotationsInside>.Value)

@@ -14,9 +14,9 @@ namespace com.fasterxml.jackson.annotation
 	public sealed partial class JsonClassDescriptionAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::com.fasterxml.jackson.annotation.JsonClassDescription
 	{
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
-		public JsonClassDescriptionAttribute(object[] a) : this()
+		public JsonClassDescriptionAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		public JsonClassDescriptionAttribute() : base(IKVM.Runtime.ClassLiteral<global::com.fasterxml.jackson.annotation.JsonClassDescription>.Value)
 		{

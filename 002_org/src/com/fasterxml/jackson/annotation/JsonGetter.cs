@@ -8,9 +8,9 @@ namespace com.fasterxml.jackson.annotation
 	public sealed class JsonGetterAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::com.fasterxml.jackson.annotation.JsonGetter
 	{
 		[global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-		public JsonGetterAttribute(object[] a) : this()
+		public JsonGetterAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		
 		public JsonGetterAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::com.fasterxml.jackson.annotation.JsonGetter>.Value)

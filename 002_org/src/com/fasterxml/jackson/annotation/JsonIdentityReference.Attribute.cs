@@ -14,9 +14,9 @@ namespace com.fasterxml.jackson.annotation
 	public sealed partial class JsonIdentityReferenceAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::com.fasterxml.jackson.annotation.JsonIdentityReference
 	{
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
-		public JsonIdentityReferenceAttribute(object[] a) : this()
+		public JsonIdentityReferenceAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		public JsonIdentityReferenceAttribute() : base(IKVM.Runtime.ClassLiteral<global::com.fasterxml.jackson.annotation.JsonIdentityReference>.Value)
 		{

@@ -8,9 +8,9 @@ namespace com.fasterxml.jackson.annotation
 	public sealed class JsonIgnoreAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::com.fasterxml.jackson.annotation.JsonIgnore
 	{
 		[global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-		public JsonIgnoreAttribute(object[] a) : this()
+		public JsonIgnoreAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		
 		public JsonIgnoreAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::com.fasterxml.jackson.annotation.JsonIgnore>.Value)

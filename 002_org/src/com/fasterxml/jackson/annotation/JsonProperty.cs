@@ -8,9 +8,9 @@ namespace com.fasterxml.jackson.annotation
 	public sealed class JsonPropertyAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::com.fasterxml.jackson.annotation.JsonProperty
 	{
 		[global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-		public JsonPropertyAttribute(object[] a) : this()
+		public JsonPropertyAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		
 		public JsonPropertyAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::com.fasterxml.jackson.annotation.JsonProperty>.Value)

@@ -6,9 +6,9 @@ namespace com.fasterxml.jackson.annotation
     public sealed class JsonRootNameAttribute : global::ikvm.@internal.AnnotationAttributeBase, JsonRootName
     {
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public JsonRootNameAttribute(object[] a) : this()
+        public JsonRootNameAttribute(object[] definition) : this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
 
         private JsonRootNameAttribute() : base(global::IKVM.Runtime.ClassLiteral<JsonRootName>.Value)

@@ -7,9 +7,9 @@ namespace com.google.common.escape
 	internal sealed class ParametricNullnessAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::com.google.common.escape.ParametricNullness
 	{
 		[global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-		public ParametricNullnessAttribute(object[] a) : this()
+		public ParametricNullnessAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		
 		public ParametricNullnessAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::com.google.common.escape.ParametricNullness>.Value)

@@ -14,9 +14,9 @@ namespace org.checkerframework.dataflow.qual
 	public sealed partial class SideEffectFreeAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.dataflow.qual.SideEffectFree
 	{
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
-		public SideEffectFreeAttribute(object[] a) : this()
+		public SideEffectFreeAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		public SideEffectFreeAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.dataflow.qual.SideEffectFree>.Value)
 		{

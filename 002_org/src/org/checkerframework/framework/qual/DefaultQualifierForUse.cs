@@ -6,9 +6,9 @@ namespace org.checkerframework.framework.qual
     public sealed class DefaultQualifierForUseAttribute : global::ikvm.@internal.AnnotationAttributeBase, DefaultQualifierForUse
     {
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public DefaultQualifierForUseAttribute(object[] a) : this()
+        public DefaultQualifierForUseAttribute(object[] definition) : this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
 
         public DefaultQualifierForUseAttribute() : base(global::IKVM.Runtime.ClassLiteral<DefaultQualifierForUse>.Value)

@@ -63,9 +63,9 @@ namespace org.checkerframework.framework.qual
 		public sealed class ListAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.framework.qual.EnsuresQualifier.List
 		{
 			[global::System.ComponentModel.EditorBrowsable(global::System.ComponentModel.EditorBrowsableState.Never)]
-			public ListAttribute(object[] a) : this()
+			public ListAttribute(object[] definition) : this()
 			{
-				this.setDefinition(a);
+				this.setDefinition(definition);
 			}
 			
 			private ListAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.framework.qual.EnsuresQualifier.List>.Value)

@@ -8,9 +8,9 @@ namespace org.checkerframework.framework.qual
 	public sealed class EnsuresQualifierAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.framework.qual.EnsuresQualifier
 	{
 		[global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-		public EnsuresQualifierAttribute(object[] a) : this()
+		public EnsuresQualifierAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		
 		[global::IKVM.Attributes.HideFromJava]

@@ -8,9 +8,9 @@ namespace org.checkerframework.framework.qual
 	public sealed class MonotonicQualifierAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.framework.qual.MonotonicQualifier
 	{
 		[global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-		public MonotonicQualifierAttribute(object[] a) : this()
+		public MonotonicQualifierAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		
 		private MonotonicQualifierAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.framework.qual.MonotonicQualifier>.Value)

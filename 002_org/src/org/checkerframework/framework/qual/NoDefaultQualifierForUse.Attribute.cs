@@ -14,9 +14,9 @@ namespace org.checkerframework.framework.qual
 	public sealed partial class NoDefaultQualifierForUseAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.framework.qual.NoDefaultQualifierForUse
 	{
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
-		public NoDefaultQualifierForUseAttribute(object[] a) : this()
+		public NoDefaultQualifierForUseAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		public NoDefaultQualifierForUseAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.framework.qual.NoDefaultQualifierForUse>.Value)
 		{

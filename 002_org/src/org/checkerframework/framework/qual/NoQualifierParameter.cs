@@ -8,9 +8,9 @@ namespace org.checkerframework.framework.qual
 	public sealed class NoQualifierParameterAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.framework.qual.NoQualifierParameter
 	{
 		[global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-		public NoQualifierParameterAttribute(object[] a) : this()
+		public NoQualifierParameterAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		
 		private NoQualifierParameterAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.framework.qual.NoQualifierParameter>.Value)

@@ -8,10 +8,10 @@ namespace org.checkerframework.framework.qual
     {
         
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public PreconditionAnnotationAttribute(object[] a) : 
+        public PreconditionAnnotationAttribute(object[] definition) : 
                 this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
         
         private PreconditionAnnotationAttribute() : 

@@ -59,9 +59,9 @@ namespace org.checkerframework.framework.qual
 		public sealed class ListAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.framework.qual.RequiresQualifier.List
 		{
 			[global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-			public ListAttribute(object[] a) : this()
+			public ListAttribute(object[] definition) : this()
 			{
-				this.setDefinition(a);
+				this.setDefinition(definition);
 			}
 			
 			private ListAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.framework.qual.RequiresQualifier.List>.Value)

@@ -6,9 +6,9 @@ namespace org.checkerframework.framework.qual
     public sealed class RequiresQualifierAttribute : global::ikvm.@internal.AnnotationAttributeBase, RequiresQualifier
     {
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public RequiresQualifierAttribute(object[] a) : this()
+        public RequiresQualifierAttribute(object[] definition) : this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
 
         private RequiresQualifierAttribute() : base(global::IKVM.Runtime.ClassLiteral<RequiresQualifier>.Value)

@@ -14,9 +14,9 @@ namespace org.checkerframework.framework.qual
 	public sealed partial class UnusedAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.framework.qual.Unused
 	{
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
-		public UnusedAttribute(object[] a) : this()
+		public UnusedAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		private UnusedAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.framework.qual.Unused>.Value)
 		{

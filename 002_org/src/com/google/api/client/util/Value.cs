@@ -6,9 +6,9 @@ namespace com.google.api.client.util
     public sealed class ValueAttribute : global::ikvm.@internal.AnnotationAttributeBase, Value
     {
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public ValueAttribute(object[] a) : this()
+        public ValueAttribute(object[] definition) : this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
 
         public ValueAttribute() : base(global::IKVM.Runtime.ClassLiteral<Value>.Value)

@@ -14,9 +14,9 @@ namespace org.checkerframework.checker.builder.qual
 	public sealed partial class CalledMethodsAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.builder.qual.CalledMethods
 	{
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
-		public CalledMethodsAttribute(object[] a) : this()
+		public CalledMethodsAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		private CalledMethodsAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.builder.qual.CalledMethods>.Value)
 		{

@@ -6,9 +6,9 @@ namespace org.checkerframework.checker.compilermsgs.qual
     public sealed class UnknownCompilerMessageKeyAttribute : global::ikvm.@internal.AnnotationAttributeBase, UnknownCompilerMessageKey
     {
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public UnknownCompilerMessageKeyAttribute(object[] a) : this()
+        public UnknownCompilerMessageKeyAttribute(object[] definition) : this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
 
         public UnknownCompilerMessageKeyAttribute() : base(global::IKVM.Runtime.ClassLiteral<UnknownCompilerMessageKey>.Value)

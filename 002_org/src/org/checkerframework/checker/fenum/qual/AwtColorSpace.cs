@@ -8,9 +8,9 @@ namespace org.checkerframework.checker.fenum.qual
 	public sealed class AwtColorSpaceAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.fenum.qual.AwtColorSpace
 	{
 		[global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-		public AwtColorSpaceAttribute(object[] a) : this()
+		public AwtColorSpaceAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		
 		public AwtColorSpaceAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.fenum.qual.AwtColorSpace>.Value)

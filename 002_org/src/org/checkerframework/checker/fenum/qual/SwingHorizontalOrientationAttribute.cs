@@ -6,9 +6,9 @@ namespace org.checkerframework.checker.fenum.qual
     public sealed class SwingHorizontalOrientationAttribute : global::ikvm.@internal.AnnotationAttributeBase, SwingHorizontalOrientation
     {
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public SwingHorizontalOrientationAttribute(object[] a) : this()
+        public SwingHorizontalOrientationAttribute(object[] definition) : this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
 
         public SwingHorizontalOrientationAttribute() : base(global::IKVM.Runtime.ClassLiteral<SwingHorizontalOrientation>.Value)

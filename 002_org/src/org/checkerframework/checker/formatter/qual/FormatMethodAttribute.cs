@@ -7,10 +7,10 @@ namespace org.checkerframework.checker.formatter.qual
     {
         
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public FormatMethodAttribute(object[] a) : 
+        public FormatMethodAttribute(object[] definition) : 
                 this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
         
         public FormatMethodAttribute() : 

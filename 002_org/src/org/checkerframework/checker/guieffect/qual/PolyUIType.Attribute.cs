@@ -14,9 +14,9 @@ namespace org.checkerframework.checker.guieffect.qual
 	public sealed partial class PolyUITypeAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.guieffect.qual.PolyUIType
 	{
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
-		public PolyUITypeAttribute(object[] a) : this()
+		public PolyUITypeAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		public PolyUITypeAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.guieffect.qual.PolyUIType>.Value)
 		{

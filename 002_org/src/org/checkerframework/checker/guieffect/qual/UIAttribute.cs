@@ -8,10 +8,10 @@ namespace org.checkerframework.checker.guieffect.qual
     {
         
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public UIAttribute(object[] a) : 
+        public UIAttribute(object[] definition) : 
                 this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
         
         public UIAttribute() : 

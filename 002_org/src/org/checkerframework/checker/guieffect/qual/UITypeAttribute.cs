@@ -7,10 +7,10 @@ namespace org.checkerframework.checker.guieffect.qual
     {
         
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public UITypeAttribute(object[] a) : 
+        public UITypeAttribute(object[] definition) : 
                 this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
         
         public UITypeAttribute() : 

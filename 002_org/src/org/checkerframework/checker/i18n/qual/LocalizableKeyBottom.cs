@@ -6,9 +6,9 @@ namespace org.checkerframework.checker.i18n.qual
     public sealed class LocalizableKeyBottomAttribute : global::ikvm.@internal.AnnotationAttributeBase, LocalizableKeyBottom
     {
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public LocalizableKeyBottomAttribute(object[] a) : this()
+        public LocalizableKeyBottomAttribute(object[] definition) : this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
 
         public LocalizableKeyBottomAttribute() : base(global::IKVM.Runtime.ClassLiteral<LocalizableKeyBottom>.Value)

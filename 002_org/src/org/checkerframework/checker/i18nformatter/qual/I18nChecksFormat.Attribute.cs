@@ -14,9 +14,9 @@ namespace org.checkerframework.checker.i18nformatter.qual
 	public sealed partial class I18nChecksFormatAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.i18nformatter.qual.I18nChecksFormat
 	{
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
-		public I18nChecksFormatAttribute(object[] a) : this()
+		public I18nChecksFormatAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		public I18nChecksFormatAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.i18nformatter.qual.I18nChecksFormat>.Value)
 		{

@@ -8,9 +8,9 @@ namespace org.checkerframework.checker.i18nformatter.qual
 	public sealed class I18nFormatAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.i18nformatter.qual.I18nFormat
 	{
 		[global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-		public I18nFormatAttribute(object[] a) : this()
+		public I18nFormatAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		
 		private I18nFormatAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.i18nformatter.qual.I18nFormat>.Value)

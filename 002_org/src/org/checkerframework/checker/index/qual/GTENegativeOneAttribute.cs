@@ -7,10 +7,10 @@ namespace org.checkerframework.checker.index.qual
     {
         
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public GTENegativeOneAttribute(object[] a) : 
+        public GTENegativeOneAttribute(object[] definition) : 
                 this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
         
         public GTENegativeOneAttribute() : 

@@ -14,9 +14,9 @@ namespace org.checkerframework.checker.index.qual
 	public sealed partial class LTOMLengthOfAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.index.qual.LTOMLengthOf
 	{
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
-		public LTOMLengthOfAttribute(object[] a) : this()
+		public LTOMLengthOfAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		private LTOMLengthOfAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.index.qual.LTOMLengthOf>.Value)
 		{

@@ -8,9 +8,9 @@ namespace org.checkerframework.checker.index.qual
 	public sealed class LengthOfAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.index.qual.LengthOf
 	{
 		[global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-		public LengthOfAttribute(object[] a) : this()
+		public LengthOfAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		
 		private LengthOfAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.index.qual.LengthOf>.Value)

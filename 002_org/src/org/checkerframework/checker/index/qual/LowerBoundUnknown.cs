@@ -6,9 +6,9 @@ namespace org.checkerframework.checker.index.qual
     public sealed class LowerBoundUnknownAttribute : global::ikvm.@internal.AnnotationAttributeBase, LowerBoundUnknown
     {
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public LowerBoundUnknownAttribute(object[] a) : this()
+        public LowerBoundUnknownAttribute(object[] definition) : this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
 
         public LowerBoundUnknownAttribute() : base(global::IKVM.Runtime.ClassLiteral<LowerBoundUnknown>.Value)

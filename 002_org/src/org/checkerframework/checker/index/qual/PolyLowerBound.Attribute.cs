@@ -14,9 +14,9 @@ namespace org.checkerframework.checker.index.qual
 	public sealed partial class PolyLowerBoundAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.index.qual.PolyLowerBound
 	{
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
-		public PolyLowerBoundAttribute(object[] a) : this()
+		public PolyLowerBoundAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		public PolyLowerBoundAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.index.qual.PolyLowerBound>.Value)
 		{

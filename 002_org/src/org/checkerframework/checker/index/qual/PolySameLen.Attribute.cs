@@ -14,9 +14,9 @@ namespace org.checkerframework.checker.index.qual
 	public sealed partial class PolySameLenAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.index.qual.PolySameLen
 	{
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
-		public PolySameLenAttribute(object[] a) : this()
+		public PolySameLenAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		public PolySameLenAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.index.qual.PolySameLen>.Value)
 		{

@@ -6,9 +6,9 @@ namespace org.checkerframework.checker.index.qual
     public sealed class SameLenAttribute : global::ikvm.@internal.AnnotationAttributeBase, SameLen
     {
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public SameLenAttribute(object[] a) : this()
+        public SameLenAttribute(object[] definition) : this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
 
         private SameLenAttribute() : base(global::IKVM.Runtime.ClassLiteral<SameLen>.Value)

@@ -14,9 +14,9 @@ namespace org.checkerframework.checker.index.qual
 	public sealed partial class SameLenUnknownAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.index.qual.SameLenUnknown
 	{
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
-		public SameLenUnknownAttribute(object[] a) : this()
+		public SameLenUnknownAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		public SameLenUnknownAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.index.qual.SameLenUnknown>.Value)
 		{

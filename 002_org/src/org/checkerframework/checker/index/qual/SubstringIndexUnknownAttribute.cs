@@ -6,9 +6,9 @@ namespace org.checkerframework.checker.index.qual
     public sealed class SubstringIndexUnknownAttribute : global::ikvm.@internal.AnnotationAttributeBase, SubstringIndexUnknown
     {
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public SubstringIndexUnknownAttribute(object[] a) : this()
+        public SubstringIndexUnknownAttribute(object[] definition) : this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
 
         public SubstringIndexUnknownAttribute() : base(global::IKVM.Runtime.ClassLiteral<SubstringIndexUnknown>.Value)

@@ -14,9 +14,9 @@ namespace org.checkerframework.checker.index.qual
 	public sealed partial class UpperBoundBottomAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.index.qual.UpperBoundBottom
 	{
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
-		public UpperBoundBottomAttribute(object[] a) : this()
+		public UpperBoundBottomAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		public UpperBoundBottomAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.index.qual.UpperBoundBottom>.Value)
 		{

@@ -8,9 +8,9 @@ namespace org.checkerframework.checker.index.qual
 	public sealed class UpperBoundUnknownAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.index.qual.UpperBoundUnknown
 	{
 		[global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-		public UpperBoundUnknownAttribute(object[] a) : this()
+		public UpperBoundUnknownAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		
 		public UpperBoundUnknownAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.index.qual.UpperBoundUnknown>.Value)

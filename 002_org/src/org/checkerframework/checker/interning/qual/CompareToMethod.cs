@@ -6,9 +6,9 @@ namespace org.checkerframework.checker.interning.qual
     public sealed class CompareToMethodAttribute : global::ikvm.@internal.AnnotationAttributeBase, CompareToMethod
     {
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public CompareToMethodAttribute(object[] a) : this()
+        public CompareToMethodAttribute(object[] definition) : this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
 
         public CompareToMethodAttribute() : base(global::IKVM.Runtime.ClassLiteral<CompareToMethod>.Value)

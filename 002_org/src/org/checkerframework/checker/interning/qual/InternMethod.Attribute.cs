@@ -14,9 +14,9 @@ namespace org.checkerframework.checker.interning.qual
 	public sealed partial class InternMethodAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.interning.qual.InternMethod
 	{
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
-		public InternMethodAttribute(object[] a) : this()
+		public InternMethodAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		public InternMethodAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.interning.qual.InternMethod>.Value)
 		{

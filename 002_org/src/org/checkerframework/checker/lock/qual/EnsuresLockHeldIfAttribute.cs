@@ -7,10 +7,10 @@ namespace org.checkerframework.checker.@lock.qual
     {
         
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public EnsuresLockHeldIfAttribute(object[] a) : 
+        public EnsuresLockHeldIfAttribute(object[] definition) : 
                 this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
         
         private EnsuresLockHeldIfAttribute() : 

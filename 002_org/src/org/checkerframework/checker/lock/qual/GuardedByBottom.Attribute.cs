@@ -14,9 +14,9 @@ namespace org.checkerframework.checker.@lock.qual
 	public sealed partial class GuardedByBottomAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.@lock.qual.GuardedByBottom
 	{
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
-		public GuardedByBottomAttribute(object[] a) : this()
+		public GuardedByBottomAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		public GuardedByBottomAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.@lock.qual.GuardedByBottom>.Value)
 		{

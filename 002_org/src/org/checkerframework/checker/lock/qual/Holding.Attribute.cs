@@ -14,9 +14,9 @@ namespace org.checkerframework.checker.@lock.qual
 	public sealed partial class HoldingAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.@lock.qual.Holding
 	{
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
-		public HoldingAttribute(object[] a) : this()
+		public HoldingAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		private HoldingAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.@lock.qual.Holding>.Value)
 		{

@@ -8,9 +8,9 @@ namespace org.checkerframework.checker.@lock.qual
 	public sealed class LockingFreeAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.@lock.qual.LockingFree
 	{
 		[global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-		public LockingFreeAttribute(object[] a) : this()
+		public LockingFreeAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		
 		public LockingFreeAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.@lock.qual.LockingFree>.Value)

@@ -6,9 +6,9 @@ namespace org.checkerframework.checker.@lock.qual
     public sealed class MayReleaseLocksAttribute : global::ikvm.@internal.AnnotationAttributeBase, MayReleaseLocks
     {
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public MayReleaseLocksAttribute(object[] a) : this()
+        public MayReleaseLocksAttribute(object[] definition) : this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
 
         public MayReleaseLocksAttribute() : base(global::IKVM.Runtime.ClassLiteral<MayReleaseLocks>.Value)

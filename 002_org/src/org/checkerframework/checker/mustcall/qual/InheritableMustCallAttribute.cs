@@ -6,9 +6,9 @@ namespace org.checkerframework.checker.mustcall.qual
     public sealed class InheritableMustCallAttribute : global::ikvm.@internal.AnnotationAttributeBase, InheritableMustCall
     {
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public InheritableMustCallAttribute(object[] a) : this()
+        public InheritableMustCallAttribute(object[] definition) : this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
 
         public InheritableMustCallAttribute() : base(global::IKVM.Runtime.ClassLiteral<InheritableMustCall>.Value)

@@ -8,9 +8,9 @@ namespace org.checkerframework.checker.mustcall.qual
 	public sealed class PolyMustCallAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.mustcall.qual.PolyMustCall
 	{
 		[global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-		public PolyMustCallAttribute(object[] a) : this()
+		public PolyMustCallAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		
 		public PolyMustCallAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.mustcall.qual.PolyMustCall>.Value)

@@ -6,9 +6,9 @@ namespace org.checkerframework.checker.nullness.qual
     public sealed class EnsuresNonNullIfAttribute : global::ikvm.@internal.AnnotationAttributeBase, EnsuresNonNullIf
     {
         [global::System.ComponentModel.EditorBrowsable(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public EnsuresNonNullIfAttribute(object[] a) : this()
+        public EnsuresNonNullIfAttribute(object[] definition) : this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
 
         private EnsuresNonNullIfAttribute() : base(global::IKVM.Runtime.ClassLiteral<EnsuresNonNullIf>.Value)

@@ -8,9 +8,9 @@ namespace org.checkerframework.checker.nullness.qual
 	public sealed class KeyForBottomAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.nullness.qual.KeyForBottom
 	{
 		[global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-		public KeyForBottomAttribute(object[] a) : this()
+		public KeyForBottomAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		
 		public KeyForBottomAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.nullness.qual.KeyForBottom>.Value)

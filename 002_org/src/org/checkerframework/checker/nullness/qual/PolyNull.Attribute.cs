@@ -14,9 +14,9 @@ namespace org.checkerframework.checker.nullness.qual
 	public sealed partial class PolyNullAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.nullness.qual.PolyNull
 	{
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
-		public PolyNullAttribute(object[] a) : this()
+		public PolyNullAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		public PolyNullAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.nullness.qual.PolyNull>.Value)
 		{

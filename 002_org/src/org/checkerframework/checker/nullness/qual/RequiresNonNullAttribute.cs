@@ -7,10 +7,10 @@ namespace org.checkerframework.checker.nullness.qual
     {
         
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public RequiresNonNullAttribute(object[] a) : 
+        public RequiresNonNullAttribute(object[] definition) : 
                 this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
         
         private RequiresNonNullAttribute() : 

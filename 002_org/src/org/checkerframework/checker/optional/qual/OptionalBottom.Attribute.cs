@@ -14,9 +14,9 @@ namespace org.checkerframework.checker.optional.qual
 	public sealed partial class OptionalBottomAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.optional.qual.OptionalBottom
 	{
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
-		public OptionalBottomAttribute(object[] a) : this()
+		public OptionalBottomAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		public OptionalBottomAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.optional.qual.OptionalBottom>.Value)
 		{

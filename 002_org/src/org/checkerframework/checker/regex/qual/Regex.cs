@@ -6,9 +6,9 @@ namespace org.checkerframework.checker.regex.qual
     public sealed class RegexAttribute : global::ikvm.@internal.AnnotationAttributeBase, Regex
     {
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public RegexAttribute(object[] a) : this()
+        public RegexAttribute(object[] definition) : this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
 
         public RegexAttribute() : base(global::IKVM.Runtime.ClassLiteral<Regex>.Value)

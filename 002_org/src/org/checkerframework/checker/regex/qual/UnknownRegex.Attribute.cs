@@ -14,9 +14,9 @@ namespace org.checkerframework.checker.regex.qual
 	public sealed partial class UnknownRegexAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.regex.qual.UnknownRegex
 	{
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
-		public UnknownRegexAttribute(object[] a) : this()
+		public UnknownRegexAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		public UnknownRegexAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.regex.qual.UnknownRegex>.Value)
 		{

@@ -6,9 +6,9 @@ namespace org.checkerframework.checker.signature.qual
     public sealed class BinaryNameAttribute : global::ikvm.@internal.AnnotationAttributeBase, BinaryName
     {
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public BinaryNameAttribute(object[] a) : this()
+        public BinaryNameAttribute(object[] definition) : this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
 
         public BinaryNameAttribute() : base(global::IKVM.Runtime.ClassLiteral<BinaryName>.Value)

@@ -6,9 +6,9 @@ namespace org.checkerframework.checker.signature.qual
     public sealed class FqBinaryNameAttribute : global::ikvm.@internal.AnnotationAttributeBase, FqBinaryName
     {
         [global::System.ComponentModel.EditorBrowsable(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public FqBinaryNameAttribute(object[] a) : this()
+        public FqBinaryNameAttribute(object[] definition) : this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
 
         public FqBinaryNameAttribute() : base(global::IKVM.Runtime.ClassLiteral<FqBinaryName>.Value)

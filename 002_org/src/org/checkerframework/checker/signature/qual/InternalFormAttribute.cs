@@ -7,10 +7,10 @@ namespace org.checkerframework.checker.signature.qual
     {
         
         [global::System.ComponentModel.EditorBrowsable(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public InternalFormAttribute(object[] a) : 
+        public InternalFormAttribute(object[] definition) : 
                 this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
         
         public InternalFormAttribute() : 

@@ -8,10 +8,10 @@ namespace org.checkerframework.checker.signature.qual
     {
         
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public MethodDescriptorAttribute(object[] a) : 
+        public MethodDescriptorAttribute(object[] definition) : 
                 this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
         
         public MethodDescriptorAttribute() : 

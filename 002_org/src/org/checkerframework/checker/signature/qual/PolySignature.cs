@@ -6,9 +6,9 @@ namespace org.checkerframework.checker.signature.qual
     public sealed class PolySignatureAttribute : global::ikvm.@internal.AnnotationAttributeBase, PolySignature
     {
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public PolySignatureAttribute(object[] a) : this()
+        public PolySignatureAttribute(object[] definition) : this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
 
         public PolySignatureAttribute() : base(global::IKVM.Runtime.ClassLiteral<PolySignature>.Value)

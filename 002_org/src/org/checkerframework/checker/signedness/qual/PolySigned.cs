@@ -6,9 +6,9 @@ namespace org.checkerframework.checker.signedness.qual
     public sealed class SignedPositiveAttribute : global::ikvm.@internal.AnnotationAttributeBase, SignedPositive
     {
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public SignedPositiveAttribute(object[] a) : this()
+        public SignedPositiveAttribute(object[] definition) : this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
 
         public SignedPositiveAttribute() : base(global::IKVM.Runtime.ClassLiteral<SignedPositive>.Value)
@@ -22,9 +22,9 @@ namespace org.checkerframework.checker.signedness.qual
     public sealed class PolySignedAttribute : global::ikvm.@internal.AnnotationAttributeBase, PolySigned
     {
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public PolySignedAttribute(object[] a) : this()
+        public PolySignedAttribute(object[] definition) : this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
 
         public PolySignedAttribute() : base(global::IKVM.Runtime.ClassLiteral<PolySigned>.Value)

@@ -7,10 +7,10 @@ namespace org.checkerframework.checker.tainting.qual
     {
         
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public PolyTaintedAttribute(object[] a) : 
+        public PolyTaintedAttribute(object[] definition) : 
                 this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
         
         public PolyTaintedAttribute() : 

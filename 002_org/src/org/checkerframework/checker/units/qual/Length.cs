@@ -6,9 +6,9 @@ namespace org.checkerframework.checker.units.qual
     public sealed class LengthAttribute : global::ikvm.@internal.AnnotationAttributeBase, Length
     {
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public LengthAttribute(object[] a) : this()
+        public LengthAttribute(object[] definition) : this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
 
         public LengthAttribute() : base(global::IKVM.Runtime.ClassLiteral<Length>.Value)

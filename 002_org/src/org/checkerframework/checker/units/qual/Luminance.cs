@@ -8,9 +8,9 @@ namespace org.checkerframework.checker.units.qual
 	public sealed class LuminanceAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.units.qual.Luminance
 	{
 		[global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-		public LuminanceAttribute(object[] a) : this()
+		public LuminanceAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		
 		public LuminanceAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.units.qual.Luminance>.Value)

@@ -6,9 +6,9 @@ namespace org.checkerframework.checker.units.qual
     public sealed class TimeAttribute : global::ikvm.@internal.AnnotationAttributeBase, Time
     {
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public TimeAttribute(object[] a) : this()
+        public TimeAttribute(object[] definition) : this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
 
         public TimeAttribute() : base(global::IKVM.Runtime.ClassLiteral<Time>.Value)

@@ -14,9 +14,9 @@ namespace org.checkerframework.checker.units.qual
 	public sealed partial class kNAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.units.qual.kN
 	{
 		[EditorBrowsable(EditorBrowsableState.Never)]
-		public kNAttribute(object[] a) : this()
+		public kNAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		public kNAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.units.qual.kN>.Value)
 		{

@@ -14,9 +14,9 @@ namespace org.checkerframework.checker.units.qual
 	public sealed partial class kmPERhAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.checker.units.qual.kmPERh
 	{
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
-		public kmPERhAttribute(object[] a) : this()
+		public kmPERhAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		public kmPERhAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.checker.units.qual.kmPERh>.Value)
 		{

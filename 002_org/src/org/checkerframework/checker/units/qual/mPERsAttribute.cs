@@ -7,10 +7,10 @@ namespace org.checkerframework.checker.units.qual
     , global::org.checkerframework.checker.units.qual.mPERs
     {
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public mPERsAttribute(object[] a) : 
+        public mPERsAttribute(object[] definition) : 
                 this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
         
         public mPERsAttribute() : 

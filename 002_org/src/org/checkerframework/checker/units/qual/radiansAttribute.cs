@@ -7,10 +7,10 @@ namespace org.checkerframework.checker.units.qual
     , global::org.checkerframework.checker.units.qual.radians
     {
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public radiansAttribute(object[] a) : 
+        public radiansAttribute(object[] definition) : 
                 this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
         
         public radiansAttribute() : 

@@ -8,9 +8,9 @@ namespace org.checkerframework.common.aliasing.qual
 	public sealed class LeakedToResultAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.common.aliasing.qual.LeakedToResult
 	{
 		[global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-		public LeakedToResultAttribute(object[] a) : this()
+		public LeakedToResultAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		
 		public LeakedToResultAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.common.aliasing.qual.LeakedToResult>.Value)

@@ -14,9 +14,9 @@ namespace org.checkerframework.common.aliasing.qual
 	public sealed partial class UniqueAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.common.aliasing.qual.Unique
 	{
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
-		public UniqueAttribute(object[] a) : this()
+		public UniqueAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		public UniqueAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.common.aliasing.qual.Unique>.Value)
 		{

@@ -14,9 +14,9 @@ namespace org.checkerframework.common.initializedfields.qual
 	public sealed partial class EnsuresInitializedFieldsAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.common.initializedfields.qual.EnsuresInitializedFields
 	{
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
-		public EnsuresInitializedFieldsAttribute(object[] a) : this()
+		public EnsuresInitializedFieldsAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		private EnsuresInitializedFieldsAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.common.initializedfields.qual.EnsuresInitializedFields>.Value)
 		{

@@ -8,9 +8,9 @@ namespace org.checkerframework.common.initializedfields.qual
 	public sealed class InitializedFieldsBottomAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.common.initializedfields.qual.InitializedFieldsBottom
 	{
 		[global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-		public InitializedFieldsBottomAttribute(object[] a) : this()
+		public InitializedFieldsBottomAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		
 		public InitializedFieldsBottomAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.common.initializedfields.qual.InitializedFieldsBottom>.Value)

@@ -7,10 +7,10 @@ namespace org.checkerframework.common.reflection.qual
     {
         
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public ClassValBottomAttribute(object[] a) : 
+        public ClassValBottomAttribute(object[] definition) : 
                 this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
         
         public ClassValBottomAttribute() : 

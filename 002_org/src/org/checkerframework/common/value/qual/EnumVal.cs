@@ -6,9 +6,9 @@ namespace org.checkerframework.common.value.qual
     public sealed class EnumValAttribute : global::ikvm.@internal.AnnotationAttributeBase, EnumVal
     {
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public EnumValAttribute(object[] a) : this()
+        public EnumValAttribute(object[] definition) : this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
 
         private EnumValAttribute() : base(global::IKVM.Runtime.ClassLiteral<EnumVal>.Value)

@@ -6,9 +6,9 @@ namespace org.checkerframework.common.value.qual
     public sealed class MinLenAttribute : global::ikvm.@internal.AnnotationAttributeBase, MinLen
     {
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public MinLenAttribute(object[] a) : this()
+        public MinLenAttribute(object[] definition) : this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
 
         public MinLenAttribute() : base(global::IKVM.Runtime.ClassLiteral<MinLen>.Value)

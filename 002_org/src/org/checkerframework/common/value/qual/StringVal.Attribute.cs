@@ -14,9 +14,9 @@ namespace org.checkerframework.common.value.qual
 	public sealed partial class StringValAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.common.value.qual.StringVal
 	{
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
-		public StringValAttribute(object[] a) : this()
+		public StringValAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		private StringValAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.common.value.qual.StringVal>.Value)
 		{

@@ -8,9 +8,9 @@ namespace org.checkerframework.common.value.qual
 	public sealed class UnknownValAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.common.value.qual.UnknownVal
 	{
 		[global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-		public UnknownValAttribute(object[] a) : this()
+		public UnknownValAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		
 		public UnknownValAttribute() : base(global::IKVM.Runtime.ClassLiteral<global::org.checkerframework.common.value.qual.UnknownVal>.Value)

@@ -8,10 +8,10 @@ namespace org.checkerframework.common.util.report.qual
     {
         
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        public ReportCreationAttribute(object[] a) : 
+        public ReportCreationAttribute(object[] definition) : 
                 this()
         {
-            this.setDefinition(a);
+            this.setDefinition(definition);
         }
         
         public ReportCreationAttribute() : 

@@ -14,9 +14,9 @@ namespace org.checkerframework.common.util.report.qual
 	public sealed partial class ReportReadWriteAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.common.util.report.qual.ReportReadWrite
 	{
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
-		public ReportReadWriteAttribute(object[] a) : this()
+		public ReportReadWriteAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		public ReportReadWriteAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.common.util.report.qual.ReportReadWrite>.Value)
 		{

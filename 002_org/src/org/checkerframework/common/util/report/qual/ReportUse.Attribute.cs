@@ -14,9 +14,9 @@ namespace org.checkerframework.common.util.report.qual
 	public sealed partial class ReportUseAttribute : global::ikvm.@internal.AnnotationAttributeBase, global::org.checkerframework.common.util.report.qual.ReportUse
 	{
 		[EditorBrowsableAttribute(EditorBrowsableState.Never)]
-		public ReportUseAttribute(object[] a) : this()
+		public ReportUseAttribute(object[] definition) : this()
 		{
-			this.setDefinition(a);
+			this.setDefinition(definition);
 		}
 		public ReportUseAttribute() : base(IKVM.Runtime.ClassLiteral<global::org.checkerframework.common.util.report.qual.ReportUse>.Value)
 		{

@@ -191,7 +191,7 @@ namespace uk.ac.rdg.resc.edal.time
             "(Lorg.joda.time.DateTimeZone;)Lorg.joda.time.Chronology;"
         )]
         [HideFromJava(HideFromJavaFlags.Reflection | HideFromJavaFlags.StackWalk | HideFromJavaFlags.StackTrace)]
-        public new Chronology withZone(DateTimeZone a) => ((FixedYearLengthChronology)this).withZone(a);
+        public new Chronology withZone(DateTimeZone zone) => ((FixedYearLengthChronology)this).withZone(zone);
 
         [NameSig
         (
