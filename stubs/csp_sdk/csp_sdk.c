@@ -1,7 +1,7 @@
 /* Stand-in for libcsp_sdk.dll, the CSP slide writer SDK (no package provides it).
  * Entry points as d-converter declares them (003_dconverter/src/Utils/PrilavelApi.cs, Cdecl).
  * Writes the MEDIC/CSP layout that 004's managed CspRawReader parses
- * (004_OpenSlideSharpBruTile/src/OpenSlideSharp/OpenSlideSharp/BruTile/Reader/CSPSlideBruTileReader.cs):
+ * (004_OpenSlideSharpBruTile/src/CSPSlide/CspRawReader.cs):
  *   128-byte header "MEDIC", u16 offset size at byte 12 (64 here);
  *   then entries: u16 uid-hi, u16 uid-lo, u16 data type, u64 value count, u64 value length, value bytes;
  *   data type 0x000E is a sequence whose value holds `count` child entries.
