@@ -455,16 +455,16 @@ namespace OpenSlideSharp.BruTile.DPTSlide
 
         private void InitializePrilavelCorrectionMetadata()
         {
-            bool method = ExternInfo.TryGetValue("PRILAVEL.ColorCorrectMethod", out object? methodObj) &&
-                          !string.IsNullOrWhiteSpace(Convert.ToString(methodObj, CultureInfo.InvariantCulture));
+            bool hasMethod = ExternInfo.TryGetValue("PRILAVEL.ColorCorrectMethod", out object? methodObj) &&
+                             !string.IsNullOrWhiteSpace(Convert.ToString(methodObj, CultureInfo.InvariantCulture));
             bool hasTableMetadata = ExternInfo.ContainsKey("PRILAVEL.CCM") ||
                                     ExternInfo.ContainsKey("PRILAVEL.RGBRate") ||
                                     ExternInfo.ContainsKey("PRILAVEL.HSVRate");
 
-            PrilavelColorCorrectMethod = method
+            PrilavelColorCorrectMethod = hasMethod
                 ? (Convert.ToString(methodObj, CultureInfo.InvariantCulture)?.Trim() ?? "None")
                 : "CCM";
-            UseLegacyManagedColorCorrectionFallback = !method && !hasTableMetadata;
+            UseLegacyManagedColorCorrectionFallback = !hasMethod && !hasTableMetadata;
 
             if (TryGetPrilavelGammaValue(out double gamma))
             {
@@ -894,9 +894,9 @@ namespace OpenSlideSharp.BruTile.DPTSlide
             if (info == null) return null;
 
             int curLevel = info.Index.Level;
-            int rightdataRowCol = Schema.Resolutions[curLevel].TileWidth;
-            int virticalLength = Schema.Resolutions[curLevel].TileHeight;
-            var rgbMat = GetTile(info.Index.Row, info.Index.Col, CurZValue, rightdataRowCol, curLevel);
+            int tileWidth = Schema.Resolutions[curLevel].TileWidth;
+            int tileHeight = Schema.Resolutions[curLevel].TileHeight;
+            var rgbMat = GetTile(info.Index.Row, info.Index.Col, CurZValue, tileWidth, curLevel);
 
             if (NeedProcessImage())
             {
@@ -905,7 +905,7 @@ namespace OpenSlideSharp.BruTile.DPTSlide
 
                 if (width < 2 || height < 2)
                 {
-                    ProcessImage(ref rgbMat, (int)curLevel);
+                    ProcessImage(ref rgbMat, curLevel);
                 }
                 else
                 {
@@ -914,10 +914,10 @@ namespace OpenSlideSharp.BruTile.DPTSlide
 
                     // 注意: 此处写为Mat Mat = new()，OpenCV会报内存错误
                     Mat tileLeftTop = new Mat(), tileRightTop = new Mat(), tileLeftBottom = new Mat(), tileRightBottom = new Mat(); //初始化Mat图像
-                    Task task1 = Task.Run(() => { tileLeftTop = rgbMat.SubMat(new Rect(0, 0, blockWidth, blockHeight)); ProcessImage(ref tileLeftTop, (int)curLevel); });
-                    Task task2 = Task.Run(() => { tileRightTop = rgbMat.SubMat(new Rect(blockWidth, 0, width - blockWidth, blockHeight)); ProcessImage(ref tileRightTop, (int)curLevel); });
-                    Task task3 = Task.Run(() => { tileLeftBottom = rgbMat.SubMat(new Rect(0, blockHeight, blockWidth, height - blockHeight)); ProcessImage(ref tileLeftBottom, (int)curLevel); });
-                    Task task4 = Task.Run(() => { tileRightBottom = rgbMat.SubMat(new Rect(blockWidth, blockHeight, width - blockWidth, height - blockHeight)); ProcessImage(ref tileRightBottom, (int)curLevel); });
+                    Task task1 = Task.Run(() => { tileLeftTop = rgbMat.SubMat(new Rect(0, 0, blockWidth, blockHeight)); ProcessImage(ref tileLeftTop, curLevel); });
+                    Task task2 = Task.Run(() => { tileRightTop = rgbMat.SubMat(new Rect(blockWidth, 0, width - blockWidth, blockHeight)); ProcessImage(ref tileRightTop, curLevel); });
+                    Task task3 = Task.Run(() => { tileLeftBottom = rgbMat.SubMat(new Rect(0, blockHeight, blockWidth, height - blockHeight)); ProcessImage(ref tileLeftBottom, curLevel); });
+                    Task task4 = Task.Run(() => { tileRightBottom = rgbMat.SubMat(new Rect(blockWidth, blockHeight, width - blockWidth, height - blockHeight)); ProcessImage(ref tileRightBottom, curLevel); });
                     Task.WaitAll(task1, task2, task3, task4);
 
                     Mat rowTop = new Mat();
@@ -1126,8 +1126,8 @@ namespace OpenSlideSharp.BruTile.DPTSlide
                     dict["PRILAVEL.ColorCorrectMethod"] = colorCorrectMethod;
                 if (!string.IsNullOrEmpty(isRotate) && int.TryParse(isRotate, out int isRotateValue))
                     dict["PRILAVEL.IsRotate"] = isRotateValue;
-                if (!string.IsNullOrEmpty(gammaText) && double.TryParse(gammaText, NumberStyles.Any, CultureInfo.InvariantCulture, out double gammaValage))
-                    dict["PRILAVEL.Gamma"] = gammaValage;
+                if (!string.IsNullOrEmpty(gammaText) && double.TryParse(gammaText, NumberStyles.Any, CultureInfo.InvariantCulture, out double gammaValue))
+                    dict["PRILAVEL.Gamma"] = gammaValue;
 
                 // 解析 float 数组
                 if (!string.IsNullOrEmpty(ccm))
@@ -1192,8 +1192,8 @@ namespace OpenSlideSharp.BruTile.DPTSlide
         public Mat ReadSingleImageData(ImagePosInfo posInfo, Stream readStream)
         {
             int scale = 1 << (posInfo.Layer * 2);
-            int width = (int)DptFile.SingleImageWidth / scale;
-            int height = (int)DptFile.SingleImageHeight / scale;
+            int width = DptFile.SingleImageWidth / scale;
+            int height = DptFile.SingleImageHeight / scale;
             return ReadRegionFromNative((int)posInfo.X, (int)posInfo.Y, width, height, posInfo.Layer, out _, out _, posInfo.Z);
         }
 
@@ -1324,15 +1324,15 @@ namespace OpenSlideSharp.BruTile.DPTSlide
                 risingColumns.Set(0, i, new Vec3f(valueFalling, valueFalling, valueFalling));
             }
 
-            Mat horizontalFalling = Cv2.Repeat(fallingColumns, (int)DptFile.SingleImageHeight, 1);
-            Mat horizontalRising = Cv2.Repeat(risingColumns, (int)DptFile.SingleImageHeight, 1);
+            Mat horizontalFalling = Cv2.Repeat(fallingColumns, DptFile.SingleImageHeight, 1);
+            Mat horizontalRising = Cv2.Repeat(risingColumns, DptFile.SingleImageHeight, 1);
 
             using Mat rowFalling = new Mat(overlap, 1, MatType.CV_32FC3);
             using Mat rowRising = new Mat(overlap, 1, MatType.CV_32FC3);
             Cv2.Rotate(fallingColumns, rowFalling, RotateFlags.Rotate90Clockwise);
             Cv2.Rotate(risingColumns, rowRising, RotateFlags.Rotate90Clockwise);
-            Mat verticalFalling = Cv2.Repeat(rowFalling, 1, (int)DptFile.SingleImageWidth);
-            Mat verticalRising = Cv2.Repeat(rowRising, 1, (int)DptFile.SingleImageWidth);
+            Mat verticalFalling = Cv2.Repeat(rowFalling, 1, DptFile.SingleImageWidth);
+            Mat verticalRising = Cv2.Repeat(rowRising, 1, DptFile.SingleImageWidth);
 
             weightMats.Add(horizontalFalling);
             weightMats.Add(horizontalRising);
@@ -1408,8 +1408,8 @@ namespace OpenSlideSharp.BruTile.DPTSlide
 
             int[] processLocate = new int[] { 1, 1, 1, 1 };
             // 计算拼合后的大图尺寸
-            int tileWidth = (int)DptFile.SingleImageWidth * tileSplitNum;
-            int tileHeight = (int)DptFile.SingleImageHeight * tileSplitNum;
+            int tileWidth = DptFile.SingleImageWidth * tileSplitNum;
+            int tileHeight = DptFile.SingleImageHeight * tileSplitNum;
             double relativePositionWidth = (double)posInfo.X / (tileWidth - DptFile.Overlap);
             double relativePositionHeight = (double)posInfo.Y / (tileHeight - DptFile.Overlap);
             bool isIntegerWidth = Math.Floor(relativePositionWidth) == relativePositionWidth;
