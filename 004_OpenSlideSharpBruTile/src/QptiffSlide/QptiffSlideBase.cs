@@ -31,21 +31,21 @@ namespace OpenSlideSharp.BruTile.QptiffSlide
             var extentHeight = QptiffSlide.Height * MinUnitsPerPixel;
             var extentWidth = QptiffSlide.Width * MinUnitsPerPixel;
 
-            SMReader.SMReader _reader = new();
-            var ret = _reader.Open(Source); //传入文件
+            SMReader.SMReader reader = new();
+            var ret = reader.Open(Source); //传入文件
             if (ret == 0)
             {
-                var ret2 = _reader.Header(); //头部信息
-                var code = ret2.Item1;
-                var header1 = ret2.Item2;
+                var headerResult = reader.Header(); //头部信息
+                var code = headerResult.Item1;
+                var header = headerResult.Item2;
                 if (code == 0)
                 {
-                    Mag = header1.Scale;
-                    ScanTime = header1.ScanTime;
+                    Mag = header.Scale;
+                    ScanTime = header.ScanTime;
                 }
             }
 
-            _reader.Close();
+            reader.Close();
 
             ExternInfo = GetInfo();
             Schema = new TileSchema
@@ -63,8 +63,8 @@ namespace OpenSlideSharp.BruTile.QptiffSlide
         protected IReadOnlyDictionary<string, object> GetInfo()
         {
             var dict = SlideImage.GetFieldsProperties().ToDictionary(b => b.Key, b => b.Value);
-            var dict2 = SlideImage.GetProperties();
-            foreach (var item in dict2)
+            var properties = SlideImage.GetProperties();
+            foreach (var item in properties)
             {
                 dict.Add(item.Key, item.Value);
             }
@@ -93,19 +93,19 @@ namespace OpenSlideSharp.BruTile.QptiffSlide
         public override IReadOnlyDictionary<string, Mat> GetExternImages()
         {
             Dictionary<string, Mat> extraImages = new();
-            SMReader.SMReader _reader = new();
-            var ret = _reader.Open(Source); //传入文件
+            SMReader.SMReader reader = new();
+            var ret = reader.Open(Source); //传入文件
             if (ret == 0)
             {
                 //获取label
-                var ret2 = _reader.Label();
-                if (ret2.Item1 == 0)
+                var labelResult = reader.Label();
+                if (labelResult.Item1 == 0)
                 {
-                var data1 = ret2.Item2;
-                var w = ret2.Item3;
-                var h = ret2.Item4;
+                var labelData = labelResult.Item2;
+                var w = labelResult.Item3;
+                var h = labelResult.Item4;
                 var mat = new Mat((int)h, (int)w, MatType.CV_8UC3);
-                Marshal.Copy(data1, 0, mat.Data, data1.Length);
+                Marshal.Copy(labelData, 0, mat.Data, labelData.Length);
                 Cv2.CvtColor(mat, mat, ColorConversionCodes.BGR2RGB);
                 extraImages.Add("label", mat);
                 }
@@ -113,32 +113,32 @@ namespace OpenSlideSharp.BruTile.QptiffSlide
 
                 //获取预览
                 //macro
-                var ret3 = _reader.Preview();
-                if (ret3.Item1 == 0)
+                var previewResult = reader.Preview();
+                if (previewResult.Item1 == 0)
                 {
-                var data3 = ret3.Item2;
-                var w3 = ret3.Item3;
-                var h3 = ret3.Item4;
-                var mat3 = new Mat((int)h3, (int)w3, MatType.CV_8UC3);
-                Marshal.Copy(data3, 0, mat3.Data, data3.Length);
-                Cv2.CvtColor(mat3, mat3, ColorConversionCodes.BGR2RGB);
-                extraImages.Add("macro", mat3);
+                var previewData = previewResult.Item2;
+                var previewWidth = previewResult.Item3;
+                var previewHeight = previewResult.Item4;
+                var previewMat = new Mat((int)previewHeight, (int)previewWidth, MatType.CV_8UC3);
+                Marshal.Copy(previewData, 0, previewMat.Data, previewData.Length);
+                Cv2.CvtColor(previewMat, previewMat, ColorConversionCodes.BGR2RGB);
+                extraImages.Add("macro", previewMat);
                 }
 
 
                 //获取缩略图
-                var ret4 = _reader.Thumbnail();
-                if (ret4.Item1 == 0)
+                var thumbnailResult = reader.Thumbnail();
+                if (thumbnailResult.Item1 == 0)
                 {
-                var data4 = ret4.Item2;
-                var w4 = ret4.Item3;
-                var h4 = ret4.Item4;
-                var mat4 = new Mat((int)h4, (int)w4, MatType.CV_8UC3);
-                Marshal.Copy(data4, 0, mat4.Data, data4.Length);
-                Cv2.CvtColor(mat4, mat4, ColorConversionCodes.BGR2RGB);
-                extraImages.Add("preview", mat4);
+                var thumbnailData = thumbnailResult.Item2;
+                var thumbnailWidth = thumbnailResult.Item3;
+                var thumbnailHeight = thumbnailResult.Item4;
+                var thumbnailMat = new Mat((int)thumbnailHeight, (int)thumbnailWidth, MatType.CV_8UC3);
+                Marshal.Copy(thumbnailData, 0, thumbnailMat.Data, thumbnailData.Length);
+                Cv2.CvtColor(thumbnailMat, thumbnailMat, ColorConversionCodes.BGR2RGB);
+                extraImages.Add("preview", thumbnailMat);
                 }
-                _reader.Close();
+                reader.Close();
             }
 
             return extraImages;
@@ -263,13 +263,13 @@ namespace OpenSlideSharp.BruTile.QptiffSlide
                         {
                             using (Mat rgbaImage = Mat.FromPixelData(levelSizeY, levelSizeX, MatType.CV_8UC4, bytes))
                             {
-                                using (Mat rgbImageTemp = new Mat())
+                                using (Mat grayImageTemp = new Mat())
                                 {
-                                    Cv2.CvtColor(rgbaImage, rgbImageTemp, ColorConversionCodes.BGRA2GRAY);
+                                    Cv2.CvtColor(rgbaImage, grayImageTemp, ColorConversionCodes.BGRA2GRAY);
                                     image = new Mat(levelTileHeight, levelTileWidth, MatType.CV_8UC1, new Scalar(0));
                                     using (Mat roi = image[new Rect(0, 0, levelSizeX, levelSizeY)])
                                     {
-                                        rgbImageTemp.CopyTo(roi);
+                                        grayImageTemp.CopyTo(roi);
                                     }
                                 }
                             }
@@ -417,16 +417,16 @@ namespace OpenSlideSharp.BruTile.QptiffSlide
 
                         using (Mat rgbaImage = Mat.FromPixelData((int)h, (int)w, MatType.CV_8UC4, bytes))
                         {
-                            Mat rgbImage = new Mat();
-                            Cv2.CvtColor(rgbaImage, rgbImage, ColorConversionCodes.BGRA2GRAY);
+                            Mat grayImage = new Mat();
+                            Cv2.CvtColor(rgbaImage, grayImage, ColorConversionCodes.BGRA2GRAY);
                             Mat channelContinuous = colorIndex switch
                             {
                                 0 => r_continuous,
                                 1 => g_continuous,
                                 _ => b_continuous,
                             };
-                            Cv2.Add(channelContinuous, rgbImage, channelContinuous);
-                            rgbImage.Dispose();
+                            Cv2.Add(channelContinuous, grayImage, channelContinuous);
+                            grayImage.Dispose();
                         }
                     }
 
