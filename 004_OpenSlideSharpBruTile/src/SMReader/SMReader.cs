@@ -111,7 +111,7 @@ public class SMReader : IDisposable
     public (int ErrorCode, ImageHeader ImageHeader) Header()
     {
         if (!_isInitialized)
-            return (5, null);
+            return (ErrorCode.NOT_INITIALIZED, null);
 
         long height = 0, width = 0, scale = 0, blockSize = 0;
         float spendTime = 0, capRes = 0;
@@ -148,7 +148,7 @@ public class SMReader : IDisposable
     public (int ErrorCode, byte[] Buffer, long Width, long Height) Thumbnail()
     {
         if (!_isInitialized)
-            return (5, null, 0, 0);
+            return (ErrorCode.NOT_INITIALIZED, null, 0, 0);
 
         IntPtr dataPtr = IntPtr.Zero;
         long length = 0, width = 0, height = 0;
@@ -181,7 +181,7 @@ public class SMReader : IDisposable
     public (int ErrorCode, byte[] Buffer, long Width, long Height) Label()
     {
         if (!_isInitialized)
-            return (5, null, 0, 0);
+            return (ErrorCode.NOT_INITIALIZED, null, 0, 0);
 
         IntPtr dataPtr = IntPtr.Zero;
         long length = 0, width = 0, height = 0;
@@ -214,7 +214,7 @@ public class SMReader : IDisposable
     public (int ErrorCode, byte[] Buffer, long Width, long Height) Preview()
     {
         if (!_isInitialized)
-            return (5, null, 0, 0);
+            return (ErrorCode.NOT_INITIALIZED, null, 0, 0);
 
         IntPtr dataPtr = IntPtr.Zero;
         long length = 0, width = 0, height = 0;
@@ -247,7 +247,7 @@ public class SMReader : IDisposable
     public (int ErrorCode, TileData TileData) Tile(int level, int x, int y)
     {
         if (!_isInitialized)
-            return (5, null);
+            return (ErrorCode.NOT_INITIALIZED, null);
 
         IntPtr dataPtr = IntPtr.Zero;
         int width = 0, height = 0;
@@ -292,7 +292,7 @@ public class SMReader : IDisposable
         float r, float g, float b, bool useColormap, string version)
     {
         if (!_isInitialized)
-            return (5, null);
+            return (ErrorCode.NOT_INITIALIZED, null);
 
         IntPtr dataPtr = IntPtr.Zero;
         long length = 0;
@@ -324,7 +324,7 @@ public class SMReader : IDisposable
     public (int ErrorCode, byte[] Buffer) Read(float scale, int x, int y, int width, int height, bool compress = true)
     {
         if (!_isInitialized)
-            return (5, null);
+            return (ErrorCode.NOT_INITIALIZED, null);
 
         IntPtr dataPtr = IntPtr.Zero;
         long length = 0;
@@ -355,7 +355,7 @@ public class SMReader : IDisposable
     public LevelInfo Levels()
     {
         if (!_isInitialized)
-            return new LevelInfo { ErrorCode = 5, CurrentLevel = 0, TotalLevels = 0 };
+            return new LevelInfo { ErrorCode = ErrorCode.NOT_INITIALIZED, CurrentLevel = 0, TotalLevels = 0 };
 
         int cur = 0, total = 0;
         int result = NativeMethods.GetScanLevelFunc(ref _imageObj, ref cur, ref total);
@@ -375,7 +375,7 @@ public class SMReader : IDisposable
     public (int ErrorCode, byte[] Data, int Width, int Height) FluorescenceSingle(int level, int channel)
     {
         if (!_isInitialized)
-            return (5, null, 0, 0);
+            return (ErrorCode.NOT_INITIALIZED, null, 0, 0);
 
         IntPtr dataPtr = IntPtr.Zero;
         int length = 0, width = 0, height = 0;
@@ -406,7 +406,7 @@ public class SMReader : IDisposable
     public (int ErrorCode, byte[] Data, int Width, int Height) FluorescenceMulti(int level, int[] channels)
     {
         if (!_isInitialized)
-            return (5, null, 0, 0);
+            return (ErrorCode.NOT_INITIALIZED, null, 0, 0);
 
         IntPtr dataPtr = IntPtr.Zero;
         int length = 0, width = 0, height = 0;
@@ -443,7 +443,7 @@ public class SMReader : IDisposable
     private int DeleteData(ref IntPtr dataPtr)
     {
         if (!_isInitialized)
-            return 5;
+            return ErrorCode.NOT_INITIALIZED;
 
         return NativeMethods.DeleteImageSteamFunc(ref _imageObj, ref dataPtr);
     }
