@@ -175,8 +175,8 @@ namespace OpenSlideSharp.BruTile
                 return null;
             return Color_Mode switch
             {
-                ColorMode.Real => ColorTable ?? (ApplyGlobalScannerLut ? GlobalColorTable.ColorTable2 : null),
-                ColorMode.Brilliant => ApplyGlobalScannerLut ? GlobalColorTable.ColorTable : null,
+                ColorMode.Real => ColorTable ?? (ApplyGlobalScannerLut ? GlobalColorTable.RealColorTable : null),
+                ColorMode.Brilliant => ApplyGlobalScannerLut ? GlobalColorTable.BrilliantColorTable : null,
                 _ => null
             };
         }

@@ -17,14 +17,14 @@ namespace Library.Tests
         private readonly string _svs;
         // Brilliant-mode table swaps R and B; Real-mode table halves every channel
         internal static readonly Lazy<(ColorCorrection.ColorTable Swap, ColorCorrection.ColorTable Half)> Tables = new(() => (
-            GlobalColorTable.Init3(new[] { 1f, 1f, 1f }, new[] { 1f, 1f, 1f }, new[] { 0f, 0, 1, 0, 1, 0, 1, 0, 0 }, 1f),
-            GlobalColorTable.Init3(new[] { .5f, .5f, .5f }, new[] { 1f, 1f, 1f }, new[] { 1f, 0, 0, 0, 1, 0, 0, 0, 1 }, 1f)));
+            GlobalColorTable.CreateColorTable(new[] { 1f, 1f, 1f }, new[] { 1f, 1f, 1f }, new[] { 0f, 0, 1, 0, 1, 0, 1, 0, 0 }, 1f),
+            GlobalColorTable.CreateColorTable(new[] { .5f, .5f, .5f }, new[] { 1f, 1f, 1f }, new[] { 1f, 0, 0, 0, 1, 0, 0, 0, 1 }, 1f)));
 
         public ColorProcessingTests() => _svs = TestSlides.MakeSvs(Path.Combine(_dir, "s.svs"), 600, 400, false);
 
         public void Dispose()
         {
-            GlobalColorTable.ColorTable = GlobalColorTable.ColorTable2 = null;
+            GlobalColorTable.BrilliantColorTable = GlobalColorTable.RealColorTable = null;
             Directory.Delete(_dir, true);
         }
 
@@ -42,7 +42,7 @@ namespace Library.Tests
                 }
         }
 
-        // L15: real.lut written and read back by LutFile, loaded by GlobalColorTable.Init/Init2, corrects tiles in Brilliant and Real modes
+        // L15: real.lut written and read back by LutFile, loaded by GlobalColorTable.InitBrilliant/InitReal, corrects tiles in Brilliant and Real modes
         [Fact]
         public void LutFile_RoundTrips_AndGlobalTablesCorrectTilesByTheLut()
         {
@@ -55,10 +55,10 @@ namespace Library.Tests
             Assert.Equal(9, lut.ccm.Length);
             Assert.Equal(1.5359419584274292f, lut.ccm[0]);
 
-            GlobalColorTable.ColorTable = GlobalColorTable.ColorTable2 = null;
-            GlobalColorTable.Init(lutPath);
-            GlobalColorTable.Init2(lutPath);
-            SpinWait.SpinUntil(() => GlobalColorTable.ColorTable != null && GlobalColorTable.ColorTable2 != null, 60000);
+            GlobalColorTable.BrilliantColorTable = GlobalColorTable.RealColorTable = null;
+            GlobalColorTable.InitBrilliant(lutPath);
+            GlobalColorTable.InitReal(lutPath);
+            SpinWait.SpinUntil(() => GlobalColorTable.BrilliantColorTable != null && GlobalColorTable.RealColorTable != null, 60000);
 
             using var raw = Tile(new OpenSlideBase(_svs, false));
             foreach (var mode in new[] { SlideSourceBase.ColorMode.Brilliant, SlideSourceBase.ColorMode.Real })
@@ -79,7 +79,7 @@ namespace Library.Tests
         [InlineData(SlideSourceBase.ColorMode.Real, true, "raw")]
         public void ColorModes_ApplyTheirTable(SlideSourceBase.ColorMode mode, bool colorCorrected, string expected)
         {
-            (GlobalColorTable.ColorTable, GlobalColorTable.ColorTable2) = Tables.Value;
+            (GlobalColorTable.BrilliantColorTable, GlobalColorTable.RealColorTable) = Tables.Value;
             using var raw = Tile(new OpenSlideBase(_svs, false));
             using var source = new OpenSlideBase(_svs, false) { Color_Mode = mode, ColorCorrected = colorCorrected };
             Assert.Equal(expected != "raw", source.NeedProcessImage());

@@ -14,7 +14,7 @@ namespace Library.Tests
 
         public void Dispose()
         {
-            GlobalColorTable.ColorTable2 = null;
+            GlobalColorTable.RealColorTable = null;
             Directory.Delete(_dir, true);
         }
 
@@ -38,7 +38,7 @@ namespace Library.Tests
         [InlineData(false, SlideSourceBase.ColorMode.Real, 0.5, 0.5)]
         public void ColorModes_CorrectTilesBySdkOrGlobalTable(bool withCcm, SlideSourceBase.ColorMode mode, double gbFactor, double rFactor)
         {
-            GlobalColorTable.ColorTable2 = ColorProcessingTests.Tables.Value.Half;
+            GlobalColorTable.RealColorTable = ColorProcessingTests.Tables.Value.Half;
             using var slide = Open(withCcm ? "<PRILAVEL.CCM>0.5,0,0,0,1,0,0,0,1</PRILAVEL.CCM>" : "");
             slide.Color_Mode = mode;
             using var tile = Tile(slide);

@@ -33,10 +33,10 @@ public class ColorTests
         Assert.Equal(before, source.GetTile(tile));
 
         // the real.lut and real2.lut shipped beside the program, loaded as MainWindowViewModel loads them, change the tile in Brilliant and Real modes
-        GlobalColorTable.ColorTable = GlobalColorTable.ColorTable2 = null;
-        GlobalColorTable.Init(Path.Combine(AppContext.BaseDirectory, "real.lut"));
-        GlobalColorTable.Init2(Path.Combine(AppContext.BaseDirectory, "real2.lut"));
-        Assert.True(SpinWait.SpinUntil(() => GlobalColorTable.ColorTable != null && GlobalColorTable.ColorTable2 != null, 60000));
+        GlobalColorTable.BrilliantColorTable = GlobalColorTable.RealColorTable = null;
+        GlobalColorTable.InitBrilliant(Path.Combine(AppContext.BaseDirectory, "real.lut"));
+        GlobalColorTable.InitReal(Path.Combine(AppContext.BaseDirectory, "real2.lut"));
+        Assert.True(SpinWait.SpinUntil(() => GlobalColorTable.BrilliantColorTable != null && GlobalColorTable.RealColorTable != null, 60000));
         foreach (var mode in new[] { SlideSourceBase.ColorMode.Brilliant, SlideSourceBase.ColorMode.Real })
         {
             source.Color_Mode = mode;

@@ -874,8 +874,8 @@ namespace d_Viewer
                 }
             }
 
-            GlobalColorTable.Init(System.Windows.Forms.Application.StartupPath + @"\real.lut");
-            GlobalColorTable.Init2(System.Windows.Forms.Application.StartupPath + @"\real2.lut");
+            GlobalColorTable.InitBrilliant(System.Windows.Forms.Application.StartupPath + @"\real.lut");
+            GlobalColorTable.InitReal(System.Windows.Forms.Application.StartupPath + @"\real2.lut");
             this.LoadGlobalColorParams();
 
             try
@@ -1728,10 +1728,10 @@ namespace d_Viewer
                 if (previewImage is not null && !previewImage.Empty())
                 {
                     Cv2.PyrDown(previewImage, previewImage);
-                    if (!needKeepNoColorCorrection && GlobalColorTable.ColorTable2 is not null && !needNoConvert && !needKeepCorrectedBgr)
+                    if (!needKeepNoColorCorrection && GlobalColorTable.RealColorTable is not null && !needNoConvert && !needKeepCorrectedBgr)
                     {
                         Cv2.CvtColor(previewImage, previewImage, ColorConversionCodes.BGRA2BGR);
-                        previewImage = GlobalColorTable.RgbColorCorrect2(previewImage, GlobalColorTable.ColorTable2);
+                        previewImage = GlobalColorTable.RgbColorCorrect(previewImage, GlobalColorTable.RealColorTable);
                     }
                 }
 

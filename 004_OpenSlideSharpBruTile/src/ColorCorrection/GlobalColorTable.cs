@@ -6,10 +6,10 @@ namespace OpenSlideSharp.BruTile.ColorCorrection
 {
     public static class GlobalColorTable
     {
-        public static ColorCorrectionCsharp.ColorCorrection.ColorTable ColorTable;
-        public static ColorCorrectionCsharp.ColorCorrection.ColorTable ColorTable2;
+        public static ColorCorrectionCsharp.ColorCorrection.ColorTable BrilliantColorTable;
+        public static ColorCorrectionCsharp.ColorCorrection.ColorTable RealColorTable;
 
-        public static void Init(string path)
+        public static void InitBrilliant(string path)
         {
             Task.Run(() =>
             {
@@ -31,8 +31,8 @@ namespace OpenSlideSharp.BruTile.ColorCorrection
                     Trace.WriteLine($"[SVS Color Correction] Using HSVRate from .lut file: [{lut.hsvRate[0]:F6}, {lut.hsvRate[1]:F6}, {lut.hsvRate[2]:F6}]");
                 }
                 Trace.WriteLine($"[SVS Color Correction] Using Gamma from .lut file: {lut.gamma:F6}");
-                ColorTable = ColorCorrectionCsharp.ColorCorrection.InitColorCorrectTable(lut.rgbRate, lut.hsvRate, lut.ccm, lut.gamma);
-                if (ColorTable != null)
+                BrilliantColorTable = ColorCorrectionCsharp.ColorCorrection.InitColorCorrectTable(lut.rgbRate, lut.hsvRate, lut.ccm, lut.gamma);
+                if (BrilliantColorTable != null)
                 {
                     Trace.WriteLine("[SVS Color Correction] ColorTable (Brilliant mode) generated successfully.");
                 }
@@ -43,7 +43,7 @@ namespace OpenSlideSharp.BruTile.ColorCorrection
             });
         }
 
-        public static void Init2(string path)
+        public static void InitReal(string path)
         {
             Task.Run(() =>
             {
@@ -65,8 +65,8 @@ namespace OpenSlideSharp.BruTile.ColorCorrection
                     Trace.WriteLine($"[SVS Color Correction] Using HSVRate from .lut file: [{lut.hsvRate[0]:F6}, {lut.hsvRate[1]:F6}, {lut.hsvRate[2]:F6}]");
                 }
                 Trace.WriteLine($"[SVS Color Correction] Using Gamma from .lut file: {lut.gamma:F6}");
-                ColorTable2 = ColorCorrectionCsharp.ColorCorrection.InitColorCorrectTable(lut.rgbRate, lut.hsvRate, lut.ccm, lut.gamma);
-                if (ColorTable2 != null)
+                RealColorTable = ColorCorrectionCsharp.ColorCorrection.InitColorCorrectTable(lut.rgbRate, lut.hsvRate, lut.ccm, lut.gamma);
+                if (RealColorTable != null)
                 {
                     Trace.WriteLine("[SVS Color Correction] ColorTable2 (Real mode) generated successfully.");
                 }
@@ -77,12 +77,12 @@ namespace OpenSlideSharp.BruTile.ColorCorrection
             });
         }
 
-        public static ColorCorrectionCsharp.ColorCorrection.ColorTable Init3(float[] rgbRate, float[] hsvRate, float[] ccm, float gamma)
+        public static ColorCorrectionCsharp.ColorCorrection.ColorTable CreateColorTable(float[] rgbRate, float[] hsvRate, float[] ccm, float gamma)
         {
             return ColorCorrectionCsharp.ColorCorrection.InitColorCorrectTable(rgbRate, hsvRate, ccm, gamma);
         }
 
-        public static Mat RgbColorCorrect2(Mat srcRgb,
+        public static Mat RgbColorCorrect(Mat srcRgb,
                                  ColorCorrectionCsharp.ColorCorrection.ColorTable ct)
         {
             return ColorCorrectionCsharp.ColorCorrection.RgbColorCorrect(srcRgb, ct, ColorCorrectionCsharp.ColorCorrection.ColorStyle.Real);

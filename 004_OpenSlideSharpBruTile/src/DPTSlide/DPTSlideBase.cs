@@ -1014,13 +1014,13 @@ namespace OpenSlideSharp.BruTile.DPTSlide
                 {
                     ct = ColorTable;
                 }
-                else if (ApplyGlobalScannerLut && Color_Mode == ColorMode.Brilliant && GlobalColorTable.ColorTable != null)
+                else if (ApplyGlobalScannerLut && Color_Mode == ColorMode.Brilliant && GlobalColorTable.BrilliantColorTable != null)
                 {
-                    ct = GlobalColorTable.ColorTable;
+                    ct = GlobalColorTable.BrilliantColorTable;
                 }
-                else if (ApplyGlobalScannerLut && Color_Mode == ColorMode.Real && GlobalColorTable.ColorTable2 != null)
+                else if (ApplyGlobalScannerLut && Color_Mode == ColorMode.Real && GlobalColorTable.RealColorTable != null)
                 {
-                    ct = GlobalColorTable.ColorTable2;
+                    ct = GlobalColorTable.RealColorTable;
                 }
 
                 if (ct != null)
