@@ -108,7 +108,7 @@ namespace OpenSlideSharp.BruTile
         }
         private Mat _gammaLookUpTable;
         public ColorCorrectionCsharp.ColorCorrection.ColorTable ColorTable { get; protected set; }
-        public bool SuperResolutioEnabled { get; set; }
+        public bool SuperResolutionEnabled { get; set; }
 
         private double _gammaTableValue = double.NaN;
         private readonly object _lutLock = new();
@@ -183,7 +183,7 @@ namespace OpenSlideSharp.BruTile
 
         private SuperResolutionV2 GetSuperResolution()
         {
-            if (!SuperResolutioEnabled)
+            if (!SuperResolutionEnabled)
                 return null;
             return SuperResolutionType_ switch
             {

@@ -30,7 +30,7 @@ namespace Library.Tests
 
             var svs = TestSlides.MakeSvs(Path.Combine(_dir, "s.svs"), 600, 400, false);
             using var raw = new OpenSlideBase(svs, false);
-            using var source = new OpenSlideBase(svs, false) { SuperResolutioEnabled = true };
+            using var source = new OpenSlideBase(svs, false) { SuperResolutionEnabled = true };
             Assert.True(source.NeedProcessImage());
             using Mat r0 = Tile(raw), t0 = Tile(source), r1 = Tile(raw, 1), t1 = Tile(source, 1);
             Assert.Equal(r0.Size(), t0.Size());
@@ -40,7 +40,7 @@ namespace Library.Tests
             SlideSourceBase.SuperResolutionType_ = SuperResolutionType.HEIHC;
             Assert.False(source.NeedProcessImage());
             SlideSourceBase.SuperResolutionType_ = SuperResolutionType.TCT;
-            source.SuperResolutioEnabled = false;
+            source.SuperResolutionEnabled = false;
             Assert.False(source.NeedProcessImage());
         }
     }

@@ -262,7 +262,7 @@ namespace d_Viewer
             SuperResolutionVisible = enabled;
             if (SlideSource != null)
             {
-                SlideSource.SuperResolutioEnabled = enabled;
+                SlideSource.SuperResolutionEnabled = enabled;
             }
         }
 
@@ -457,7 +457,7 @@ namespace d_Viewer
 
                 var superResolutionVisible = ShouldEnableSuperResolution(source, mag);
                 SuperResolutionVisible = superResolutionVisible;
-                source.SuperResolutioEnabled = superResolutionVisible;
+                source.SuperResolutionEnabled = superResolutionVisible;
 
                 UpdateMagnificationResolutions(mag);
 
