@@ -50,19 +50,19 @@ namespace ColorCorrectionCsharp
                 return;
             }
 
-            float fr = (float)(rgb[0] * 1.0f) / (float)(255 * 1.0f);
-            float fg = (float)(rgb[1] * 1.0f) / (float)(255 * 1.0f);
-            float fb = (float)(rgb[2] * 1.0f) / (float)(255 * 1.0f);
+            float fr = rgb[0] / 255f;
+            float fg = rgb[1] / 255f;
+            float fb = rgb[2] / 255f;
 
-            float fmin = Math.Max(fr, Math.Max(fg, fb));
-            float fmiv = Math.Min(fr, Math.Min(fg, fb));
-            float delta = fmin - fmiv;
+            float fmax = Math.Max(fr, Math.Max(fg, fb));
+            float fmin = Math.Min(fr, Math.Min(fg, fb));
+            float delta = fmax - fmin;
 
             hsv = new float[3];
 
-            if (delta <= 0.000001f) //fmin == fmiv
+            if (delta <= 0.000001f) //fmax == fmin
                 hsv[0] = 0.0f;
-            else if (Math.Abs(fr - fmin) <= 0.000001f)
+            else if (Math.Abs(fr - fmax) <= 0.000001f)
             {
                 if ((fg - fb) > 0.000001f)
                     hsv[0] = 60.0f * ((fg - fb) / delta) + 0;
@@ -71,17 +71,17 @@ namespace ColorCorrectionCsharp
                 else if (Math.Abs(fg - fb) <= 0.000001f)
                     hsv[0] = 0.0f;
             }
-            else if (Math.Abs(fg - fmin) <= 0.000001f)
+            else if (Math.Abs(fg - fmax) <= 0.000001f)
                 hsv[0] = 60.0f * ((fb - fr) / delta) + 119;
-            else if (Math.Abs(fb - fmin) <= 0.000001f)
+            else if (Math.Abs(fb - fmax) <= 0.000001f)
                 hsv[0] = 60.0f * ((fr - fg) / delta) + 239;
 
-            if (fmin <= 0.000001f) // == fmax
+            if (fmax <= 0.000001f)
                 hsv[1] = 0.0f;
             else
-                hsv[1] = (float)delta / fmin;
+                hsv[1] = delta / fmax;
 
-            hsv[2] = fmin;
+            hsv[2] = fmax;
 
             hsv[0] *= hsvRate[0];
             hsv[1] *= hsvRate[1];
@@ -119,7 +119,7 @@ namespace ColorCorrectionCsharp
 
             if (Math.Abs(ss) <= 0.000001)
             {
-                byte vvt = ScalarRgb((byte)(255 * 1), vv, 0, 255);
+                byte vvt = ScalarRgb(255, vv, 0, 255);
 
                 rgb[0] = ScalarRgb(vvt, rgbRate[0]);
                 rgb[1] = ScalarRgb(vvt, rgbRate[1]);
@@ -128,7 +128,7 @@ namespace ColorCorrectionCsharp
             }
 
             hh /= 60;
-            int iCase = (int)Math.Floor((double)hh);
+            int iCase = (int)Math.Floor(hh);
             float ff = hh - iCase;
 
             float p = vv * (1 - ss);
@@ -138,34 +138,34 @@ namespace ColorCorrectionCsharp
             switch (iCase % 6)
             {
                 case 0:
-                    rgb[0] = ScalarRgb((byte)(255), vv, 0, 255);
-                    rgb[1] = ScalarRgb((byte)(255), t, 0, 255);
-                    rgb[2] = ScalarRgb((byte)(255), p, 0, 255);
+                    rgb[0] = ScalarRgb(255, vv, 0, 255);
+                    rgb[1] = ScalarRgb(255, t, 0, 255);
+                    rgb[2] = ScalarRgb(255, p, 0, 255);
                     break;
                 case 1:
-                    rgb[0] = ScalarRgb((byte)(255), q, 0, 255);
-                    rgb[1] = ScalarRgb((byte)(255), vv, 0, 255);
-                    rgb[2] = ScalarRgb((byte)(255), p, 0, 255);
+                    rgb[0] = ScalarRgb(255, q, 0, 255);
+                    rgb[1] = ScalarRgb(255, vv, 0, 255);
+                    rgb[2] = ScalarRgb(255, p, 0, 255);
                     break;
                 case 2:
-                    rgb[0] = ScalarRgb((byte)(255), p, 0, 255);
-                    rgb[1] = ScalarRgb((byte)(255), vv, 0, 255);
-                    rgb[2] = ScalarRgb((byte)(255), t, 0, 255);
+                    rgb[0] = ScalarRgb(255, p, 0, 255);
+                    rgb[1] = ScalarRgb(255, vv, 0, 255);
+                    rgb[2] = ScalarRgb(255, t, 0, 255);
                     break;
                 case 3:
-                    rgb[0] = ScalarRgb((byte)(255), p, 0, 255);
-                    rgb[1] = ScalarRgb((byte)(255), q, 0, 255);
-                    rgb[2] = ScalarRgb((byte)(255), vv, 0, 255);
+                    rgb[0] = ScalarRgb(255, p, 0, 255);
+                    rgb[1] = ScalarRgb(255, q, 0, 255);
+                    rgb[2] = ScalarRgb(255, vv, 0, 255);
                     break;
                 case 4:
-                    rgb[0] = ScalarRgb((byte)(255), t, 0, 255);
-                    rgb[1] = ScalarRgb((byte)(255), p, 0, 255);
-                    rgb[2] = ScalarRgb((byte)(255), vv, 0, 255);
+                    rgb[0] = ScalarRgb(255, t, 0, 255);
+                    rgb[1] = ScalarRgb(255, p, 0, 255);
+                    rgb[2] = ScalarRgb(255, vv, 0, 255);
                     break;
                 case 5:
-                    rgb[0] = ScalarRgb((byte)(255), vv, 0, 255);
-                    rgb[1] = ScalarRgb((byte)(255), p, 0, 255);
-                    rgb[2] = ScalarRgb((byte)(255), q, 0, 255);
+                    rgb[0] = ScalarRgb(255, vv, 0, 255);
+                    rgb[1] = ScalarRgb(255, p, 0, 255);
+                    rgb[2] = ScalarRgb(255, q, 0, 255);
                     break;
             }
 
@@ -187,7 +187,7 @@ namespace ColorCorrectionCsharp
             return gammaTable;
         }
 
-        public static ColorCorrectionCsharp.ColorCorrection.ColorTable InitColorCorrectTable(float[] rgbRate, float[] hsvRate, float[] ccm, float gamma, bool logGenerationTime = true)
+        public static ColorTable InitColorCorrectTable(float[] rgbRate, float[] hsvRate, float[] ccm, float gamma, bool logGenerationTime = true)
         {
             if (rgbRate == null || ccm == null || gamma == 0)
             {
@@ -203,7 +203,7 @@ namespace ColorCorrectionCsharp
                     CCM[i, j] = ccm[i * 3 + j];
                 }
             }
-            var ct = new ColorCorrectionCsharp.ColorCorrection.ColorTable();
+            var ct = new ColorTable();
 
 
             var stopwatch = Stopwatch.StartNew();
@@ -214,19 +214,19 @@ namespace ColorCorrectionCsharp
                     {
                         // 1. 颜色矩阵 (CCM) + rgbRate 增益
                         float ccR = (CCM[0, 0] * r + CCM[0, 1] * b + CCM[0, 2] * g) * rgbRate[0];
-                        byte CCm00 = (byte)(ccR < 0 ? 0 : (ccR > 255 ? 255 : ccR));
+                        byte clampedR = (byte)(ccR < 0 ? 0 : (ccR > 255 ? 255 : ccR));
                         
                         float ccG = (CCM[1, 0] * r + CCM[1, 1] * b + CCM[1, 2] * g) * rgbRate[1];
-                        byte CCm01 = (byte)(ccG < 0 ? 0 : (ccG > 255 ? 255 : ccG));
+                        byte clampedG = (byte)(ccG < 0 ? 0 : (ccG > 255 ? 255 : ccG));
                         
                         float ccB = (CCM[2, 0] * r + CCM[2, 1] * b + CCM[2, 2] * g) * rgbRate[2];
-                        byte CCm02 = (byte)(ccB < 0 ? 0 : (ccB > 255 ? 255 : ccB));
+                        byte clampedB = (byte)(ccB < 0 ? 0 : (ccB > 255 ? 255 : ccB));
 
                         // 2. Gamma变换
                         byte[] rgb_gamma = new byte[3] {
-                            GammaTable[CCm00],
-                            GammaTable[CCm01],
-                            GammaTable[CCm02]
+                            GammaTable[clampedR],
+                            GammaTable[clampedG],
+                            GammaTable[clampedB]
                         };
 
                         // 赋值给ColorTable
