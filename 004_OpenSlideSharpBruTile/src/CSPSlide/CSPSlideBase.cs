@@ -78,7 +78,7 @@ public class CSPSlideBase : SlideSourceBase
         }
 
         var appDir = AppContext.BaseDirectory;
-        var sdk = !string.IsNullOrEmpty(appDir) && SetDllDirectory(appDir);
+        var dllDirectorySet = !string.IsNullOrEmpty(appDir) && SetDllDirectory(appDir);
         try
         {
             // 对含 CJK 等路径：必须 Unicode，不可只靠兼容 ANSI
@@ -97,7 +97,7 @@ public class CSPSlideBase : SlideSourceBase
         }
         finally
         {
-            if (sdk)
+            if (dllDirectorySet)
             {
                 _ = SetDllDirectory(null);
             }
@@ -117,7 +117,7 @@ public class CSPSlideBase : SlideSourceBase
                 return false;
             }
 
-            var fallback = Path.Combine(root, "D-viewer-temp");
+            var fallback = Path.Combine(root, CspBorrowedHardLinkCleanup.ViewerTempFolderName);
             _ = Directory.CreateDirectory(fallback);
             to = Path.Combine(fallback, CspBorrowedHardLinkCleanup.CreateBorrowedFileName());
             if (!CreateHardLinkW(to, fullPath, IntPtr.Zero))
@@ -184,9 +184,9 @@ public class CSPSlideBase : SlideSourceBase
 
         // 原路径读不到时借用到 D-viewer-temp
         if ((!IsAllAscii(fullPath) || fullPath.Length >= 240) &&
-            TryBorrowViaDriveRootTempHardLink(fullPath, out var mdLink, out h))
+            TryBorrowViaDriveRootTempHardLink(fullPath, out var linkPath, out h))
         {
-            borrowedHardLinkPath = mdLink;
+            borrowedHardLinkPath = linkPath;
         }
 
         return h;
@@ -236,7 +236,7 @@ public class CSPSlideBase : SlideSourceBase
         var cfg = _rawReader.Config;
 
         _cfg = cfg;
-        _layerNum = (uint)(_rawReader.LayerCount > 0 ? _rawReader.LayerCount : 1);
+        _layerNum = _rawReader.LayerCount > 0 ? _rawReader.LayerCount : 1;
         _downsamplingRatio = cfg.downsamplingRatio > 0.0001f ? cfg.downsamplingRatio : 1f;
 
         // ========== 物理分辨率设置 ==========
@@ -579,13 +579,13 @@ public class CSPSlideBase : SlideSourceBase
         if (L0W == 0 || L0H == 0 || tw < 1 || th < 1)
             return new Mat();
 
-        int maxViewpanW = MaxStitchCols * tw;
-        int maxViewpanH = MaxStitchRows * th;
-        if (w0 > maxViewpanW || h0 > maxViewpanH)
+        int maxStitchWidth = MaxStitchCols * tw;
+        int maxStitchHeight = MaxStitchRows * th;
+        if (w0 > maxStitchWidth || h0 > maxStitchHeight)
         {
             int cx = x0 + w0 / 2, cy = y0 + h0 / 2;
-            w0 = Math.Min(w0, maxViewpanW);
-            h0 = Math.Min(h0, maxViewpanH);
+            w0 = Math.Min(w0, maxStitchWidth);
+            h0 = Math.Min(h0, maxStitchHeight);
             x0 = cx - w0 / 2;
             y0 = cy - h0 / 2;
         }
@@ -609,12 +609,12 @@ public class CSPSlideBase : SlideSourceBase
 
         lock (_readerLock)
         {
-            for (int ty = col0; ty <= col1; ty++)
+            for (int tx = col0; tx <= col1; tx++)
             {
-                for (int tx = row0; tx <= row1; tx++)
+                for (int ty = row0; ty <= row1; ty++)
                 {
-                    uint ox = (uint)(ty * tw);
-                    uint oy = (uint)(tx * th);
+                    uint ox = (uint)(tx * tw);
+                    uint oy = (uint)(ty * th);
                     if (ox >= L0W || oy >= L0H) continue;
                     uint reqW = (uint)Math.Min(tw, (int)(L0W - ox));
                     uint reqH = (uint)Math.Min(th, (int)(L0H - oy));
