@@ -187,8 +187,8 @@ namespace OpenSlideSharp.BruTile.DICOMSlide
             {
                 var metadataBuffer = new StringBuilder(MetadataBufferSize);
                 int bufferSize = MetadataBufferSize;
-                var errorBuffer2 = new StringBuilder(ErrorBufferSize);
-                if (DicomDecoderInterop.ReadDicomMetadata(_handle, metadataBuffer, ref bufferSize, errorBuffer2, ErrorBufferSize) == 0 && bufferSize > 0)
+                var metadataErrorBuffer = new StringBuilder(ErrorBufferSize);
+                if (DicomDecoderInterop.ReadDicomMetadata(_handle, metadataBuffer, ref bufferSize, metadataErrorBuffer, ErrorBufferSize) == 0 && bufferSize > 0)
                 {
                     try
                     {
@@ -237,7 +237,7 @@ namespace OpenSlideSharp.BruTile.DICOMSlide
                     throw new InvalidDataException(
                         $"无法读取 DICOM 元数据。\n" +
                         $"文件路径: {FileName}\n" +
-                        $"错误详情: {errorBuffer2.ToString()}");
+                        $"错误详情: {metadataErrorBuffer.ToString()}");
                 }
             }
             catch (InvalidDataException)
@@ -390,14 +390,14 @@ namespace OpenSlideSharp.BruTile.DICOMSlide
                 int currTileY = -1;
                 double currPositionX = 0;
                 double currPositionY = 0;
-                int currOffsetX = -1;
-                int currOffsetY = -1;
+                int currWidth = -1;
+                int currHeight = -1;
                 
                 // 从文件读取当前帧的 tile 信息
                 int ret = DicomDecoderInterop.ReadDicomTileInfo(_handle, frameIndex, out currRows, out currCols,
                     out currLevel, out currTileX, out currTileY,
                     out currPositionX, out currPositionY,
-                    out currOffsetX, out currOffsetY, errorBuffer, ErrorBufferSize);
+                    out currWidth, out currHeight, errorBuffer, ErrorBufferSize);
                 
                 if (ret == 0)
                 {
@@ -418,7 +418,7 @@ namespace OpenSlideSharp.BruTile.DICOMSlide
                     }
                     
                     // 保存帧信息（位置与尺寸）
-                    FrameToTileMap[frameIndex] = (tileLevel, tileX, tileY, currOffsetX, currOffsetY);
+                    FrameToTileMap[frameIndex] = (tileLevel, tileX, tileY, currWidth, currHeight);
                 }
             }
             
