@@ -24,7 +24,6 @@ namespace OpenSlideSharp.BruTile.QptiffSlide
         #region Private Fields
 
         private bool _disposed = false;
-        private const TiffTag TILELENGTH = (TiffTag)323;
 
         // File info
         public string Filename { get; }
@@ -545,7 +544,7 @@ namespace OpenSlideSharp.BruTile.QptiffSlide
             {
                 // Get tile dimensions
                 var tileWidthField = tiff.GetField(TiffTag.TILEWIDTH);
-                var tileHeightField = tiff.GetField(TILELENGTH); // TIFFTAG 323 = TileLength
+                var tileHeightField = tiff.GetField(TiffTag.TILELENGTH);
                 if (tileWidthField == null || tileWidthField.Length == 0 || tileHeightField == null || tileHeightField.Length == 0)
                     return new Mat(h, w, MatType.CV_8UC3, new Scalar(0, 0, 0));
 
@@ -642,27 +641,26 @@ namespace OpenSlideSharp.BruTile.QptiffSlide
 
                 for (int stripIdx = startStrip; stripIdx <= endStrip; stripIdx++)
                 {
-                    int stripOffset;
+                    int stripBytes;
                     try
                     {
-                        stripOffset = tiff.ReadEncodedStrip(stripIdx, stripBuffer, 0, stripSize);
+                        stripBytes = tiff.ReadEncodedStrip(stripIdx, stripBuffer, 0, stripSize);
                     }
                     catch (Exception)
                     {
                         continue;
                     }
 
-                    if (stripOffset < 0)
+                    if (stripBytes < 0)
                         continue;
 
-                    int stripBytes = stripOffset;
                     int stripTop = stripIdx * rowsPerStrip;
                     int stripHeight = Math.Min(stripTop + rowsPerStrip, imgHeight) - stripTop;
 
                     // Calculate what portion of strip to copy
-                    int srcX = Math.Max(0, y - stripTop);
-                    int srcY = Math.Max(0, stripTop - y);
-                    int srcH = Math.Min(stripHeight - srcX, h - srcY);
+                    int srcY = Math.Max(0, y - stripTop);
+                    int destY = Math.Max(0, stripTop - y);
+                    int srcH = Math.Min(stripHeight - srcY, h - destY);
                     int srcW = Math.Min(w, imgWidth - x);
 
                     if (srcW <= 0 || srcH <= 0)
@@ -675,8 +673,8 @@ namespace OpenSlideSharp.BruTile.QptiffSlide
                         continue;
 
                     // Copy the relevant portion
-                    using var srcRect = new Mat(stripMat, new Rect(x, srcX, srcW, srcH));
-                    using var dstRect = new Mat(output, new Rect(0, srcY, srcW, srcH));
+                    using var srcRect = new Mat(stripMat, new Rect(x, srcY, srcW, srcH));
+                    using var dstRect = new Mat(output, new Rect(0, destY, srcW, srcH));
                     srcRect.CopyTo(dstRect);
                 }
 
