@@ -1,4 +1,4 @@
-/* Stand-in for YourDll.dll, the TensorRT engine wrapper that TrtWrapper (004 src/TrtUtil.cs) imports.
+/* Stand-in for YourDll.dll, the TensorRT engine wrapper that TrtWrapper (004 src/TrtWrapper.cs) imports.
  * Written from SuperResolutionV2's use of it: CreateEngine opens the engine file named by the model path
  * (NULL when it cannot be read), Infer runs one 1x3x1024x1024 float RGB image to an output of the same size,
  * DestroyEngine frees the engine. No TensorRT here: the engine is an identity model (output = input). */
