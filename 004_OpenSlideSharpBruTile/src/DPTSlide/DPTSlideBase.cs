@@ -314,12 +314,12 @@ namespace OpenSlideSharp.BruTile.DPTSlide
                 if (UseLegacyManagedColorCorrectionFallback && CCM != null && rgbRateFromFile != null)
                 {
                     // 将CCM转换为float[9]格式 (按行优先顺序)
-                    float[] ccmArray2 = new float[9];
+                    float[] ccmRowMajor = new float[9];
                     for (int i = 0; i < 3; i++)
                     {
                         for (int j = 0; j < 3; j++)
                         {
-                            ccmArray2[i * 3 + j] = CCM[i, j];
+                            ccmRowMajor[i * 3 + j] = CCM[i, j];
                         }
                     }
                     // 如果没有找到HSV Rate，使用默认值 {1, 1, 1}
@@ -338,7 +338,7 @@ namespace OpenSlideSharp.BruTile.DPTSlide
                         Trace.WriteLine($"[PRILAVEL Color Correction] Using HSVRate: [{hsvRateFromFile[0]:F6}, {hsvRateFromFile[1]:F6}, {hsvRateFromFile[2]:F6}]");
                         Trace.WriteLine($"[PRILAVEL Color Correction] Using Gamma: {gamma:F6}");
                     }
-                    ColorTable = ColorCorrectionCsharp.ColorCorrection.InitColorCorrectTable(rgbRateFromFile, hsvRateFromFile, ccmArray2, gamma, logColorCorrectionSource);
+                    ColorTable = ColorCorrectionCsharp.ColorCorrection.InitColorCorrectTable(rgbRateFromFile, hsvRateFromFile, ccmRowMajor, gamma, logColorCorrectionSource);
                     if (ColorTable != null && logColorCorrectionSource)
                     {
                         Trace.WriteLine("[PRILAVEL Color Correction] ColorTable generated successfully.");
