@@ -1,5 +1,5 @@
 /* Stand-in for libcsp_sdk.dll, the CSP slide writer SDK (no package provides it).
- * Entry points as d-converter declares them (003_dconverter/src/Utils/PrilavelApi.cs, Cdecl).
+ * Entry points as d-converter declares them (003_dconverter/src/SvsToCsp/CspNative.cs, Cdecl).
  * Writes the MEDIC/CSP layout that 004's managed CspRawReader parses
  * (004_OpenSlideSharpBruTile/src/CSPSlide/CspRawReader.cs):
  *   128-byte header "MEDIC", u16 offset size at byte 12 (64 here);
