@@ -80,17 +80,17 @@ public class ColorCorrection
 
         srcRgb.ForEachAsVec3b((pointPtr, positionPtr) =>
         {
-            byte bulue = pointPtr[0].Item0;
+            byte blue = pointPtr[0].Item0;
             byte green = pointPtr[0].Item1;
             byte red = pointPtr[0].Item2;
 
-            byte blue = table.RedTable[red, green, bulue];
-            byte newGreen = table.GreenTable[red, green, bulue];
-            byte r = table.BlueTable[red, green, bulue];
+            byte newRed = table.RedTable[red, green, blue];
+            byte newGreen = table.GreenTable[red, green, blue];
+            byte newBlue = table.BlueTable[red, green, blue];
 
-            pointPtr[0].Item0 = r;
+            pointPtr[0].Item0 = newBlue;
             pointPtr[0].Item1 = newGreen;
-            pointPtr[0].Item2 = blue;
+            pointPtr[0].Item2 = newRed;
         });
 
         return srcRgb;
