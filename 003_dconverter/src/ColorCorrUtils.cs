@@ -48,11 +48,9 @@ internal class ColorCorrUtils
                     float newB = (CCM[2, 0] * r + CCM[2, 1] * g + CCM[2, 2] * b) * rgbRate[2];
                     byte blue = (byte)(newB < 0 ? 0 : newB > 255 ? 255 : newB);
 
-                    byte[] resBGR = new byte[] { GammaTable[red], GammaTable[green], GammaTable[blue] };
-
-                    ct.RedTable[r, g, b] = resBGR[0];
-                    ct.GreenTable[r, g, b] = resBGR[1];
-                    ct.BlueTable[r, g, b] = resBGR[2];
+                    ct.RedTable[r, g, b] = GammaTable[red];
+                    ct.GreenTable[r, g, b] = GammaTable[green];
+                    ct.BlueTable[r, g, b] = GammaTable[blue];
                 }
             }
         });
@@ -118,9 +116,9 @@ internal class ColorCorrUtils
         Parallel.For(0, MaxPixelValue,
             colorRange =>
         {
-            float fTemp = (colorRange + 0.5f) / 256;
+            float fTemp = (colorRange + 0.5f) / MaxPixelValue;
             fTemp = (float)Math.Pow(fTemp, fPrecompensation);
-            gammaTable[colorRange] = (byte)(fTemp * 256 - 0.5f);
+            gammaTable[colorRange] = (byte)(fTemp * MaxPixelValue - 0.5f);
         });
 
         return gammaTable;
