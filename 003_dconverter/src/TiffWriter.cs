@@ -72,8 +72,7 @@ namespace d_converter
             }
 
             long ms = new DateTimeOffset(DateTime.UtcNow).ToUnixTimeMilliseconds();
-            string fileName0 = ms.ToString(System.Globalization.CultureInfo.InvariantCulture);
-            fileName = Path.Combine(fileDir, fileName0 + ".tmp");
+            fileName = Path.Combine(fileDir, ms.ToString(System.Globalization.CultureInfo.InvariantCulture) + ".tmp");
 
             tiffFs = new FileStream(fileName, FileMode.Create, FileAccess.ReadWrite);
             //LibTiff.Net strongly relies on stream properties CanSeek and CanRead
@@ -130,7 +129,7 @@ namespace d_converter
             int w = imageWidth / (int)Math.Pow(4, layerId);
             int h = imageHeight / (int)Math.Pow(4, layerId);
 
-            int jpqQuality = 65;
+            int jpegQuality = 65;
             string description = "";
 
             tiffDocument.SetField(TiffTag.SUBFILETYPE, new object[] { 0 });
@@ -158,12 +157,12 @@ namespace d_converter
             if (layerId == 0)
             {
                 description = string.Format(System.Globalization.CultureInfo.InvariantCulture, "Aperio Image Library v10.0.51\r\n{0}x{1} [0,100 {0}x{1}] ({2}x{2}) JPEG/YCbCr Q={3}|AppMag = {4}|Filename = {5}|Date = {6}|Time = {7}|User = Drabelia|MPP = {8}|OriginalWidth = {9}|Originalheight = {10} | WSIType = {11} | SVS.ColorCorrected = ColorCorrected| SVS.Version = 1.1",
-                    imageWidth, imageHeight, tileSize, jpqQuality, objLenMagni, System.IO.Path.GetFileNameWithoutExtension(fileName), date, time, mpp, w, h, wsiType);
+                    imageWidth, imageHeight, tileSize, jpegQuality, objLenMagni, System.IO.Path.GetFileNameWithoutExtension(fileName), date, time, mpp, w, h, wsiType);
             }
             else
             {
                 description = string.Format(System.Globalization.CultureInfo.InvariantCulture, "Aperio Image Library v10.0.51\r\n{0}x{1} [0,100 {0}x{1}] ({2}x{2}) -> {3}x{4} JPEG/YCbCr Q = {5}",
-                    imageWidth, imageHeight, tileSize, w, h, jpqQuality);
+                    imageWidth, imageHeight, tileSize, w, h, jpegQuality);
             }
             tiffDocument.SetField(TiffTag.IMAGEDESCRIPTION, new object[] { description });
         }
@@ -254,17 +253,17 @@ namespace d_converter
 
             // 计算行宽
             int stride = img.Width * num_channels;
-            byte[] patr = new byte[stride];
+            byte[] row = new byte[stride];
 
             // 逐行写入扫描线
             int k = 0;
             for (int i = 0; i < img.Height; i++)
             {
                 // 获取当前行的字节数组
-                Array.Copy(data, k, patr, 0, stride);
+                Array.Copy(data, k, row, 0, stride);
 
                 // 写入扫描线
-                tiffDocument.WriteScanline(patr, i);
+                tiffDocument.WriteScanline(row, i);
 
                 k += stride;
             }
