@@ -32,8 +32,7 @@ namespace d_converter
         {
             XmlSerializer serializer = new XmlSerializer(typeof(Lut));
             using StreamReader reader = new StreamReader(filePath);
-            var lut = (Lut)serializer.Deserialize(reader);
-            return lut;
+            return (Lut)serializer.Deserialize(reader);
         }
     }
 }

@@ -396,20 +396,17 @@ namespace d_converter.SvsToCsp
 
             if (externImages.TryGetValue("preview", out Mat? thumb) && thumb != null && !thumb.Empty())
             {
-                Mat useThumb;
                 if (prilavel.HasPrilavelColorCorrection || prilavel.HasPrilavelGammaCorrection)
                 {
                     prilavel.ApplyPrilavelColorCorrection(thumb);
-                    useThumb = thumb;
                 }
                 else
                 {
                     if (useLegacyColorCorrection) ColorCorrection.RgbColorCorrect(ref thumb);
-                    useThumb = thumb;
                 }
 
-                using (useThumb)
-                    WriteMatJpegAux(writer, useThumb, CspNative.CspWriteThumbImg);
+                using (thumb)
+                    WriteMatJpegAux(writer, thumb, CspNative.CspWriteThumbImg);
             }
 
             if (externImages.TryGetValue("macro", out Mat? macro) && macro != null && !macro.Empty())
@@ -549,25 +546,24 @@ namespace d_converter.SvsToCsp
             double readMs = sw.Elapsed.TotalMilliseconds;
 
             sw.Restart();
-            Mat work = bgr;
             if (prilavel.HasPrilavelColorCorrection || prilavel.HasPrilavelGammaCorrection)
             {
-                prilavel.ApplyPrilavelColorCorrection(work);
+                prilavel.ApplyPrilavelColorCorrection(bgr);
             }
             else if (useLegacyColorCorrection)
             {
-                ColorCorrection.RgbColorCorrect(ref work);
+                ColorCorrection.RgbColorCorrect(ref bgr);
             }
 
             double colorMs = sw.Elapsed.TotalMilliseconds;
 
             sw.Restart();
             byte[] jpeg;
-            using (work)
+            using (bgr)
             {
                 Cv2.ImEncode(
                     ".jpg",
-                    work,
+                    bgr,
                     out jpeg,
                     new ImageEncodingParam(ImwriteFlags.JpegQuality, quality));
             }

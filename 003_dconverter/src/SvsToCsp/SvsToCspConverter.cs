@@ -400,8 +400,7 @@ namespace d_converter.SvsToCsp
 
         private static byte[] ReadRegionJpeg(OpenSlideImage slide, long x, long y, int w, int h, int quality)
         {
-            var px = slide.ReadRegion(0, x, y, w, h);
-            var pixels = px;
+            var pixels = slide.ReadRegion(0, x, y, w, h);
             var gch = GCHandle.Alloc(pixels, GCHandleType.Pinned);
             try
             {
