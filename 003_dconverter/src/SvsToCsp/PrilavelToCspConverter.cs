@@ -575,7 +575,7 @@ namespace d_converter.SvsToCsp
 
         private static byte[] ToUtf8Fixed256(string? s)
         {
-            var field = new byte[256];
+            var field = new byte[CspNative.MaxStrLen];
             if (string.IsNullOrEmpty(s)) return field;
             var utf8 = Encoding.UTF8.GetBytes(s);
             Buffer.BlockCopy(utf8, 0, field, 0, Math.Min(utf8.Length, 255));

@@ -433,7 +433,7 @@ namespace d_converter.SvsToCsp
 
         private static byte[] ToUtf8Fixed256(string? s)
         {
-            var buf = new byte[256];
+            var buf = new byte[CspNative.MaxStrLen];
             if (string.IsNullOrEmpty(s)) return buf;
             var b = Encoding.UTF8.GetBytes(s);
             Buffer.BlockCopy(b, 0, buf, 0, Math.Min(b.Length, 255));
