@@ -154,8 +154,8 @@ namespace d_converter.SvsToCsp
                     WritePrilavelAssociatedImages(writer, prilavel, useLegacyColorCorrection);
 
                     // 与 SVS→CSP 一致：CspConfig.mpp 传幻灯片 mpp
-                    float downr = SvsToCspOptions.DownsamplingRatio;
-                    if (downr < 1.0f + 1e-4f) downr = 4f;
+                    float ratio = SvsToCspOptions.DownsamplingRatio;
+                    if (ratio < 1.0f + 1e-4f) ratio = 4f;
                     CspNative.CspConfig config = new CspNative.CspConfig
                     {
                         tileWidth = TileW,
@@ -164,7 +164,7 @@ namespace d_converter.SvsToCsp
                         imageHeight = (uint)dimH,
                         scanRatio = scanRatio,
                         downsamplingMode = SvsToCspOptions.DownsamplingMode,
-                        downsamplingRatio = downr,
+                        downsamplingRatio = ratio,
                         mpp = (float)mpp
                     };
                     rc = CspNative.CspSetScanConfig(writer, ref config);
@@ -186,7 +186,7 @@ namespace d_converter.SvsToCsp
 
                     long completedTiles = 0;
                     LogRun.Info(
-                        $"[PRILAVEL→CSP] 图像 {dimW}x{dimH} px, 256 瓦片约 {totalTiles} 块, mpp={mpp:F6}, downsamplingRatio={downr}");
+                        $"[PRILAVEL→CSP] 图像 {dimW}x{dimH} px, 256 瓦片约 {totalTiles} 块, mpp={mpp:F6}, downsamplingRatio={ratio}");
                     LogRun.Info(
                         "[PRILAVEL→CSP] 瓦片耗时日志: LogEveryCspTileTiming=" + LogEveryCspTileTiming +
                         ", 间隔每" + CspTileTimingLogInterval + "块+首块+末块；" +

@@ -252,7 +252,7 @@ namespace d_converter.SvsToCsp
                         long tilesX = (width0 + TileW - 1) / TileW;
                         long totalTiles = tilesX * tilesY;
                         long doneTiles = 0;
-                        for (long orow = 0; orow < tilesY; orow++)
+                        for (long row = 0; row < tilesY; row++)
                         {
                             while (_paused && !_stoped)
                             {
@@ -264,7 +264,7 @@ namespace d_converter.SvsToCsp
                                 throw new OperationCanceledException("已停止");
                             }
 
-                            for (long ocol = 0; ocol < tilesX; ocol++)
+                            for (long col = 0; col < tilesX; col++)
                             {
                                 while (_paused && !_stoped)
                                 {
@@ -276,8 +276,8 @@ namespace d_converter.SvsToCsp
                                     throw new OperationCanceledException("已停止");
                                 }
 
-                                long x = ocol * TileW;
-                                long y = orow * TileH;
+                                long x = col * TileW;
+                                long y = row * TileH;
                                 long w = Math.Min(TileW, width0 - x);
                                 long h = Math.Min(TileH, height0 - y);
                                 byte[] jpg = ReadRegionJpeg(slide, x, y, (int)w, (int)h, JpegQualityTile);
@@ -296,7 +296,7 @@ namespace d_converter.SvsToCsp
                                     ret = CspNative.CspWriteImageSingle(writer, ref info);
                                     if (ret != 0)
                                     {
-                                        throw new InvalidOperationException(string.Format(CultureInfo.InvariantCulture, "CspWriteImageSingle 失败 ({0},{1})，代码 {2}", ocol, orow, ret));
+                                        throw new InvalidOperationException(string.Format(CultureInfo.InvariantCulture, "CspWriteImageSingle 失败 ({0},{1})，代码 {2}", col, row, ret));
                                     }
                                 }
                                 finally
