@@ -5,12 +5,12 @@ public class ConversionItem : ObservableObject
 {
     public string SourceFile { get; set; }
     public string TargetFile { get; set; }
-    private bool _converFailed;
+    private bool _convertFailed;
     public bool ConvertFailed
     {
-        get => _converFailed; set
+        get => _convertFailed; set
         {
-            _converFailed = value;
+            _convertFailed = value;
             OnPropertyChanged(nameof(ConvertFailed));
         }
     }
