@@ -248,7 +248,7 @@ namespace d_converter.SvsToCsp
                             while (_paused && !_stoped) Thread.Sleep(50);
                             if (_stoped) throw new OperationCanceledException("已停止");
 
-                            int n = (int)Math.Min((long)waveCap, totalTiles - waveStart);
+                            int n = (int)Math.Min(waveCap, totalTiles - waveStart);
                             var encoded = new EncodedWaveTile?[n];
 
                             try
