@@ -98,13 +98,12 @@ namespace d_converter.SvsToCsp
 
             LogRun.Info(string.Format(CultureInfo.InvariantCulture, "[SVS→CSP] 批量任务开始，共 {0} 个文件", list.Count));
 
-            int parallelNum = DefaultParallel;
             foreach (var kv in list)
             {
                 if (_stoped) return;
                 try
                 {
-                    ConvertOne(kv.Item1, kv.Item2, parallelNum);
+                    ConvertOne(kv.Item1, kv.Item2, DefaultParallel);
                     Finished?.Invoke(kv.Item1);
                 }
                 catch (OperationCanceledException)
