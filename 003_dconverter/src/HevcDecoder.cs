@@ -166,8 +166,7 @@ public static class HevcDecoder
                         ffmpeg.av_packet_unref(packet);
                         if (ret < 0 && ret != ffmpeg.AVERROR(ffmpeg.EAGAIN))
                         {
-                            string errorMsg = GetErrorString(ret);
-                            System.Diagnostics.Trace.WriteLine($"[HEVC] Warning: Failed to send NAL unit {i + 1}: {errorMsg}");
+                            System.Diagnostics.Trace.WriteLine($"[HEVC] Warning: Failed to send NAL unit {i + 1}: {GetErrorString(ret)}");
                         }
 
                         // 尝试接收帧
@@ -192,8 +191,7 @@ public static class HevcDecoder
                     ret = ffmpeg.avcodec_send_packet(codecContext, packet);
                     if (ret < 0)
                     {
-                        string errorMsg = GetErrorString(ret);
-                        throw new Exception($"Failed to send packet: {errorMsg}");
+                        throw new Exception($"Failed to send packet: {GetErrorString(ret)}");
                     }
                 }
 
