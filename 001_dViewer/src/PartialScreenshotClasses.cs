@@ -119,50 +119,50 @@ public class ScreenshotLine
 
 	internal void UpdatePos(Rectangle rect)
 	{
-		double num = Canvas.GetLeft(rect) - Line.StrokeThickness;
-		double num2 = Canvas.GetTop(rect) - Line.StrokeThickness;
+		double left = Canvas.GetLeft(rect) - Line.StrokeThickness;
+		double top = Canvas.GetTop(rect) - Line.StrokeThickness;
 		double height = rect.Height + 2.0 * Line.StrokeThickness;
 		double width = rect.Width + 2.0 * Line.StrokeThickness;
-		double num5;
-		double num6;
-		double num3;
-		double num4;
+		double x1;
+		double y1;
+		double x2;
+		double y2;
 		if (_lineType == ScreenshotLineType.Left)
 		{
-			num5 = num;
-			num6 = num2;
-			num3 = num;
-			num4 = num2 + height;
+			x1 = left;
+			y1 = top;
+			x2 = left;
+			y2 = top + height;
 		}
 		else if (_lineType == ScreenshotLineType.Top)
 		{
-			num5 = num;
-			num6 = num2;
-			num3 = num + width;
-			num4 = num2;
+			x1 = left;
+			y1 = top;
+			x2 = left + width;
+			y2 = top;
 		}
 		else if (_lineType == ScreenshotLineType.Right)
 		{
-			num5 = num + width;
-			num6 = num2;
-			num3 = num + width;
-			num4 = num2 + height;
+			x1 = left + width;
+			y1 = top;
+			x2 = left + width;
+			y2 = top + height;
 		}
 		else
 		{
-			num5 = num;
-			num6 = num2 + height;
-			num3 = num + width;
-			num4 = num2 + height;
+			x1 = left;
+			y1 = top + height;
+			x2 = left + width;
+			y2 = top + height;
 		}
-		Line.X1 = num5;
-		Line.X2 = num3;
-		Line.Y1 = num6;
-		Line.Y2 = num4;
-		HitLine.X1 = num5;
-		HitLine.X2 = num3;
-		HitLine.Y1 = num6;
-		HitLine.Y2 = num4;
+		Line.X1 = x1;
+		Line.X2 = x2;
+		Line.Y1 = y1;
+		Line.Y2 = y2;
+		HitLine.X1 = x1;
+		HitLine.X2 = x2;
+		HitLine.Y1 = y1;
+		HitLine.Y2 = y2;
 	}
 }
 public class ScreenshotRect
@@ -239,16 +239,15 @@ public class ScreenshotRect
 		};
 		BackCanvas.Children.Add(Rect);
 		Panel.SetZIndex(Rect, 0);
-		ScreenshotLine[] array = Lines.ToArray();
-		foreach (ScreenshotLine line in array)
+		foreach (ScreenshotLine line in Lines)
 		{
 			Panel.SetZIndex(line.Line, 1);
 			Panel.SetZIndex(line.HitLine, 1);
 		}
-		Ellipse[] array2 = new Ellipse[8] { TopLeftPoint, TopRightPoint, BottomRightPoint, BottomLeftPoint, LeftPoint, TopPoint, RightPoint, BottomPoint };
-		for (int i = 0; i < array2.Length; i++)
+		Ellipse[] handles = new Ellipse[8] { TopLeftPoint, TopRightPoint, BottomRightPoint, BottomLeftPoint, LeftPoint, TopPoint, RightPoint, BottomPoint };
+		for (int i = 0; i < handles.Length; i++)
 		{
-			Panel.SetZIndex(array2[i], 2);
+			Panel.SetZIndex(handles[i], 2);
 		}
 	}
 
@@ -318,10 +317,10 @@ public class ScreenshotRect
 
 	private void UpdateLines()
 	{
-		ScreenshotLine[] array = Lines.ToArray();
-		for (int i = 0; i < array.Length; i++)
+		ScreenshotLine[] lines = Lines.ToArray();
+		for (int i = 0; i < lines.Length; i++)
 		{
-			array[i].UpdatePos(Rect);
+			lines[i].UpdatePos(Rect);
 		}
 		UpdatePointsPos();
 		Dialog.ScreenshotArea();
@@ -349,65 +348,65 @@ public class ScreenshotRect
 
 	internal void FinishResizeFromLines(ScreenshotLineType lineType)
 	{
-		double num = ScreenshotLine.LineWidth;
-		double num5;
-		double num6;
-		double num3;
-		double num4;
+		double lineWidth = ScreenshotLine.LineWidth;
+		double left;
+		double top;
+		double width;
+		double height;
 		switch (lineType)
 		{
 		case ScreenshotLineType.Right:
 		{
-			num5 = _edgeFreezeL;
-			num6 = _edgeFreezeT;
-			num3 = Math.Max(TopLine.Line.X1, TopLine.Line.X2) - num - _edgeFreezeL;
-			num4 = _edgeFreezeB - _edgeFreezeT;
+			left = _edgeFreezeL;
+			top = _edgeFreezeT;
+			width = Math.Max(TopLine.Line.X1, TopLine.Line.X2) - lineWidth - _edgeFreezeL;
+			height = _edgeFreezeB - _edgeFreezeT;
 			break;
 		}
 		case ScreenshotLineType.Left:
 		{
-			double num10 = Math.Min(LeftLine.Line.X1, LeftLine.Line.X2) + num;
-			num5 = num10;
-			num6 = _edgeFreezeT;
-			num3 = _edgeFreezeR - num10;
-			num4 = _edgeFreezeB - _edgeFreezeT;
+			double newLeft = Math.Min(LeftLine.Line.X1, LeftLine.Line.X2) + lineWidth;
+			left = newLeft;
+			top = _edgeFreezeT;
+			width = _edgeFreezeR - newLeft;
+			height = _edgeFreezeB - _edgeFreezeT;
 			break;
 		}
 		case ScreenshotLineType.Top:
 		{
-			double num9 = Math.Min(TopLine.Line.Y1, TopLine.Line.Y2) + num;
-			num5 = _edgeFreezeL;
-			num3 = _edgeFreezeR - _edgeFreezeL;
-			num4 = _edgeFreezeB - num9;
-			num6 = num9;
+			double newTop = Math.Min(TopLine.Line.Y1, TopLine.Line.Y2) + lineWidth;
+			left = _edgeFreezeL;
+			width = _edgeFreezeR - _edgeFreezeL;
+			height = _edgeFreezeB - newTop;
+			top = newTop;
 			break;
 		}
 		case ScreenshotLineType.Bottom:
 		{
-			double num8 = Math.Max(BottomLine.Line.Y1, BottomLine.Line.Y2);
-			num5 = _edgeFreezeL;
-			num6 = _edgeFreezeT;
-			num3 = _edgeFreezeR - _edgeFreezeL;
-			num4 = num8 - num - _edgeFreezeT;
+			double bottom = Math.Max(BottomLine.Line.Y1, BottomLine.Line.Y2);
+			left = _edgeFreezeL;
+			top = _edgeFreezeT;
+			width = _edgeFreezeR - _edgeFreezeL;
+			height = bottom - lineWidth - _edgeFreezeT;
 			break;
 		}
 		default:
-			num5 = _edgeFreezeL;
-			num6 = _edgeFreezeT;
-			num3 = _edgeFreezeR - _edgeFreezeL;
-			num4 = _edgeFreezeB - _edgeFreezeT;
+			left = _edgeFreezeL;
+			top = _edgeFreezeT;
+			width = _edgeFreezeR - _edgeFreezeL;
+			height = _edgeFreezeB - _edgeFreezeT;
 			break;
 		}
-		if (num3 < 1.0)
+		if (width < 1.0)
 		{
-			num3 = 1.0;
+			width = 1.0;
 		}
-		if (num4 < 1.0)
+		if (height < 1.0)
 		{
-			num4 = 1.0;
+			height = 1.0;
 		}
 		ScreenshotResizeAnchorCorner resizeAnchorForLine = PartialScreenshotDialog.GetResizeAnchorForLine(lineType);
-		Dialog.FitRectPreservingAnchor(ref num5, ref num6, ref num3, ref num4, resizeAnchorForLine, lineType);
-		UpdateRect(num5, num6, num3, num4);
+		Dialog.FitRectPreservingAnchor(ref left, ref top, ref width, ref height, resizeAnchorForLine, lineType);
+		UpdateRect(left, top, width, height);
 	}
 }
