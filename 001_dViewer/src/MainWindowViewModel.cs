@@ -969,13 +969,13 @@ namespace d_Viewer
             }
             else
             {
-                var item2 = createItem();
-                if (string.IsNullOrEmpty(item2.FullPath))
+                var newItem = createItem();
+                if (string.IsNullOrEmpty(newItem.FullPath))
                 {
-                    item2.FullPath = fullPath;
+                    newItem.FullPath = fullPath;
                 }
-                this._commonItemByFullPath[item2.FullPath] = item2;
-                return item2;
+                this._commonItemByFullPath[newItem.FullPath] = newItem;
+                return newItem;
             }
         }
 
@@ -1563,10 +1563,10 @@ namespace d_Viewer
                     _buildedTreeLeafItem = parentItem;
                 }
 
-                var partentDirPath = Path.GetDirectoryName(childItemParentPath);
-                if (partentDirPath is not null)
+                var parentDirPath = Path.GetDirectoryName(childItemParentPath);
+                if (parentDirPath is not null)
                 {
-                    this.BuildDirItemParentTree(partentDirPath, parentItem);
+                    this.BuildDirItemParentTree(parentDirPath, parentItem);
                 }
             }
         }
@@ -1619,15 +1619,15 @@ namespace d_Viewer
 
                 if (item.FullPath.EndsWith(".svs", StringComparison.OrdinalIgnoreCase) || item.FullPath.EndsWith(".tif", StringComparison.OrdinalIgnoreCase))
                 {
-                    using var ss = new OpenSlideBase(item.FullPath, false);
-                    needNoConvert = ss.ExternInfo.TryGetValue("aperio.SVS.ColorCorrected", out var val_ColorCorrected) && ((string)val_ColorCorrected) == "ColorCorrected";
+                    using var openSlide = new OpenSlideBase(item.FullPath, false);
+                    needNoConvert = openSlide.ExternInfo.TryGetValue("aperio.SVS.ColorCorrected", out var colorCorrected) && ((string)colorCorrected) == "ColorCorrected";
                     //判断Level数量
-                    if (ss.ExternInfo.TryGetValue("LevelCount", out var val_ColorCorrected2) && (int)val_ColorCorrected2 < 3)
+                    if (openSlide.ExternInfo.TryGetValue("LevelCount", out var levelCount) && (int)levelCount < 3)
                     {
                         QueueDefaultListPreviewImages(item);
                         return;
                     }
-                    var readCache = ss.GetExternImages();
+                    var readCache = openSlide.GetExternImages();
                     item.IsAnonymousSlice = false;
                     //读取图片
                     if (!readCache.ContainsKey("label"))
@@ -1635,8 +1635,8 @@ namespace d_Viewer
                         item.IsAnonymousSlice = true;
 
                         image = new Mat(400, 600, MatType.CV_8UC3, new Scalar(251, 251, 251));
-                        var rec = Cv2.GetTextSize("No Label", HersheyFonts.HersheySimplex, 1.5, 3, out int rec_bas);
-                        var pos = new OpenCvSharp.Point(300 - (rec.Width / 2), 200 + (rec.Height / 2));
+                        var textSize = Cv2.GetTextSize("No Label", HersheyFonts.HersheySimplex, 1.5, 3, out int baseline);
+                        var pos = new OpenCvSharp.Point(300 - (textSize.Width / 2), 200 + (textSize.Height / 2));
                         Cv2.PutText(image, "No Label", pos, HersheyFonts.HersheySimplex, 1.5, Scalar.Black, 2);
                     }
                     else
@@ -1644,7 +1644,7 @@ namespace d_Viewer
                         image = readCache["label"];
                     }
                     previewImage = readCache["preview"];
-                    if (ss.ExternInfo.TryGetValue("aperio.SVS.Version", out var vvalue) && double.TryParse((string)vvalue, out var version) && version >= 1.1)
+                    if (openSlide.ExternInfo.TryGetValue("aperio.SVS.Version", out var svsVersion) && double.TryParse((string)svsVersion, out var version) && version >= 1.1)
                     {
                         Cv2.CvtColor(previewImage, previewImage, ColorConversionCodes.BGR2RGB);
                     }
@@ -1664,8 +1664,8 @@ namespace d_Viewer
                 }
                 else if (item.FullPath.EndsWith(".qptiff", StringComparison.OrdinalIgnoreCase))
                 {
-                    using var dyjslide = new QptiffSlideBase(item.FullPath);
-                    var readCache = dyjslide.GetExternImages();
+                    using var qptiffSlide = new QptiffSlideBase(item.FullPath);
+                    var readCache = qptiffSlide.GetExternImages();
                     image = readCache["label"];
                     previewImage = readCache["preview"];
                     macroImage = readCache["macro"];
@@ -1681,8 +1681,8 @@ namespace d_Viewer
                     {
                         // 创建一个"No Label"文本图像
                         image = new Mat(400, 600, MatType.CV_8UC3, new Scalar(251, 251, 251));
-                        var rec = Cv2.GetTextSize("No Label", HersheyFonts.HersheySimplex, 1.5, 3, out int rec_bas);
-                        var pos = new OpenCvSharp.Point(300 - (rec.Width / 2), 200 + (rec.Height / 2));
+                        var textSize = Cv2.GetTextSize("No Label", HersheyFonts.HersheySimplex, 1.5, 3, out int baseline);
+                        var pos = new OpenCvSharp.Point(300 - (textSize.Width / 2), 200 + (textSize.Height / 2));
                         Cv2.PutText(image, "No Label", pos, HersheyFonts.HersheySimplex, 1.5, Scalar.Black, 2);
                     }
 
@@ -1968,14 +1968,14 @@ namespace d_Viewer
                             var parentItem = pitem;
                             var childItem = citem;
                             var allSubDirs = Directory.GetDirectories(parentItem.FullPath).Order().ToList();
-                            var taginerDirs = allSubDirs.Where(DcmSliceItem.IsDcmSliceItem).ToList();
+                            var dcmSliceDirs = allSubDirs.Where(DcmSliceItem.IsDcmSliceItem).ToList();
                             var normalDirs = allSubDirs.Where(dir => !DcmSliceItem.IsDcmSliceItem(dir)).ToList();
                             var normalSliceFilePaths = Directory.GetFiles(parentItem.FullPath, "*.svs")
                                 .Concat(Directory.GetFiles(parentItem.FullPath, "*.tif"))
                                 .Concat(Directory.GetFiles(parentItem.FullPath, "*.prilavel"))
                                 .Concat(Directory.GetFiles(parentItem.FullPath, "*.qptiff"))
                                 .Concat(Directory.GetFiles(parentItem.FullPath, "*.csp"))
-                                .Concat(taginerDirs)
+                                .Concat(dcmSliceDirs)
                                 .Order().ToList();
 
                             parentItem.Dirs ??= new FileSystemItemCollection(); // 避免界面闪烁

@@ -142,10 +142,10 @@ namespace d_Viewer
                 {
                     //处理比例尺动态范围主要逻辑
 
-                    int MivVtime = (int)Math.Ceiling(MainMap.Viewport.Resolution * 200 / 5);
-                    if (MivVtime % 5 != 0)
-                        MivVtime = (MivVtime + 5 - 1) / 5 * 5;
-                    double maxDistance = MivVtime * 5d;
+                    int maxDistanceSteps = (int)Math.Ceiling(MainMap.Viewport.Resolution * 200 / 5);
+                    if (maxDistanceSteps % 5 != 0)
+                        maxDistanceSteps = (maxDistanceSteps + 5 - 1) / 5 * 5;
+                    double maxDistance = maxDistanceSteps * 5d;
                     var scaleRuleWidth = MainMap.Viewport.Resolution * 200;
                     Model.ScaleRuleModel.MaxScale = maxDistance;
                     Model.ScaleRuleModel.ScaleRuleWidth = 200 * maxDistance / scaleRuleWidth;
@@ -225,7 +225,7 @@ namespace d_Viewer
                 int gridSize = (int)Math.Ceiling(MainMap.Viewport.Resolution * 100) * 2;     //网格大小 粒度
                 var extent = MainMap.Viewport.Extent;           //可视窗体范围
                 double rangeWidth = extent.TopRight.X - extent.TopLeft.X;   //实际总宽度
-                double rangeHeigth = extent.TopLeft.Y - extent.BottomLeft.Y;    //实际总高度
+                double rangeHeight = extent.TopLeft.Y - extent.BottomLeft.Y;    //实际总高度
                 double screenWidth = GridCanvas.ActualWidth;                //窗体实际宽度
                 double screenHeight = GridCanvas.ActualHeight;              //窗体实际高度
                 //绘制处理垂直方向
@@ -239,40 +239,40 @@ namespace d_Viewer
                     double xPosition = (tempXValue - extent.TopLeft.X) / rangeWidth * screenWidth;
 
 
-                    var line1 = new Line()
+                    var gridLine = new Line()
                     {
                         StrokeThickness = 2,
                         Stroke = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 188, 193, 206))
                     };
-                    line1.X1 = xPosition;
-                    line1.Y1 = 0;
-                    line1.X2 = xPosition;
-                    line1.Y2 = screenHeight;
-                    GridCanvas.Children.Add(line1);
+                    gridLine.X1 = xPosition;
+                    gridLine.Y1 = 0;
+                    gridLine.X2 = xPosition;
+                    gridLine.Y2 = screenHeight;
+                    GridCanvas.Children.Add(gridLine);
 
-                    var numLenght = gridSize / rangeWidth * screenWidth / 5;
+                    var tickSpacing = gridSize / rangeWidth * screenWidth / 5;
                     for (int i = 1; i < 5; i++)
                     {
-                        var line2 = new Line()
+                        var tickLine = new Line()
                         {
                             StrokeThickness = 1,
                             Stroke = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 188, 193, 206))
                         };
-                        line2.X1 = xPosition + i * numLenght;
-                        line2.Y1 = 10;
-                        line2.X2 = xPosition + i * numLenght;
-                        line2.Y2 = 20;
-                        GridCanvas.Children.Add(line2);
+                        tickLine.X1 = xPosition + i * tickSpacing;
+                        tickLine.Y1 = 10;
+                        tickLine.X2 = xPosition + i * tickSpacing;
+                        tickLine.Y2 = 20;
+                        GridCanvas.Children.Add(tickLine);
                     }
-                    var num1 = new TextBlock()
+                    var valueLabel = new TextBlock()
                     {
                         Text = tempXValue.ToString(),
                         Foreground = System.Windows.Media.Brushes.LightGray,
                         FontSize = 16,
                     };
-                    GridCanvas.Children.Add(num1);
-                    Canvas.SetLeft(num1, xPosition);
-                    Canvas.SetTop(num1, 0);
+                    GridCanvas.Children.Add(valueLabel);
+                    Canvas.SetLeft(valueLabel, xPosition);
+                    Canvas.SetTop(valueLabel, 0);
                     tempXValue += gridSize;
                 }
                 //绘制处理水平方向
@@ -283,44 +283,44 @@ namespace d_Viewer
                 }
                 while (tempYValue > extent.BottomLeft.Y)
                 {
-                    double yPosition = -(tempYValue - extent.TopLeft.Y) / rangeHeigth * screenHeight;
+                    double yPosition = -(tempYValue - extent.TopLeft.Y) / rangeHeight * screenHeight;
 
-                    var line1 = new Line()
+                    var gridLine = new Line()
                     {
                         StrokeThickness = 2,
                         Stroke = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 188, 193, 206))
                     };
-                    line1.X1 = 0;
-                    line1.Y1 = yPosition;
-                    line1.X2 = screenWidth;
-                    line1.Y2 = yPosition;
-                    GridCanvas.Children.Add(line1);
+                    gridLine.X1 = 0;
+                    gridLine.Y1 = yPosition;
+                    gridLine.X2 = screenWidth;
+                    gridLine.Y2 = yPosition;
+                    GridCanvas.Children.Add(gridLine);
 
-                    var numLenght = gridSize / rangeHeigth * screenHeight / 5;
+                    var tickSpacing = gridSize / rangeHeight * screenHeight / 5;
                     for (int i = 1; i < 5; i++)
                     {
-                        var line2 = new Line()
+                        var tickLine = new Line()
                         {
                             StrokeThickness = 1,
                             Stroke = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 188, 193, 206))
                         };
-                        line2.X1 = 10;
-                        line2.Y1 = yPosition + i * numLenght;
-                        line2.X2 = 20;
-                        line2.Y2 = yPosition + i * numLenght;
-                        GridCanvas.Children.Add(line2);
+                        tickLine.X1 = 10;
+                        tickLine.Y1 = yPosition + i * tickSpacing;
+                        tickLine.X2 = 20;
+                        tickLine.Y2 = yPosition + i * tickSpacing;
+                        GridCanvas.Children.Add(tickLine);
                     }
-                    var num1 = new TextBlock()
+                    var valueLabel = new TextBlock()
                     {
                         Text = (-tempYValue).ToString(),
                         Foreground = System.Windows.Media.Brushes.LightGray,
                         FontSize = 16
                     };
                     RotateTransform rt = new RotateTransform(90);
-                    num1.LayoutTransform = rt;
-                    GridCanvas.Children.Add(num1);
-                    Canvas.SetLeft(num1, 0);
-                    Canvas.SetTop(num1, yPosition);
+                    valueLabel.LayoutTransform = rt;
+                    GridCanvas.Children.Add(valueLabel);
+                    Canvas.SetLeft(valueLabel, 0);
+                    Canvas.SetTop(valueLabel, yPosition);
                     tempYValue -= gridSize;
                 }
 
