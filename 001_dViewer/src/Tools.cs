@@ -9,7 +9,7 @@ namespace d_Viewer
     {
         public int Compare(string x, string y)
         {
-            return NativeMethods1.StrCmpLogicalW(x, y);
+            return ShlwapiNativeMethods.StrCmpLogicalW(x, y);
         }
     }
 
@@ -29,7 +29,7 @@ namespace d_Viewer
         {
             if (x == null || y == null) return 0;
 
-            int result = NativeMethods1.StrCmpLogicalW(x.Name, y.Name);
+            int result = ShlwapiNativeMethods.StrCmpLogicalW(x.Name, y.Name);
             return _ascending ? result : -result;
         }
     }
