@@ -146,7 +146,7 @@ namespace d_Viewer
                         {
                             try
                             {
-                                var region = qptiffSlide.ReadRegion((long)(int)mx, (long)(int)my, imageWidth, imageHeight);
+                                var region = qptiffSlide.ReadRegion((int)mx, (int)my, imageWidth, imageHeight);
 
                                 if (region != null && !region.Empty())
                                 {

@@ -43,7 +43,7 @@ public partial class MapPageViewModel : ColorParamsModel
                 return;
             }
 
-            if ((object)SlideSource != source)
+            if (SlideSource != source)
             {
                 CloseOpeningSlice(openSliceVersion);
                 return;
