@@ -201,14 +201,14 @@ namespace d_Viewer
             return null;
         }
 
-        private void RBtn_PreviewMouseDown(object sender, MouseButtonEventArgs e)
+        private void RotateLabelBtn_PreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
             FileSystemItem itemRotate = (FileSystemItem)((Button)sender).Tag;
             RotateLabelImage(itemRotate);
             e.Handled = true;
         }
 
-        private void MenuItem_Click(object sender, RoutedEventArgs e)
+        private void RotateAllLabelsMenuItem_Click(object sender, RoutedEventArgs e)
         {
             if (DataContext is MainWindowViewModel vm)
             {

@@ -159,7 +159,7 @@ namespace d_Viewer
         /// <summary>
         /// 移除标注对象
         /// </summary>
-        private void DBtn_Click(object sender, RoutedEventArgs e)
+        private void DeleteMarkBtn_Click(object sender, RoutedEventArgs e)
         {
             if (DataContext is MainWindowViewModel viewModel)
             {
@@ -203,7 +203,7 @@ namespace d_Viewer
             }
         }
 
-        private void ShowInDirBtn1_Click(object sender, RoutedEventArgs e)
+        private void ShowSliceInDirBtn_Click(object sender, RoutedEventArgs e)
         {
             if (DataContext is MainWindowViewModel viewModel)
             {
@@ -215,7 +215,7 @@ namespace d_Viewer
             }
         }
 
-        private void ShowInDirBtn2_Click(object sender, RoutedEventArgs e)
+        private void ShowOpenedSliceInDirBtn_Click(object sender, RoutedEventArgs e)
         {
             if (DataContext is MainWindowViewModel viewModel)
             {
@@ -242,7 +242,7 @@ namespace d_Viewer
             }
         }
 
-        private void ReNameBtn2_Click(object sender, RoutedEventArgs e)
+        private void ReNameOpenedSliceBtn_Click(object sender, RoutedEventArgs e)
         {
             if (DataContext is MainWindowViewModel viewModel)
             {
