@@ -41,7 +41,7 @@ namespace d_Viewer
 
             foreach (var color in MarkColors)
             {
-                var button = new ToggleButton(color);
+                var button = new ColorToggleButton(color);
                 button.Click += (s, e) => SelectColor(color);
                 ColorPanel.Children.Add(button);
             }
@@ -51,7 +51,7 @@ namespace d_Viewer
         private void SelectColor(Color color)
         {
             _selectedColor = color;
-            foreach (ToggleButton button in ColorPanel.Children)
+            foreach (ColorToggleButton button in ColorPanel.Children)
             {
                 button.IsChecked = button.Color == color;
             }
@@ -95,11 +95,11 @@ namespace d_Viewer
         /// <summary>
         /// 颜色选择按钮
         /// </summary>
-        private sealed class ToggleButton : System.Windows.Controls.Primitives.ToggleButton
+        private sealed class ColorToggleButton : System.Windows.Controls.Primitives.ToggleButton
         {
             public Color Color { get; }
 
-            public ToggleButton(Color color)
+            public ColorToggleButton(Color color)
             {
                 Color = color;
                 Width = 22;
