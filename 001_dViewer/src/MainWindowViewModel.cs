@@ -270,7 +270,7 @@ namespace d_Viewer
         private ShortcutBinding _rotateClockwiseShortcutKey = new(Key.S, ModifierKeys.Control);
         private ShortcutBinding _rotateCounterClockwiseShortcutKey = new(Key.D, ModifierKeys.Control);
 
-        private NamedPipeServerStream PipServer;
+        private NamedPipeServerStream PipeServer;
 
         [ObservableProperty] private SuperResolutionType _superResolutionType = SuperResolutionType.TCT;
 
@@ -894,20 +894,20 @@ namespace d_Viewer
                 logger.Error($"加载模型失败{e}");
             }
 
-            this.CreatePipServer();
+            this.CreatePipeServer();
 
             
         }
 
-        private void CreatePipServer()
+        private void CreatePipeServer()
         {
             try
             {
-                PipServer?.Dispose();
+                PipeServer?.Dispose();
                 PipeSecurity ps = new PipeSecurity();
                 ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
-                PipServer = NamedPipeServerStreamAcl.Create("djyview", PipeDirection.In, 2, PipeTransmissionMode.Message, PipeOptions.Asynchronous, 0, 0, ps, HandleInheritability.None);
-                PipServer.BeginWaitForConnection(new AsyncCallback(this.WaitForConnectionCallBack), this.PipServer);
+                PipeServer = NamedPipeServerStreamAcl.Create("djyview", PipeDirection.In, 2, PipeTransmissionMode.Message, PipeOptions.Asynchronous, 0, 0, ps, HandleInheritability.None);
+                PipeServer.BeginWaitForConnection(new AsyncCallback(this.WaitForConnectionCallBack), this.PipeServer);
             }
             catch (Exception e)
             {
@@ -929,7 +929,7 @@ namespace d_Viewer
                     pipeServer = null;
                     string filePath = sr.ReadLine();
 
-                    CreatePipServer();
+                    CreatePipeServer();
                     Application.Current?.Dispatcher.BeginInvoke(DispatcherPriority.Input, new Action(() =>
                     {
                         if (!string.IsNullOrEmpty(filePath))
@@ -1627,10 +1627,10 @@ namespace d_Viewer
                         QueueDefaultListPreviewImages(item);
                         return;
                     }
-                    var readCache = openSlide.GetExternImages();
+                    var externImages = openSlide.GetExternImages();
                     item.IsAnonymousSlice = false;
                     //读取图片
-                    if (!readCache.ContainsKey("label"))
+                    if (!externImages.ContainsKey("label"))
                     {
                         item.IsAnonymousSlice = true;
 
@@ -1641,34 +1641,34 @@ namespace d_Viewer
                     }
                     else
                     {
-                        image = readCache["label"];
+                        image = externImages["label"];
                     }
-                    previewImage = readCache["preview"];
+                    previewImage = externImages["preview"];
                     if (openSlide.ExternInfo.TryGetValue("aperio.SVS.Version", out var svsVersion) && double.TryParse((string)svsVersion, out var version) && version >= 1.1)
                     {
                         Cv2.CvtColor(previewImage, previewImage, ColorConversionCodes.BGR2RGB);
                     }
-                    if (readCache.ContainsKey("macro") && !item.IsAnonymousSlice)
+                    if (externImages.ContainsKey("macro") && !item.IsAnonymousSlice)
                     {
-                        macroImage = readCache["macro"];
+                        macroImage = externImages["macro"];
                     }
                 }
                 else if (needKeepNoColorCorrection)
                 {
                     using var prilavelSlide = new DPTSlideBase(item.FullPath, false);
                     this.ConfigurePrilavelListPreviewProcessing(prilavelSlide);
-                    var readCache = prilavelSlide.GetExternImages();
-                    readCache.TryGetValue("label", out image);
-                    readCache.TryGetValue("preview", out previewImage);
-                    readCache.TryGetValue("macro", out macroImage);
+                    var externImages = prilavelSlide.GetExternImages();
+                    externImages.TryGetValue("label", out image);
+                    externImages.TryGetValue("preview", out previewImage);
+                    externImages.TryGetValue("macro", out macroImage);
                 }
                 else if (item.FullPath.EndsWith(".qptiff", StringComparison.OrdinalIgnoreCase))
                 {
                     using var qptiffSlide = new QptiffSlideBase(item.FullPath);
-                    var readCache = qptiffSlide.GetExternImages();
-                    image = readCache["label"];
-                    previewImage = readCache["preview"];
-                    macroImage = readCache["macro"];
+                    var externImages = qptiffSlide.GetExternImages();
+                    image = externImages["label"];
+                    previewImage = externImages["preview"];
+                    macroImage = externImages["macro"];
                 }
                 else if (item is DcmSliceItem slideItem)
                 {
@@ -1706,17 +1706,17 @@ namespace d_Viewer
                 else if (item.FullPath.EndsWith(".csp", StringComparison.OrdinalIgnoreCase))
                 {
                     using var cspSlide = new CSPSlideBase(item.FullPath, false);
-                    var readCache = cspSlide.GetExternImages();
+                    var externImages = cspSlide.GetExternImages();
                     needKeepCorrectedBgr = true;
-                    if (readCache.TryGetValue("label", out var label))
+                    if (externImages.TryGetValue("label", out var label))
                     {
                         image = label;
                     }
-                    if (readCache.TryGetValue("preview", out var preview))
+                    if (externImages.TryGetValue("preview", out var preview))
                     {
                         previewImage = preview;
                     }
-                    if (readCache.TryGetValue("macro", out var macro))
+                    if (externImages.TryGetValue("macro", out var macro))
                     {
                         macroImage = macro;
                     }
