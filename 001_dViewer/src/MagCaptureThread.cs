@@ -67,9 +67,9 @@ namespace d_Viewer
             }
         }
 
-        private void Run(CancellationTokenSource cancellationToken)
+        private void Run(CancellationTokenSource cancellationTokenSource)
         {
-            while (cancellationToken != null && !cancellationToken.Token.IsCancellationRequested)
+            while (cancellationTokenSource != null && !cancellationTokenSource.Token.IsCancellationRequested)
             {
                 Point p;
                 lock (_lock)
@@ -95,7 +95,7 @@ namespace d_Viewer
                         mx -= imageWidth / 2;
                         my -= imageHeight / 2;
 
-                        ImageSource tmpimage = null;
+                        ImageSource magnifierImage = null;
 
                         if (slide is OpenSlideBase openSlideBaseSlide)
                         {
@@ -105,19 +105,19 @@ namespace d_Viewer
                                 continue;
                             }
 
-                            Mat sub_image = Mat.FromPixelData(imageWidth, imageHeight, MatType.CV_8UC4, imageBinary);
-                            Cv2.CvtColor(sub_image, sub_image, ColorConversionCodes.BGRA2BGR);
+                            Mat regionImage = Mat.FromPixelData(imageWidth, imageHeight, MatType.CV_8UC4, imageBinary);
+                            Cv2.CvtColor(regionImage, regionImage, ColorConversionCodes.BGRA2BGR);
 
                             if (slide.NeedProcessImage())
                             {
-                                slide.ProcessImage(ref sub_image, 0);
+                                slide.ProcessImage(ref regionImage, 0);
                             }
 
-                            using (MemoryStream memory = new MemoryStream(sub_image.ImEncode(".jpg")))
+                            using (MemoryStream memory = new MemoryStream(regionImage.ImEncode(".jpg")))
                             {
                                 using var bitmap = new System.Drawing.Bitmap(memory);
-                                tmpimage = BitmapSourceConverter.ToBitmapSource(bitmap);
-                                sub_image.Dispose();
+                                magnifierImage = BitmapSourceConverter.ToBitmapSource(bitmap);
+                                regionImage.Dispose();
                             }
                         }
                         else if (slide is DPTSlideBase dptSlide)
@@ -133,7 +133,7 @@ namespace d_Viewer
                                 using (MemoryStream memory = new MemoryStream(originalImage.ImEncode(".jpg")))
                                 {
                                     using var bitmap = new System.Drawing.Bitmap(memory);
-                                    tmpimage = BitmapSourceConverter.ToBitmapSource(bitmap);
+                                    magnifierImage = BitmapSourceConverter.ToBitmapSource(bitmap);
                                     originalImage.Dispose();
                                 }
                             }
@@ -158,7 +158,7 @@ namespace d_Viewer
                                     using (var memory = new MemoryStream(region.ImEncode(".jpg")))
                                     {
                                         using var bitmap = new System.Drawing.Bitmap(memory);
-                                        tmpimage = BitmapSourceConverter.ToBitmapSource(bitmap);
+                                        magnifierImage = BitmapSourceConverter.ToBitmapSource(bitmap);
                                     }
                                 }
 
@@ -183,7 +183,7 @@ namespace d_Viewer
 
                                     using var memory = new MemoryStream(roi.ImEncode(".jpg"));
                                     using var bitmap = new System.Drawing.Bitmap(memory);
-                                    tmpimage = BitmapSourceConverter.ToBitmapSource(bitmap);
+                                    magnifierImage = BitmapSourceConverter.ToBitmapSource(bitmap);
                                 }
 
                                 roi?.Dispose();
@@ -209,7 +209,7 @@ namespace d_Viewer
                                     using (var memory = new MemoryStream(region.ImEncode(".jpg")))
                                     {
                                         using var bitmap = new System.Drawing.Bitmap(memory);
-                                        tmpimage = BitmapSourceConverter.ToBitmapSource(bitmap);
+                                        magnifierImage = BitmapSourceConverter.ToBitmapSource(bitmap);
                                     }
                                 }
 
@@ -221,10 +221,10 @@ namespace d_Viewer
                             }
                         }
 
-                        if (tmpimage != null)
+                        if (magnifierImage != null)
                         {
-                            tmpimage.Freeze(); // 工作线程生成的图像须冻结后才能交给界面线程
-                            Application.Current.Dispatcher.Invoke(() => { model.MagnifierImage = (BitmapSource)tmpimage; });
+                            magnifierImage.Freeze(); // 工作线程生成的图像须冻结后才能交给界面线程
+                            Application.Current.Dispatcher.Invoke(() => { model.MagnifierImage = (BitmapSource)magnifierImage; });
                         }
                     }
                 }
