@@ -605,10 +605,10 @@ namespace d_Viewer
         {
             ReadOnlySpan<double> standardMagnifications = stackalloc double[]
             {
-                OpeningSliceAutoCloseBaseAppMag,
+                20,
                 40,
                 60,
-                DefaultMaxScaleBarValue
+                80
             };
 
             foreach (var standardMag in standardMagnifications)

@@ -35,7 +35,7 @@ namespace d_Viewer
     {
         private double ConfigureOpenedSource(SlideSourceBase source, FileSystemItem? selectedItem, double unitsPerPixel, long openSliceVersion)
         {
-            double mag = OpeningSliceAutoCloseBaseAppMag;
+            double mag = 20;
             selectedItem.IsAnonymousSlice = false;
             IsQptiff = false;
             DPTSlide = null;
@@ -253,7 +253,7 @@ namespace d_Viewer
 
         private bool ShouldEnableSuperResolution(SlideSourceBase? source, double mag)
         {
-            return (MainModel?.UseSuperResolution ?? true) && mag > OpeningSliceAutoCloseBaseAppMag && source != null && source is not QptiffSlideBase;
+            return (MainModel?.UseSuperResolution ?? true) && mag > 20 && source != null && source is not QptiffSlideBase;
         }
 
         public void UpdateSuperResolutionAvailability()
@@ -314,7 +314,7 @@ namespace d_Viewer
 
         private static double ResolveMaxScaleBarValue(double appMag)
         {
-            return Math.Abs(appMag - DefaultMaxScaleBarValue) <= ScaleBarComparisonTolerance
+            return Math.Abs(appMag - 80) <= ScaleBarComparisonTolerance
                 ? HighMagnificationMaxScaleBarValue
                 : DefaultMaxScaleBarValue;
         }

@@ -250,8 +250,8 @@ namespace d_Viewer
                     double imageWidth = _previewImage.Width;
                     double imageHeight = _previewImage.Height;
                     double ratio = imageWidth / imageHeight;
-                    NavigationMapWidth = HighMagnificationMaxScaleBarValue * ratio;
-                    NavigationMapHeight = HighMagnificationMaxScaleBarValue;
+                    NavigationMapWidth = 160 * ratio;
+                    NavigationMapHeight = 160;
                 }
                 OnPropertyChanged(nameof(PreviewImage));
             }
@@ -471,7 +471,7 @@ namespace d_Viewer
             {
                 _appMag = value;
                 UpdateMaxScaleBarValue(value);
-                if (_appMag == DefaultMaxScaleBarValue)
+                if (_appMag == 80)
                 {
                     MagDisZoomRatio = 3.5;
                 }
