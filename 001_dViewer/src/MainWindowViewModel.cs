@@ -1954,19 +1954,17 @@ namespace d_Viewer
             Cv2.Line(image, center.X - 20, center.Y - 20, center.X + 20, center.Y + 20, accentColor, 7, LineTypes.AntiAlias);
         }
 
-        public void LoadSubItems(object parent, FileSystemItem citem = null)
+        public void LoadSubItems(object parent, FileSystemItem childItem = null)
         {
-            if (parent is FileSystemItem pitem)
+            if (parent is FileSystemItem parentItem)
             {
-                if (pitem.IsDirectory)
+                if (parentItem.IsDirectory)
                 {
-                    this.SetCurrentSlicePath(pitem.FullPath);
+                    this.SetCurrentSlicePath(parentItem.FullPath);
                     Task.Run(() =>
                     {
                         try
                         {
-                            var parentItem = pitem;
-                            var childItem = citem;
                             var allSubDirs = Directory.GetDirectories(parentItem.FullPath).Order().ToList();
                             var dcmSliceDirs = allSubDirs.Where(DcmSliceItem.IsDcmSliceItem).ToList();
                             var normalDirs = allSubDirs.Where(dir => !DcmSliceItem.IsDcmSliceItem(dir)).ToList();

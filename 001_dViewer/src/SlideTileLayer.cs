@@ -33,40 +33,40 @@ namespace d_Viewer
             }
         }
 
-        private IReadOnlyList<double> GetNearest(IEnumerable<double> rs, IEnumerable<double> r)
+        private IReadOnlyList<double> GetNearest(IEnumerable<double> defaultResolutions, IEnumerable<double> sourceResolutions)
         {
             //多个Resolution时使用默认值
-            if (r.Count() > 1)
+            if (sourceResolutions.Count() > 1)
             {
-                return rs.ToList();
+                return defaultResolutions.ToList();
             }
 
             //最大最小取值
-            var rOrdered = r.OrderBy(d => d);
-            var rOrderStart = rOrdered.FirstOrDefault();
-            var rOrderEnd = rOrdered.LastOrDefault();
+            var orderedSourceResolutions = sourceResolutions.OrderBy(d => d);
+            var minSourceResolution = orderedSourceResolutions.FirstOrDefault();
+            var maxSourceResolution = orderedSourceResolutions.LastOrDefault();
             //最近index
             int minIndex = -1;
             int maxIndex = -1;
-            var preRs = -1d;
+            var previousResolution = -1d;
             int index = 0;
-            foreach (var item in rs.OrderBy(d => d))
+            foreach (var item in defaultResolutions.OrderBy(d => d))
             {
-                if (preRs < rOrderStart && item >= rOrderStart)
+                if (previousResolution < minSourceResolution && item >= minSourceResolution)
                 {
                     minIndex = index - 1;
                 }
 
-                if (preRs <= rOrderEnd && item > rOrderEnd)
+                if (previousResolution <= maxSourceResolution && item > maxSourceResolution)
                 {
                     maxIndex = index + 1;
                     break;
                 }
                 index++;
-                preRs = item;
+                previousResolution = item;
             }
 
-            return rs.OrderBy(d => d).Skip(minIndex).Take(maxIndex - minIndex).ToList();
+            return defaultResolutions.OrderBy(d => d).Skip(minIndex).Take(maxIndex - minIndex).ToList();
         }
 
         private ISlideSource _slideSource;

@@ -133,9 +133,9 @@ namespace d_Viewer.Editing
             scalePoint.Y = origin.Y + (scalePoint.Y - origin.Y) * yAxisScale;
         }
 
-        private Point NextPoint(Point point, int num = 1)
+        private Point NextPoint(Point point, int offset = 1)
         {
-            int index = ControlledPoints.BoundaryPoints.IndexOf(point) + num;
+            int index = ControlledPoints.BoundaryPoints.IndexOf(point) + offset;
 
             return ControlledPoints.BoundaryPoints[index % 4];
         }
