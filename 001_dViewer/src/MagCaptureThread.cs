@@ -113,12 +113,8 @@ namespace d_Viewer
                                 slide.ProcessImage(ref regionImage, 0);
                             }
 
-                            using (MemoryStream memory = new MemoryStream(regionImage.ImEncode(".jpg")))
-                            {
-                                using var bitmap = new System.Drawing.Bitmap(memory);
-                                magnifierImage = BitmapSourceConverter.ToBitmapSource(bitmap);
-                                regionImage.Dispose();
-                            }
+                            magnifierImage = ToMagnifierImage(regionImage);
+                            regionImage.Dispose();
                         }
                         else if (slide is DPTSlideBase dptSlide)
                         {
@@ -130,12 +126,8 @@ namespace d_Viewer
                                 {
                                     slide.ProcessImage(ref originalImage, 0);
                                 }
-                                using (MemoryStream memory = new MemoryStream(originalImage.ImEncode(".jpg")))
-                                {
-                                    using var bitmap = new System.Drawing.Bitmap(memory);
-                                    magnifierImage = BitmapSourceConverter.ToBitmapSource(bitmap);
-                                    originalImage.Dispose();
-                                }
+                                magnifierImage = ToMagnifierImage(originalImage);
+                                originalImage.Dispose();
                             }
                             catch
                             {
@@ -155,11 +147,7 @@ namespace d_Viewer
                                         slide.ProcessImage(ref region, 0);
                                     }
 
-                                    using (var memory = new MemoryStream(region.ImEncode(".jpg")))
-                                    {
-                                        using var bitmap = new System.Drawing.Bitmap(memory);
-                                        magnifierImage = BitmapSourceConverter.ToBitmapSource(bitmap);
-                                    }
+                                    magnifierImage = ToMagnifierImage(region);
                                 }
 
                                 region?.Dispose();
@@ -181,9 +169,7 @@ namespace d_Viewer
                                         slide.ProcessImage(ref roi, 0);
                                     }
 
-                                    using var memory = new MemoryStream(roi.ImEncode(".jpg"));
-                                    using var bitmap = new System.Drawing.Bitmap(memory);
-                                    magnifierImage = BitmapSourceConverter.ToBitmapSource(bitmap);
+                                    magnifierImage = ToMagnifierImage(roi);
                                 }
 
                                 roi?.Dispose();
@@ -206,11 +192,7 @@ namespace d_Viewer
                                         slide.ProcessImage(ref region, 0);
                                     }
 
-                                    using (var memory = new MemoryStream(region.ImEncode(".jpg")))
-                                    {
-                                        using var bitmap = new System.Drawing.Bitmap(memory);
-                                        magnifierImage = BitmapSourceConverter.ToBitmapSource(bitmap);
-                                    }
+                                    magnifierImage = ToMagnifierImage(region);
                                 }
 
                                 region?.Dispose();
@@ -229,6 +211,16 @@ namespace d_Viewer
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// 区域图像经 JPEG 编码后转为放大镜图像
+        /// </summary>
+        private static ImageSource ToMagnifierImage(Mat image)
+        {
+            using var memory = new MemoryStream(image.ImEncode(".jpg"));
+            using var bitmap = new System.Drawing.Bitmap(memory);
+            return BitmapSourceConverter.ToBitmapSource(bitmap);
         }
     }
 }
