@@ -82,7 +82,7 @@ namespace Converter.Tests
             return slide.ReadRegion(level, 0, 0, width, height);
         }
 
-        // C5: a .prilavel (no colour correction) converts to a .csp that CSPSlideBase opens with the source's pixels
+        // A .prilavel (no colour correction) converts to a .csp that CSPSlideBase opens with the source's pixels
         [Fact]
         public void PrilavelToCsp_WritesCspWithTheSourcePixels()
         {
@@ -99,7 +99,7 @@ namespace Converter.Tests
             AssertPixels((x, y) => region.At<Vec3b>(y, x), 1, c => c, 4);
         }
 
-        // C6: a .prilavel converts to an .svs that OpenSlide opens (levels, thumbnail, label, macro) with the source's
+        // A .prilavel converts to an .svs that OpenSlide opens (levels, thumbnail, label, macro) with the source's
         // pixels; an existing file of that name in the target folder is kept and the new one gets a free name
         [Fact]
         public void PrilavelToSvs_WritesSvsThatOpenSlideReads_AndAvoidsANameClash()
@@ -141,7 +141,7 @@ namespace Converter.Tests
             }
         }
 
-        // C8: with colour correction on, a slide without correction metadata gets the real.lut correction (the file is
+        // With colour correction on, a slide without correction metadata gets the real.lut correction (the file is
         // written beside the program when missing); a slide with its own gamma gets that gamma, once
         [Fact]
         public void PrilavelToSvs_AppliesTheLutOrTheSlidesGamma()
@@ -177,7 +177,7 @@ namespace Converter.Tests
         [DllImport("liblcms2.so.2")] private static extern int cmsSaveProfileToMem(IntPtr profile, byte[]? memory, ref uint bytesNeeded);
         [DllImport("liblcms2.so.2")] private static extern int cmsCloseProfile(IntPtr profile);
 
-        // C8 (ICC): the ICC colour table is made by LittleCMS, loaded as lcms2.dll: a linear-light RGB profile with the
+        // ICC: the ICC colour table is made by LittleCMS, loaded as lcms2.dll: a linear-light RGB profile with the
         // sRGB primaries goes to sRGB, so each channel gets the sRGB transfer curve
         [Fact]
         public void IccColorTable_TransformsThroughLittleCms()
@@ -224,7 +224,7 @@ namespace Converter.Tests
             }
         }
 
-        // C9: an HEVC tile (Annex-B stream) decodes to BGR pixels
+        // An HEVC tile (Annex-B stream) decodes to BGR pixels
         [Ffmpeg7Fact]
         public void HevcDecoder_DecodesAnHevcTile()
         {

@@ -42,7 +42,7 @@ namespace Library.Tests
                 }
         }
 
-        // L15: real.lut written and read back by LutFile, loaded by GlobalColorTable.InitBrilliant/InitReal, corrects tiles in Brilliant and Real modes
+        // real.lut written and read back by LutFile, loaded by GlobalColorTable.InitBrilliant/InitReal, corrects tiles in Brilliant and Real modes
         [Fact]
         public void LutFile_RoundTrips_AndGlobalTablesCorrectTilesByTheLut()
         {
@@ -71,7 +71,7 @@ namespace Library.Tests
             }
         }
 
-        // L16: Original shows raw pixels, Brilliant the global table, Real the global Real table; a colour-corrected slide is left alone
+        // Original shows raw pixels, Brilliant the global table, Real the global Real table; a colour-corrected slide is left alone
         [Theory]
         [InlineData(SlideSourceBase.ColorMode.Original, false, "raw")]
         [InlineData(SlideSourceBase.ColorMode.Brilliant, false, "swap")]
@@ -87,7 +87,7 @@ namespace Library.Tests
             AssertEach(raw, tile, (p, c) => expected == "swap" ? p[2 - c] : expected == "half" ? p[c] / 2 : p[c]);
         }
 
-        // L16: gamma follows GammaValue (table rebuilt when the value changes), contrast/brightness is v*Alpha/100 + Beta-100
+        // Gamma follows GammaValue (table rebuilt when the value changes), contrast/brightness is v*Alpha/100 + Beta-100
         [Fact]
         public void GammaAndContrast_MapEveryChannelByTheirFormula()
         {
@@ -110,7 +110,7 @@ namespace Library.Tests
             AssertEach(raw, ab, (p, c) => Math.Min(255, (int)Math.Round(p[c] * 1.5 + 20)), 1);
         }
 
-        // L16: CLAHE equalises lightness (Lab L), leaving a and b nearly as they were
+        // CLAHE equalises lightness (Lab L), leaving a and b nearly as they were
         [Fact]
         public void Clahe_ChangesLightnessOnly()
         {

@@ -26,7 +26,7 @@ namespace Library.Tests
             return new TileInfo { Index = new TileIndex(col, 0, level), Extent = new Extent(col * tw, -tw, (col + 1) * tw, 0) };
         }
 
-        // L7-L9: level files named as in a DICOM folder (L0.dcm: native RGB frames; L1, L2: JPEG) opened as the viewer
+        // Level files named as in a DICOM folder (L0.dcm: native RGB frames; L1, L2: JPEG) opened as the viewer
         // opens the folder: schema and metadata, tiles at every level, regions of layers 0 and 1, thumbnail/label/macro
         // from sibling files; then x_L0.dcm opened through Create, which takes x_L1/x_L2 beside it
         [Fact]

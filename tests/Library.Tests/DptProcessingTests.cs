@@ -29,7 +29,7 @@ namespace Library.Tests
                 Assert.InRange(actual[c], Math.Clamp(expected(c), 0, 255) - tolerance, Math.Clamp(expected(c), 0, 255) + tolerance);
         }
 
-        // L6 colour: with the file's CCM, Real (and Brilliant, shown as Real) is corrected by the SDK; without colour metadata
+        // Colour: with the file's CCM, Real (and Brilliant, shown as Real) is corrected by the SDK; without colour metadata
         // Real falls back to the global Real table (here: halves every channel); Original stays raw
         [Theory]
         [InlineData(true, SlideSourceBase.ColorMode.Original, 1, 1)]
@@ -45,7 +45,7 @@ namespace Library.Tests
             AssertNear(tile.At<Vec3b>(10, 10), c => Raw[c] * (c == 2 ? rFactor : gbFactor), 1);
         }
 
-        // L6 gamma: tiles and the preview follow GammaValue, through the SDK when the file has a gamma, in managed code otherwise
+        // Gamma: tiles and the preview follow GammaValue, through the SDK when the file has a gamma, in managed code otherwise
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
@@ -61,7 +61,7 @@ namespace Library.Tests
             AssertNear(preview.At<Vec3b>(15, 20), c => 255 * Math.Pow(Thumb[c] / 255.0, 1 / 1.5), 4);
         }
 
-        // L6 post-processing of a tile: brightness adds 2.55 per step, contrast scales around mid-grey, white enhancement scales by 1 + s*lum^2,
+        // Post-processing of a tile: brightness adds 2.55 per step, contrast scales around mid-grey, white enhancement scales by 1 + s*lum^2,
         // sharpening overshoots an edge (B: 40 | 120 at x = 48) by 80*s on each side
         [Theory]
         [InlineData(nameof(DPTSlideBase.Brightness), 20)]
@@ -88,7 +88,7 @@ namespace Library.Tests
             tile.Dispose();
         }
 
-        // L6: post-processing settings stored in the file apply to the preview; manual values replace them until switched back
+        // Post-processing settings stored in the file apply to the preview; manual values replace them until switched back
         [Fact]
         public void FilePostProcessSettings_ApplyToPreview_UntilManualValuesReplaceThem()
         {

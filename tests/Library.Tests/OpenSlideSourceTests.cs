@@ -17,7 +17,7 @@ namespace Library.Tests
             Assert.Equal(new Vec3b(b, g, r), mat.At<Vec3b>(y, x));
         }
 
-        // L1, L13: open by path through Create, schema, a tile, a region, label and macro
+        // Open by path through Create, schema, a tile, a region, label and macro
         [Fact]
         public void Create_OpensSvsWithSchemaTilesRegionsAndAssociatedImages()
         {
@@ -55,7 +55,7 @@ namespace Library.Tests
             Assert.True(images.ContainsKey("preview"));
         }
 
-        // L14: a downsampled slice of the pyramid
+        // A downsampled slice of the pyramid
         [Fact]
         public void GetSlice_ReturnsTheAskedSizeWithThePyramidsPixels()
         {

@@ -17,7 +17,7 @@ namespace Library.Tests
                 Assert.InRange(actual[i], expected[i] - 3, expected[i] + 3);
         }
 
-        // L3-L5: open through Create, header and ExtraInfo, a tile, regions of layers 0 and 1, label/macro/preview
+        // Open through Create, header and ExtraInfo, a tile, regions of layers 0 and 1, label/macro/preview
         [Fact]
         public void Create_OpensPrilavelWithSchemaTilesRegionsAndAssociatedImages()
         {
@@ -54,7 +54,7 @@ namespace Library.Tests
             AssertNear(new Vec3b(0, 0, 255), images["label"].At<Vec3b>(10, 10));
         }
 
-        // L4: z-stacks are chosen by CurZValue from StartZ..EndZ; a z outside them is refused by the SDK
+        // Z-stacks are chosen by CurZValue from StartZ..EndZ; a z outside them is refused by the SDK
         [Fact]
         public void CurZValue_SelectsTheZPlane_AndOutOfRangeZThrows()
         {
@@ -71,7 +71,7 @@ namespace Library.Tests
             Assert.Contains("z value is out of range", ex.Message);
         }
 
-        // L4 tile ranges: on layer 1 (4x smaller) the last single-image index of a position is that of layer 0 at 4x the
+        // Tile ranges: on layer 1 (4x smaller) the last single-image index of a position is that of layer 0 at 4x the
         // position, inside and near the slide's edge
         [Theory]
         [InlineData(1000)]

@@ -18,7 +18,7 @@ namespace Library.Tests
             return new TileInfo { Index = new TileIndex(col, row, level), Extent = new Extent(col * w, -(row + 1) * h, (col + 1) * w, -row * h) };
         }
 
-        // L10-L12: open through Create, header and channels, a level-0 tile of one channel, fused channels, label/macro/preview
+        // Open through Create, header and channels, a level-0 tile of one channel, fused channels, label/macro/preview
         [Fact]
         public void Create_OpensQptiffWithChannelsTilesFusionAndAssociatedImages()
         {
@@ -58,7 +58,7 @@ namespace Library.Tests
             Assert.Equal(new Vec3b(0, 255, 0), images["preview"].At<Vec3b>(5, 5));
         }
 
-        // L11 fluorescence channels in the managed reader: each channel comes from its own page (IFD 0 is brightfield),
+        // Fluorescence channels in the managed reader: each channel comes from its own page (IFD 0 is brightfield),
         // at the size of the level asked for (the last level is the half-size page)
         [Fact]
         public void FluorescenceChannels_ReadTheirOwnPages_AtTheAskedLevel()

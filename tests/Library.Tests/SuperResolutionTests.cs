@@ -16,7 +16,7 @@ namespace Library.Tests
             Directory.Delete(_dir, true);
         }
 
-        // L16: a model is built from an engine path (one that cannot be loaded throws, as 001 expects); with super-resolution
+        // A model is built from an engine path (one that cannot be loaded throws, as 001 expects); with super-resolution
         // enabled, level-0 tiles run through SuperResolutionV2 and the TensorRT wrapper (an identity engine here): same size,
         // near the raw tile but re-encoded; other levels, a disabled source or a type without a model are left alone
         [Fact]

@@ -6,7 +6,7 @@ namespace Viewer.Tests
 {
     public class BrowseTests
     {
-        // V3: a WS-DICOM folder (L0/L1/L2/label/thumbnail) is listed as one slide and its files lead to it;
+        // A WS-DICOM folder (L0/L1/L2/label/thumbnail) is listed as one slide and its files lead to it;
         // a folder holding other files, or too few of them, stays a folder.
         [Fact]
         public void DicomFolderIsListedAsOneSlide()

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Viewer.Tests;
 
-// V17: image adjustment. MapPageViewModel, which passes a page's colour parameters to its slide source
+// Image adjustment. MapPageViewModel, which passes a page's colour parameters to its slide source
 // (UpdateSlideSourceColorParams) and refreshes the tiles (UpdateColorRenders), cannot load here (its MarkFeature
 // list needs WPF); the slide is opened as the viewer opens it (SlideSourceBase.Create, tile cache on) and its
 // gamma set the way UpdateSlideSourceColorParams sets it.

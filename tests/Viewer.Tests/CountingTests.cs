@@ -9,7 +9,7 @@ using Point = Mapsui.Geometries.Point;
 
 namespace Viewer.Tests;
 
-// V23: cell counting. The mouse handlers take WPF event arguments, so the areas are drawn and the
+// Cell counting. The mouse handlers take WPF event arguments, so the areas are drawn and the
 // marks counted through the CountingArea members those handlers call, and saved/loaded by CountingAreaManager.
 public class CountingTests
 {

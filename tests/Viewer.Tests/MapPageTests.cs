@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Viewer.Tests;
 
-// V5: a slide opened as the map page opens it (SlideSourceBase.Create, a SlideTileLayer and an edit layer in a
+// A slide opened as the map page opens it (SlideSourceBase.Create, a SlideTileLayer and an edit layer in a
 // Mapsui map). MapPageViewModel and the annotation features cannot be loaded here (they hold WPF value types), so the view model's own steps are followed in the code.
 public class MapPageTests : IDisposable
 {

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Viewer.Tests;
 
-// V16: the scale ruler. MapPage (WPF) gives ScaleRuleModel the ruler's width and its largest value
+// The scale ruler. MapPage (WPF) gives ScaleRuleModel the ruler's width and its largest value
 // from the viewport resolution; the model places the six ticks and their values that ScaleRuleView draws.
 // The magnifier, eyepiece mask and grid are computed inside WPF types (MagCaptureThread, MapPage) and are not run here.
 public class OverlayTests

@@ -9,7 +9,7 @@ namespace Viewer.Tests
 {
     public class StartupTests
     {
-        // V2: a second launch hands its path to the "djyview" pipe that the first instance serves (one line per connection).
+        // A second launch hands its path to the "djyview" pipe that the first instance serves (one line per connection).
         [Fact]
         public async Task SecondLaunchHandsPathToRunningInstance()
         {
@@ -26,7 +26,7 @@ namespace Viewer.Tests
             Assert.Equal(path, await received);
         }
 
-        // V1/V17: the global colour settings are written to and read from the settings XML as MainWindowViewModel does it.
+        // The global colour settings are written to and read from the settings XML as MainWindowViewModel does it.
         [Fact]
         public void ColorParamsSurviveTheSettingsFileAndNotifyOnce()
         {
