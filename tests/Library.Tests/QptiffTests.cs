@@ -1,3 +1,4 @@
+using System.Globalization;
 using BruTile;
 using OpenCvSharp;
 using OpenSlideSharp.BruTile;
@@ -73,6 +74,24 @@ namespace Library.Tests
             using var blend = slide.GetFluorescenceMultiChannel(slide.LevelCount - 1, new[] { 0, 2 });
             Assert.Equal(new Size(TestQptiff.Width / 2, TestQptiff.Height / 2), blend.Size());
             Assert.Equal(new Vec3b(TestQptiff.ChannelValue(0), 0, TestQptiff.ChannelValue(2)), blend.At<Vec3b>(5, 5));
+        }
+
+        // the MPP in a page's description is written with a decimal point; a locale with a decimal comma (de-DE) reads it the same
+        [Fact]
+        public void Mpp_IsReadAlikeUnderADecimalCommaLocale()
+        {
+            var path = TestQptiff.Make(Path.Combine(_dir, "de.qptiff"));
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                using var slide = new QptiffSlide(path);
+                Assert.Equal(TestQptiff.Mpp, slide.Mpp);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         // a qptiff without a label image: the reader's error code is checked, the other images still come

@@ -250,7 +250,7 @@ namespace OpenSlideSharp.BruTile.QptiffSlide
                 {
                     var mppEl = rootEl?.Elements()
                         .FirstOrDefault(e => e.Name.LocalName.Equals("MPP", StringComparison.OrdinalIgnoreCase));
-                    if (mppEl != null && double.TryParse(mppEl.Value.Trim(), out double mpp) && mpp > 0)
+                    if (mppEl != null && double.TryParse(mppEl.Value.Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double mpp) && mpp > 0)
                         Mpp = mpp;
                 }
 
