@@ -87,6 +87,19 @@ namespace Library.Tests
             AssertEach(raw, tile, (p, c) => expected == "swap" ? p[2 - c] : expected == "half" ? p[c] / 2 : p[c]);
         }
 
+        // Rgb2Hsv then its inverse Hsv2Rgb (unit rates) gives each colour back, whichever channel is the largest
+        [Theory]
+        [InlineData(0, 255, 0)]
+        [InlineData(0, 0, 255)]
+        [InlineData(255, 0, 128)]
+        public void Rgb2Hsv_Hsv2Rgb_RoundTrip(byte r, byte g, byte b)
+        {
+            float[] ones = { 1f, 1f, 1f };
+            ColorCorrection.Rgb2Hsv(new[] { r, g, b }, ones, out var hsv);
+            ColorCorrection.Hsv2Rgb(hsv, ones, out var rgb);
+            Assert.Equal(new[] { r, g, b }, rgb, (x, y) => Math.Abs(x - y) <= 1);
+        }
+
         // Gamma follows GammaValue (table rebuilt when the value changes), contrast/brightness is v*Alpha/100 + Beta-100
         [Fact]
         public void GammaAndContrast_MapEveryChannelByTheirFormula()

@@ -67,14 +67,14 @@ namespace ColorCorrectionCsharp
                 if ((fg - fb) > 0.000001f)
                     hsv[0] = 60.0f * ((fg - fb) / delta) + 0;
                 else if ((fb - fg) > 0.000001f)
-                    hsv[0] = 60.0f * ((fg - fb) / delta) + 359;
+                    hsv[0] = 60.0f * ((fg - fb) / delta) + 360;
                 else if (Math.Abs(fg - fb) <= 0.000001f)
                     hsv[0] = 0.0f;
             }
             else if (Math.Abs(fg - fmax) <= 0.000001f)
-                hsv[0] = 60.0f * ((fb - fr) / delta) + 119;
+                hsv[0] = 60.0f * ((fb - fr) / delta) + 120;
             else if (Math.Abs(fb - fmax) <= 0.000001f)
-                hsv[0] = 60.0f * ((fr - fg) / delta) + 239;
+                hsv[0] = 60.0f * ((fr - fg) / delta) + 240;
 
             if (fmax <= 0.000001f)
                 hsv[1] = 0.0f;
@@ -87,8 +87,8 @@ namespace ColorCorrectionCsharp
             hsv[1] *= hsvRate[1];
             hsv[2] *= hsvRate[2];
 
-            if (hsv[0] - 359.0f > 0.000001f)
-                hsv[0] = 359;
+            if (hsv[0] - 360.0f > 0.000001f)
+                hsv[0] = 360;
             else if (hsv[0] <= 0.000001f)
                 hsv[0] = 0;
 
