@@ -2,6 +2,7 @@ using BruTile;
 using OpenCvSharp;
 using OpenSlideSharp.BruTile;
 using OpenSlideSharp.BruTile.DICOMSlide;
+using OpenSlideSharp.BruTile.DICOMSlide.Models;
 
 namespace Library.Tests
 {
@@ -79,6 +80,14 @@ namespace Library.Tests
             }
             using var slice = created.GetSlice(new SliceInfo { Extent = created.Schema.Extent, Resolution = created.Schema.Resolutions[2].UnitsPerPixel });
             AssertNear(TestDicom.TileColor(0, 0, 2), slice.At<Vec3b>(2, 2));
+        }
+
+        // the expected pixel-data size takes BitsPerPixel (all channels together) once: 24-bit RGB is 3 bytes a pixel
+        [Fact]
+        public void DicomImageInfo_ExpectedDataSize_IsPixelsTimesBytesPerPixel()
+        {
+            var info = new DicomImageInfo { Width = 4, Height = 2, BitsPerPixel = 24, Channels = 3 };
+            Assert.Equal(4 * 2 * 3, info.GetExpectedDataSize());
         }
 
         // a file that is not DICOM Part-10, and a single-frame image opened as a slide, are refused

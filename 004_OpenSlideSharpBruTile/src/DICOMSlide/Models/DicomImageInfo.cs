@@ -68,7 +68,7 @@ namespace OpenSlideSharp.BruTile.DICOMSlide.Models
         /// </summary>
         public int GetExpectedDataSize()
         {
-            return Width * Height * Channels * (BitsPerPixel / 8);
+            return Width * Height * (BitsPerPixel / 8);
         }
     }
 
