@@ -440,7 +440,7 @@ namespace OpenSlideSharp.BruTile.DICOMSlide
             System.Diagnostics.Trace.WriteLine($"[DICOMSlide] 该层总帧数: {NumberOfFrames}");
             
             // 检查是否有重复的坐标映射
-            var duplicateKeys = TileIndexMap.GroupBy(kvp => kvp.Key)
+            var duplicateKeys = FrameToTileMap.GroupBy(kvp => (kvp.Value.layer, kvp.Value.x, kvp.Value.y))
                                              .Where(g => g.Count() > 1)
                                              .ToList();
             if (duplicateKeys.Any())
@@ -448,7 +448,7 @@ namespace OpenSlideSharp.BruTile.DICOMSlide
                 System.Diagnostics.Trace.WriteLine($"[DICOMSlide] 警告: 发现 {duplicateKeys.Count} 个位置有多个帧映射");
                 foreach (var grp in duplicateKeys.Take(5))
                 {
-                    System.Diagnostics.Trace.WriteLine($"[DICOMSlide] 位置 {grp.Key} 有 {grp.Count()} 个帧: {string.Join(", ", grp.Select(g => g.Value))}");
+                    System.Diagnostics.Trace.WriteLine($"[DICOMSlide] 位置 {grp.Key} 有 {grp.Count()} 个帧: {string.Join(", ", grp.Select(g => g.Key))}");
                 }
             }
         }
