@@ -496,7 +496,7 @@ namespace OpenSlideSharp.BruTile.DICOMSlide
                 {
                     try
                     {
-                        var metadataDoc = JsonDocument.Parse(jsonMetadata);
+                        using var metadataDoc = JsonDocument.Parse(jsonMetadata);
                         var metadataRoot = metadataDoc.RootElement;
                         
                         // 提取 DICOM 元数据字段

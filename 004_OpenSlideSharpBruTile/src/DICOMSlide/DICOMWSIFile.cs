@@ -193,7 +193,7 @@ namespace OpenSlideSharp.BruTile.DICOMSlide
                     try
                     {
                         var metadataJson = metadataBuffer.ToString();
-                        var jsonDoc = JsonDocument.Parse(metadataJson);
+                        using var jsonDoc = JsonDocument.Parse(metadataJson);
                         var root = jsonDoc.RootElement;
                         
                         // 优先使用 totalPixelMatrixRows 和 totalPixelMatrixColumns（总尺寸）
@@ -275,7 +275,7 @@ namespace OpenSlideSharp.BruTile.DICOMSlide
                     try
                     {
                         var metadataJson = metadataBuffer.ToString();
-                        var jsonDoc = JsonDocument.Parse(metadataJson);
+                        using var jsonDoc = JsonDocument.Parse(metadataJson);
                         var root = jsonDoc.RootElement;
                         
                         // 优先使用 PixelSpacing 数组（格式: [行间距, 列间距]，单位: mm）
