@@ -885,12 +885,12 @@ public class CSPSlideBase : SlideSourceBase
             {
                 int blockWidth = w / 2;
                 int blockHeight = h / 2;
-                Mat topLeft = new Mat(), topRight = new Mat(), bottomLeft = new Mat(), bottomRight = new Mat();
+                Mat topLeft = null, topRight = null, bottomLeft = null, bottomRight = null;
 
-                var taskTL = Task.Run(() => { topLeft = imTmp.SubMat(new Rect(0, 0, blockWidth, blockHeight)).Clone(); ProcessImage(ref topLeft, tileInfo.Index.Level); });
-                var taskTR = Task.Run(() => { topRight = imTmp.SubMat(new Rect(blockWidth, 0, w - blockWidth, blockHeight)).Clone(); ProcessImage(ref topRight, tileInfo.Index.Level); });
-                var taskBL = Task.Run(() => { bottomLeft = imTmp.SubMat(new Rect(0, blockHeight, blockWidth, h - blockHeight)).Clone(); ProcessImage(ref bottomLeft, tileInfo.Index.Level); });
-                var taskBR = Task.Run(() => { bottomRight = imTmp.SubMat(new Rect(blockWidth, blockHeight, w - blockWidth, h - blockHeight)).Clone(); ProcessImage(ref bottomRight, tileInfo.Index.Level); });
+                var taskTL = Task.Run(() => { topLeft = imTmp.Clone(new Rect(0, 0, blockWidth, blockHeight)); ProcessImage(ref topLeft, tileInfo.Index.Level); });
+                var taskTR = Task.Run(() => { topRight = imTmp.Clone(new Rect(blockWidth, 0, w - blockWidth, blockHeight)); ProcessImage(ref topRight, tileInfo.Index.Level); });
+                var taskBL = Task.Run(() => { bottomLeft = imTmp.Clone(new Rect(0, blockHeight, blockWidth, h - blockHeight)); ProcessImage(ref bottomLeft, tileInfo.Index.Level); });
+                var taskBR = Task.Run(() => { bottomRight = imTmp.Clone(new Rect(blockWidth, blockHeight, w - blockWidth, h - blockHeight)); ProcessImage(ref bottomRight, tileInfo.Index.Level); });
                 Task.WaitAll(taskTL, taskTR, taskBL, taskBR);
 
                 Mat top = new Mat(), bottom = new Mat(), result = new Mat();

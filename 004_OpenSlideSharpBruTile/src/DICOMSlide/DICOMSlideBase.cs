@@ -204,11 +204,11 @@ namespace OpenSlideSharp.BruTile.DICOMSlide
             int blockWidth = w / 2;
             int blockHeight = h / 2;
             // 四块并行处理
-            Mat topLeft = new Mat(), topRight = new Mat(), bottomLeft = new Mat(), bottomRight = new Mat();
-            var tTL = Task.Run(() => { topLeft = tileMat.SubMat(new Rect(0, 0, blockWidth, blockHeight)).Clone(); ProcessImage(ref topLeft, level); });
-            var tTR = Task.Run(() => { topRight = tileMat.SubMat(new Rect(blockWidth, 0, w - blockWidth, blockHeight)).Clone(); ProcessImage(ref topRight, level); });
-            var tBL = Task.Run(() => { bottomLeft = tileMat.SubMat(new Rect(0, blockHeight, blockWidth, h - blockHeight)).Clone(); ProcessImage(ref bottomLeft, level); });
-            var tBR = Task.Run(() => { bottomRight = tileMat.SubMat(new Rect(blockWidth, blockHeight, w - blockWidth, h - blockHeight)).Clone(); ProcessImage(ref bottomRight, level); });
+            Mat topLeft = null, topRight = null, bottomLeft = null, bottomRight = null;
+            var tTL = Task.Run(() => { topLeft = tileMat.Clone(new Rect(0, 0, blockWidth, blockHeight)); ProcessImage(ref topLeft, level); });
+            var tTR = Task.Run(() => { topRight = tileMat.Clone(new Rect(blockWidth, 0, w - blockWidth, blockHeight)); ProcessImage(ref topRight, level); });
+            var tBL = Task.Run(() => { bottomLeft = tileMat.Clone(new Rect(0, blockHeight, blockWidth, h - blockHeight)); ProcessImage(ref bottomLeft, level); });
+            var tBR = Task.Run(() => { bottomRight = tileMat.Clone(new Rect(blockWidth, blockHeight, w - blockWidth, h - blockHeight)); ProcessImage(ref bottomRight, level); });
             Task.WaitAll(tTL, tTR, tBL, tBR);
             Mat combinedTop = new Mat();
             Cv2.HConcat(new[] { topLeft, topRight }, combinedTop);

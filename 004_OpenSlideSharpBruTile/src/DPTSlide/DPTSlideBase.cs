@@ -913,7 +913,7 @@ namespace OpenSlideSharp.BruTile.DPTSlide
                     int blockHeight = height / 2;
 
                     // 注意: 此处写为Mat Mat = new()，OpenCV会报内存错误
-                    Mat tileLeftTop = new Mat(), tileRightTop = new Mat(), tileLeftBottom = new Mat(), tileRightBottom = new Mat(); //初始化Mat图像
+                    Mat tileLeftTop = null, tileRightTop = null, tileLeftBottom = null, tileRightBottom = null; //初始化Mat图像
                     Task task1 = Task.Run(() => { tileLeftTop = rgbMat.SubMat(new Rect(0, 0, blockWidth, blockHeight)); ProcessImage(ref tileLeftTop, curLevel); });
                     Task task2 = Task.Run(() => { tileRightTop = rgbMat.SubMat(new Rect(blockWidth, 0, width - blockWidth, blockHeight)); ProcessImage(ref tileRightTop, curLevel); });
                     Task task3 = Task.Run(() => { tileLeftBottom = rgbMat.SubMat(new Rect(0, blockHeight, blockWidth, height - blockHeight)); ProcessImage(ref tileLeftBottom, curLevel); });

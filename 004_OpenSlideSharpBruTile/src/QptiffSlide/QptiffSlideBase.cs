@@ -331,28 +331,28 @@ namespace OpenSlideSharp.BruTile.QptiffSlide
                 int blockWidth = width / 2;
                 int blockHeight = height / 2;
 
-                Mat topLeft = new Mat();
+                Mat topLeft = null;
                 var topLeftTask = Task.Run(() =>
                 {
-                    topLeft = result.SubMat(new Rect(0, 0, blockWidth, blockHeight)).Clone();
+                    topLeft = result.Clone(new Rect(0, 0, blockWidth, blockHeight));
                     ProcessImage(ref topLeft, tileInfo.Index.Level);
                 });
-                Mat topRight = new Mat();
+                Mat topRight = null;
                 var topRightTask = Task.Run(() =>
                 {
-                    topRight = result.SubMat(new Rect(blockWidth, 0, blockWidth, blockHeight)).Clone();
+                    topRight = result.Clone(new Rect(blockWidth, 0, blockWidth, blockHeight));
                     ProcessImage(ref topRight, tileInfo.Index.Level);
                 });
-                Mat bottomLeft = new Mat();
+                Mat bottomLeft = null;
                 var bottomLeftTask = Task.Run(() =>
                 {
-                    bottomLeft = result.SubMat(new Rect(0, blockHeight, blockWidth, blockHeight)).Clone();
+                    bottomLeft = result.Clone(new Rect(0, blockHeight, blockWidth, blockHeight));
                     ProcessImage(ref bottomLeft, tileInfo.Index.Level);
                 });
-                Mat bottomRight = new Mat();
+                Mat bottomRight = null;
                 var bottomRightTask = Task.Run(() =>
                 {
-                    bottomRight = result.SubMat(new Rect(blockWidth, blockHeight, blockWidth, blockHeight)).Clone();
+                    bottomRight = result.Clone(new Rect(blockWidth, blockHeight, blockWidth, blockHeight));
                     ProcessImage(ref bottomRight, tileInfo.Index.Level);
                 });
                 Task.WaitAll(topLeftTask, topRightTask, bottomLeftTask, bottomRightTask);
