@@ -203,8 +203,8 @@ public class PRILAVELToSVSConverter
 
             writer.TiffDocument.Close();
             string tempPath = writer.FileName;
-            writer = null;
             File.Move(tempPath, outputPath);
+            writer = null;
         }
         finally
         {

@@ -141,6 +141,32 @@ namespace Converter.Tests
             }
         }
 
+        // A file of the target's name that appears while converting is kept: the item fails, and its temporary file
+        // (in dScannerTmpSlides) is deleted, not left behind
+        [Fact]
+        public void PrilavelToSvs_TargetAppearingMeanwhile_FailsAndLeavesNoTemporaryFile()
+        {
+            string source = MakePrilavel("a", "<PRILAVEL.ColorCorrectMethod>None</PRILAVEL.ColorCorrectMethod>");
+            string target = Path.Combine(_dir, "out", "a.svs");
+            string tmpDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "dScannerTmpSlides");
+            string[] TempFiles() => Directory.Exists(tmpDir) ? Directory.GetFiles(tmpDir) : [];
+            string[] before = TempFiles();
+            var converter = new PRILAVELToSVSConverter();
+            converter.Progress += (_, value) => { if (value > 0 && !File.Exists(target)) File.WriteAllText(target, "appeared"); };
+            var errors = new ConcurrentQueue<string>();
+            using var ended = new ManualResetEventSlim();
+            converter.Error += (_, message) => { errors.Enqueue(message); ended.Set(); };
+            converter.Finished += _ => ended.Set();
+            converter.SetSourceTargetFiles([Tuple.Create(source, target)]);
+
+            converter.Start();
+
+            Assert.True(ended.Wait(Wait));
+            Assert.Single(errors);
+            Assert.Equal("appeared", File.ReadAllText(target));
+            Assert.Equal(before, TempFiles());
+        }
+
         // With colour correction on, a slide without correction metadata gets the real.lut correction (the file is
         // written beside the program when missing); a slide with its own gamma gets that gamma, once
         [Fact]
