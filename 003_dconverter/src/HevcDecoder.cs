@@ -313,10 +313,6 @@ public static class HevcDecoder
         if (data[0] == 0 && data[1] == 0 && data[2] == 0 && data[3] == 1)
             return true;
 
-        // 检查是否是 00 00 01 格式（3字节起始码）
-        if (data.Length >= 3 && data[0] == 0 && data[1] == 0 && data[2] == 1)
-            return true;
-
         return false;
     }
 

@@ -250,6 +250,15 @@ namespace Converter.Tests
             }
         }
 
+        // IsHevcData takes what DecodeHevc takes: data starting with the four-byte start code (an access unit's first
+        // NAL unit has it), not data starting with the three-byte one, which DecodeHevc rejects
+        [Fact]
+        public void HevcDecoder_DetectsTheStartCodeThatDecodeHevcTakes()
+        {
+            Assert.True(HevcDecoder.IsHevcData(new byte[] { 0, 0, 0, 1, 0x40, 0x01 }));
+            Assert.False(HevcDecoder.IsHevcData(new byte[] { 0, 0, 1, 0x40, 0x01, 0x0C }));
+        }
+
         // An HEVC tile (Annex-B stream) decodes to BGR pixels
         [Ffmpeg7Fact]
         public void HevcDecoder_DecodesAnHevcTile()
