@@ -128,7 +128,7 @@ namespace d_converter.SvsToCsp
 
                 try
                 {
-                    var prilavel = new DPTSlideBase(inputPrilavelPath, true);
+                    using var prilavel = new DPTSlideBase(inputPrilavelPath, true);
                     bool useLegacyColorCorrection = prilavel.ShouldUseLegacyColorCorrection;
                     if (useLegacyColorCorrection) ColorCorrection.Init();
 
@@ -301,10 +301,10 @@ namespace d_converter.SvsToCsp
                                     },
                                     localPrilavel =>
                                     {
-                                        try { localPrilavel.DptFile.Close(); }
+                                        try { localPrilavel.Dispose(); }
                                         catch (Exception ex)
                                         {
-                                            Trace.WriteLine($"[PrilavelToCsp] DptFile.Close: {ex}");
+                                            Trace.WriteLine($"[PrilavelToCsp] DPTSlideBase.Dispose: {ex}");
                                         }
                                     });
                             }
