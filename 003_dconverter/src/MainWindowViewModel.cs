@@ -213,7 +213,7 @@ public class MainWindowViewModel : ObservableObject
         try
         {
             IniFile iniP = new();
-            iniP.Load(_iniFile);
+            if (File.Exists(_iniFile)) iniP.Load(_iniFile);
             currentLan = iniP.GetSetting("Default", "Lan", string.Empty);
             if (double.TryParse(
                 iniP.GetSetting("Default", nameof(UiFontSize), "12.5"),
