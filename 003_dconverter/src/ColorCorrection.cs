@@ -181,6 +181,7 @@ public class ColorCorrection
             outputProfile = api.CreateSrgbProfile();
             if (outputProfile == nint.Zero)
             {
+                Dispose();
                 throw new InvalidOperationException("Failed to create sRGB ICC profile.");
             }
 
@@ -193,6 +194,7 @@ public class ColorCorrection
                 0);
             if (transform == nint.Zero)
             {
+                Dispose();
                 throw new InvalidOperationException("Failed to create ICC color transform.");
             }
 
