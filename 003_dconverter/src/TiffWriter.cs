@@ -82,6 +82,7 @@ namespace d_converter
 
             if (tiffDocument == null)
             {
+                tiffFs.Dispose();
                 throw new Exception("创建tiffDocument失败，tiff文件位置:" + fileName);
             }
             imageWidth = width;
