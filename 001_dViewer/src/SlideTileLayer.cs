@@ -47,7 +47,7 @@ namespace d_Viewer
             var maxSourceResolution = orderedSourceResolutions.LastOrDefault();
             //最近index
             int minIndex = -1;
-            int maxIndex = -1;
+            int maxIndex = defaultResolutions.Count();
             var previousResolution = -1d;
             int index = 0;
             foreach (var item in defaultResolutions.OrderBy(d => d))

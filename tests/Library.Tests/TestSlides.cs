@@ -16,13 +16,13 @@ namespace Library.Tests
         public static (byte R, byte G, byte B) Pixel(long x, long y) =>
             ((byte)(25 * (x / 100) + 10), (byte)(30 * (y / 100) + 10), (byte)((x + y) % 256));
 
-        public static string MakeSvs(string path, int width = 1000, int height = 700, bool withLabelAndMacro = true)
+        public static string MakeSvs(string path, int width = 1000, int height = 700, bool withLabelAndMacro = true, double mpp = Mpp, int levels = 2)
         {
             using (var tif = Tiff.Open(path, "w"))
             {
-                var description = $"Aperio Image Library v10.0.51\r\n{width}x{height} [0,100 {width}x{height}] ({TileSize}x{TileSize}) RAW|AppMag = 20|MPP = {Mpp.ToString(System.Globalization.CultureInfo.InvariantCulture)}|WSIType = Tissue";
+                var description = $"Aperio Image Library v10.0.51\r\n{width}x{height} [0,100 {width}x{height}] ({TileSize}x{TileSize}) RAW|AppMag = 20|MPP = {mpp.ToString(System.Globalization.CultureInfo.InvariantCulture)}|WSIType = Tissue";
                 WriteTiledLevel(tif, width, height, 1, description);
-                WriteTiledLevel(tif, width / 2, height / 2, 2, "Aperio Image Library v10.0.51\r\nlevel 1");
+                if (levels > 1) WriteTiledLevel(tif, width / 2, height / 2, 2, "Aperio Image Library v10.0.51\r\nlevel 1");
                 if (withLabelAndMacro)
                 {
                     WriteStripped(tif, 200, 100, (255, 0, 0), "Aperio Image Library v10.0.51\nlabel 200x100");

@@ -33,4 +33,15 @@ public class MapPageTests : IDisposable
         var tile = source.Schema.GetTileInfos(source.Schema.Extent, 1).First();
         Assert.NotEmpty(layer.TileSource.GetTile(tile));
     }
+
+    [Fact]
+    public void SingleLevelSlideZoomsOverThePresetsAroundItsResolution()
+    {
+        // one preset finer to one coarser than the slide's own; at 32 µm/px, the coarsest preset, the list ends there
+        foreach (var (mpp, expected) in new[] { (1.0, new[] { 0.5, 1, 2 }), (32.0, new[] { 16.0, 32 }) })
+        {
+            using var source = (SlideSourceBase)SlideSourceBase.Create(TestSlides.MakeSvs(Path.Combine(_dir, $"{mpp}.svs"), mpp: mpp, levels: 1), useDICOMProperties: false);
+            Assert.Equal(expected, new SlideTileLayer(source).Resolutions);
+        }
+    }
 }
