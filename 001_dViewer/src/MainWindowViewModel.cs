@@ -1961,6 +1961,8 @@ namespace d_Viewer
                 if (parentItem.IsDirectory)
                 {
                     this.SetCurrentSlicePath(parentItem.FullPath);
+                    var dirs = parentItem.Dirs?.ToList() ?? new List<FileSystemItem>();
+                    var sliceFiles = parentItem.SliceFiles?.ToList() ?? new List<FileSystemItem>();
                     Task.Run(() =>
                     {
                         try
@@ -1985,26 +1987,26 @@ namespace d_Viewer
                             var sliceItemsNeedRemove = new List<FileSystemItem>();
                             foreach (var dirPath in normalDirs)
                             {
-                                if (!parentItem.Dirs.ContainsFullPath(dirPath))
+                                if (!dirs.Any(d => FileSystemItem.FullPathEquals(d.FullPath, dirPath)))
                                 {
                                     dirItemsNeedAdd.Add(dirPath);
                                 }
                             }
                             foreach (var filePath in normalSliceFilePaths)
                             {
-                                if (!parentItem.SliceFiles.ContainsFullPath(filePath))
+                                if (!sliceFiles.Any(f => FileSystemItem.FullPathEquals(f.FullPath, filePath)))
                                 {
                                     sliceItemsNeedAdd.Add(filePath);
                                 }
                             }
-                            foreach (var dirItem in parentItem.Dirs)
+                            foreach (var dirItem in dirs)
                             {
                                 if (!normalDirs.Any(d => FileSystemItem.FullPathEquals(d, dirItem.FullPath)))
                                 {
                                     dirItemsNeedRemove.Add(dirItem);
                                 }
                             }
-                            foreach (var sliceItem in parentItem.SliceFiles)
+                            foreach (var sliceItem in sliceFiles)
                             {
                                 if (!normalSliceFilePaths.Any(f => FileSystemItem.FullPathEquals(f, sliceItem.FullPath)))
                                 {
