@@ -2073,11 +2073,12 @@ namespace d_Viewer
                                 }
 
 
+                                var addedSliceItems = sliceItemsNeedAdd.Select(p => this._commonItemByFullPath[p]).ToList();
                                 Task.Run(() =>
                                 {
-                                    foreach (var filePath in sliceItemsNeedAdd)
+                                    foreach (var sliceItem in addedSliceItems)
                                     {
-                                        this.LoadImages(this._commonItemByFullPath[filePath]);
+                                        this.LoadImages(sliceItem);
                                     }
                                 });
                             }));
