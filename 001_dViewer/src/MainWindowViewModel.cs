@@ -942,6 +942,7 @@ namespace d_Viewer
             catch (Exception e)
             {
                 Trace.WriteLine($"Pipe connection error: {e}");
+                CreatePipeServer();
             }
             finally
             {
