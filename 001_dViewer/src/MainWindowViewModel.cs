@@ -2180,7 +2180,7 @@ namespace d_Viewer
             path = Environment.ExpandEnvironmentVariables(path.Trim().Trim('"'));
             try
             {
-                return Path.GetFullPath(path);
+                return Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));
             }
             catch
             {
