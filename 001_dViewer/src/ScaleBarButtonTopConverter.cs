@@ -36,7 +36,7 @@ namespace d_Viewer
         private static bool TryGetDouble(object? value, CultureInfo culture, out double result)
         {
             result = 0d;
-            return value is not null && double.TryParse(System.Convert.ToString(value, culture), NumberStyles.Any, CultureInfo.InvariantCulture, out result);
+            return value is not null && double.TryParse(System.Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out result);
         }
     }
 }
