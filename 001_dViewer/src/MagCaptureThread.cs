@@ -56,6 +56,10 @@ namespace d_Viewer
             {
                 _processLoopCancellationTokenSource.Cancel();
                 _processLoopCancellationTokenSource = null;
+                lock (_lock)
+                {
+                    Monitor.PulseAll(_lock);
+                }
             }
 
             if (_mapPageViewModel != null && _mapPageViewModel.TryGetTarget(out MapPageViewModel mapPageViewModel))
@@ -76,6 +80,10 @@ namespace d_Viewer
                 {
                     while (_point == null)
                     {
+                        if (cancellationTokenSource.IsCancellationRequested)
+                        {
+                            return;
+                        }
                         Monitor.Wait(_lock);
                     }
                     p      = _point;
