@@ -20,7 +20,13 @@ namespace d_Viewer
         public NavigationMap()
         {
             InitializeComponent();
-            DependencyPropertyDescriptor.FromProperty(RotateTransform.AngleProperty, typeof(RotateTransform)).AddValueChanged(rotate, OnAngleChanged);
+            var angleDescriptor = DependencyPropertyDescriptor.FromProperty(RotateTransform.AngleProperty, typeof(RotateTransform));
+            Loaded += (_, _) =>
+            {
+                angleDescriptor.AddValueChanged(rotate, OnAngleChanged);
+                OnAngleChanged(this, EventArgs.Empty); // applies an angle set while unloaded
+            };
+            Unloaded += (_, _) => angleDescriptor.RemoveValueChanged(rotate, OnAngleChanged);
         }
 
         private void OnAngleChanged(object? sender, EventArgs e)
