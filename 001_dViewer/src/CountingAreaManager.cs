@@ -163,9 +163,14 @@ namespace d_Viewer
                 CellMarkLayer.DataHasChanged();
                 UpdateTotalArea();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ShowLoadError(marksFileName + "\n" + ex.Message);
             }
+
+            // the WPF types stay in this local function, so LoadMarks itself also runs without WPF (as in the tests)
+            static void ShowLoadError(string message) => HandyMessageBox.Show(Application.Current.MainWindow, message,
+                (string)Application.Current.FindResource("Error"), MessageBoxButton.OK, MessageBoxImage.Error, MessageBoxResult.OK);
         }
 
         private void SaveMarks()
