@@ -122,9 +122,9 @@ namespace d_Viewer
                     RefreshMarkFeatureIndexes();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                HandyMessageBox.Show(Application.Current.MainWindow, markFilePath + "\n" + ex.Message, (string)Application.Current.FindResource("Error"), MessageBoxButton.OK, MessageBoxImage.Error, MessageBoxResult.OK);
             }
         }
 
