@@ -361,8 +361,9 @@ namespace d_Viewer
 
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    HandyMessageBox.Show(Application.Current.MainWindow, ex.Message);
                     Environment.Exit(1);
                 }
             }
