@@ -585,6 +585,7 @@ public partial class ScreenshotDialog
         var progressMessages = CreateExportProgressMessages();
         var showProgress = false;
         var saved = false;
+        _isSaving = true;
         try
         {
             await RefreshScreenshotSourceForSaveAsync(ScreenResolution.IsChecked == true);
