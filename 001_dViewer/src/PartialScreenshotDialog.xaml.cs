@@ -134,6 +134,7 @@ public partial class PartialScreenshotDialog
     private void PartialScreenshotDialog_Closed(object? sender, EventArgs e)
     {
         CloseScreenshotToolBarWindow();
+        _screenSrc.Dispose();
     }
 
     private void PartialScreenshotDialog_LocationChanged(object? sender, EventArgs e)
