@@ -295,11 +295,11 @@ namespace d_Viewer
             var mat = new Mat(400, 600, MatType.CV_8UC3, new Scalar(251, 251, 251));
             var text = "No Label";
             var fontScale = 1.5;
-            var fontThickness = 3;
+            var fontThickness = 2;
             var fontFace = HersheyFonts.HersheySimplex;
             var textSize = Cv2.GetTextSize(text, fontFace, fontScale, fontThickness, out var baseLine);
             var textOrg = new OpenCvSharp.Point(300 - textSize.Width / 2, 200 + textSize.Height / 2);
-            Cv2.PutText(mat, text, textOrg, fontFace, fontScale, Scalar.Black, 2);
+            Cv2.PutText(mat, text, textOrg, fontFace, fontScale, Scalar.Black, fontThickness);
             return mat;
         }
 
