@@ -198,7 +198,7 @@ namespace d_Viewer
                 }
                 catch (Exception ex)
                 {
-                    Console.WriteLine("操作失败：" + ex.Message);
+                    HandyMessageBox.Show(Application.Current.MainWindow, ex.Message);
                 }
             }
         }
